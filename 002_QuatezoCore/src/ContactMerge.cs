@@ -2,9 +2,6 @@ using System.Text.Json.Nodes;
 
 namespace Quatezo.Core;
 
-/// <summary>Outcome of merging a synced contact record into the local store.</summary>
-public enum ContactMergeAction { Ignore, Adopt, Delete }
-
 /// <summary>
 /// The client half of the contact sync: records are last-write-wins by server
 /// <c>updated_at</c>; a concurrent edit means the higher timestamp wins.

@@ -50,7 +50,7 @@ public sealed class OwnProfile
         };
     }
 
-    public void Refresh() => client.GetProfile();
+    public void Refresh() => client.GetProfile(self, 0);
 
     /// <summary>
     /// Sends the edit. No optimism: the save stays pending until the avatar has
@@ -125,7 +125,7 @@ public sealed class OwnProfile
                 // Refetch only when the revision moved or nothing is cached; a stale avatarRequest
                 // is simply replaced, so its late answer is ignored in OnAvatar.
                 if (rev != avatarRev || picture == null)
-                    avatarRequest = client.GetAvatar();
+                    avatarRequest = client.GetAvatar(self);
             }
             else picture = null;
             // Until the image arrives, a photo profile is built with the old picture (or null) and

@@ -434,7 +434,7 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
             // fields.
             return new IncomingMessage(
                 Sender: Str("sender"), Target: Str("target"), MessageId: Str("message_id"),
-                Body: Str("body"), Timestamp: ts, EntitiesJson: entities,
+                Body: Str("body"), TimestampMs: ts, EntitiesJson: entities,
                 Security: Str("security") is { Length: > 0 } s ? s : null);
         }
         catch (JsonException)

@@ -1,8 +1,5 @@
 namespace Quatezo.Core;
 
-/// The buckets of the room's shared media.
-public enum SharedKind { Media, Gifs, Recordings, Files }
-
 /// Which room messages belong in each bucket. Media is photos and videos, Gifs the animated,
 /// Recordings the voice messages and round videos, Files the file messages.
 public static class SharedMedia

@@ -15,7 +15,7 @@ internal static class Wire
 public static class JsonText
 {
     /// <summary>A string member of a JSON object, null when absent or not a string.</summary>
-    public static string? Str(JsonElement o, string name) =>
+    public static string? Str(this JsonElement o, string name) =>
         o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()
             : null;

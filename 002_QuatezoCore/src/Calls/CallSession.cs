@@ -650,10 +650,9 @@ public sealed class CallSession
     /// <summary>Called when the callee answers the outgoing call: starts media and joins the call's media in its room.</summary>
     public void OnCallAnswered(string callId)
     {
-        // A non-empty callId that differs from the known one still answers the call; only an empty
-        // id is refused when the ids differ.
+        // An empty callId matches the outgoing call; another call's id is ignored.
         if (state is not CallState.Outgoing { Info: var info }
-            || (info.CallId != callId && callId.Length == 0))
+            || (info.CallId != callId && callId.Length > 0))
         {
             return;
         }
