@@ -241,10 +241,6 @@ public sealed partial class MainWindow : Window
     private PeerProfiles? profiles;
     private Database? database;
     private readonly DispatcherQueueTimer searchDelay;
-    /// <summary>
-    /// These start as empty strings, not null, so comparisons against them never need a null check.
-    /// </summary>
-    private string openPeer = "";
     private bool connected;
     private ChatMessage? editing;
     private (string, bool)? pendingPhrase;
@@ -334,7 +330,7 @@ public sealed partial class MainWindow : Window
     private TextBlock ConnectionLine;
     private Button LockButton;
     private FontIcon VerifiedMark;
-    private TextBlock ChatTitle;
+    private TextBlock ChatTitleText;
     private FontIcon LockGlyph;
     private Flyout WallpaperMenu;
     private Ellipse HeaderAvatarFill;

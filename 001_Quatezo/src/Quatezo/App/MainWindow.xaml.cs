@@ -19,65 +19,9 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow : Window
 {
-    CallLog callLog;
-    bool selectingCalls;
-    int unreadShown;
-    string? headerAvatarKey;
-    bool starting, disconnecting;
-    string connectError = "";
-    string connectDrawn = "";
-    Contacts? contacts;
-    const long MinRecordingMs = 500;
-    string settingsPage;
-    const double TileGap = 12;
-    Localizer strings = new();
-    QuatezoClient? client;
-    ChatSession? session;
-    PeerProfiles? profiles;
     string? openPeer;
-    bool connected;
-    string ModerationAccount { get; }
+    string ModerationAccount => client?.ModerationAccount ?? "";
     CultureInfo Culture { get; }
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.ScrollViewer SettingsHost;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Button HeaderAvatar;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Button LockButton;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Shapes.Ellipse HeaderAvatarFill;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock HeaderAvatarText;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Image HeaderAvatarPicture;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Border TabCallsBadge;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock TabCallsBadgeText;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.StackPanel CallsEmpty;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.ListView CallList;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock CallsEmptyTitle;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock CallsEmptyHint;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBox SearchBox;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Button ClearCallsButton;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Grid CallsSelectBar;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Button CallsSelectCancel;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock CallsSelectCount;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.Button CallsSelectDelete;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock CallsSelectDeleteText;
-    [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2609")]
-    private global::Microsoft.UI.Xaml.Controls.TextBlock ClearCallsText;
     List<CallRow> callRows = [];
     string connAddr = "", connMode = "auto";
     bool connSkipTls, connSave;
@@ -112,7 +56,7 @@ public sealed partial class MainWindow : Window
     }
     string CallStatus(CallHistoryEntry e) => e.Status switch
     {
-        CallHistoryStatus.Success => $"{(e.DurationMs + MinRecordingMs) / 1000 / 60}:{(e.DurationMs + MinRecordingMs) / 1000 % 60:00}",
+        CallHistoryStatus.Completed => $"{(e.DurationMs + MinRecordingMs) / 1000 / 60}:{(e.DurationMs + MinRecordingMs) / 1000 % 60:00}",
         CallHistoryStatus.Missed => strings.T("Missed"),
         CallHistoryStatus.Declined => strings.T("Declined"),
         CallHistoryStatus.Cancelled => strings.T("Cancelled"),
@@ -281,7 +225,7 @@ public sealed partial class MainWindow : Window
         {
             var report = new Button { Content = strings.T("Report"), Foreground = NotSentBrush };
             AutomationProperties.SetAutomationId(report, "report.row");
-            report.Click += (_, _) => Report(new(ReportTarget.Account, peer), peer);
+            report.Click += (_, _) => Report(new(ReportTarget.User, peer, null, null), peer);
             root.Children.Add(report);
         }
         SettingsHost.Content = root;
@@ -316,9 +260,9 @@ public sealed partial class MainWindow : Window
         Settings.ClearRequestCursor(peer);
         await IdentityClient.CloseRequests(peer);
         unreadShown = 0;
-        ((ChatRow)chatsList.SelectedItem)!.ClearSnippet();
+        ((ChatRow)ChatList.SelectedItem)!.ClearSnippet();
         SortChats();
-        ((ListView)FindName("MessageList")).ItemsSource = null;
+        MessageList.ItemsSource = null;
         if (both && connected && client is { } cc && ClientServer() is { } cs)
         {
             var cid = peer.IsRoom() ? peer : session.MyAccount() is { } me ? DirectChatId.Between(me, peer) : null;
@@ -346,7 +290,7 @@ public sealed partial class MainWindow : Window
     }
     async Task SessionEnded(string name, bool wipe)
     {
-        if (client is { } c) await c.DisposeAsync();
+        if (client is { } c) await Task.Run(c.Dispose);
         client = null;
         session = null;
         contacts = null;
@@ -358,9 +302,9 @@ public sealed partial class MainWindow : Window
         unreadShown = 0;
         headerAvatarKey = null;
         CloseChatInfo();
-        chatsList.Items.Clear();
-        ((ListView)FindName("MessageList")).ItemsSource = null;
-        ((TextBox)FindName("Compose")).Text = "";
+        ChatList.Items.Clear();
+        MessageList.ItemsSource = null;
+        Composer.Text = "";
         CloseCall();
         ShowTaskbarBadge();
         PeerAvailability.Clear();
@@ -373,11 +317,11 @@ public sealed partial class MainWindow : Window
         SettingsHost.Content = null;
         SettingsHost.Visibility = Visibility.Collapsed;
         settingsPage = "";
-        MainPanel.Visibility = Visibility.Collapsed;
-        LockPanel.Visibility = Visibility.Collapsed;
-        ConnectPanel.Visibility = Visibility.Visible;
-        StatusText.Text = "";
-        ConnectError.Text = "";
+        Shell.Visibility = Visibility.Collapsed;
+        RestorePanel.Visibility = Visibility.Collapsed;
+        SignInPanel.Visibility = Visibility.Visible;
+        ConnectionLine.Text = "";
+        SignInError.Text = "";
         session = InstallLink.Session = null;
         Settings = null!;
         if (wipe) await Task.Run(() => Yggdrasil.ResetIdentity(name));

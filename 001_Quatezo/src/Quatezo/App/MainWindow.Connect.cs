@@ -1,0 +1,205 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Quatezo.Core;
+
+namespace Quatezo.App;
+
+/// <summary>
+/// Sign-in and the connection: the identity server gives the session, SessionVault keeps it, and a
+/// ChatSession is opened over the client for it.
+/// </summary>
+public sealed partial class MainWindow : Window
+{
+    private DeviceInfo Device() => new(Environment.MachineName, "windows", AppVersion, vault.DeviceSecret());
+
+    private async void SignIn()
+    {
+        var user = UserBox.Text.Trim();
+        var password = PasswordBox.Password;
+        if (user.Length == 0 || password.Length == 0 || starting) return;
+        SignInError.Text = "";
+        SignInBusy.IsActive = true;
+        ConnectButton.IsEnabled = false;
+        try
+        {
+            var server = IdentityServer();
+            var device = Device();
+            vault.Save(user, await Task.Run(() => Identity.Login(server, device, user, password)));
+            connSave = true;
+            SaveConnection();
+            PasswordBox.Password = "";
+            await Connect(false);
+        }
+        catch (IdentityException e)
+        {
+            AppLog.Write("sign in: " + e.Code);
+            SignInError.Text = e.Code == "rate_limited" ? strings!.T("Too many attempts. Try again in %lld seconds.", e.RetryAfter)
+                : strings!.T("Sign-in failed: %@", e.Code);
+        }
+        finally
+        {
+            SignInBusy.IsActive = false;
+            ConnectButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>
+    /// Opens the client and the ChatSession for the last account's stored session and connects.
+    /// <paramref name="stored"/>: the session comes from an earlier run, so it is renewed first; with
+    /// none stored, the sign-in panel stays.
+    /// </summary>
+    private async Task Connect(bool stored)
+    {
+        if (starting || client != null) return;
+        var name = vault.User;
+        if (string.IsNullOrEmpty(name) || vault.Load(name) is not { } signIn || (stored && !AppSettings.AutoConnect))
+        {
+            ShowSignIn();
+            return;
+        }
+        starting = true;
+        connectError = "";
+        RedrawConnectPage();
+        try
+        {
+            var device = Device();
+            if (stored)
+            {
+                var identity = IdentityServer();
+                signIn = await Task.Run(() => Identity.Refresh(identity, device, signIn.SessionId, signIn.RefreshToken));
+                vault.Save(name, signIn);
+            }
+            var server = ClientServer();
+            var keys = Keys();
+            var downloads = Path.Combine(AppLog.Folder, "downloads", name);
+            Directory.CreateDirectory(downloads);
+            var echConfig = AppSettings.EchConfig(name);
+            var c = await Task.Run(() => QuatezoClient.Open(server, device, name, signIn, keys, downloads, echConfig));
+            c.Connected += () => ui.TryEnqueue(() => { connected = true; ShowConnection(); });
+            c.Disconnected += reason => ui.TryEnqueue(() =>
+            {
+                AppLog.Write("disconnected: " + reason);
+                connected = false;
+                ShowConnection();
+            });
+            c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(name));
+            client = c;
+            session = new ChatSession(c, name, keys, Path.Combine(AppLog.Folder, name + ".db"));
+            database = session.Db;
+            ShowShell();
+            if (await Task.Run(c.Connect) is { } error)
+            {
+                AppLog.Write("connect: " + error);
+                connectError = error;
+            }
+            else AppSettings.SetEchConfig(name, c.EchConfig);
+        }
+        catch (IdentityException e)
+        {
+            AppLog.Write("session renewal: " + e.Code);
+            // A session the server has ended cannot be renewed: sign in again.
+            if (e.Wipe || e.Code == "token_expired_or_used") vault.DropSession(name);
+            connectError = e.Code;
+            if (client == null) ShowSignIn(strings!.T("Sign-in failed: %@", e.Code));
+        }
+        catch (InvalidOperationException e)
+        {
+            AppLog.Write("client: " + e.Message);
+            connectError = e.Message;
+            ShowSignIn(e.Message);
+        }
+        finally
+        {
+            starting = false;
+            ShowConnection();
+            RedrawConnectPage();
+        }
+    }
+
+    /// <summary>Closes the client and connects again, as after the connection settings changed.</summary>
+    private async Task Reconnect(string name)
+    {
+        await CloseClient();
+        if (vault.User == name) await Connect(true);
+    }
+
+    /// <summary>Ends the connection; the stored session stays, so Connect can take it up again.</summary>
+    private async Task CloseClient()
+    {
+        if (client is not { } c) return;
+        disconnecting = true;
+        RedrawConnectPage();
+        client = null;
+        connected = false;
+        // The client goes first, so no event reaches the store once it is closed.
+        await Task.Run(c.Dispose);
+        session?.Dispose();
+        session = null;
+        database = null;
+        disconnecting = false;
+        ShowConnection();
+        RedrawConnectPage();
+    }
+
+    private void ShowSignIn(string error = "")
+    {
+        Shell.Visibility = Visibility.Collapsed;
+        SignInPanel.Visibility = Visibility.Visible;
+        SignInError.Text = error;
+        if (UserBox.Text.Length == 0) UserBox.Text = vault.User ?? "";
+    }
+
+    private void ShowShell()
+    {
+        SignInPanel.Visibility = Visibility.Collapsed;
+        Shell.Visibility = Visibility.Visible;
+        NothingOpen.Visibility = openPeer == null ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void ShowConnection() =>
+        ConnectionLine.Text = connected ? "" : starting ? strings!.T("Connecting…") : strings!.T("Waiting for network…");
+
+    private StackPanel SettingsPage(string title)
+    {
+        var page = new StackPanel { Spacing = 12, Padding = new(24), MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left };
+        page.Children.Add(new TextBlock { Text = title, FontSize = 24, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        return page;
+    }
+
+    /// <summary>The server address, transport and TLS check, as the sign-in panel and the connection page edit them.</summary>
+    private StackPanel ConnectionFields()
+    {
+        var address = new TextBox { Header = strings!.T("Server"), Text = connAddr, PlaceholderText = ConnectionDefaults.DefaultHost };
+        address.TextChanged += (_, _) => connAddr = address.Text;
+        var transport = new ComboBox { Header = strings.T("Transport"), ItemsSource = ConnectionDefaults.Transports, SelectedItem = connMode };
+        transport.SelectionChanged += (_, _) => connMode = transport.SelectedItem as string ?? "auto";
+        var skipTls = new CheckBox { Content = strings.T("Skip TLS verification"), IsChecked = connSkipTls };
+        skipTls.Click += (_, _) => connSkipTls = skipTls.IsChecked == true;
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(address);
+        panel.Children.Add(transport);
+        panel.Children.Add(skipTls);
+        return panel;
+    }
+
+    private StackPanel ConnectPage()
+    {
+        connectDrawn = ConnectState();
+        var page = SettingsPage(strings!.T("Connection"));
+        page.Children.Add(ConnectionFields());
+        var status = connected ? strings.T("Connected") : starting ? strings.T("Connecting…")
+            : disconnecting ? strings.T("Disconnecting…") : client == null ? strings.T("Not connected") : strings.T("Waiting for network…");
+        page.Children.Add(new TextBlock { Text = status });
+        if (connectError is { Length: > 0 } error)
+            page.Children.Add(new TextBlock { Text = error, Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap });
+        var apply = new Button { Content = strings.T("Save and Reconnect"), IsEnabled = !starting && !disconnecting };
+        apply.Click += async (_, _) =>
+        {
+            connSave = true;
+            SaveConnection();
+            await Reconnect(vault.User);
+        };
+        page.Children.Add(apply);
+        return page;
+    }
+}
