@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
             }
             var server = ClientServer();
             var keys = Keys();
-            var downloads = Path.Combine(AppLog.Folder, "downloads", name);
+            var downloads = DownloadFolder(name);
             Directory.CreateDirectory(downloads);
             var echConfig = AppSettings.EchConfig(name);
             var c = await Task.Run(() => QuatezoClient.Open(server, device, name, signIn, keys, downloads, echConfig));
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
             });
             c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(name));
             client = c;
-            session = new ChatSession(c, name, keys, Path.Combine(AppLog.Folder, name + ".db"));
+            session = new ChatSession(c, name, keys, DatabasePath(name));
             database = session.Db;
             ShowShell();
             if (await Task.Run(c.Connect) is { } error)
@@ -140,6 +140,18 @@ public sealed partial class MainWindow : Window
         ShowConnection();
         RedrawConnectPage();
     }
+
+    /// <summary>Removes what this device keeps of an account: its session, database and downloads.</summary>
+    private void WipeAccount(string name)
+    {
+        vault.Forget(name);
+        File.Delete(DatabasePath(name));
+        var downloads = DownloadFolder(name);
+        if (Directory.Exists(downloads)) Directory.Delete(downloads, true);
+    }
+
+    private static string DatabasePath(string name) => Path.Combine(AppLog.Folder, name + ".db");
+    private static string DownloadFolder(string name) => Path.Combine(AppLog.Folder, "downloads", name);
 
     private void ShowSignIn(string error = "")
     {

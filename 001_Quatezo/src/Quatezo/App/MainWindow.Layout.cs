@@ -111,8 +111,9 @@ public sealed partial class MainWindow : Window
         SignInBusy = new ProgressRing { IsActive = false, Width = 24, Height = 24 };
         SignInError = Text("");
         SignInError.Foreground = NotSentBrush;
-        ForgotButton = new HyperlinkButton { Content = strings.T("Forgot password?") };
-        CreateButton = new HyperlinkButton { Content = strings.T("Create Account") };
+        // No recovery or sign-up flow exists in the app yet; the links stay hidden until one does.
+        ForgotButton = new HyperlinkButton { Content = strings.T("Forgot password?"), Visibility = Visibility.Collapsed };
+        CreateButton = new HyperlinkButton { Content = strings.T("Create Account"), Visibility = Visibility.Collapsed };
         var advanced = new HyperlinkButton { Content = strings.T("Connection Settings") };
         SignInAdvanced = new Border { Visibility = Visibility.Collapsed };
         advanced.Click += (_, _) =>
@@ -208,7 +209,12 @@ public sealed partial class MainWindow : Window
         CallList.SelectionMode = ListViewSelectionMode.None;
         CallList.ItemClick += CallList_ItemClick;
         CallList.SelectionChanged += CallList_SelectionChanged;
-        CallList.RightTapped += CallRow_RightTapped;
+        // Rows have no template, so the right-tap handler goes on each row's container.
+        CallList.ContainerContentChanging += (_, e) =>
+        {
+            e.ItemContainer.RightTapped -= CallRow_RightTapped;
+            if (!e.InRecycleQueue) e.ItemContainer.RightTapped += CallRow_RightTapped;
+        };
         CallsEmpty = Empty(out CallsEmptyTitle, out CallsEmptyHint);
         SettingsList = List();
         PeopleTitle = Text(strings.T("People"), 13, 0.7);
@@ -250,7 +256,7 @@ public sealed partial class MainWindow : Window
             if (badge != null) cell.Children.Add(badge);
             tabs.Children.Add(cell);
         }
-        tabOff = TabChatsText.Foreground;
+        tabOff = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
         sidebar.Children.Add(At(tabs, 3));
         return sidebar;
     }

@@ -290,12 +290,12 @@ public sealed partial class MainWindow : Window
     }
     async Task SessionEnded(string name, bool wipe)
     {
-        if (client is { } c) await Task.Run(c.Dispose);
+        await CloseClient();
         client = null;
         session = null;
         contacts = null;
         profiles = null;
-        IdClient.Clear();
+        vault.DropSession(name);
         Settings = null!;
         connected = false;
         openPeer = null;
@@ -307,11 +307,9 @@ public sealed partial class MainWindow : Window
         Composer.Text = "";
         CloseCall();
         ShowTaskbarBadge();
-        PeerAvailability.Clear();
         unseenMissed = 0;
         replyingTo = null;
         unseenRequests = 0;
-        AvatarCache.Clear();
         if (pendingNotifier is not null) UpdateBadge();
         selectingCalls = false;
         SettingsHost.Content = null;
@@ -322,12 +320,9 @@ public sealed partial class MainWindow : Window
         SignInPanel.Visibility = Visibility.Visible;
         ConnectionLine.Text = "";
         SignInError.Text = "";
-        session = InstallLink.Session = null;
+        session = null;
         Settings = null!;
-        if (wipe) await Task.Run(() => Yggdrasil.ResetIdentity(name));
-        await BackgroundService.StopAsync();
-        LaunchRegistration.Unregister();
-        LaunchRegistration.Register(this);
+        if (wipe) await Task.Run(() => WipeAccount(name));
         DispatcherQueue.TryEnqueue(() => _ = Connect(true));
     }
 }

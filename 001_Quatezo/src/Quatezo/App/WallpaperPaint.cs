@@ -138,7 +138,7 @@ internal static class WallpaperPaint
             // the bytes left in the target row, so a width that isn't a multiple of the tile width
             // never writes past the row's end.
             for (int x = 0; x < width; x += (int)tileWidth)
-                Buffer.BlockCopy(small, src, pixels, dst + x * 4, Math.Min(rowBytes, (width - x) * 4));
+                System.Buffer.BlockCopy(small, src, pixels, dst + x * 4, Math.Min(rowBytes, (width - x) * 4));
         }
         return ToBitmap(pixels, width, height);
     }
