@@ -357,16 +357,22 @@ int e2ee_save(client *c, const char *name, const char *data)
 
 /* ── Lifecycle. */
 
+json *config_object(const char *text, char **error)
+{
+	json *config = json_parse(text);
+	if (config && config->type == J_OBJ) return config;
+	json_free(config);
+	LOCK();
+	set_str(error, "config is not a JSON object");
+	UNLOCK();
+	return NULL;
+}
+
 EXPORT uint64_t Quatezo_NewClient(const char *config_json)
 {
-	json *config = json_parse(config_json);
+	json *config = config_object(config_json, &new_client_error);
+	if (!config) return 0;
 	LOCK();
-	if (!config || config->type != J_OBJ) {
-		set_str(&new_client_error, "config is not a JSON object");
-		UNLOCK();
-		json_free(config);
-		return 0;
-	}
 	client *c = calloc(1, sizeof *c);
 	c->id = ++next_handle;
 	c->config = config;

@@ -146,6 +146,9 @@ extern pthread_mutex_t srv_lock;
 extern account *accounts;     /* every account, newest first                               */
 extern client *clients;       /* every open client handle                                  */
 
+/* The parsed config object of NewClient/IdentityDial; NULL (and *error set) when it is none. */
+struct json *config_object(const char *text, char **error);
+
 /* Lookups (lock held). */
 client *client_get(uint64_t h);          /* open handle, NULL for 0 or unknown              */
 client *client_conn(uint64_t h);         /* open and connected handle with a user           */
@@ -183,6 +186,19 @@ void later(int delay_ms, void (*fn)(void *), void *arg);
  * caught), so callers must treat NULL as "no stored value". e2ee_load returns a malloc'd copy. */
 char *e2ee_load(client *c, const char *name);
 int e2ee_save(client *c, const char *name, const char *data);
+
+/* ── Mailed links (identity.c). A one-use token of a link type ("" registration, "recovery_redeem",
+ * "email_change", "remote_logout"); the link the service would mail,
+ * https://confirmation.messenger.example/confirm?token=…[&type=…], is written to
+ * <temp>/quatezo-mail/<email>.txt instead (the latest link per address). */
+typedef struct mail_token {
+	char *token, *type, *username, *email, *data; /* data: what the link confirms (new email, …) */
+	int used;
+	struct mail_token *next;
+} mail_token;
+char *mail_link(const char *type, const char *email, const char *username, const char *data); /* -> token, malloc'd */
+mail_token *mail_take(const char *token, const char *type); /* lock held; marks it used; NULL if unknown/used/other type */
+char *new_codeword(void);                 /* a fresh code word, malloc'd                     */
 
 /* ── Small JSON reader. */
 enum { J_NULL, J_FALSE, J_TRUE, J_NUM, J_STR, J_ARR, J_OBJ };
