@@ -63,6 +63,13 @@ static char *event_json(const char *id, const char *peer, const char *target, co
 	return b.s;
 }
 
+/* Hands the peer a JSON event from `from`, kept while the peer is offline; a peer who blocks the
+ * sender gets nothing, and the sender is not told. */
+static void to_peer(const char *peer, const char *from, uint64_t except, int cb, const char *body)
+{
+	if (!blocks(peer, from)) post_user(peer, except, 1, cb, S(body), N(), NULL, 0);
+}
+
 /* ── Messages. */
 
 static char *send_message(uint64_t h, const char *target, const char *id, const char *text, const char *entities)
@@ -89,7 +96,7 @@ static char *send_message(uint64_t h, const char *target, const char *id, const 
 	jo_int(&b, "ts", m->ts);
 	jo_raw(&b, "entities", ents);
 	jo_end(&b);
-	post_user(target, h, 1, CB_MESSAGE_JSON, S(b.s), N(), NULL, 0);
+	to_peer(target, m->sender, h, CB_MESSAGE_JSON, b.s);
 	post(h, CB_MESSAGE_SENT, S(mid), N(), NULL, 0);
 	free(b.s);
 	free(ents);
@@ -119,7 +126,7 @@ static char *send_edit(uint64_t h, const char *target, const char *message_id, c
 	if (!m || !text || strcmp(m->sender, c->username) || now_ms() - m->ts > EDIT_WINDOW_MS) { UNLOCK(); return NULL; }
 	char *id = new_id("evt"), *ents = entities_of(entities);
 	char *ev = event_json(id, c->username, message_id, c->username, "edit", now_ms(), text, NULL, -1, 0, ents, NULL);
-	post_user(target, h, 1, CB_MESSAGE_EVENT, S(ev), N(), NULL, 0);
+	to_peer(target, c->username, h, CB_MESSAGE_EVENT, ev);
 	free(ev);
 	free(ents);
 	UNLOCK();
@@ -148,7 +155,7 @@ EXPORT char *Quatezo_SendReaction(uint64_t h, const char *target, const char *me
 	char *id = new_id("evt");
 	char *ev = event_json(id, c->username, message_id, c->username, "reaction", now_ms(), NULL, emoji, remove != 0, 0,
 		NULL, NULL);
-	post_user(target, h, 1, CB_MESSAGE_EVENT, S(ev), N(), NULL, 0);
+	to_peer(target, c->username, h, CB_MESSAGE_EVENT, ev);
 	free(ev);
 	UNLOCK();
 	return id;
@@ -168,7 +175,7 @@ EXPORT char *Quatezo_SendReceipt(uint64_t h, const char *target, const char *mes
 	char *id = new_id("evt");
 	char *ev = event_json(id, c->username, message_id, c->username, "receipt", now_ms(), status, NULL, -1, m->ts, NULL,
 		NULL);
-	post_user(target, h, 1, CB_MESSAGE_EVENT, S(ev), N(), NULL, 0);
+	to_peer(target, c->username, h, CB_MESSAGE_EVENT, ev);
 	free(ev);
 	UNLOCK();
 	return id;
@@ -190,7 +197,7 @@ EXPORT int Quatezo_DeleteMessage(uint64_t h, const char *peer_id, const char *me
 	post_user(c->username, 0, 1, CB_MESSAGE_DELETED, S(mine), N(), NULL, 0);
 	if (both) {
 		char *theirs = event_json(id, c->username, message_id, c->username, "delete", ts, NULL, NULL, -1, 0, NULL, scope);
-		post_user(peer_id, 0, 1, CB_MESSAGE_DELETED, S(theirs), N(), NULL, 0);
+		to_peer(peer_id, c->username, 0, CB_MESSAGE_DELETED, theirs);
 		free(theirs);
 		m->gone = 1;
 	}
@@ -211,7 +218,7 @@ EXPORT int Quatezo_ClearChat(uint64_t h, const char *peer_id, const char *scope)
 	post_user(c->username, 0, 1, CB_CHAT_CLEARED, S(mine), N(), NULL, 0);
 	if (!strcmp(scope, "both")) {
 		char *theirs = event_json(id, c->username, NULL, c->username, "clear", ts, NULL, NULL, -1, 0, NULL, scope);
-		post_user(peer_id, 0, 1, CB_CHAT_CLEARED, S(theirs), N(), NULL, 0);
+		to_peer(peer_id, c->username, 0, CB_CHAT_CLEARED, theirs);
 		free(theirs);
 		for (msg *m = messages; m; m = m->next)
 			if ((!strcmp(m->sender, c->username) && !strcmp(m->target, peer_id))
@@ -232,20 +239,22 @@ EXPORT int Quatezo_SendDirectTyping(uint64_t h, const char *peer, int typing)
 	LOCK();
 	client *c = client_conn(h);
 	int ok = c && account_find(peer) && typing >= 0 && typing <= 4;
-	if (ok) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
+	if (ok && !blocks(peer, c->username)) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
 	UNLOCK();
 	return ok ? 0 : 1;
 }
 
-/* Online while the peer has a connected handle, else the time its last one went away (0: never). */
+/* Online while the peer has a connected handle, else the time its last one went away (0: never);
+ * a peer hiding its activity, or blocking the asker, shows offline with no time. */
 EXPORT int Quatezo_QueryPresence(uint64_t h, const char *peer)
 {
 	LOCK();
 	client *c = client_conn(h);
 	account *a = c ? account_find(peer) : NULL;
 	if (a) {
-		int online = user_online(a->username);
-		post(h, CB_PRESENCE, S(a->username), N(online, online ? now_ms() : a->last_seen_ms), NULL, 0);
+		int hidden = a->hide_activity || blocks(a->username, c->username);
+		int online = !hidden && user_online(a->username);
+		post(h, CB_PRESENCE, S(a->username), N(online, online ? now_ms() : hidden ? 0 : a->last_seen_ms), NULL, 0);
 	}
 	UNLOCK();
 	return a ? 0 : 1;

@@ -9,7 +9,7 @@
 
 /* Events wait this long after being posted, so the call that caused one has returned (and its
  * caller has recorded the request id) before the callback comes. */
-#define DELIVERY_DELAY_MS 2
+#define DELIVERY_DELAY_MS 20
 #define SESSION_TTL_S 3600
 
 pthread_mutex_t srv_lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
@@ -82,6 +82,75 @@ int user_online(const char *username)
 {
 	FOR_USER_HANDLES(c, username) return 1;
 	return 0;
+}
+
+int blocks(const char *user, const char *other)
+{
+	account *a = account_find(user);
+	for (int i = 0; a && other && i < a->nblocked; i++)
+		if (!strcmp(a->blocked[i], other)) return 1;
+	return 0;
+}
+
+void set_blocked(account *a, const char *other, int on)
+{
+	if (empty(other) || blocks(a->username, other) == !!on) return;
+	if (on) {
+		a->blocked = realloc(a->blocked, sizeof *a->blocked * (size_t)(a->nblocked + 1));
+		a->blocked[a->nblocked++] = xstrdup(other);
+		return;
+	}
+	for (int i = 0; i < a->nblocked; i++)
+		if (!strcmp(a->blocked[i], other)) {
+			free(a->blocked[i]);
+			a->blocked[i] = a->blocked[--a->nblocked];
+			return;
+		}
+}
+
+typedef struct slot {
+	char *name;
+	void *value;
+	struct slot *next;
+} slot;
+
+static void **slot_in(slot **list, const char *name)
+{
+	for (slot *x = *list; x; x = x->next)
+		if (!strcmp(x->name, name)) return &x->value;
+	slot *x = calloc(1, sizeof *x);
+	x->name = xstrdup(name);
+	x->next = *list;
+	*list = x;
+	return &x->value;
+}
+
+void **account_slot(account *a, const char *name) { return slot_in(&a->slots, name); }
+void **client_slot(client *c, const char *name) { return slot_in(&c->slots, name); }
+
+typedef struct hook {
+	void (*fn)(client *c);
+	struct hook *next;
+} hook;
+
+static hook *connect_hooks, *close_hooks;
+
+static void hook_add(hook **list, void (*fn)(client *c))
+{
+	hook *x = calloc(1, sizeof *x);
+	x->fn = fn;
+	LOCK();
+	x->next = *list;
+	*list = x;
+	UNLOCK();
+}
+
+void on_connect(void (*fn)(client *c)) { hook_add(&connect_hooks, fn); }
+void on_close(void (*fn)(client *c)) { hook_add(&close_hooks, fn); }
+
+static void run_hooks(hook *list, client *c)
+{
+	for (hook *x = list; x; x = x->next) x->fn(c);
 }
 
 account *account_new(const char *username, const char *password)
@@ -419,6 +488,7 @@ EXPORT int Quatezo_Connect(uint64_t h)
 	}
 	a->pending = NULL;
 	a->pending_tail = &a->pending;
+	run_hooks(connect_hooks, c);
 	UNLOCK();
 	return 0;
 }
@@ -439,6 +509,7 @@ EXPORT void Quatezo_Close(uint64_t h)
 	while (*at && (*at)->id != h) at = &(*at)->next;
 	client *c = *at;
 	if (!c) { UNLOCK(); return; }
+	run_hooks(close_hooks, c);
 	*at = c->next;
 	for (event **q = &queue; *q;) {
 		if ((*q)->h == h && !(*q)->fn) {
@@ -461,6 +532,11 @@ EXPORT void Quatezo_Close(uint64_t h)
 	free(c->e2ee_user);
 	free(c->e2ee_session);
 	free(c->last_connect_error);
+	for (slot *x = c->slots, *next; x; x = next) {
+		next = x->next;
+		free(x->name);
+		free(x);
+	}
 	free(c);
 	UNLOCK();
 }

@@ -107,6 +107,7 @@ typedef struct session {
 } session;
 
 struct event;
+struct slot;
 
 typedef struct account {
 	char *username, *password, *codeword, *email;
@@ -114,9 +115,13 @@ typedef struct account {
 	int64_t created_ms;
 	int64_t last_seen_ms;     /* when its last connected handle went away                  */
 	int deleted;              /* a deleted account keeps its name; lookups skip it         */
+	int hide_activity;        /* presence privacy: others see it offline with no last-seen */
+	char **blocked;           /* names this account blocks: see blocks()/set_blocked()     */
+	int nblocked;
 	session *sessions;
 	struct event *pending;    /* kept events for when none of its handles is connected     */
 	struct event **pending_tail;
+	struct slot *slots;       /* feature state: see account_slot()                         */
 	struct account *next;
 } account;
 
@@ -136,6 +141,7 @@ typedef struct client {
 	char *e2ee_user, *e2ee_session;
 	int e2ee_enabled;
 	char *last_connect_error;
+	struct slot *slots;       /* feature state: see client_slot()                          */
 	struct client *next;
 } client;
 
@@ -159,6 +165,23 @@ int user_online(const char *username);   /* whether the user has a connected han
 /* Iterate the connected handles of a user (lock held): FOR_USER_HANDLES(c, "alice") { ... } */
 #define FOR_USER_HANDLES(c, user) \
 	for (client *c = clients; c; c = c->next) if (c->connected && c->username && (user) && !strcmp(c->username, (user)))
+
+/* Whether `user` blocks `other` (lock held); set_blocked adds or removes a name. */
+int blocks(const char *user, const char *other);
+void set_blocked(account *a, const char *other, int on);
+
+/* State a feature file keeps per account or per handle without changing these structs: the slot
+ * named by the feature ("contacts", "profile", ...), NULL until the feature stores a pointer. Lock
+ * held. A handle's slots go with Close (their contents are the feature's: free them in a close hook). */
+void **account_slot(account *a, const char *name);
+void **client_slot(client *c, const char *name);
+
+/* Hooks run with the lock held: on_connect after a handle connected (its Connect event and the
+ * user's kept events are queued), on_close when Close removes a handle (before it is freed; it may
+ * still be connected). Register from a constructor:
+ *     __attribute__((constructor)) static void init(void) { on_close(end_calls); } */
+void on_connect(void (*fn)(client *c));
+void on_close(void (*fn)(client *c));
 
 account *account_new(const char *username, const char *password);  /* lock held, name unused */
 session *session_new(account *a, const char *label, const char *platform, const char *version);
