@@ -145,7 +145,8 @@ typedef struct client {
 	struct client *next;
 } client;
 
-/* ── Global state; every access holds the one lock (recursive, so helpers may lock again). */
+/* ── Global state; every access holds the one lock (recursive, so helpers may lock again).
+ * Quatezo_Close waits on it for a running callback: never call Close with the lock held. */
 extern pthread_mutex_t srv_lock;
 #define LOCK() pthread_mutex_lock(&srv_lock)
 #define UNLOCK() pthread_mutex_unlock(&srv_lock)
