@@ -50,7 +50,7 @@ internal static class AppSettings
     /// <summary>The interface language; empty means the system's.</summary>
     public static string Language { get => Get("language", ""); set => Set("language", value); }
 
-    /// <summary>The ECH config last exported for an account; empty bootstraps a new one.</summary>
+    /// <summary>The ECH config last exported by a server (by host name); empty bootstraps a new one.</summary>
     public static string EchConfig(string name) => Get("ech." + name, "");
     public static void SetEchConfig(string name, string config) => Set("ech." + name, config);
 }

@@ -27,14 +27,19 @@ public sealed partial class MainWindow : Window
             vault.Save(user, await Task.Run(() => Identity.Login(server, device, user, password)));
             connSave = true;
             SaveConnection();
+            AppSettings.AutoConnect = true;
             PasswordBox.Password = "";
             await Connect(false);
         }
         catch (IdentityException e)
         {
             AppLog.Write("sign in: " + e.Code);
-            SignInError.Text = e.Code == "rate_limited" ? strings!.T("Too many attempts. Try again in %lld seconds.", e.RetryAfter)
-                : strings!.T("Sign-in failed: %@", e.Code);
+            SignInError.Text = e.Code switch
+            {
+                "invalid_credentials" => strings!.T("Wrong username or password."),
+                "rate_limited" => strings!.T("Too many attempts. Try again in %lld seconds.", e.RetryAfter),
+                _ => strings!.T("Sign-in failed: %@", e.Code),
+            };
         }
         finally
         {
@@ -73,7 +78,9 @@ public sealed partial class MainWindow : Window
             var keys = Keys();
             var downloads = DownloadFolder(name);
             Directory.CreateDirectory(downloads);
-            var echConfig = AppSettings.EchConfig(name);
+            // The ECH config belongs to the server, so it is kept under the server's host name.
+            var host = ConnectionDefaults.Host(server.Address);
+            var echConfig = AppSettings.EchConfig(host);
             var c = await Task.Run(() => QuatezoClient.Open(server, device, name, signIn, keys, downloads, echConfig));
             c.Connected += () => ui.TryEnqueue(() => { connected = true; ShowConnection(); });
             c.Disconnected += reason => ui.TryEnqueue(() =>
@@ -82,7 +89,7 @@ public sealed partial class MainWindow : Window
                 connected = false;
                 ShowConnection();
             });
-            c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(name));
+            c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(host));
             client = c;
             session = new ChatSession(c, name, keys, DatabasePath(name));
             database = session.Db;
@@ -92,7 +99,7 @@ public sealed partial class MainWindow : Window
                 AppLog.Write("connect: " + error);
                 connectError = error;
             }
-            else AppSettings.SetEchConfig(name, c.EchConfig);
+            else AppSettings.SetEchConfig(host, c.EchConfig);
         }
         catch (IdentityException e)
         {
@@ -100,12 +107,14 @@ public sealed partial class MainWindow : Window
             // A session the server has ended cannot be renewed: sign in again.
             if (e.Wipe || e.Code == "token_expired_or_used") vault.DropSession(name);
             connectError = e.Code;
-            if (client == null) ShowSignIn(strings!.T("Sign-in failed: %@", e.Code));
+            ShowSignIn(strings!.T("Sign-in failed: %@", e.Code));
         }
         catch (InvalidOperationException e)
         {
             AppLog.Write("client: " + e.Message);
             connectError = e.Message;
+            // A client opened before the session failed is closed, so the next Connect starts afresh.
+            await CloseClient();
             ShowSignIn(e.Message);
         }
         finally
@@ -116,11 +125,15 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>Closes the client and connects again, as after the connection settings changed.</summary>
+    /// <summary>
+    /// Closes the client and connects again, reading the connection settings and the ECH config of
+    /// the server <paramref name="name"/> anew.
+    /// </summary>
     private async Task Reconnect(string name)
     {
+        AppLog.Write("reconnect: " + name);
         await CloseClient();
-        if (vault.User == name) await Connect(true);
+        await Connect(true);
     }
 
     /// <summary>Ends the connection; the stored session stays, so Connect can take it up again.</summary>
@@ -209,7 +222,7 @@ public sealed partial class MainWindow : Window
         {
             connSave = true;
             SaveConnection();
-            await Reconnect(vault.User);
+            await Reconnect(ConnectionDefaults.Host(ClientServer().Address));
         };
         page.Children.Add(apply);
         return page;
