@@ -30,6 +30,18 @@ static msg *find(const char *id, const char *a, const char *b)
 	return NULL;
 }
 
+msg *carried(const char *id, const char *sender, const char *target, int64_t ts)
+{
+	msg *m = calloc(1, sizeof *m);
+	m->id = xstrdup(id);
+	m->sender = xstrdup(sender);
+	m->target = xstrdup(target);
+	m->ts = ts;
+	m->next = messages;
+	messages = m;
+	return m;
+}
+
 /* The entities as a JSON array, "[]" when absent or not an array. */
 static char *entities_of(const char *raw)
 {
@@ -78,13 +90,7 @@ static char *send_message(uint64_t h, const char *target, const char *id, const 
 	client *c = client_conn(h);
 	if (!c || !account_find(target) || !text) { UNLOCK(); return NULL; }
 	char *mid = empty(id) ? new_id("msg") : xstrdup(id);
-	msg *m = calloc(1, sizeof *m);
-	m->id = xstrdup(mid);
-	m->sender = xstrdup(c->username);
-	m->target = xstrdup(target);
-	m->ts = now_ms();
-	m->next = messages;
-	messages = m;
+	msg *m = carried(mid, c->username, target, now_ms());
 
 	char *ents = entities_of(entities);
 	sb b = {0};

@@ -211,6 +211,10 @@ void later(int delay_ms, void (*fn)(void *), void *arg);
 char *e2ee_load(client *c, const char *name);
 int e2ee_save(client *c, const char *name, const char *data);
 
+/* A direct message the server carried (messages.c), recorded so receipts, reactions and deletes
+ * can find it; files.c records its media and file messages this way. Lock held. */
+struct msg *carried(const char *id, const char *sender, const char *target, int64_t ts);
+
 /* ── Mailed links (identity.c). A one-use token of a link type ("" registration, "recovery_redeem",
  * "email_change", "remote_logout"); the link the service would mail,
  * https://confirmation.messenger.example/confirm?token=…[&type=…], is written to
