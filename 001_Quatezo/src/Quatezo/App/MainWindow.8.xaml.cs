@@ -352,6 +352,6 @@ public sealed partial class MainWindow : Window
         }
         // Runs off the UI thread and is not awaited; the method returns once the work is queued,
         // and any exception goes unobserved.
-        _ = Task.Run(() => client.ClearHistory(peer, both));
+        _ = Task.Run(() => client.ClearChat(peer, both ? "both" : "self"));
     }
 }

@@ -50,7 +50,7 @@ public sealed partial class MainWindow
 			{
 				// Deleting for everyone goes by each message's Guid, while local deletion uses the
 				// Id.
-				_ = s.DeleteMessagesAsync(peer, messages.Select(m => m.Guid).ToArray(), true);
+				_ = s.DeleteMessagesAsync(peer, messages.Select(m => m.Id).ToArray(), true);
 			}
 			else
 			{
