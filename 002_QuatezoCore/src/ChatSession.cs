@@ -30,7 +30,7 @@ public sealed partial class ChatSession : IDisposable
 		Db = Database.Open(databasePath, key);
 		Chats = new ChatStore(Db, account);
 		client.MessageReceived += OnMessage;
-		client.MessageEvent += json => { if (ParseEvent(json) is { } e) OnEvent(e); };
+		client.MessageEvent += json => { if (ParseEvent(json, account) is { } e) OnEvent(e); };
 		client.MessageSent += Chats.MarkSent;
 		client.SendFailed += Chats.MarkFailed;
 		client.MessageDeleted += json => { if (PeerAndId(json) is ({ } peer, { } id)) Chats.DeleteLocally(peer, [id]); };
@@ -81,9 +81,10 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>
 	/// A message event as the client delivers it:
 	/// <c>{"event_id","peer","message_id","sender","kind","ts","text","emoji","remove","target_ts","entities","media"}</c>.
-	/// The peer is the other side of the chat; when absent it is the sender. Null when malformed.
+	/// The chat is the sender's; for an event of this account's own (from another device) it is the
+	/// one "peer" (or "target") names. Null when malformed.
 	/// </summary>
-	internal static MessageEvent? ParseEvent(string json)
+	internal static MessageEvent? ParseEvent(string json, string account)
 	{
 		try
 		{
@@ -92,7 +93,8 @@ public sealed partial class ChatSession : IDisposable
 			if (root.Str("event_id") is not { Length: > 0 } id || root.Str("sender") is not { Length: > 0 } sender
 				|| root.Str("message_id") is not { Length: > 0 } target || root.Str("kind") is not { Length: > 0 } kind)
 				return null;
-			return new MessageEvent(id, root.Str("peer") ?? sender, target, sender, kind,
+			if ((sender != account ? sender : root.Str("peer") ?? root.Str("target")) is not { Length: > 0 } peer) return null;
+			return new MessageEvent(id, peer, target, sender, kind,
 				root.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var at) ? at : ChatStore.Now(),
 				root.Str("text"), root.Str("emoji"),
 				root.TryGetProperty("remove", out var remove) && remove.ValueKind == JsonValueKind.True,
