@@ -31,10 +31,11 @@ public sealed partial class ChatSession : IDisposable
 		Chats = new ChatStore(Db, account);
 		client.MessageReceived += OnMessage;
 		client.MessageEvent += json => { if (ParseEvent(json, account) is { } e) OnEvent(e); };
+		// A deletion notice (ours reaching the server, or the peer's for both) is a delete event.
+		client.MessageDeleted += json => { if (ParseEvent(json, account) is { } e) Chats.AddEvent(e); };
 		client.MessageSent += Chats.MarkSent;
 		client.SendFailed += Chats.MarkFailed;
-		client.MessageDeleted += json => { if (PeerAndId(json) is ({ } peer, { } id)) Chats.DeleteLocally(peer, [id]); };
-		client.ChatCleared += json => { if (PeerAndId(json) is ({ } peer, _)) Chats.DeleteHistory(peer); };
+		client.ChatCleared += json => { if (Str(json, "peer") is { } peer) Chats.DeleteHistory(peer); };
 		client.Typing += (room, user, state) => Note(user, p => p with { Activity = PeerActivityText.Of(state) });
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;
@@ -80,9 +81,10 @@ public sealed partial class ChatSession : IDisposable
 
 	/// <summary>
 	/// A message event as the client delivers it:
-	/// <c>{"event_id","peer","message_id","sender","kind","ts","text","emoji","remove","target_ts","entities","media"}</c>.
-	/// The chat is the sender's; for an event of this account's own (from another device) it is the
-	/// one "peer" (or "target") names. Null when malformed.
+	/// <c>{"event_id","peer","target","sender","kind","ts","text","emoji","remove","target_ts","entities","media"}</c>,
+	/// where target is the message the event is about. The chat is the sender's; for an event of
+	/// this account's own (from another device, or a deletion echoed back) it is the one "peer"
+	/// names. Null when malformed.
 	/// </summary>
 	internal static MessageEvent? ParseEvent(string json, string account)
 	{
@@ -91,9 +93,9 @@ public sealed partial class ChatSession : IDisposable
 			using var doc = JsonDocument.Parse(json);
 			var root = doc.RootElement;
 			if (root.Str("event_id") is not { Length: > 0 } id || root.Str("sender") is not { Length: > 0 } sender
-				|| root.Str("message_id") is not { Length: > 0 } target || root.Str("kind") is not { Length: > 0 } kind)
+				|| root.Str("target") is not { Length: > 0 } target || root.Str("kind") is not { Length: > 0 } kind)
 				return null;
-			if ((sender != account ? sender : root.Str("peer") ?? root.Str("target")) is not { Length: > 0 } peer) return null;
+			if ((sender != account ? sender : root.Str("peer")) is not { Length: > 0 } peer) return null;
 			return new MessageEvent(id, peer, target, sender, kind,
 				root.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var at) ? at : ChatStore.Now(),
 				root.Str("text"), root.Str("emoji"),
@@ -105,15 +107,15 @@ public sealed partial class ChatSession : IDisposable
 		catch (JsonException) { return null; }
 	}
 
-	/// <summary>The "peer" and "message_id" of a deletion or clearing notice.</summary>
-	static (string? Peer, string? Id) PeerAndId(string json)
+	/// <summary>One string member of a JSON notice; null when absent or malformed.</summary>
+	static string? Str(string json, string name)
 	{
 		try
 		{
 			using var doc = JsonDocument.Parse(json);
-			return (doc.RootElement.Str("peer"), doc.RootElement.Str("message_id"));
+			return doc.RootElement.Str(name);
 		}
-		catch (JsonException) { return (null, null); }
+		catch (JsonException) { return null; }
 	}
 
 	void Note(string peer, Func<(PeerActivity? Activity, bool Online, long LastSeen), (PeerActivity?, bool, long)> change)
@@ -177,7 +179,7 @@ public sealed partial class ChatSession : IDisposable
 		var sent = entitiesJson is null ? Client.SendEdit(peer, message.Id, text)
 			: Client.SendFormattedEdit(peer, message.Id, text, entitiesJson);
 		if (sent is null) return false;
-		return Chats.AddEvent(new MessageEvent(Guid.NewGuid().ToString(), peer, message.Id, Account, MessageEvent.KindEdit, now,
+		return Chats.AddEvent(new MessageEvent(sent, peer, message.Id, Account, MessageEvent.KindEdit, now,
 			text, EntitiesJson: entitiesJson));
 	}
 
@@ -204,14 +206,15 @@ public sealed partial class ChatSession : IDisposable
 
 	/// <summary>
 	/// Reports a user, room or message. The messages around a reported one go to the moderation
-	/// account as forwards, then the report itself; true when the client took the report.
+	/// account as forwards, then the report itself; true when the answer names no error.
 	/// </summary>
 	public bool SendReport(ReportSubject subject, ReportReason reason, string? text, string from, string appVersion)
 	{
 		var forwards = ContentReport.Forwards(subject, Chats.Messages(from));
 		if (forwards.Count > 0 && Client.ModerationAccount is { Length: > 0 } moderation)
 			Forward(from, moderation, forwards);
-		return Client.SendReport(ContentReport.Json(subject, reason, text ?? "", forwards, appVersion)) is not null;
+		return Client.SendReport(ContentReport.Json(subject, reason, text ?? "", forwards, appVersion)) is { } answer
+			&& Str(answer, "error") is null;
 	}
 
 	// ── Deleting ────────────────────────────────────────────────────────────

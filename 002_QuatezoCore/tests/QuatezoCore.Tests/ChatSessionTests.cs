@@ -1,0 +1,96 @@
+using System.Runtime.InteropServices;
+using Quatezo.Core;
+using static Quatezo.Core.Tests.Accounts;
+
+namespace Quatezo.Core.Tests;
+
+// Issue 4: direct chats through two ChatSessions on the native client stand-in.
+public sealed class ChatSessionTests : IDisposable
+{
+	readonly List<ChatSession> sessions = [];
+
+	/// <summary>A signed-in user with its session, subscribed before the client connects.</summary>
+	ChatSession Session()
+	{
+		var user = NewName();
+		ChatSession? session = null;
+		Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "chats.db")));
+		sessions.Add(session!);
+		return session!;
+	}
+
+	public void Dispose()
+	{
+		foreach (var s in sessions)
+		{
+			s.Client.Dispose();
+			s.Dispose();
+		}
+	}
+
+	static async Task Until(Func<bool> done)
+	{
+		var end = DateTime.UtcNow + Wait;
+		while (!done())
+		{
+			Assert.True(DateTime.UtcNow < end, "timed out");
+			await Task.Delay(20);
+		}
+	}
+
+	/// <summary>Alice sends Bob a text and waits until Bob holds it.</summary>
+	async Task<(ChatSession A, ChatSession B, ChatMessage Sent)> Sent(string text)
+	{
+		ChatSession a = Session(), b = Session();
+		var sent = a.Send(b.Account, text);
+		await Until(() => b.Chats.Messages(a.Account).Count == 1);
+		return (a, b, sent);
+	}
+
+	[Fact]
+	public async Task ATextArrivesUnreadAndShowsReadOnceOpened()
+	{
+		var (a, b, _) = await Sent("hello");
+		Assert.Equal((a.Account, 1, "hello"), b.Chats.Chats().Single() is var c ? (c.Peer, c.Unread, c.Last!.Body) : default);
+
+		b.Open(a.Account);
+		await Until(() => a.Chats.Messages(b.Account).Single().Mark == DeliveryMark.Read);
+		Assert.Equal(0, b.Chats.Chats().Single().Unread);
+	}
+
+	[Fact]
+	public async Task AnEditAndAReactionChangeTheMessageOnBothSides()
+	{
+		var (a, b, sent) = await Sent("hello");
+		Assert.True(a.Edit(b.Account, sent, "hullo"));
+		Assert.True(b.React(a.Account, b.Chats.Messages(a.Account).Single(), "+1"));
+
+		foreach (var (s, peer) in new[] { (a, b.Account), (b, a.Account) })
+			await Until(() => s.Chats.Messages(peer).Single() is { Body: "hullo", Edited: true, Reactions: [{ Emoji: "+1", Count: 1 }] });
+	}
+
+	[Fact]
+	public async Task ADeleteForEveryoneRemovesTheMessageOnBothSides()
+	{
+		var (a, b, sent) = await Sent("oops");
+		Assert.True(a.Delete(b.Account, sent, everyone: true));
+		await Until(() => a.Chats.Messages(b.Account).Count == 0 && b.Chats.Messages(a.Account).Count == 0);
+	}
+
+	[DllImport("libc")]
+	static extern int setenv(string name, string value, int overwrite);
+
+	[Fact]
+	public async Task AReportIsAccepted()
+	{
+		// The stand-in names its moderation account by this variable of the process.
+		var moderator = NewName();
+		Identity.Login(Service, Device(), moderator, "secret");
+		setenv("QUATEZO_MODERATION", moderator, 1);
+		var (a, b, _) = await Sent("buy now");
+
+		var reported = b.Chats.Messages(a.Account).Single();
+		Assert.True(b.SendReport(new ReportSubject(ReportTarget.Message, a.Account, null, reported), ReportReason.All[0],
+			"", a.Account, "1.0"));
+	}
+}
