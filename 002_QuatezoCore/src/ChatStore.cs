@@ -296,9 +296,19 @@ public sealed partial class ChatStore
 				("$en", e.EntitiesJson), ("$m", e.MediaJson)))
 				if (cmd.ExecuteNonQuery() == 0) return false;
 			if (e.Kind == MessageEvent.KindDelete && ChatId(e.Peer) is { } chat)
+			{
+				// The unread messages are the newest incoming ones, so a removed message still
+				// counted unread is one of the newest unreadCount of them.
+				Exec("UPDATE chats SET unreadCount = unreadCount - 1 WHERE id = $c AND unreadCount >= "
+					+ "(SELECT COUNT(*) FROM chat_messages n, chat_messages m WHERE m.chatId = $c AND m.serverMessageId = $t "
+					+ "AND m.isOutgoing = 0 AND n.chatId = $c AND n.isOutgoing = 0 AND n.timestamp >= m.timestamp) "
+					+ "AND EXISTS (SELECT 1 FROM chat_messages WHERE chatId = $c AND serverMessageId = $t AND isOutgoing = 0 "
+					+ "AND ($s = $self OR senderQuatezoId = $s))",
+					("$c", chat), ("$t", e.Target), ("$s", e.Sender), ("$self", self));
 				Exec("DELETE FROM chat_messages WHERE chatId = $c AND serverMessageId = $t "
 					+ "AND ($s = $self OR (isOutgoing = 0 AND senderQuatezoId = $s))",
 					("$c", chat), ("$t", e.Target), ("$s", e.Sender), ("$self", self));
+			}
 		}
 		Touch();
 		return true;

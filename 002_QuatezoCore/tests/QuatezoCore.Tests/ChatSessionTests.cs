@@ -75,6 +75,8 @@ public sealed class ChatSessionTests : IDisposable
 		var (a, b, sent) = await Sent("oops");
 		Assert.True(a.Delete(b.Account, sent, everyone: true));
 		await Until(() => a.Chats.Messages(b.Account).Count == 0 && b.Chats.Messages(a.Account).Count == 0);
+		// It no longer counts unread either.
+		Assert.Equal(0, b.Chats.Chats().Single().Unread);
 	}
 
 	[DllImport("libc")]
