@@ -20,6 +20,7 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>
 	/// Opens the account's database at <paramref name="databasePath"/> with its key from
 	/// <paramref name="keys"/> (<see cref="DatabaseKey.For"/>) and joins the client's events to it.
+	/// Made before the client connects, so nothing delivered on connecting is missed.
 	/// </summary>
 	public ChatSession(QuatezoClient client, string account, IKeyStore keys, string databasePath)
 	{
