@@ -40,6 +40,7 @@ public sealed partial class ChatSession : IDisposable
 		client.Typing += (room, user, state) => Note(user, p => p with { Activity = PeerActivityText.Of(state) });
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;
+		WireFiles();
 	}
 
 	public QuatezoClient Client { get; }

@@ -352,7 +352,7 @@ public sealed partial class ChatStore
 			var edit = edits[m.Id]
 				.Where(e => e.Sender == author && e.Timestamp - m.TimestampMs <= MessageEvent.EditWindowMs)
 				.OrderBy(e => e.Timestamp).ThenBy(e => e.EventId, StringComparer.Ordinal).LastOrDefault();
-			return m with
+			return Played(m with
 			{
 				Body = edit?.Text ?? m.Body,
 				EntitiesJson = edit is null ? m.EntitiesJson : edit.EntitiesJson,
@@ -360,7 +360,7 @@ public sealed partial class ChatStore
 				Reactions = reactions.GetValueOrDefault(m.Id),
 				Mark = !m.Outgoing ? null : m.Failed ? DeliveryMark.NotSent : marks.Mark(m.TimestampMs, m.Pending, ShowRead),
 				ModerationHidden = hidden.GetValueOrDefault(m.Id),
-			};
+			}, events, peer);
 		}).ToList();
 	}
 
