@@ -65,6 +65,18 @@ public sealed partial class ChatSession
 		return Chats.Messages(peer).Last(m => m.Id == meta.FileId);
 	}
 
+	/// <summary>Forwards a file or media message; the server keeps its bytes under a new file id.</summary>
+	void ForwardFile(string to, ChatMessage m)
+	{
+		var meta = new MediaPayload(m.FileId!, m.MediaType ?? MediaPayload.File, null, m.FileSize, m.Width, m.Height, m.DurationMs,
+			Caption: m.Body, EntitiesJson: m.EntitiesJson, Spoiler: m.Spoiler, Name: m.FileName);
+		if (Client.ForwardMedia(to, meta.ToJson()) is not { } answer) return;
+		using var doc = System.Text.Json.JsonDocument.Parse(answer);
+		foreach (var id in doc.RootElement.GetProperty("file_ids").EnumerateArray().Select(e => e.GetString()!))
+			Chats.AddFile(to, Account, id, m.FileName, m.FileSize, m.MediaType is null ? null : meta with { FileId = id },
+				ChatStore.Now(), m.FilePath);
+	}
+
 	/// <summary>Fetches a received file into the download folder; false when the client refused.</summary>
 	public bool Download(string? fileId)
 	{

@@ -198,7 +198,8 @@ public sealed partial class ChatSession : IDisposable
 	{
 		var batch = messages.Count > 1 ? Guid.NewGuid().ToString() : null;
 		foreach (var m in messages)
-			Send(to, m.Body, m.EntitiesJson,
+			if (m.FileId is not null) ForwardFile(to, m);
+			else Send(to, m.Body, m.EntitiesJson,
 				forward: m.Forward ?? new ForwardedMeta(m.Id, m.Outgoing ? Account : m.Sender, null, batch, m.TimestampMs));
 	}
 

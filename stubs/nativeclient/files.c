@@ -102,6 +102,13 @@ static void uploaded(uint64_t h, stored *f)
 	post(h, CB_PROGRESS, S(f->file_id, "upload"), N(f->size, f->size), NULL, 0);
 }
 
+/* The recipient gets FileAvailable, kept while it is offline. */
+static void offer(stored *f)
+{
+	if (!blocks(f->target, f->sender))
+		post_user(f->target, 0, 1, CB_FILE_AVAILABLE, S(f->file_id, f->filename, f->sender, f->target), N(f->size), NULL, 0);
+}
+
 /* The peer gets a MessageEvent of kind "media": target is the message (its file id), text the
  * caption, media the media JSON as sent. Kept while the peer is offline. */
 static void tell_media(stored *f, const json *meta)
@@ -139,8 +146,7 @@ EXPORT void Quatezo_SendFileWithIDAsync(uint64_t h, const char *target, const ch
 	else {
 		stored *f = keep(id, base_name(local_path), c->username, target, bytes, size);
 		uploaded(h, f);
-		if (!blocks(target, c->username))
-			post_user(target, 0, 1, CB_FILE_AVAILABLE, S(f->file_id, f->filename, f->sender, f->target), N(size), NULL, 0);
+		offer(f);
 	}
 	free(id);
 	UNLOCK();
@@ -166,7 +172,8 @@ EXPORT int Quatezo_SendMedia(uint64_t h, const char *target, const char *local_p
 }
 
 /* Forwards media the caller holds (an object, or an array of them, each naming a kept file_id) to
- * a peer: each gets a new file id and reaches the peer as media. Answers
+ * a peer: each gets a new file id and reaches the peer as media (one of type "file" as a file
+ * offer). Answers
  * {"batch_id","file_ids":[…]}, or NULL when nothing could be forwarded. */
 EXPORT char *Quatezo_ForwardMedia(uint64_t h, const char *peer, const char *forward_json)
 {
@@ -190,7 +197,8 @@ EXPORT char *Quatezo_ForwardMedia(uint64_t h, const char *peer, const char *forw
 		free(named->str);
 		named->str = xstrdup(id);
 		uploaded(h, f);
-		tell_media(f, one);
+		if (strcmp(json_str(one, "type"), "file")) tell_media(f, one);
+		else offer(f);
 		ja_sep(&ids);
 		sb_jstr(&ids, id);
 		free(id);

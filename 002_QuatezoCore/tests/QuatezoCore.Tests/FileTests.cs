@@ -74,6 +74,20 @@ public sealed class FileTests : SessionTests
 	}
 
 	[Fact]
+	public async Task ForwardedFileAndVoiceMessageKeepTheirKindAndBytes()
+	{
+		var (a, b, file, voice, _, _) = await Downloaded();
+		var c = Session();
+		b.Forward(a.Account, c.Account, [file, voice]);
+		await Until(() => c.Chats.Messages(b.Account).Count == 2 && b.Chats.Messages(c.Account).All(m => !m.Pending));
+		foreach (var m in c.Chats.Messages(b.Account)) Assert.True(c.Download(m.FileId));
+		await Until(() => c.Chats.Messages(b.Account).All(m => m.FileState == ChatStore.FileDownloaded));
+		var rows = c.Chats.Messages(b.Account);
+		Assert.Equal(File.ReadAllBytes(file.FilePath!), File.ReadAllBytes(rows.Single(m => m.Kind == ChatMessage.KindFile).FilePath!));
+		Assert.Equal(File.ReadAllBytes(voice.FilePath!), File.ReadAllBytes(rows.Single(m => m.MediaType == MediaPayload.Voice).FilePath!));
+	}
+
+	[Fact]
 	public async Task AWithdrawnUploadIsCancelledOnBothSides()
 	{
 		ChatSession a = Session(), b = Session();
