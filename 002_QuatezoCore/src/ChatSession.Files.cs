@@ -85,7 +85,7 @@ public sealed partial class ChatSession
 		var started = owner.Kind == RoomKind.Channel ? Client.DownloadChannelMedia(owner.Peer, fileId)
 			: owner.MediaType is { } type ? Client.DownloadMedia(fileId, type)
 			: Client.DownloadFile(fileId);
-		if (!started) Chats.SetFileState(fileId, ChatStore.FileIdle);
+		if (!started) Chats.SetFileState(fileId, owner.State);
 		return started;
 	}
 

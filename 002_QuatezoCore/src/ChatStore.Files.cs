@@ -61,16 +61,16 @@ public sealed partial class ChatStore
 		Touch();
 	}
 
-	/// <summary>The media type of the message carrying the file (null for a plain file), and its chat's peer and kind;
-	/// null when no message carries it.</summary>
-	public (string? MediaType, string Peer, string Kind)? FileOwner(string fileId)
+	/// <summary>The media type of the message carrying the file (null for a plain file), its transfer state, and its
+	/// chat's peer and kind; null when no message carries it.</summary>
+	public (string? MediaType, string State, string Peer, string Kind)? FileOwner(string fileId)
 	{
 		lock (db)
 		{
-			using var cmd = db.Command("SELECT m.mediaType, c.peerQuatezoId, c.kind FROM chat_messages m "
+			using var cmd = db.Command("SELECT m.mediaType, m.fileState, c.peerQuatezoId, c.kind FROM chat_messages m "
 				+ "JOIN chats c ON c.id = m.chatId WHERE m.fileId = $f LIMIT 1", ("$f", fileId));
 			using var reader = cmd.ExecuteReader();
-			return reader.Read() ? (S(reader, 0), reader.GetString(1), reader.GetString(2)) : null;
+			return reader.Read() ? (S(reader, 0), reader.GetString(1), reader.GetString(2), reader.GetString(3)) : null;
 		}
 	}
 

@@ -97,5 +97,6 @@ public sealed class FileTests : SessionTests
 		await Until(() => a.Chats.Messages(b.Account).Single() is { Failed: true, FileState: ChatStore.FileCancelled }
 			&& b.Chats.Messages(a.Account).Single().FileState == ChatStore.FileCancelled);
 		Assert.False(b.Download(sent.FileId));
+		Assert.Equal(ChatStore.FileCancelled, b.Chats.Messages(a.Account).Single().FileState);
 	}
 }
