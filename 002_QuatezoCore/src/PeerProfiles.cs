@@ -86,15 +86,15 @@ public sealed class PeerProfiles
                     Store(p, changed);
                     break;
                 case "results":
-                    if (o.TryGetProperty("profiles", out var list) && list.ValueKind == JsonValueKind.Array)
-                        foreach (var each in list.EnumerateArray()) Store(each, changed);
-                    // Unchanged copies count as checked now
-                    if (o.TryGetProperty("unchanged", out var same) && same.ValueKind == JsonValueKind.Array)
-                        foreach (var name in same.EnumerateArray().Select(n => n.GetString()).OfType<string>())
-                        {
-                            asking.Remove(name);
-                            Exec("UPDATE peer_profiles SET checkedAt = $t WHERE username = $u", ("$t", Now()), ("$u", name));
-                        }
+                    foreach (var each in ProfileDraft.Items(o, "profiles")) Store(each, changed);
+                    // Unchanged copies count as checked now; missing accounts are only no longer asked for
+                    foreach (var name in ProfileDraft.Items(o, "unchanged").Select(n => n.GetString()).OfType<string>())
+                    {
+                        asking.Remove(name);
+                        Exec("UPDATE peer_profiles SET checkedAt = $t WHERE username = $u", ("$t", Now()), ("$u", name));
+                    }
+                    foreach (var name in ProfileDraft.Items(o, "missing").Select(n => n.GetString()).OfType<string>())
+                        asking.Remove(name);
                     break;
                 case "error" when JsonText.Str(o, "username") is { } name:
                     asking.Remove(name);
