@@ -36,23 +36,21 @@ typedef struct profile {
 	char *color, *emoji;      /* NULL when none                                            */
 	char *visibility;         /* of the avatar: "everyone", "contacts" or "only_me"        */
 	photo *media;             /* gallery, in order                                         */
-	struct profile *next;
 } profile;
 
-static profile *profiles;
-
-/* The profile of a live account, made empty on first use (lock held). */
+/* The profile of a live account (its "profile" slot), made empty on first use (lock held). */
 static profile *profile_of(const char *username)
 {
-	if (!account_find(username)) return NULL;
-	for (profile *p = profiles; p; p = p->next)
-		if (!strcmp(p->username, username)) return p;
-	profile *p = calloc(1, sizeof *p);
-	p->username = xstrdup(username);
-	p->visibility = xstrdup("everyone");
-	p->next = profiles;
-	profiles = p;
-	return p;
+	account *a = account_find(username);
+	if (!a) return NULL;
+	void **slot = account_slot(a, "profile");
+	if (!*slot) {
+		profile *p = calloc(1, sizeof *p);
+		p->username = xstrdup(username);
+		p->visibility = xstrdup("everyone");
+		*slot = p;
+	}
+	return *slot;
 }
 
 /* Whether viewer may see what owner shows at this visibility. There is no contact book here, so

@@ -5,39 +5,8 @@ using static Quatezo.Core.Tests.Accounts;
 namespace Quatezo.Core.Tests;
 
 // Issue 4: direct chats through two ChatSessions on the native client stand-in.
-public sealed class ChatSessionTests : IDisposable
+public sealed class ChatSessionTests : SessionTests
 {
-	readonly List<ChatSession> sessions = [];
-
-	/// <summary>A signed-in user with its session, subscribed before the client connects.</summary>
-	ChatSession Session()
-	{
-		var user = NewName();
-		ChatSession? session = null;
-		Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "chats.db")));
-		sessions.Add(session!);
-		return session!;
-	}
-
-	public void Dispose()
-	{
-		foreach (var s in sessions)
-		{
-			s.Client.Dispose();
-			s.Dispose();
-		}
-	}
-
-	static async Task Until(Func<bool> done)
-	{
-		var end = DateTime.UtcNow + Wait;
-		while (!done())
-		{
-			Assert.True(DateTime.UtcNow < end, "timed out");
-			await Task.Delay(20);
-		}
-	}
-
 	/// <summary>Alice sends Bob a text and waits until Bob holds it.</summary>
 	async Task<(ChatSession A, ChatSession B, ChatMessage Sent)> Sent(string text)
 	{
