@@ -632,8 +632,11 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
     public bool ChangePassword(string phrase) =>
         NativeMethods.Quatezo_ChangePassword(handle, phrase) == 0;
 
+    /// <summary>The address the last accepted <see cref="ChangeEmail"/> asked for, or null.</summary>
+    public string? CurrentEmail { get; private set; }
+
     public bool ChangeEmail(string email, string phrase) =>
-        NativeMethods.Quatezo_ChangeEmail(handle, email, phrase) == 0;
+        NativeMethods.Quatezo_ChangeEmail(handle, email, phrase) == 0 && (CurrentEmail = email) is not null;
 
     public bool DeleteAccount() =>
         NativeMethods.Quatezo_DeleteAccount(handle, 1) == 0;

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
         // rather than a decoded empty buffer.
         var reply = await Task.Run(() =>
         {
-            var (_, bytes) = api.CallRaw("epp.account.session.signout", text);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(api.RemoteLogout(text) ?? "");
             return bytes.Length == 0 ? "" : System.Text.Encoding.UTF8.GetString(bytes);
         });
         // DevicesMessage decides both what to tell the user and whether the device list should be

@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         }
         // The linking runs off the UI thread. The confirmation callback always answers true, so no
         // extra prompt appears during linking.
-        var ok = await Task.Run(async () => await linkClient.PasscodeNew(code, async _ => await Task.FromResult(true)));
+        var ok = await Task.Run(() => linkClient.AcceptLink(code));
         var result = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,

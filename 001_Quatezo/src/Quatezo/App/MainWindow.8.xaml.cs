@@ -66,7 +66,6 @@ public sealed partial class MainWindow : Window
 
         var linkStep = false;
         var done = false;
-        Credentials? link = null;
         email.TextChanged += (_, _) => Update();
         phrase.PasswordChanged += (_, _) => Update();
         void Update()
@@ -100,9 +99,8 @@ public sealed partial class MainWindow : Window
             {
                 // linkStep is read when the press happens, so a press after OnCredentials confirms
                 // instead of sending again.
-                link = linkStep
-                    ? await client.ConfirmEmailChangeAsync(phrase.Password)
-                    : await client.ChangeEmailAsync(email.Text, phrase.Password);
+                if (linkStep) await Task.Run(() => Identity.ConfirmEmailChange(IdentityServer(), Device(), ConfirmationLink.Token(phrase.Password, ConfirmationLink.EmailChange) ?? ""));
+                else if (!await Task.Run(() => client.ChangeEmail(email.Text, phrase.Password))) throw new InvalidOperationException(this.strings.T("Could not send the request — check your connection"));
                 if (!linkStep)
                 {
                     done = true;
@@ -192,11 +190,8 @@ public sealed partial class MainWindow : Window
             error.Text = "";
             try
             {
-                await client.ChangePasswordAsync(phrase.Password);
-                // Set before OnPasswordIssued so handlers that run during that call already see
-                // recovery mode.
+                if (!await Task.Run(() => client.ChangePassword(phrase.Password))) throw new InvalidOperationException(this.strings.T("Could not send the request — check your connection"));
                 this.IsRecovery = true;
-                client.OnPasswordIssued(phrase.Password);
             }
             catch (Exception ex)
             {

@@ -116,9 +116,9 @@ public sealed partial class MainWindow
       };
 
       // Subscribed only while the dialog is shown, so later replies don't touch a closed dialog.
-      c.PasswordChangeReplied += Replied;
+      c.PasswordChanged += Replied;
       await dialog.ShowAsync();
-      c.PasswordChangeReplied -= Replied;
+      c.PasswordChanged -= Replied;
     }
 
     /// <summary>
@@ -285,8 +285,8 @@ public sealed partial class MainWindow
         }
       };
 
-      c.EmailChangeReplied += Replied;
+      c.EmailChanged += Replied;
       await dialog.ShowAsync();
-      c.EmailChangeReplied -= Replied;
+      c.EmailChanged -= Replied;
     }
 }

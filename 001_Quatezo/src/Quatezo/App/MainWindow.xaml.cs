@@ -346,7 +346,7 @@ public sealed partial class MainWindow : Window
     }
     async Task SessionEnded(string name, bool wipe)
     {
-        if (client is { } c) await c.DisposeAsync();
+        if (client is { } c) c.Dispose();
         client = null;
         session = null;
         contacts = null;
