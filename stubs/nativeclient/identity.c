@@ -177,6 +177,9 @@ static const char *name_refused(const char *username)
 		if (!((*p >= 'a' && *p <= 'z') || (*p >= 'A' && *p <= 'Z') || (*p >= '0' && *p <= '9') || *p == '.'
 			|| *p == '_' || *p == '-'))
 			return "not_allowed";
+	/* A deleted account keeps its name. */
+	for (account *a = accounts; a; a = a->next)
+		if (a->deleted && !strcmp(a->username, username)) return "reserved";
 	/* A sign-up waiting for its confirmation holds the name. */
 	for (mail_token *t = tokens; t; t = t->next)
 		if (!t->used && !*t->type && !strcmp(t->username, username)) return "reserved";
