@@ -30,6 +30,7 @@ public sealed partial class ChatSession : IDisposable
 		Account = account;
 		Db = Database.Open(databasePath, key);
 		Chats = new ChatStore(Db, account);
+		Contacts = new Contacts(client, Db);
 		client.MessageReceived += OnMessage;
 		client.MessageEvent += json => { if (ParseEvent(json, account) is { } e) OnEvent(e); };
 		// A deletion notice (ours reaching the server, or the peer's for both) is a delete event.
@@ -57,6 +58,7 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Where the services of the other parts start, each time the client connects.</summary>
 	void OnConnected()
 	{
+		Contacts.Start();
 		Connected?.Invoke();
 	}
 

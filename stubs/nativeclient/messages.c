@@ -233,13 +233,14 @@ EXPORT int Quatezo_ClearChat(uint64_t h, const char *peer_id, const char *scope)
 
 /* ── Typing, presence, search. */
 
-/* The peer's handles get Typing(sender, sender, state); nothing waits for an offline peer. */
+/* The peer's handles get Typing(sender, sender, state); nothing waits for an offline peer, and a
+ * sender hiding its activity shows none. */
 EXPORT int Quatezo_SendDirectTyping(uint64_t h, const char *peer, int typing)
 {
 	LOCK();
 	client *c = client_conn(h);
 	int ok = c && account_find(peer) && typing >= 0 && typing <= 4;
-	if (ok && !blocks(peer, c->username)) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
+	if (ok && !blocks(peer, c->username) && !account_of(c)->hide_activity) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
 	UNLOCK();
 	return ok ? 0 : 1;
 }

@@ -39,6 +39,26 @@ internal static class Accounts
 	public static QuatezoClient Unconnected(string user, SignIn session) =>
 		QuatezoClient.Open(Service, Device(), user, session, new MemoryKeys(), Folder(), "");
 
+	/// <summary>The user signed in on one more device: its ChatSession, made before the client connects as
+	/// the app makes it, and kept in <paramref name="opened"/> for <see cref="Close"/>.</summary>
+	public static ChatSession Session(string user, List<ChatSession> opened)
+	{
+		ChatSession? session = null;
+		Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "chats.db")));
+		opened.Add(session!);
+		return session!;
+	}
+
+	/// <summary>Disposes each session's client, then the session.</summary>
+	public static void Close(List<ChatSession> opened)
+	{
+		foreach (var s in opened)
+		{
+			s.Client.Dispose();
+			s.Dispose();
+		}
+	}
+
 	/// <summary>A fresh empty folder under the system temp folder (downloads go there).</summary>
 	public static string Folder() =>
 		Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quatezo-tests", Guid.NewGuid().ToString("N"))).FullName;

@@ -10,23 +10,9 @@ public sealed class ChatSessionTests : IDisposable
 	readonly List<ChatSession> sessions = [];
 
 	/// <summary>A signed-in user with its session, subscribed before the client connects.</summary>
-	ChatSession Session()
-	{
-		var user = NewName();
-		ChatSession? session = null;
-		Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "chats.db")));
-		sessions.Add(session!);
-		return session!;
-	}
+	ChatSession Session() => Accounts.Session(NewName(), sessions);
 
-	public void Dispose()
-	{
-		foreach (var s in sessions)
-		{
-			s.Client.Dispose();
-			s.Dispose();
-		}
-	}
+	public void Dispose() => Close(sessions);
 
 	static async Task Until(Func<bool> done)
 	{
