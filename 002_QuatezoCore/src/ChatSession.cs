@@ -32,6 +32,7 @@ public sealed partial class ChatSession : IDisposable
 		Chats = new ChatStore(Db, account);
 		OwnProfile = new OwnProfile(client, account);
 		PeerProfiles = new PeerProfiles(client, Db, account);
+		Contacts = new Contacts(client, Db);
 		client.MessageReceived += OnMessage;
 		client.MessageEvent += json => { if (ParseEvent(json, account) is { } e) OnEvent(e); };
 		// A deletion notice (ours reaching the server, or the peer's for both) is a delete event.
@@ -61,6 +62,7 @@ public sealed partial class ChatSession : IDisposable
 	void OnConnected()
 	{
 		OwnProfile.Refresh();
+		Contacts.Start();
 		Connected?.Invoke();
 	}
 

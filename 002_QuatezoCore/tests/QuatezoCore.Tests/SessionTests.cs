@@ -8,23 +8,9 @@ public abstract class SessionTests : IDisposable
 	readonly List<ChatSession> sessions = [];
 
 	/// <summary>A signed-in user with its session, subscribed before the client connects.</summary>
-	protected ChatSession Session()
-	{
-		var user = NewName();
-		ChatSession? session = null;
-		Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "chats.db")));
-		sessions.Add(session!);
-		return session!;
-	}
+	protected ChatSession Session() => Accounts.Session(NewName(), sessions);
 
-	public void Dispose()
-	{
-		foreach (var s in sessions)
-		{
-			s.Client.Dispose();
-			s.Dispose();
-		}
-	}
+	public void Dispose() => Close(sessions);
 
 	protected static async Task Until(Func<bool> done)
 	{
