@@ -93,6 +93,9 @@ public sealed partial class MainWindow : Window
             client = c;
             session = new ChatSession(c, name, keys, DatabasePath(name));
             database = session.Db;
+            contacts = session.Contacts;
+            profiles = session.PeerProfiles;
+            ownProfile = session.OwnProfile;
             ShowShell();
             if (await Task.Run(c.Connect) is { } error)
             {
@@ -149,6 +152,9 @@ public sealed partial class MainWindow : Window
         session?.Dispose();
         session = null;
         database = null;
+        contacts = null;
+        profiles = null;
+        ownProfile = null;
         disconnecting = false;
         ShowConnection();
         RedrawConnectPage();

@@ -76,6 +76,8 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
+    private static Brush PaneBrush() => (Brush)Application.Current.Resources["SolidBackgroundFillColorBaseBrush"];
+
     private static readonly GridLength Auto = GridLength.Auto;
     private static readonly GridLength Star = new(1, GridUnitType.Star);
 
@@ -95,7 +97,8 @@ public sealed partial class MainWindow : Window
         Shell.Visibility = Visibility.Collapsed;
         Shell.Children.Add(At(BuildSidebar(), 0, 0));
         Shell.Children.Add(At(BuildChatPane(), 0, 1));
-        SettingsHost = At(new ScrollViewer { Visibility = Visibility.Collapsed }, 0, 1);
+        // The settings pages and the empty-chat notice cover the chat pane, so they get its paint.
+        SettingsHost = At(new ScrollViewer { Visibility = Visibility.Collapsed, Background = PaneBrush() }, 0, 1);
         Shell.Children.Add(SettingsHost);
         Root.Children.Add(At(Shell, 1));
     }
@@ -318,7 +321,7 @@ public sealed partial class MainWindow : Window
         pane.Children.Add(RoomClosedPanel);
         pane.Children.Add(At(BuildComposer(), 3));
 
-        NothingOpen = new Grid();
+        NothingOpen = new Grid { Background = PaneBrush() };
         Grid.SetRowSpan(NothingOpen, 4);
         NothingOpen.Children.Add(new TextBlock { Text = strings.T("Select a chat to start messaging"), Opacity = 0.7, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
         pane.Children.Add(NothingOpen);
