@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window
 {
     private DeviceInfo Device() => new(Environment.MachineName, "windows", AppVersion, vault.DeviceSecret());
 
-    private async void SignIn()
+    private async void SignInWithPassword()
     {
         var user = UserBox.Text.Trim();
         var password = PasswordBox.Password;

@@ -108,9 +108,9 @@ public sealed partial class MainWindow : Window
         SignInPanel = new Grid();
         UserBox = new TextBox { PlaceholderText = strings!.T("Username") };
         PasswordBox = new PasswordBox { PlaceholderText = strings.T("Password") };
-        PasswordBox.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) SignIn(); };
+        PasswordBox.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) SignInWithPassword(); };
         ConnectButton = new Button { Content = strings.T("Sign In"), HorizontalAlignment = HorizontalAlignment.Stretch };
-        ConnectButton.Click += (_, _) => SignIn();
+        ConnectButton.Click += (_, _) => SignInWithPassword();
         SignInBusy = new ProgressRing { IsActive = false, Width = 24, Height = 24 };
         SignInError = Text("");
         SignInError.Foreground = NotSentBrush;
@@ -330,17 +330,17 @@ public sealed partial class MainWindow : Window
 
     private Grid BuildSelectBar()
     {
-        Button Labelled(string glyph, out TextBlock text)
+        Button SelectButton(string glyph, out TextBlock text)
         {
             text = new TextBlock();
             return new Button { Content = Stack(Orientation.Horizontal, new FontIcon { Glyph = glyph, FontSize = 14 }, text) };
         }
         SelectCancel = new Button { Content = strings!.T("Cancel") };
         SelectCount = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        SelectForward = Labelled("\uE72D", out SelectForwardText);
-        SelectQuote = Labelled("\uE8BD", out SelectQuoteText);
-        SelectCopy = Labelled("\uE8C8", out SelectCopyText);
-        SelectDelete = Labelled("\uE74D", out SelectDeleteText);
+        SelectForward = SelectButton("\uE72D", out SelectForwardText);
+        SelectQuote = SelectButton("\uE8BD", out SelectQuoteText);
+        SelectCopy = SelectButton("\uE8C8", out SelectCopyText);
+        SelectDelete = SelectButton("\uE74D", out SelectDeleteText);
         SelectBar = Columns(Auto, Star, Auto);
         SelectBar.Padding = new(8);
         SelectBar.Children.Add(At(SelectCancel, 0, 0));
