@@ -17,6 +17,8 @@ using Quatezo.Core;
 
 public sealed partial class MainWindow : Window
 {
+	private PostDraft? postDraft;
+
 	/// <summary>
 	/// The files a paste or drop carries: its stored items, or else its bitmap written out as a
 	/// temporary PNG.

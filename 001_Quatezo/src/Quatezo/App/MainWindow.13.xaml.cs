@@ -19,6 +19,8 @@ namespace Quatezo.App;
 /// </summary>
 public sealed partial class MainWindow : Window
 {
+    private TrayIcon? tray;
+
     #region Joined
 
     /// <summary>Joins a group by its invitation link.</summary>

@@ -14,6 +14,10 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+	private DiagnosticTest diagnostic;
+	private CameraPreview? diagnosticCamera;
+	private EmojiCatalog? emojiCatalog;
+
 	// The signed-in devices of the account: ending one session or all of them, and linking another
 	sealed partial class DevicesPage
 	{

@@ -26,6 +26,8 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+	private ObservableCollection<MediaTile>? mediaTiles;
+
 	private sealed partial class pt : global::System.Collections.Generic.IEnumerable<global::Microsoft.UI.Xaml.UIElement>, global::System.Collections.IEnumerable, global::System.Collections.Generic.IEnumerator<global::Microsoft.UI.Xaml.UIElement>, global::System.Collections.IEnumerator, global::System.IDisposable
 	{
 		/// <summary>

@@ -26,6 +26,9 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow : Window
 {
+    private RecordPhase recordPhase;
+    private VideoNoteRecorder? videoNote;
+
     // MARK: - Profile photo viewer
 
     private sealed partial class ProfileViewer

@@ -4,6 +4,10 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+    private CallAudio? callAudio;
+    private CallMedia? callMedia;
+    private CallBar? callBar;
+
     /// <summary>Passes a call's events on to the call screen.</summary>
     private sealed partial class CallEvents
     {

@@ -10,6 +10,8 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+    private Transcriber? transcriber;
+
     /// <summary>The voice settings: the downloaded model, the transcription languages
     /// and the recording test.</summary>
     private sealed partial class VoiceSettings

@@ -33,15 +33,12 @@ public sealed partial class MainWindow : Window
     private const double CropPreview = 64d;
 
     private CallSession? call;
-    private CallAudio? callAudio;
-    private CallMedia? callMedia;
     private WriteableBitmap? remoteBitmap;
     private Image? remoteImage;
     private int remoteSeen;
     private CallLog? callLog;
     private CallHistoryRecorder? callRecorder;
     private Window? callWindow;
-    private CallBar? callBar;
     private Grid? incomingLayer;
     private ContentDialog? clearCallDialog;
     private DispatcherQueueTimer? callTicker;
@@ -75,10 +72,7 @@ public sealed partial class MainWindow : Window
     private string? connectDrawn;
     private bool echDialogOpen;
     private Contacts? contacts;
-    private DiagnosticTest diagnostic;
     private DispatcherQueueTimer? diagnosticTimer;
-    private CameraPreview? diagnosticCamera;
-    private EmojiCatalog? emojiCatalog;
     private HashSet<string>? emojiMissing;
     private bool emojiProbing;
     /// <summary>
@@ -126,14 +120,12 @@ public sealed partial class MainWindow : Window
     private const int PollMaxQuestion = 300;
     private const int PollMaxOption = 100;
     private const int PollMaxExplanation = 500;
-    private PostDraft? postDraft;
     private const double PostCell = 150d;
     private OwnProfile? ownProfile;
     private ProfileDraft? profileDraft;
     private ProfileDraft? profileBase;
     private bool profileSaving;
     private ProfileMedia? profileMedia;
-    private ObservableCollection<MediaTile>? mediaTiles;
     private Border? mediaFooter;
     /// <summary>
     /// This is binary, exactly 1 MiB, so it is four times AvatarStillMaxBytes.
@@ -153,7 +145,6 @@ public sealed partial class MainWindow : Window
     /// 600,000 ms is ten minutes, the upper bound of one recording.
     /// </summary>
     private const long MaxRecordingMs = 600_000L;
-    private RecordPhase recordPhase;
     private DispatcherQueueTimer? holdTimer;
     private DispatcherQueueTimer? recordTimer;
     private Point pressedAt;
@@ -171,7 +162,6 @@ public sealed partial class MainWindow : Window
     private (long, byte[])? recorded;
     private bool capturing;
     private bool recordingVideo;
-    private VideoNoteRecorder? videoNote;
     private float videoLevel;
     private Popup? notePopup;
     private WriteableBitmap? noteBitmap;
@@ -199,7 +189,6 @@ public sealed partial class MainWindow : Window
     private const double SidebarMin = 300d;
     private const double SidebarMax = 460d;
     private bool termsShown;
-    private Transcriber? transcriber;
     private ContentDialog? verifyDialog;
     private string? verifyDialogPeer;
     /// <summary>
@@ -252,7 +241,6 @@ public sealed partial class MainWindow : Window
     private string shownPeer = "";
     private string shownStyle = "";
     private ScrollViewer? messageViewer;
-    private TrayIcon? tray;
     private bool quitting;
 
     private const int ComposerMaxLines = 14;
