@@ -1,10 +1,20 @@
 using Microsoft.UI.Xaml.Media;
+using Quatezo.Core.Calls;
 
 namespace Quatezo.App;
 
 /// <summary>One call the way the tab shows it.</summary>
 public sealed class CallRow
 {
+    /// <summary>The row of one history entry, in the window's words.</summary>
+    internal CallRow(MainWindow window, CallHistoryEntry e)
+    {
+        Id = e.Id;
+        Peer = e.Peer;
+        Kind = e.Kind;
+        (Title, Status, Time) = window.CallText(e);
+    }
+
     public string Id { get; init; } = "";
     /// <summary>The row's palette direction.</summary>
     public Brush?  DirectionBrush { get; init; }

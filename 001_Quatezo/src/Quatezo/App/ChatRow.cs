@@ -49,6 +49,15 @@ public sealed class ChatRow : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(""));
     }
 
+    /// <summary>Empties the line under the name, as for a chat whose history is cleared.</summary>
+    public void ClearSnippet()
+    {
+        Preview = "";
+        Time = "";
+        Unread = "";
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(""));
+    }
+
     public string Preview { get; set; } = "";
     public string Time { get; set; } = "";
     public string Unread { get; set; } = "";

@@ -362,35 +362,10 @@ public sealed partial class MainWindow : Window
 
     private static bool ResetKeys(QuatezoClient c, string typed) => c.ResetKeys(typed);
 
-    /// <summary>A direct chat is shown by the contact's name, any other by its title or, lacking one, its id.</summary>
-    private string ChatTitle(ChatSummary c)
-    {
-        if (c.Kind != "direct")
-            return c.Title is { Length: > 0 } title ? title : c.Peer;
-        return Name(c.Peer);
-    }
-
     private bool MatchesChatQuery(ChatSummary c, string query) =>
         query.Length == 0
         || ChatTitle(c).Contains(query, StringComparison.CurrentCultureIgnoreCase)
         || c.Peer.Contains(query, StringComparison.OrdinalIgnoreCase);
-
-    private ChatRow ToChatRow(ChatSummary c)
-    {
-        if (c.Kind == "direct")
-            profiles?.Load(c.Peer, false);
-        return Avatar(new ChatRow
-        {
-            Peer = c.Peer,
-            Title = ChatTitle(c),
-            Preview = (c.Last.Kind == "TEXT" ? TextEntity.Masked(c.Last.Body, c.Last.EntitiesJson)
-                : c.Last.Kind == "SYSTEM" ? GroupLine(c.Last)
-                : MediaPreview(c.Last)).ReplaceLineEndings(" "),
-            Time = Clock(c.Last.TimestampMs),
-            Unread = c.Unread > 0 && c.Peer != openPeer ? c.Unread.ToString(Culture) : "",
-            Muted = c.Muted,
-        });
-    }
 
     private bool IsOpenChat(ChatRow r) => r.Peer == openPeer;
 

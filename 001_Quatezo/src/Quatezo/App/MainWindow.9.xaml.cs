@@ -58,44 +58,6 @@ public sealed partial class MainWindow
 			}
 		});
 	}
-	/// <summary>Deletes a chat for yourself, or also from the other side's devices; an open chat is closed first.</summary>
-	private async Task ShowDeleteChatOptionsAsync(string peer)
-	{
-		var s = this.session;
-		if (s is null)
-		{
-			return;
-		}
-		var dialog = new ContentDialog
-		{
-			XamlRoot = this.Root.XamlRoot,
-			RequestedTheme = this.Root.ActualTheme,
-			Title = this.strings.T("Delete Chat"),
-			Content = this.strings.T("\"Delete for Both\" also removes the chat from %@'s devices and cannot be undone.", peer),
-			PrimaryButtonText = this.strings.T("Delete for Me"),
-			SecondaryButtonText = this.strings.T("Delete for Both"),
-			CloseButtonText = this.strings.T("Cancel"),
-		};
-		var result = await dialog.ShowAsync();
-		if (result == ContentDialogResult.None)
-		{
-			return;
-		}
-		var both = result == ContentDialogResult.Secondary;
-		// An open chat is closed before deletion so the window never keeps showing a conversation
-		// whose data is being removed.
-		if (this.openPeer == peer)
-		{
-			this.openPeer = null;
-			this.session?.Open(null);
-			this.ShowChat();
-		}
-		// The chosen deletion runs off the UI thread and is not awaited; the dialog result decides
-		// between removing the chat everywhere and only locally.
-		_ = Task.Run(() => both
-			? s.DeleteChatAsync(peer, everywhere: true)
-			: s.DeleteChatLocallyAsync(peer));
-	}
 	/// <summary>Asks before opening; the message shows the plain address however a link dresses it up.</summary>
 	private async Task<bool> ConfirmOpenAsync(string address, string shown)
 	{

@@ -96,7 +96,9 @@ public sealed partial class MainWindow : Window
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
             ownProfile = session.OwnProfile;
+            WatchSession(session);
             ShowShell();
+            SortChats();
             if (await Task.Run(c.Connect) is { } error)
             {
                 AppLog.Write("connect: " + error);
@@ -155,6 +157,7 @@ public sealed partial class MainWindow : Window
         contacts = null;
         profiles = null;
         ownProfile = null;
+        callLog = null;
         disconnecting = false;
         ShowConnection();
         RedrawConnectPage();
@@ -232,5 +235,40 @@ public sealed partial class MainWindow : Window
         };
         page.Children.Add(apply);
         return page;
+    }
+
+    private async Task ConfirmCertificateFailure(string name)
+    {
+        AppLog.Write("the server's certificate could not be confirmed with ECH");
+        // Only one certificate dialog is shown at a time, and none before the window has a
+        // XamlRoot; repeated failures while one is open are only logged.
+        if (echDialogOpen || Root.XamlRoot == null) return;
+        echDialogOpen = true;
+        ContentDialogResult answer;
+        try
+        {
+            ContentDialog dialog = new()
+            {
+                Title = strings.T("Connection not completed"),
+                Content = new TextBlock
+                {
+                    Text = strings.T("The server's certificate could not be confirmed on this network."),
+                    TextWrapping = TextWrapping.Wrap
+                },
+                PrimaryButtonText = strings.T("Try again"),
+                SecondaryButtonText = strings.T("Connect in standard mode"),
+                CloseButtonText = strings.T("Cancel"),
+                RequestedTheme = Root.ActualTheme,
+                XamlRoot = Root.XamlRoot
+            };
+            answer = await dialog.ShowAsync();
+        }
+        finally { echDialogOpen = false; }
+        // Cancel does nothing further; both other answers reconnect.
+        if (answer == ContentDialogResult.None) return;
+        // Standard mode clears the saved ECH config for this name before reconnecting, so the
+        // retry runs without ECH.
+        if (answer == ContentDialogResult.Secondary) AppSettings.SetEchConfig(name, "");
+        await Reconnect(name);
     }
 }

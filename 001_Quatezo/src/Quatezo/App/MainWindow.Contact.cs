@@ -265,15 +265,4 @@ public sealed partial class MainWindow
       panels.SelectedItem = "contacts";
       content.SelectedItem = "details";
     }
-
-    /// <summary>
-    /// The blocked argument is the current state, so passing true unblocks.
-    /// </summary>
-    internal async Task ToggleBlock(string peer, bool blocked)
-    {
-      Contacts? list = contacts;
-      if (list == null)
-        return;
-      await Task.Run(() => list.SetBlocked(peer, !blocked));
-    }
 }

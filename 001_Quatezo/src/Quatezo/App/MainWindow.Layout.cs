@@ -205,6 +205,7 @@ public sealed partial class MainWindow : Window
 
         ChatsArea = At(new Grid(), 2);
         ChatList = List();
+        ChatList.ItemClick += ChatList_ItemClick;
         EmptyState = Empty(out EmptyTitle, out EmptyHint);
         ContactList = List();
         ContactsEmpty = Empty(out ContactsEmptyTitle, out ContactsEmptyHint);
@@ -306,6 +307,10 @@ public sealed partial class MainWindow : Window
         WallpaperLayer = At(new Grid(), 2);
         WallpaperDots = new Image { Stretch = Stretch.None };
         MessageList = new ListView { SelectionMode = ListViewSelectionMode.None };
+        // Bubbles align themselves left or right, so each row gets the whole width.
+        var rowStyle = new Style(typeof(ListViewItem));
+        rowStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
+        MessageList.ItemContainerStyle = rowStyle;
         WallpaperLayer.Children.Add(WallpaperDots);
         WallpaperLayer.Children.Add(MessageList);
         pane.Children.Add(WallpaperLayer);
@@ -402,6 +407,7 @@ public sealed partial class MainWindow : Window
         var accent = (Brush)Application.Current.Resources["AccentTextFillColorPrimaryBrush"];
         foreach (var (n, icon, text) in new[] { ("chats", TabChatsIcon, TabChatsText), ("calls", TabCallsIcon, TabCallsText), ("contacts", TabContactsIcon, TabContactsText), ("settings", TabSettingsIcon, TabSettingsText) })
             icon.Foreground = text.Foreground = n == name ? accent : tabOff;
+        if (name == "chats") SortChats();
         if (name == "calls") ShowCalls();
         if (name == "settings") ShowSettingsItems();
     }

@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
     void ShowChatInfo()
     {
         if (openPeer is not { } peer || session is not { } s) return;
-        if (peer.IsRoom())
+        if (RoomKind.IsRoom(peer))
         {
             ShowGroupInfo(peer);
             return;
@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
         var contact = contacts?.Find(peer);
         row.Children.Add(Tile("\uE8FA", strings.T(contact == null ? "Add Contact" : "Contact"), true, async () =>
         {
-            if (contact == null) await EditContact(null, peer);
+            if (contact == null) await ContactDialog(null, peer);
             else { ShowTab("contacts"); ShowContact(contact); }
         }));
         root.Children.Add(row);
@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
         var delete = new Button { Content = strings.T("Delete Chat"), Foreground = NotSentBrush };
         delete.Click += async (_, _) =>
         {
-            await ConfirmDeleteChat(peer);
+            await ShowDeleteChatOptionsAsync(peer);
             CloseChatInfo();
         };
         root.Children.Add(clear);
@@ -248,26 +248,19 @@ public sealed partial class MainWindow : Window
         {
             if (both)
             {
-                if (connected && client is { } c && ClientServer() is { } srv)
-                {
-                    var cid = peer.IsRoom() ? p : session.MyAccount() is { } mine ? DirectChatId.Between(mine, p) : null;
-                    if (cid is not null) Try(() => c.ClearHistoryAsync(p, srv, cid));
-                }
+                // Clearing for both is the client's chat clear, which the other side's devices follow.
+                if (connected && client is { } c)
+                    Try(() => Task.Run(() => c.ClearChat(p, "both")));
                 if (session!.Store.StoredPeerProfileId(p) is { } copy && p != peer && copy != p)
-                    Try(() => client!.SendOfflineAsync(copy, ClearHistoryProtocol.CommandBody)); }
+                    Try(() => Task.Run(() => client!.ClearChat(copy, "both"))); }
         }
         await session!.Store.DeleteHistory(peer);
-        Settings.ClearRequestCursor(peer);
-        await IdentityClient.CloseRequests(peer);
         unreadShown = 0;
         ((ChatRow)ChatList.SelectedItem)!.ClearSnippet();
         SortChats();
         MessageList.ItemsSource = null;
-        if (both && connected && client is { } cc && ClientServer() is { } cs)
-        {
-            var cid = peer.IsRoom() ? peer : session.MyAccount() is { } me ? DirectChatId.Between(me, peer) : null;
-            if (cid is not null) Try(() => cc.ClearHistoryAsync(peer, cs, cid));
-        }
+        if (both && connected && client is { } cc)
+            Try(() => Task.Run(() => cc.ClearChat(peer, "both")));
     }
     Server IdentityServer()
     {
@@ -296,7 +289,6 @@ public sealed partial class MainWindow : Window
         contacts = null;
         profiles = null;
         vault.DropSession(name);
-        Settings = null!;
         connected = false;
         openPeer = null;
         unreadShown = 0;
@@ -310,7 +302,7 @@ public sealed partial class MainWindow : Window
         unseenMissed = 0;
         replyingTo = null;
         unseenRequests = 0;
-        if (pendingNotifier is not null) UpdateBadge();
+        UpdateBadge();
         selectingCalls = false;
         SettingsHost.Content = null;
         SettingsHost.Visibility = Visibility.Collapsed;
@@ -321,7 +313,6 @@ public sealed partial class MainWindow : Window
         ConnectionLine.Text = "";
         SignInError.Text = "";
         session = null;
-        Settings = null!;
         if (wipe) await Task.Run(() => WipeAccount(name));
         DispatcherQueue.TryEnqueue(() => _ = Connect(true));
     }
