@@ -6,9 +6,9 @@ namespace Quatezo.Core;
 /// • <c>Desc</c> is the optional room description.
 /// • <c>HistoryBefore</c>/<c>HistoryDone</c> are the opaque deep-history cursor and whether
 ///   the history has been fully loaded.</summary>
-public sealed record Room(string ChatId, string Id, string Kind, string? Title, string Role,
+public sealed record Room(string ChatId, string Id, string Kind, string? Title, string? Role,
                           string? Desc, int? Members, string? Access, string? AddBy, string? Forward,
-                          string? Owner, bool? Notify, bool Muted, string State,
+                          string? Owner, bool? Notify, bool Muted, string? State,
                           long? CursorSeq, long? CursorStream,
                           string? HistoryBefore, bool? HistoryDone,
                           int Unread)
