@@ -257,7 +257,7 @@ public sealed partial class MainWindow
             var deferral = a.GetDeferral();
             try
             {
-                await s.Groups.Add(room.Id, picked);
+                await s.Groups.AddMembers(room.Id, picked);
                 deferral.Complete();
             }
             catch (Exception ex)
