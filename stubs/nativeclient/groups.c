@@ -254,7 +254,7 @@ static const char *run_op(client *c, uint64_t h, const char *op, json *q, sb *b)
 		if (too_long(name, NAME_MAX_LEN)) return "name too long";
 		if (too_long(desc, DESC_MAX_LEN)) return "description too long";
 		groom *g = calloc(1, sizeof *g);
-		g->id = new_id("g-");
+		g->id = new_id("g");
 		g->type = xstrdup(type && !strcmp(type, "channel") ? "channel" : "group");
 		g->name = xstrdup(name);
 		g->desc = empty(desc) ? NULL : xstrdup(desc);
