@@ -753,7 +753,8 @@ EXPORT char *Quatezo_SendVoteJSON(uint64_t h, const char *room_id, const char *v
 		if (options) {
 			mine->n = 0;
 			JSON_EACH(o, options)
-				if (o->num >= 0 && o->num < e->options && mine->n < MAX_OPTIONS) mine->options[mine->n++] = (int)o->num;
+				if (o->type == J_NUM && o->num >= 0 && o->num < e->options && mine->n < MAX_OPTIONS)
+					mine->options[mine->n++] = (int)o->num;
 		} else if (option >= 0 && option < e->options) {
 			int at = -1;
 			for (int i = 0; i < mine->n; i++) if (mine->options[i] == option) at = i;
