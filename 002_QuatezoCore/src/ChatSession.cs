@@ -40,6 +40,7 @@ public sealed partial class ChatSession : IDisposable
 		client.Typing += (room, user, state) => Note(user, p => p with { Activity = PeerActivityText.Of(state) });
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;
+		StartGroups();
 	}
 
 	public QuatezoClient Client { get; }
@@ -57,6 +58,7 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Where the services of the other parts start, each time the client connects.</summary>
 	void OnConnected()
 	{
+		Task.Run(Groups.SyncAfterConnect);
 		Connected?.Invoke();
 	}
 

@@ -1,0 +1,117 @@
+using Quatezo.Core;
+using static Quatezo.Core.Tests.Accounts;
+
+namespace Quatezo.Core.Tests;
+
+// Issue 6: groups and channels through ChatSession.Groups on the native client stand-in.
+public sealed class GroupTests : IDisposable
+{
+	readonly List<IDisposable> opened = [];
+
+	/// <summary>A signed-in account with its session, joined to the client before it connects, as the app does.</summary>
+	ChatSession Session(string user)
+	{
+		ChatSession? session = null;
+		opened.Add(Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "store.db"))));
+		opened.Add(session!);
+		return session!;
+	}
+
+	public void Dispose()
+	{
+		// Each client closes before its store, so no notice lands on a closed database.
+		foreach (var item in opened) item.Dispose();
+	}
+
+	/// <summary>Waits until the condition holds, as notices land on the receive thread.</summary>
+	static async Task Until(Func<bool> condition)
+	{
+		for (var waited = TimeSpan.Zero; !condition(); waited += TimeSpan.FromMilliseconds(20))
+		{
+			Assert.True(waited < Wait, "timed out");
+			await Task.Delay(20);
+		}
+	}
+
+	[Fact]
+	public async Task AGroupLivesFromCreationToDeletionOnEveryMembersStore()
+	{
+		string alice = NewName(), bob = NewName(), carol = NewName();
+		ChatSession a = Session(alice), b = Session(bob), c = Session(carol);
+
+		var (room, error) = await a.Groups.CreateGroup("Walkers", "", [bob], RoomKind.Group);
+		Assert.Null(error);
+		var id = room!.Id;
+		await Until(() => b.Chats.Chats().Any(chat => chat.Peer == id && chat.Title == "Walkers" && chat.Kind == RoomKind.Group));
+
+		Assert.Null(await a.Groups.Rename(id, "Runners", "Early mornings"));
+		Assert.Null(await a.Groups.SetRole(id, bob, RoomKind.Admin));
+		await Until(() => b.Chats.FindRoom(id) is { Title: "Runners", Desc: "Early mornings", Role: RoomKind.Admin }
+			&& a.Chats.FindRoom(id)?.Title == "Runners");
+
+		Assert.Null(await a.Groups.RemoveMember(id, bob));
+		await Until(() => b.Chats.FindRoom(id)?.State == RoomKind.Left && a.Chats.FindRoom(id)?.Members == 1);
+
+		var (link, _) = await a.Groups.InviteLink(id);
+		var parsed = GroupLink.Parse(link!.Url)!;
+		var (seen, _) = await c.Groups.Peek(parsed);
+		Assert.Equal(("Runners", 1), (seen!.Name, seen.Members));
+		var (joined, _) = await c.Groups.Join(parsed);
+		Assert.Equal((RoomKind.Member, "Runners"), (joined!.Role, joined.Title));
+		await Until(() => a.Chats.FindRoom(id)?.Members == 2);
+
+		Assert.Null(await c.Groups.Leave(id));
+		Assert.Equal(RoomKind.Left, c.Chats.FindRoom(id)!.State);
+		Assert.Null(await a.Groups.DeleteGroup(id));
+		Assert.Null(a.Chats.FindRoom(id));
+	}
+
+	[Fact]
+	public async Task AChannelPollIsStoredAndAVoteCounts()
+	{
+		string alice = NewName(), bob = NewName();
+		ChatSession a = Session(alice), b = Session(bob);
+		var (channel, _) = await a.Groups.CreateGroup("News", "", [bob], RoomKind.Channel);
+		var id = channel!.Id;
+
+		Assert.Null(await a.Groups.PublishPost(id, "Lunch?", null, [], new PollPayload("Lunch?", ["soup", "salad"], false, null)));
+		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "Lunch?"));
+		var post = b.Chats.Messages(id).Single(m => m.Body == "Lunch?").Id;
+		Assert.Equal("Lunch?", PollPayload.Parse(b.Chats.Counters(id, post)?.Poll)?.Question);
+
+		b.Groups.Vote(id, post, 1, false, null, vote => b.Client.SendVote(id, vote));
+		a.Groups.WantReactions(id, post);
+		await Until(() => a.Chats.Counters(id, post)?.Votes is [0, 1]);
+	}
+
+	[Fact]
+	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
+	{
+		string alice = NewName(), bob = NewName();
+		ChatSession a = Session(alice), b = Session(bob);
+		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [bob], RoomKind.Group);
+		var id = room!.Id;
+
+		Assert.Equal(GroupService.OwnerMustTransfer, await a.Groups.Leave(id));
+		Assert.Null(a.Chats.FindRoom(id)!.State);
+
+		Assert.Null(await a.Groups.SetRole(id, bob, RoomKind.Owner));
+		await Until(() => b.Chats.FindRoom(id)?.Role == RoomKind.Owner);
+		Assert.Null(await a.Groups.Leave(id));
+	}
+
+	[Fact]
+	public async Task MembersComeInPagesUntilTheLast()
+	{
+		var owner = NewName();
+		var others = Enumerable.Range(0, GroupService.MembersPage).Select(_ => NewName()).ToList();
+		foreach (var user in others) Identity.Login(Service, Device(), user, "secret");
+		var a = Session(owner);
+		var (room, _) = await a.Groups.CreateGroup("Crowd", "", others, RoomKind.Group);
+
+		var (first, _) = await a.Groups.Members(room!.Id, null);
+		Assert.Equal(GroupService.MembersPage, first!.Members.Count);
+		var (last, _) = await a.Groups.Members(room.Id, first.Next);
+		Assert.Equal((1, (long?)null), (last!.Members.Count, last.Next));
+	}
+}
