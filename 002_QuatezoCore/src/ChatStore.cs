@@ -40,7 +40,7 @@ public sealed partial class ChatStore
 		"SELECT id, serverMessageId, senderQuatezoId, isOutgoing, body, timestamp, pendingSince, sendFailure, quotedJson, "
 		+ "forwardedOriginalMessageId, forwardedOriginalSenderId, forwardedOriginalSenderName, forwardedBatchId, "
 		+ "forwardedOriginalTimestamp, entitiesJson, kind, actionsJson, systemKind, fileId, fileName, fileSize, filePath, "
-		+ "fileState, mediaType, mediaWidth, mediaHeight, mediaDurationMs, mediaThumb FROM chat_messages";
+		+ "fileState, mediaType, mediaWidth, mediaHeight, mediaDurationMs, mediaThumb, pollJson, voteCountsJson, myVotesJson FROM chat_messages";
 
 	const string SelectEvent =
 		"SELECT eventId, peerQuatezoId, targetMessageId, senderQuatezoId, kind, timestamp, text, emoji, remove, "
@@ -346,8 +346,14 @@ public sealed partial class ChatStore
 		var hidden = events.Where(e => e.Kind is MessageEvent.KindHidden or MessageEvent.KindShown)
 			.GroupBy(e => e.Target)
 			.ToDictionary(g => g.Key, g => g.MaxBy(e => e.Timestamp)!.Kind == MessageEvent.KindHidden);
+		var votes = events.Where(e => e.Kind == MessageEvent.KindVote).ToLookup(e => e.Target);
 		return rows.Select(m =>
 		{
+			// A poll whose choices travel as vote events is counted from them; others keep the server's counts.
+			var tally = m.Poll is { Open: true } poll
+				? OpenPollTally.Count(votes[m.Id].Select(v => new OpenPollTally.Vote(v.Sender, OpenPollTally.Ints(v.Text), v.Timestamp)),
+					poll.Options.Count, poll.Quiz is not null, self)
+				: default;
 			var author = m.Outgoing ? self : m.Sender;
 			var edit = edits[m.Id]
 				.Where(e => e.Sender == author && e.Timestamp - m.TimestampMs <= MessageEvent.EditWindowMs)
@@ -360,6 +366,8 @@ public sealed partial class ChatStore
 				Reactions = reactions.GetValueOrDefault(m.Id),
 				Mark = !m.Outgoing ? null : m.Failed ? DeliveryMark.NotSent : marks.Mark(m.TimestampMs, m.Pending, ShowRead),
 				ModerationHidden = hidden.GetValueOrDefault(m.Id),
+				VoteCounts = tally.Counts?.Select(c => (long)c).ToList() ?? m.VoteCounts,
+				MyVotes = tally.Mine ?? m.MyVotes,
 			};
 		}).ToList();
 	}
@@ -397,6 +405,9 @@ public sealed partial class ChatStore
 			Height = r.IsDBNull(25) ? null : r.GetInt32(25),
 			DurationMs = L(r, 26),
 			Thumb = r.IsDBNull(27) ? null : (byte[])r[27],
+			Poll = PollPayload.Parse(S(r, 28)),
+			VoteCounts = S(r, 29) is { } votes ? JsonSerializer.Deserialize<List<long>>(votes) : [],
+			MyVotes = OpenPollTally.Ints(S(r, 30)),
 		};
 	}
 

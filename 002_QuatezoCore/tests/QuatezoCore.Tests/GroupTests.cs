@@ -76,12 +76,12 @@ public sealed class GroupTests : IDisposable
 
 		Assert.Null(await a.Groups.PublishPost(id, "Lunch?", null, [], new PollPayload("Lunch?", ["soup", "salad"], false, null)));
 		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "Lunch?"));
-		var post = b.Chats.Messages(id).Single(m => m.Body == "Lunch?").Id;
-		Assert.Equal("Lunch?", PollPayload.Parse(b.Chats.Counters(id, post)?.Poll)?.Question);
+		var post = b.Chats.Messages(id).Single(m => m.Body == "Lunch?");
+		Assert.Equal(["soup", "salad"], post.Poll!.Options);
 
-		b.Groups.Vote(id, post, 1, false, null, vote => b.Client.SendVote(id, vote));
-		a.Groups.WantReactions(id, post);
-		await Until(() => a.Chats.Counters(id, post)?.Votes is [0, 1]);
+		b.Groups.Vote(id, post.Id, 1, false, null, vote => b.Client.SendVote(id, vote));
+		a.Groups.WantReactions(id, post.Id);
+		await Until(() => a.Chats.Messages(id).Single(m => m.Id == post.Id).VoteCounts is [0, 1]);
 	}
 
 	[Fact]
