@@ -30,6 +30,9 @@ public sealed partial class ChatSession : IDisposable
 		Account = account;
 		Db = Database.Open(databasePath, key);
 		Chats = new ChatStore(Db, account);
+		OwnProfile = new OwnProfile(client, account);
+		PeerProfiles = new PeerProfiles(client, Db, account);
+		Contacts = new Contacts(client, Db);
 		client.MessageReceived += OnMessage;
 		client.MessageEvent += json => { if (ParseEvent(json, account) is { } e) OnEvent(e); };
 		// A deletion notice (ours reaching the server, or the peer's for both) is a delete event.
@@ -40,6 +43,7 @@ public sealed partial class ChatSession : IDisposable
 		client.Typing += (room, user, state) => Note(user, p => p with { Activity = PeerActivityText.Of(state) });
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;
+		WireFiles();
 		StartGroups();
 	}
 
@@ -58,6 +62,8 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Where the services of the other parts start, each time the client connects.</summary>
 	void OnConnected()
 	{
+		OwnProfile.Refresh();
+		Contacts.Start();
 		Task.Run(Groups.SyncAfterConnect);
 		Connected?.Invoke();
 	}
@@ -199,7 +205,8 @@ public sealed partial class ChatSession : IDisposable
 	{
 		var batch = messages.Count > 1 ? Guid.NewGuid().ToString() : null;
 		foreach (var m in messages)
-			Send(to, m.Body, m.EntitiesJson,
+			if (m.FileId is not null) ForwardFile(to, m);
+			else Send(to, m.Body, m.EntitiesJson,
 				forward: m.Forward ?? new ForwardedMeta(m.Id, m.Outgoing ? Account : m.Sender, null, batch, m.TimestampMs));
 	}
 
@@ -225,7 +232,9 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Deletes one message here, and for everyone when asked; false when the client refused.</summary>
 	public bool Delete(string peer, ChatMessage message, bool everyone)
 	{
-		var sent = Client.DeleteMessage(peer, message.Id, everyone ? "both" : "self");
+		// A media message goes through the media delete, which also lets the server drop the file.
+		var sent = message.MediaType is { } type ? Client.DeleteMediaMessage(peer, message.Id, everyone ? "both" : "self", type)
+			: Client.DeleteMessage(peer, message.Id, everyone ? "both" : "self");
 		if (sent) Chats.AddEvent(new MessageEvent(Guid.NewGuid().ToString(), peer, message.Id, Account,
 			MessageEvent.KindDelete, ChatStore.Now(), everyone ? null : MessageEvent.LocalDelete));
 		return sent;

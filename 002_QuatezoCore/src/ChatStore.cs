@@ -358,7 +358,7 @@ public sealed partial class ChatStore
 			var edit = edits[m.Id]
 				.Where(e => e.Sender == author && e.Timestamp - m.TimestampMs <= MessageEvent.EditWindowMs)
 				.OrderBy(e => e.Timestamp).ThenBy(e => e.EventId, StringComparer.Ordinal).LastOrDefault();
-			return m with
+			return Played(m with
 			{
 				Body = edit?.Text ?? m.Body,
 				EntitiesJson = edit is null ? m.EntitiesJson : edit.EntitiesJson,
@@ -368,7 +368,7 @@ public sealed partial class ChatStore
 				ModerationHidden = hidden.GetValueOrDefault(m.Id),
 				VoteCounts = tally.Counts?.Select(c => (long)c).ToList() ?? m.VoteCounts,
 				MyVotes = tally.Mine ?? m.MyVotes,
-			};
+			}, events, peer);
 		}).ToList();
 	}
 

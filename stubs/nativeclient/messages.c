@@ -30,6 +30,18 @@ static msg *find(const char *id, const char *a, const char *b)
 	return NULL;
 }
 
+msg *carried(const char *id, const char *sender, const char *target, int64_t ts)
+{
+	msg *m = calloc(1, sizeof *m);
+	m->id = xstrdup(id);
+	m->sender = xstrdup(sender);
+	m->target = xstrdup(target);
+	m->ts = ts;
+	m->next = messages;
+	messages = m;
+	return m;
+}
+
 /* The entities as a JSON array, "[]" when absent or not an array. */
 static char *entities_of(const char *raw)
 {
@@ -78,13 +90,7 @@ static char *send_message(uint64_t h, const char *target, const char *id, const 
 	client *c = client_conn(h);
 	if (!c || !account_find(target) || !text) { UNLOCK(); return NULL; }
 	char *mid = empty(id) ? new_id("msg") : xstrdup(id);
-	msg *m = calloc(1, sizeof *m);
-	m->id = xstrdup(mid);
-	m->sender = xstrdup(c->username);
-	m->target = xstrdup(target);
-	m->ts = now_ms();
-	m->next = messages;
-	messages = m;
+	msg *m = carried(mid, c->username, target, now_ms());
 
 	char *ents = entities_of(entities);
 	sb b = {0};
@@ -233,13 +239,14 @@ EXPORT int Quatezo_ClearChat(uint64_t h, const char *peer_id, const char *scope)
 
 /* ── Typing, presence, search. */
 
-/* The peer's handles get Typing(sender, sender, state); nothing waits for an offline peer. */
+/* The peer's handles get Typing(sender, sender, state); nothing waits for an offline peer, and a
+ * sender hiding its activity shows none. */
 EXPORT int Quatezo_SendDirectTyping(uint64_t h, const char *peer, int typing)
 {
 	LOCK();
 	client *c = client_conn(h);
 	int ok = c && account_find(peer) && typing >= 0 && typing <= 4;
-	if (ok && !blocks(peer, c->username)) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
+	if (ok && !blocks(peer, c->username) && !account_of(c)->hide_activity) post_user(peer, 0, 0, CB_TYPING, S(c->username, c->username), N(typing), NULL, 0);
 	UNLOCK();
 	return ok ? 0 : 1;
 }
