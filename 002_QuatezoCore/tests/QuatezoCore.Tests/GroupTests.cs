@@ -4,40 +4,13 @@ using static Quatezo.Core.Tests.Accounts;
 namespace Quatezo.Core.Tests;
 
 // Issue 6: groups and channels through ChatSession.Groups on the native client stand-in.
-public sealed class GroupTests : IDisposable
+public sealed class GroupTests : SessionTests
 {
-	readonly List<IDisposable> opened = [];
-
-	/// <summary>A signed-in account with its session, joined to the client before it connects, as the app does.</summary>
-	ChatSession Session(string user)
-	{
-		ChatSession? session = null;
-		opened.Add(Open(user, subscribe: c => session = new ChatSession(c, user, new MemoryKeys(), Path.Combine(Folder(), "store.db"))));
-		opened.Add(session!);
-		return session!;
-	}
-
-	public void Dispose()
-	{
-		// Each client closes before its store, so no notice lands on a closed database.
-		foreach (var item in opened) item.Dispose();
-	}
-
-	/// <summary>Waits until the condition holds, as notices land on the receive thread.</summary>
-	static async Task Until(Func<bool> condition)
-	{
-		for (var waited = TimeSpan.Zero; !condition(); waited += TimeSpan.FromMilliseconds(20))
-		{
-			Assert.True(waited < Wait, "timed out");
-			await Task.Delay(20);
-		}
-	}
-
 	[Fact]
 	public async Task AGroupLivesFromCreationToDeletionOnEveryMembersStore()
 	{
-		string alice = NewName(), bob = NewName(), carol = NewName();
-		ChatSession a = Session(alice), b = Session(bob), c = Session(carol);
+		ChatSession a = Session(), b = Session(), c = Session();
+		var bob = b.Account;
 
 		var (room, error) = await a.Groups.CreateGroup("Walkers", "", [bob], RoomKind.Group);
 		Assert.Null(error);
@@ -69,9 +42,8 @@ public sealed class GroupTests : IDisposable
 	[Fact]
 	public async Task AChannelPollIsStoredAndAVoteCounts()
 	{
-		string alice = NewName(), bob = NewName();
-		ChatSession a = Session(alice), b = Session(bob);
-		var (channel, _) = await a.Groups.CreateGroup("News", "", [bob], RoomKind.Channel);
+		ChatSession a = Session(), b = Session();
+		var (channel, _) = await a.Groups.CreateGroup("News", "", [b.Account], RoomKind.Channel);
 		var id = channel!.Id;
 
 		Assert.Null(await a.Groups.PublishPost(id, "Lunch?", null, [], new PollPayload("Lunch?", ["soup", "salad"], false, null)));
@@ -87,15 +59,14 @@ public sealed class GroupTests : IDisposable
 	[Fact]
 	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
 	{
-		string alice = NewName(), bob = NewName();
-		ChatSession a = Session(alice), b = Session(bob);
-		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [bob], RoomKind.Group);
+		ChatSession a = Session(), b = Session();
+		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [b.Account], RoomKind.Group);
 		var id = room!.Id;
 
 		Assert.Equal(GroupService.OwnerMustTransfer, await a.Groups.Leave(id));
 		Assert.Null(a.Chats.FindRoom(id)!.State);
 
-		Assert.Null(await a.Groups.SetRole(id, bob, RoomKind.Owner));
+		Assert.Null(await a.Groups.SetRole(id, b.Account, RoomKind.Owner));
 		await Until(() => b.Chats.FindRoom(id)?.Role == RoomKind.Owner);
 		Assert.Null(await a.Groups.Leave(id));
 	}
@@ -103,10 +74,9 @@ public sealed class GroupTests : IDisposable
 	[Fact]
 	public async Task MembersComeInPagesUntilTheLast()
 	{
-		var owner = NewName();
 		var others = Enumerable.Range(0, GroupService.MembersPage).Select(_ => NewName()).ToList();
 		foreach (var user in others) Identity.Login(Service, Device(), user, "secret");
-		var a = Session(owner);
+		var a = Session();
 		var (room, _) = await a.Groups.CreateGroup("Crowd", "", others, RoomKind.Group);
 
 		var (first, _) = await a.Groups.Members(room!.Id, null);
