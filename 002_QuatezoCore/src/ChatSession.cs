@@ -44,6 +44,7 @@ public sealed partial class ChatSession : IDisposable
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;
 		WireFiles();
+		StartGroups();
 	}
 
 	public QuatezoClient Client { get; }
@@ -63,6 +64,7 @@ public sealed partial class ChatSession : IDisposable
 	{
 		OwnProfile.Refresh();
 		Contacts.Start();
+		Task.Run(Groups.SyncAfterConnect);
 		Connected?.Invoke();
 	}
 

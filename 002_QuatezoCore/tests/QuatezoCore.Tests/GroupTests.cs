@@ -1,0 +1,87 @@
+using Quatezo.Core;
+using static Quatezo.Core.Tests.Accounts;
+
+namespace Quatezo.Core.Tests;
+
+// Issue 6: groups and channels through ChatSession.Groups on the native client stand-in.
+public sealed class GroupTests : SessionTests
+{
+	[Fact]
+	public async Task AGroupLivesFromCreationToDeletionOnEveryMembersStore()
+	{
+		ChatSession a = Session(), b = Session(), c = Session();
+		var bob = b.Account;
+
+		var (room, error) = await a.Groups.CreateGroup("Walkers", "", [bob], RoomKind.Group);
+		Assert.Null(error);
+		var id = room!.Id;
+		await Until(() => b.Chats.Chats().Any(chat => chat.Peer == id && chat.Title == "Walkers" && chat.Kind == RoomKind.Group));
+
+		Assert.Null(await a.Groups.Rename(id, "Runners", "Early mornings"));
+		Assert.Null(await a.Groups.SetRole(id, bob, RoomKind.Admin));
+		await Until(() => b.Chats.FindRoom(id) is { Title: "Runners", Desc: "Early mornings", Role: RoomKind.Admin }
+			&& a.Chats.FindRoom(id)?.Title == "Runners");
+
+		Assert.Null(await a.Groups.RemoveMember(id, bob));
+		await Until(() => b.Chats.FindRoom(id)?.State == RoomKind.Left && a.Chats.FindRoom(id)?.Members == 1);
+
+		var (link, _) = await a.Groups.InviteLink(id);
+		var parsed = GroupLink.Parse(link!.Url)!;
+		var (seen, _) = await c.Groups.Peek(parsed);
+		Assert.Equal(("Runners", 1), (seen!.Name, seen.Members));
+		var (joined, _) = await c.Groups.Join(parsed);
+		Assert.Equal((RoomKind.Member, "Runners"), (joined!.Role, joined.Title));
+		await Until(() => a.Chats.FindRoom(id)?.Members == 2);
+
+		Assert.Null(await c.Groups.Leave(id));
+		Assert.Equal(RoomKind.Left, c.Chats.FindRoom(id)!.State);
+		Assert.Null(await a.Groups.DeleteGroup(id));
+		Assert.Null(a.Chats.FindRoom(id));
+	}
+
+	[Fact]
+	public async Task AChannelPollIsStoredAndAVoteCounts()
+	{
+		ChatSession a = Session(), b = Session();
+		var (channel, _) = await a.Groups.CreateGroup("News", "", [b.Account], RoomKind.Channel);
+		var id = channel!.Id;
+
+		Assert.Null(await a.Groups.PublishPost(id, "Lunch?", null, [], new PollPayload("Lunch?", ["soup", "salad"], false, null)));
+		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "Lunch?"));
+		var post = b.Chats.Messages(id).Single(m => m.Body == "Lunch?");
+		Assert.Equal(["soup", "salad"], post.Poll!.Options);
+
+		b.Groups.Vote(id, post.Id, 1, false, null, vote => b.Client.SendVote(id, vote));
+		a.Groups.WantReactions(id, post.Id);
+		await Until(() => a.Chats.Messages(id).Single(m => m.Id == post.Id).VoteCounts is [0, 1]);
+	}
+
+	[Fact]
+	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
+	{
+		ChatSession a = Session(), b = Session();
+		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [b.Account], RoomKind.Group);
+		var id = room!.Id;
+
+		Assert.Equal(GroupService.OwnerMustTransfer, await a.Groups.Leave(id));
+		Assert.Null(a.Chats.FindRoom(id)!.State);
+
+		Assert.Null(await a.Groups.SetRole(id, b.Account, RoomKind.Owner));
+		await Until(() => b.Chats.FindRoom(id)?.Role == RoomKind.Owner);
+		Assert.Null(await a.Groups.Leave(id));
+	}
+
+	[Fact]
+	public async Task MembersComeInPagesUntilTheLast()
+	{
+		var others = Enumerable.Range(0, GroupService.MembersPage).Select(_ => NewName()).ToList();
+		foreach (var user in others) Identity.Login(Service, Device(), user, "secret");
+		var a = Session();
+		var (room, _) = await a.Groups.CreateGroup("Crowd", "", others, RoomKind.Group);
+
+		var (first, _) = await a.Groups.Members(room!.Id, null);
+		Assert.Equal(GroupService.MembersPage, first!.Members.Count);
+		var (last, _) = await a.Groups.Members(room.Id, first.Next);
+		Assert.Equal((1, (long?)null), (last!.Members.Count, last.Next));
+	}
+}
