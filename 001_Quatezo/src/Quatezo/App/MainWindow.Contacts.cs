@@ -16,7 +16,10 @@ public sealed partial class MainWindow : Window
     /// <summary>The signed-in account's own ID.</summary>
     string user => session?.Account ?? vault.User ?? "";
 
-    /// <summary>A contact's page over the chat pane: the name, the ID and what can be done with them.</summary>
+    /// <summary>
+    /// A contact's page over the chat pane: the name, the ID and what can be done with them.
+    /// MainWindow.Contact.cs holds the fuller page under this name; this one gives way when it joins.
+    /// </summary>
     void ShowContact(Contact c)
     {
         var page = SettingsPage(c.DisplayName ?? c.QuatezoId);
