@@ -81,6 +81,17 @@ public sealed partial class MainWindow : Window
         ShowChat();
     }
 
+    /// <summary>Sends the composer's text to the open chat: a message to a peer, a post in a group or channel.</summary>
+    async void SendButton_Click(object sender, RoutedEventArgs e)
+    {
+        var text = Composer.Text.Trim();
+        if (text.Length == 0 || openPeer is not { } peer || session is not { } s) return;
+        Composer.Text = "";
+        if (!RoomKind.IsRoom(peer)) s.Send(peer, text);
+        else if (await s.Groups.PublishPost(peer, text, null, [], null) is { } error) AppLog.Write("post: " + error);
+        ShowChat();
+    }
+
     /// <summary>Draws the open chat: its title, wallpaper and messages, the newest at the bottom; with none open, the notice.</summary>
     void ShowChat()
     {

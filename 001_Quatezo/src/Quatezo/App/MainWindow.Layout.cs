@@ -379,6 +379,7 @@ public sealed partial class MainWindow : Window
         // Recording covers the editor while a voice or video message is held.
         RecordingStrip = At(new Grid { Visibility = Visibility.Collapsed }, 0, 2);
         SendButton = At(IconButton("\uE724"), 0, 3);
+        SendButton.Click += SendButton_Click;
         RecordFill = new Ellipse { Width = 32, Height = 32 };
         RecordGlyph = new FontIcon { Glyph = "\uE720", FontSize = 16 };
         RecordButton = At(new Grid { Width = 36, Height = 36 }, 0, 4);
