@@ -16,13 +16,6 @@ public sealed partial class ChatSession
 	{
 		Client.FileAvailable += (fileId, name, size, sender, recipient) =>
 			Arrived(sender == Account ? recipient : sender, sender, fileId, name, size, null, ChatStore.Now());
-		Client.MessageEvent += json =>
-		{
-			if (ParseEvent(json, Account) is not { Kind: KindMedia, MediaJson: { } raw } e) return;
-			using var doc = System.Text.Json.JsonDocument.Parse(raw);
-			if (MediaPayload.Parse(doc.RootElement) is { } media)
-				Arrived(e.Peer, e.Sender, media.FileId, media.Name, media.Size, media with { Caption = e.Text }, e.Timestamp);
-		};
 		Client.Progress += (fileId, direction, done, total) =>
 		{
 			if (direction != "upload" || total <= 0 || done < total) return;
@@ -35,6 +28,15 @@ public sealed partial class ChatSession
 			Chats.SetFileState(fileId, ChatStore.FileCancelled);
 			Chats.MarkFailed(fileId, reason);
 		};
+	}
+
+	/// <summary>A message event of kind "media": the media message it carries arrived.</summary>
+	void MediaEvent(MessageEvent e)
+	{
+		if (e is not { Kind: KindMedia, MediaJson: { } raw }) return;
+		using var doc = System.Text.Json.JsonDocument.Parse(raw);
+		if (MediaPayload.Parse(doc.RootElement) is { } media)
+			Arrived(e.Peer, e.Sender, media.FileId, media.Name, media.Size, media with { Caption = e.Text }, e.Timestamp);
 	}
 
 	/// <summary>A file or media message arrived: stored (unread unless its chat is open) and receipted like a text.</summary>

@@ -86,6 +86,7 @@ public sealed partial class ChatSession : IDisposable
 		if (e.Kind == MessageEvent.KindReceipt && e.TargetTimestamp is null)
 			e = e with { TargetTimestamp = Chats.TimestampOf(e.Peer, e.Target) };
 		Chats.AddEvent(e);
+		MediaEvent(e);
 	}
 
 	/// <summary>
