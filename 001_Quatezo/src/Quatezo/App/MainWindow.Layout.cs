@@ -415,17 +415,27 @@ public sealed partial class MainWindow : Window
 
     private void ShowSettingsItems()
     {
-        var connection = new ListViewItem { Content = strings!.T("Connection") };
+        // Each page: its settingsPage name, the item's text, and what builds it.
         SettingsList.Items.Clear();
-        SettingsList.Items.Add(connection);
+        foreach (var (tag, label) in new[]
+        {
+            ("connect", "Connection"),
+        })
+            SettingsList.Items.Add(new ListViewItem { Content = strings!.T(label), Tag = tag });
         SettingsList.ItemClick -= SettingsList_ItemClick;
         SettingsList.ItemClick += SettingsList_ItemClick;
     }
 
     private void SettingsList_ItemClick(object sender, ItemClickEventArgs e)
     {
-        settingsPage = "connect";
-        SettingsHost.Content = ConnectPage();
+        // A ListViewItem in Items is handed over as itself or as its content.
+        var item = SettingsList.Items.OfType<ListViewItem>().FirstOrDefault(i => i == e.ClickedItem || i.Content == e.ClickedItem);
+        if (item?.Tag is not string tag) return;
+        settingsPage = tag;
+        SettingsHost.Content = tag switch
+        {
+            _ => ConnectPage(),
+        };
         SettingsHost.Visibility = Visibility.Visible;
     }
 }
