@@ -29,6 +29,8 @@ public sealed partial class ChatSession : IDisposable
 		Client = client;
 		Account = account;
 		Db = Database.Open(databasePath, key);
+		// What the client was delivered before the last session ended is not delivered again.
+		client.Seed(SyncState.Load(Db));
 		Chats = new ChatStore(Db, account);
 		OwnProfile = new OwnProfile(client, account);
 		PeerProfiles = new PeerProfiles(client, Db, account);
@@ -68,7 +70,11 @@ public sealed partial class ChatSession : IDisposable
 		Connected?.Invoke();
 	}
 
-	public void Dispose() => Db.Dispose();
+	public void Dispose()
+	{
+		SyncState.Save(Db, Client.Marks());
+		Db.Dispose();
+	}
 
 	// ── Receiving ───────────────────────────────────────────────────────────
 

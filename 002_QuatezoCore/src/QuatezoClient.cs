@@ -489,6 +489,8 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
 
     // Received-seq dedup state crosses restarts here.
 
+    private Store.SyncMarks? closedMarks;
+
     /// <summary>
     /// Restores dedup and resync state before <see cref="Connect"/>. Call once, right after
     /// <see cref="Open"/>.
@@ -505,8 +507,11 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
 
     }
 
-    /// <summary>Snapshots dedup and resync state for persistence.</summary>
-    public Store.SyncMarks Marks() => new(
+    /// <summary>
+    /// Snapshots dedup and resync state for persistence; once disposed, the state it had when it
+    /// closed.
+    /// </summary>
+    public Store.SyncMarks Marks() => closedMarks ?? new(
         Seqs: NativeText.Take(NativeMethods.Quatezo_ExportReceivedSeqs(handle)) ?? "{}",
         CmdSeq: NativeMethods.Quatezo_ExportReceivedCmdSeq(handle),
         FileSeq: NativeMethods.Quatezo_ExportReceivedFileSeq(handle),
@@ -956,6 +961,9 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
     /// </summary>
     public void Dispose()
     {
+        // The marks are taken while the handle is open, so a session that ends after its client
+        // (the app closes the client first) still saves them.
+        if (handle != default) closedMarks = Marks();
         // Swapping the handle out atomically means only one caller ever passes a given handle to
         // Quatezo_Close, so concurrent or repeated Dispose calls close it once. After this, every
         // other member passes a zero handle to native code.

@@ -278,6 +278,21 @@ EXPORT int Quatezo_E2EEKeepSessions(uint64_t h, const char *sessions_json)
 	return 1;
 }
 
+/* Nothing is ever held back for keys here, and there are no keys to leave: both fail (0). */
+EXPORT int Quatezo_E2EESubmitHeld(uint64_t h, const void *payload, int payload_len)
+{
+	(void)h;
+	(void)payload;
+	(void)payload_len;
+	return 0;
+}
+
+EXPORT int Quatezo_E2EELeave(uint64_t h)
+{
+	(void)h;
+	return 0;
+}
+
 /* ── Key state and device linking. */
 
 /* "ready" once EnableE2EE has run, "" before. */

@@ -84,6 +84,15 @@ static stored *keep(const char *file_id, const char *filename, const char *sende
 	return f;
 }
 
+long store_file(const char *file_id, const char *path, const char *sender, const char *target)
+{
+	long size = 0;
+	unsigned char *bytes = read_all(path, &size);
+	if (!bytes) return -1;
+	keep(file_id, base_name(path), sender, target, bytes, size);
+	return size;
+}
+
 static void drop(stored *gone)
 {
 	for (stored **at = &files; *at; at = &(*at)->next)
@@ -298,6 +307,14 @@ EXPORT int Quatezo_DownloadMedia(uint64_t h, const char *file_id, const char *me
 EXPORT int Quatezo_DownloadChannelMedia(uint64_t h, const char *room_id, const char *file_id)
 {
 	return empty(room_id) ? 1 : start_download(h, file_id, room_id);
+}
+
+/* Sealed media needs keys, and this stand-in has none: such a download never starts. */
+EXPORT int Quatezo_DownloadSealedMedia(uint64_t h, const char *media_json)
+{
+	(void)h;
+	(void)media_json;
+	return 1;
 }
 
 /* ── Cancelling. */

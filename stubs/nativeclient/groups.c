@@ -2,8 +2,8 @@
  * process shares; no network, no encryption. This file: groups and channels. Rooms live in memory
  * with their members, settings, picture and journal of events; GroupOp answers on the Group
  * callback after the call returns, and each change goes to every member's connected handles as an
- * event with the room's next seq. Channel posts, their polls and votes ride the same journal.
- * Encrypted groups are not offered. */
+ * event with the room's next seq. Channel posts, their polls, votes, edits and deletes ride the
+ * same journal; typing goes straight to the other members. Encrypted groups are not offered. */
 #include "server.h"
 
 #include <stdio.h>
@@ -636,23 +636,22 @@ EXPORT char *Quatezo_GroupOp(uint64_t h, const char *op_json)
 	return req;
 }
 
-/* The file is read (it must exist); the block is the meta with the server's file id and size. */
+/* The file is read (it must exist) and kept among the server's files as the room's, where
+ * DownloadChannelMedia finds it; the block is the meta with the server's file id and size. */
 EXPORT char *Quatezo_UploadPostFile(uint64_t h, const char *room_id, const char *local_path, const char *meta_json)
 {
 	LOCK();
 	client *c = client_conn(h);
 	json *meta = json_parse(meta_json);
-	FILE *f = local_path ? fopen(local_path, "rb") : NULL;
-	if (!c || !active(room_find(room_id), c->username) || !f || !meta || meta->type != J_OBJ) {
-		if (f) fclose(f);
+	char *id = new_id("pf");
+	long size = c && active(room_find(room_id), c->username) && meta && meta->type == J_OBJ
+		? store_file(id, local_path, c->username, room_id) : -1;
+	if (size < 0) {
+		free(id);
 		json_free(meta);
 		UNLOCK();
 		return NULL;
 	}
-	fseek(f, 0, SEEK_END);
-	long size = ftell(f);
-	fclose(f);
-	char *id = new_id("pf");
 	sb b = {0};
 	jo_begin(&b);
 	jo_str(&b, "file_id", id);
@@ -781,4 +780,147 @@ EXPORT char *Quatezo_SendVoteJSON(uint64_t h, const char *room_id, const char *v
 	json_free(v);
 	UNLOCK();
 	return id;
+}
+
+/* A post's edit or delete as the event of that kind, {"<kind>":{"message_id","role",<more fields>}},
+ * from a present member to every member's handles; NULL (nothing sent) when the post is unknown or
+ * the member may not: an edit is its author's in a group and an owner's or admin's in a channel, a
+ * delete its author's or an owner's or admin's. Lock held; returns the event's id. */
+static char *post_change(uint64_t h, const char *room_id, const char *message_id, const char *kind, const char *more)
+{
+	client *c = client_conn(h);
+	groom *r = room_find(room_id);
+	gmember *m = c ? active(r, c->username) : NULL;
+	gmsg *e = m ? journal_find(r, message_id) : NULL;
+	if (!e || strcmp(e->kind, "post")) return NULL;
+	int author = !strcmp(e->sender, m->user);
+	if (!strcmp(kind, "edit") ? (strcmp(r->type, "channel") ? !author : !manages(r, m->user))
+		: !author && !manages(r, m->user)) return NULL;
+	sb body = {0};
+	jo_begin(&body);
+	jo_key(&body, kind);
+	jo_begin(&body);
+	jo_str(&body, "message_id", e->id);
+	jo_str(&body, "role", m->role);
+	if (more) { sb_put(&body, ","); sb_put(&body, more); }
+	jo_end(&body);
+	jo_end(&body);
+	char *id = ret_str(emit(r, m->user, kind, body.s, 0, NULL)->id);
+	free(body.s);
+	return id;
+}
+
+EXPORT char *Quatezo_SendPostEdit(uint64_t h, const char *room_id, const char *message_id, const char *text,
+	const char *entities_json, const char *media_json)
+{
+	if (!text) return NULL;
+	LOCK();
+	json *entities = json_parse(entities_json), *media = json_parse(media_json);
+	sb more = {0};
+	jo_str(&more, "text", text);
+	if (entities && entities->type == J_ARR) jo_raw(&more, "entities", entities_json);
+	if (media && media->type == J_ARR) jo_raw(&more, "media", media_json);
+	char *id = post_change(h, room_id, message_id, "edit", more.s);
+	free(more.s);
+	json_free(entities);
+	json_free(media);
+	UNLOCK();
+	return id;
+}
+
+EXPORT char *Quatezo_DeleteGroupMessage(uint64_t h, const char *room_id, const char *message_id)
+{
+	LOCK();
+	char *id = post_change(h, room_id, message_id, "delete", NULL);
+	UNLOCK();
+	return id;
+}
+
+/* Typing reaches the other members' connected handles as {"type":"typing","room","user","state"}
+ * ("typing" or "stopped"); nothing keeps it. 0 when sent. */
+EXPORT int Quatezo_SendGroupTyping(uint64_t h, const char *room_id, int typing)
+{
+	LOCK();
+	client *c = client_conn(h);
+	groom *r = room_find(room_id);
+	int ok = c && active(r, c->username);
+	if (ok) {
+		sb b = {0};
+		jo_begin(&b);
+		jo_str(&b, "type", "typing");
+		jo_str(&b, "room", r->id);
+		jo_str(&b, "user", c->username);
+		jo_str(&b, "state", typing ? "typing" : "stopped");
+		jo_end(&b);
+		for (gmember *m = r->members; m; m = m->next)
+			if (!m->gone && strcmp(m->user, c->username)) post_user(m->user, 0, 0, CB_GROUP, S(b.s), N(), NULL, 0);
+		free(b.s);
+	}
+	UNLOCK();
+	return ok ? 0 : 1;
+}
+
+/* ── Encrypted groups are not offered (EncryptedGroupsSupported is 0): each of their routes fails,
+ * with NULL. */
+
+EXPORT char *Quatezo_CreateEncryptedGroup(uint64_t h, const char *name, const char *desc, const char *members_json)
+{
+	(void)h; (void)name; (void)desc; (void)members_json;
+	return NULL;
+}
+
+EXPORT char *Quatezo_OpenGroupCard(uint64_t h, const char *room_id, const char *sealed_card)
+{
+	(void)h; (void)room_id; (void)sealed_card;
+	return NULL;
+}
+
+EXPORT char *Quatezo_OpenGroupCardWithLink(uint64_t h, const char *room_id, const char *sealed_card,
+	const char *link_key)
+{
+	(void)h; (void)room_id; (void)sealed_card; (void)link_key;
+	return NULL;
+}
+
+EXPORT char *Quatezo_OpenGroupPicture(uint64_t h, const char *room_id, const char *sealed_card,
+	const char *sealed_base64)
+{
+	(void)h; (void)room_id; (void)sealed_card; (void)sealed_base64;
+	return NULL;
+}
+
+EXPORT char *Quatezo_GroupLinkKey(uint64_t h, const char *room_id)
+{
+	(void)h; (void)room_id;
+	return NULL;
+}
+
+EXPORT char *Quatezo_SetGroupCard(uint64_t h, const char *room_id, const char *card_json)
+{
+	(void)h; (void)room_id; (void)card_json;
+	return NULL;
+}
+
+EXPORT char *Quatezo_SetGroupPicture(uint64_t h, const char *room_id, const char *image_base64)
+{
+	(void)h; (void)room_id; (void)image_base64;
+	return NULL;
+}
+
+EXPORT char *Quatezo_SetGroupPictureStyle(uint64_t h, const char *room_id, const char *color, const char *emoji)
+{
+	(void)h; (void)room_id; (void)color; (void)emoji;
+	return NULL;
+}
+
+EXPORT char *Quatezo_RevokeEncryptedGroupLink(uint64_t h, const char *room_id)
+{
+	(void)h; (void)room_id;
+	return NULL;
+}
+
+EXPORT char *Quatezo_JoinEncryptedGroup(uint64_t h, const char *room_id, const char *invite, const char *link_key)
+{
+	(void)h; (void)room_id; (void)invite; (void)link_key;
+	return NULL;
 }

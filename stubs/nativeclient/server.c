@@ -24,6 +24,7 @@ typedef struct event {
 	void *buf;
 	int len;
 	int64_t due;
+	int64_t number;           /* in the account's sync stream, 0 when none                 */
 	void (*fn)(void *);
 	void *arg;
 	struct event *next;
@@ -257,12 +258,18 @@ void post_user(const char *user, uint64_t except, int keep, int cb, const char *
 	if (a && !user_online(user)) {
 		if (keep) {
 			event *e = ev_new(0, cb, s, n, buf, len);
+			e->number = sync_number(a, cb);
 			*a->pending_tail = e;
 			a->pending_tail = &e->next;
 		}
 	} else if (a) {
+		int64_t number = sync_number(a, cb);
 		FOR_USER_HANDLES(c, user)
-			if (c->id != except) post(c->id, cb, s, n, buf, len);
+			if (c->id != except && cb >= 0 && cb < CB_COUNT) {
+				event *e = ev_new(c->id, cb, s, n, buf, len);
+				e->number = number;
+				enqueue(e, 0);
+			}
 	}
 	UNLOCK();
 }
@@ -384,6 +391,7 @@ static void *deliver(void *unused)
 			continue;
 		}
 		client *c = client_get(e->h);
+		sync_delivered(c, e->cb, e->number, e->s[0]);
 		cbptr f = c ? c->cb[e->cb] : NULL;
 		if (f) {
 			delivering = e->h;
@@ -500,6 +508,26 @@ EXPORT char *Quatezo_GetLastConnectError(uint64_t h)
 	char *text = c ? ret_str(c->last_connect_error) : ret_str("no such client");
 	UNLOCK();
 	return text;
+}
+
+/* No TLS here, so no ECH config to hand on: an empty one. */
+EXPORT char *Quatezo_ExportECHConfig(uint64_t h)
+{
+	LOCK();
+	char *config = client_get(h) ? ret_str("") : NULL;
+	UNLOCK();
+	return config;
+}
+
+/* The config's mode the connected handle dialled, "auto" standing for the first real one, "ws". */
+EXPORT char *Quatezo_GetActiveTransport(uint64_t h)
+{
+	LOCK();
+	client *c = client_conn(h);
+	const char *mode = c ? json_str(c->config, "mode") : NULL;
+	char *transport = c ? ret_str(empty(mode) || !strcmp(mode, "auto") ? "ws" : mode) : NULL;
+	UNLOCK();
+	return transport;
 }
 
 EXPORT void Quatezo_Close(uint64_t h)

@@ -198,12 +198,20 @@ void post(uint64_t h, int cb, const char *const *s, const int64_t *n, const void
 /* Same, delivered no earlier than delay_ms from now (timers: ringing, timeouts). */
 void post_after(int delay_ms, uint64_t h, int cb, const char *const *s, const int64_t *n, const void *buf, int len);
 /* To every connected handle of a user except the handle `except` (0 = none). With keep set, a user
- * with no connected handle gets the event on its next Connect; otherwise it is dropped. */
+ * with no connected handle gets the event on its next Connect; otherwise it is dropped. Messages,
+ * commands and file notices are numbered in the user's sync streams (see sync_number). */
 void post_user(const char *user, uint64_t except, int keep, int cb, const char *const *s, const int64_t *n,
 	const void *buf, int len);
 /* Runs fn(arg) on the delivery thread, with the lock held, no earlier than delay_ms from now;
  * fn may post. Nothing frees arg: fn owns it. */
 void later(int delay_ms, void (*fn)(void *), void *arg);
+
+/* Sync marks (sync.c), lock held. sync_number: the next number of the account's stream that an
+ * event of kind cb belongs to (messages, commands, file notices), 0 for other kinds; post_user
+ * numbers what it hands an account. sync_delivered: the delivery thread raises the handle's marks
+ * with a numbered event it hands it (s0 its first string). */
+int64_t sync_number(account *a, int cb);
+void sync_delivered(client *c, int cb, int64_t number, const char *s0);
 
 /* End-to-end key callbacks registered by EnableE2EE (call with the lock held or not). On Linux
  * Core's load callback always yields NULL (its allocator import is Windows only and the failure is
@@ -214,6 +222,11 @@ int e2ee_save(client *c, const char *name, const char *data);
 /* A direct message the server carried (messages.c), recorded so receipts, reactions and deletes
  * can find it; files.c records its media and file messages this way. Lock held. */
 struct msg *carried(const char *id, const char *sender, const char *target, int64_t ts);
+
+/* Keeps a copy of the file at path among the server's files (files.c) under file_id, from sender
+ * to target (a user, or a room for a channel post's file); its size, or -1 when it cannot be read.
+ * Lock held. */
+long store_file(const char *file_id, const char *path, const char *sender, const char *target);
 
 /* ── Mailed links (identity.c). A one-use token of a link type ("" registration, "recovery_redeem",
  * "email_change", "remote_logout"); the link the service would mail,

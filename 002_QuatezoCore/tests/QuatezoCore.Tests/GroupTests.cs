@@ -57,6 +57,22 @@ public sealed class GroupTests : SessionTests
 	}
 
 	[Fact]
+	public async Task AChannelPostsEditAndDeleteReachTheOtherMember()
+	{
+		ChatSession a = Session(), b = Session();
+		var (channel, _) = await a.Groups.CreateGroup("News", "", [b.Account], RoomKind.Channel);
+		var id = channel!.Id;
+		Assert.Null(await a.Groups.PublishPost(id, "Soup today", null, [], null));
+		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "Soup today"));
+		var post = b.Chats.Messages(id).Single(m => m.Body == "Soup today");
+
+		Assert.NotNull(a.Client.SendPostEdit(id, post.Id, "Salad today", null, null));
+		await Until(() => b.Chats.Messages(id).Single(m => m.Id == post.Id) is { Body: "Salad today", Edited: true });
+		Assert.NotNull(a.Client.DeleteGroupMessage(id, post.Id));
+		await Until(() => b.Chats.Messages(id).All(m => m.Id != post.Id));
+	}
+
+	[Fact]
 	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
 	{
 		ChatSession a = Session(), b = Session();
