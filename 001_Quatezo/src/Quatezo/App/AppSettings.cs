@@ -49,6 +49,10 @@ internal static class AppSettings
     public static bool AutoConnect { get => Get("connection.auto", true); set => Set("connection.auto", value); }
     /// <summary>The interface language; empty means the system's.</summary>
     public static string Language { get => Get("language", ""); set => Set("language", value); }
+    /// <summary>The languages speech is recognised in, as codes the speech model knows.</summary>
+    public static List<string> TranscriptionLanguages { get => Get("speech.languages", new List<string>()); set => Set("speech.languages", value); }
+    /// <summary>Where the speech model is downloaded from; only settings.json names another address.</summary>
+    public static string SpeechModelAddress => Get("speech.model_address", Quatezo.Core.Transcriber.DefaultModelAddress);
 
     /// <summary>The ECH config last exported by a server (by host name); empty bootstraps a new one.</summary>
     public static string EchConfig(string name) => Get("ech." + name, "");

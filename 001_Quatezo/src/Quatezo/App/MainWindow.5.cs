@@ -466,16 +466,28 @@ public sealed partial class MainWindow
 		}
 	}
 
+	/// <summary>Asks for a transcription language the user does not have yet.</summary>
+	[AsyncStateMachine(typeof(py))]
+	private Task<string?> PickLanguage()
+	{
+		py stateMachine = default;
+		stateMachine.cly = AsyncTaskMethodBuilder<string?>.Create();
+		stateMachine.clz = this;
+		stateMachine.clx = -1;
+		stateMachine.cly.Start(ref stateMachine);
+		return stateMachine.cly.Task;
+	}
+
 	[StructLayout(LayoutKind.Auto)]
 	private struct py : IAsyncStateMachine
 	{
 		public int clx;
 
-		public AsyncTaskMethodBuilder<string> cly;
+		public AsyncTaskMethodBuilder<string?> cly;
 
 		public MainWindow clz;
 
-		private kr cma;
+		private LanguagePicker cma;
 
 		private TaskAwaiter<ContentDialogResult> cmb;
 
@@ -487,18 +499,18 @@ public sealed partial class MainWindow
 		{
 			int num = clx;
 			MainWindow mainWindow = clz;
-			string result;
+			string? result;
 			try
 			{
 				StackPanel stackPanel;
 				TaskAwaiter<ContentDialogResult> awaiter;
 				if (num != 0)
 				{
-					cma = new kr();
+					cma = new LanguagePicker();
 					cma.mine = mainWindow.TranscriptLanguages();
 					// The languages are sorted by display name using the current culture, so the
 					// order follows the UI language rather than the language codes.
-					cma.choices = Transcriber.Languages().Where(cma.bmt)
+					cma.choices = Transcriber.Languages().Where(cma.NotMine)
 						.Select((string c) => (c, global::Quatezo.App.MainWindow.LanguageName(c)))
 						.OrderBy(((string, string) c) => c.Item2, StringComparer.CurrentCulture)
 						.ToList();
@@ -507,7 +519,7 @@ public sealed partial class MainWindow
 					{
 						PlaceholderText = mainWindow.strings.T("Search")
 					};
-					kr obj = cma;
+					LanguagePicker obj = cma;
 					obj.list = new global::Microsoft.UI.Xaml.Controls.ListView
 					{
 						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
@@ -521,9 +533,9 @@ public sealed partial class MainWindow
 						Title = mainWindow.strings.T("Add Language"),
 						CloseButtonText = mainWindow.strings.T("Cancel")
 					};
-					cma.search.TextChanged += cma.bmv;
-					cma.list.ItemClick += cma.bmw;
-					cma.bmu();
+					cma.search.TextChanged += cma.SearchChanged;
+					cma.list.ItemClick += cma.ItemClicked;
+					cma.Refill();
 					stackPanel = new global::Microsoft.UI.Xaml.Controls.StackPanel
 					{
 						Spacing = 8.0,

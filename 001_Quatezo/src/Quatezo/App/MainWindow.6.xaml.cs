@@ -21,7 +21,7 @@ namespace Quatezo.App;
 public sealed partial class MainWindow : Window
 {
     /// <summary>The phrase test: records a phrase, then shows what speech recognition made of it.</summary>
-    private sealed partial class PhraseTest
+    private sealed partial class VoiceSettings
     {
         /// <summary>Stops the recording and hands it to speech recognition.</summary>
         internal async Task RecognizeAsync()

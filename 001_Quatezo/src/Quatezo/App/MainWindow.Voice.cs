@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -11,6 +13,48 @@ namespace Quatezo.App;
 public sealed partial class MainWindow
 {
     private Transcriber? transcriber;
+
+    private Transcriber Speech => transcriber ??= new(Path.Combine(AppLog.Folder, "speech"), () => AppSettings.SpeechModelAddress, TranscriptLanguages);
+
+    /// <summary>The languages the user speaks to be transcribed. An empty setting sets no limit:
+    /// recognition then detects the language among all the model knows.</summary>
+    private IReadOnlyList<string> TranscriptLanguages() => AppSettings.TranscriptionLanguages;
+
+    /// <summary>A language's name in the interface language, or its code when no culture has it.</summary>
+    private static string LanguageName(string code)
+    {
+        try { return CultureInfo.GetCultureInfo(code, predefinedOnly: true).DisplayName; }
+        catch (CultureNotFoundException) { return code; }
+    }
+
+    /// <summary>The Voice to Text page: the speech model, the transcription languages and the phrase test.</summary>
+    private StackPanel VoicePage()
+    {
+        var page = SettingsPage(strings!.T("Voice to Text"));
+        var voice = new VoiceSettings
+        {
+            owner = this,
+            model = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch },
+            languages = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch },
+            say = new Button { Content = strings.T("Say a Phrase") },
+            result = new TextBlock { TextWrapping = TextWrapping.Wrap },
+            detail = new TextBlock { Opacity = 0.6 },
+        };
+        voice.say.Click += voice.DownloadModelClicked;
+        page.Loaded += voice.Subscribe;
+        page.Unloaded += voice.Unsubscribe;
+        // Leaving the page ends a running test, so the microphone is not kept.
+        page.Unloaded += (_, _) => voice.Stop();
+        voice.ShowModel();
+        voice.ShowLanguages();
+        page.Children.Add(voice.model);
+        page.Children.Add(new TextBlock { Text = strings.T("Transcription Languages"), Opacity = 0.6 });
+        page.Children.Add(voice.languages);
+        page.Children.Add(voice.say);
+        page.Children.Add(voice.result);
+        page.Children.Add(voice.detail);
+        return page;
+    }
 
     /// <summary>The voice settings: the downloaded model, the transcription languages
     /// and the recording test.</summary>
@@ -55,13 +99,7 @@ public sealed partial class MainWindow
                 remove.BorderThickness = new Thickness(0);
                 // Each button removes only its own language, re-reading the setting at click time
                 // so earlier removals are kept.
-                remove.Click += (_, _) =>
-                {
-                    // Removing a code drops every copy of it, so a duplicate entry disappears in
-                    // one click.
-                    AppSettings.TranscriptionLanguages = owner.TranscriptLanguages().Where(l => l != language).ToList();
-                    ShowLanguages();
-                };
+                remove.Click += (_, _) => RemoveLanguage(language);
                 rows.Add(owner.Row(LanguageName(language), remove, null, null, null, false, null, null));
             }
             rows.Add(owner.Row(owner.strings.T("Add Language…"), null, AddLanguage, null, owner.SendButton.Background, false,
@@ -88,7 +126,7 @@ public sealed partial class MainWindow
         internal async void DownloadModelClicked(object sender, RoutedEventArgs e)
         {
             // While a test is running the same button stops it, whatever the model state.
-            if (test != null) await StopTest();
+            if (test != null) await RecognizeAsync();
             else if (owner.Speech.Model != Transcriber.ModelState.Ready) owner.Speech.DownloadModel();
             else
             {
@@ -107,11 +145,11 @@ public sealed partial class MainWindow
                 }
                 say.Content = owner.strings.T("Stop");
                 // The timer ends the recording after ten seconds if the user has not pressed Stop.
-                limit = new DispatcherQueueTimerHolder(owner.DispatcherQueue, TimeSpan.FromSeconds(10), () => StopTest());
+                limit = new DispatcherQueueTimerHolder(owner.DispatcherQueue, TimeSpan.FromSeconds(10), () => RecognizeAsync());
             }
         }
 
-        internal void Stop() => StopTest();
+        internal void Stop() => RecognizeAsync();
 
         /// <summary>
         /// Only a null id redraws the model row; changes carrying an id are ignored here.
