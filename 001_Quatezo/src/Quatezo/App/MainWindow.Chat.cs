@@ -20,6 +20,8 @@ public sealed partial class MainWindow : Window
     int unseenMissed;
     int unseenRequests;
     ChatMessage? replyingTo;
+    /// <summary>When the user's typing was last told to the open chat; MinValue while it is not.</summary>
+    DateTime typingSent = DateTime.MinValue;
 
     /// <summary>
     /// Follows the session's store, profiles, contacts and call history, so the lists and the open
@@ -40,8 +42,10 @@ public sealed partial class MainWindow : Window
         if (session is not { } s) return;
         var shown = ChatList.Items.OfType<ChatRow>().ToDictionary(r => r.Peer);
         var chats = s.Chats.Chats();
+        var listed = chats.ToList();
+        KeepMatching(listed, SearchBox.Text.Trim());
         ChatList.Items.Clear();
-        foreach (var c in chats)
+        foreach (var c in listed)
         {
             var fresh = ToChatRow(c);
             if (shown.TryGetValue(c.Peer, out var row)) row.Update(fresh);
@@ -74,6 +78,8 @@ public sealed partial class MainWindow : Window
     /// <summary>Puts a chat on screen; the session reads it, which clears its unread count.</summary>
     void OpenChat(string peer)
     {
+        SendOwnTyping(false);
+        EndSelecting();
         openPeer = peer;
         SettingsHost.Content = null;
         SettingsHost.Visibility = Visibility.Collapsed;
@@ -87,7 +93,10 @@ public sealed partial class MainWindow : Window
         var text = Composer.Text.Trim();
         if (text.Length == 0 || openPeer is not { } peer || session is not { } s) return;
         Composer.Text = "";
-        if (!RoomKind.IsRoom(peer)) s.Send(peer, text);
+        SendOwnTyping(false);
+        var quote = replyingTo is { } m ? [new QuoteItem(m.Id, m.Outgoing ? user : m.Sender, null, QuoteItem.Take(m.Body, QuoteItem.MaxTextLength), m.TimestampMs)] : (QuoteItem[]?)null;
+        EndEdit();
+        if (!RoomKind.IsRoom(peer)) s.Send(peer, text, quote: quote);
         else if (await s.Groups.PublishPost(peer, text, null, [], null) is { } error) AppLog.Write("post: " + error);
         ShowChat();
     }
@@ -113,10 +122,98 @@ public sealed partial class MainWindow : Window
         var own = new SolidColorBrush(WallpaperPaint.Rgb(wallpaper.OwnBubble(dark)));
         var theirs = new SolidColorBrush(WallpaperPaint.Rgb(dark ? 0x2B2B2Bu : 0xFFFFFFu));
         var room = RoomKind.IsRoom(peer) ? s.Chats.FindRoom(peer) : null;
+        var drawn = false;
+        DrawFullRows(s.Chats.Messages(peer), room, own, theirs, ref drawn);
+        if (drawn) return;
         var bubbles = s.Chats.Messages(peer).Select(m => Bubble(MessageRowOf(m, room, own, theirs))).ToList();
         MessageList.ItemsSource = bubbles;
         if (bubbles.Count > 0) MessageList.ScrollIntoView(bubbles[^1]);
     }
+
+    // Where the chat's parts that wait on other files (MainWindow.3.cs, MainWindow.6.xaml.cs) join the
+    // window: the select bar, attach menu, paste and drop; the full rows; the chat list's filter.
+    // Until those files are built, the plain forms here stand.
+    partial void JoinChat();
+    partial void DrawFullRows(IReadOnlyList<ChatMessage> messages, Room? room, Brush own, Brush theirs, ref bool drawn);
+    partial void KeepMatching(List<ChatSummary> chats, string query);
+
+    /// <summary>A right-tap or long press on a message starts selecting, with that message picked.</summary>
+    bool StartSelecting(object source)
+    {
+        if (selecting || (source as FrameworkElement)?.DataContext is not MessageRow row) return false;
+        selecting = true;
+        MessageList.SelectionMode = ListViewSelectionMode.Multiple;
+        if (MessageList.Items.OfType<Border>().FirstOrDefault(b => b.DataContext == row) is { } bubble) MessageList.SelectedItems.Add(bubble);
+        ShowSelection();
+        return true;
+    }
+
+    /// <summary>The messages picked, in the chat's order.</summary>
+    List<ChatMessage> PickedMessages() =>
+        MessageList.Items.OfType<Border>().Where(MessageList.SelectedItems.Contains).Select(b => ((MessageRow)b.DataContext).Message).ToList();
+
+    /// <summary>The select bar in place of the composer: how many are picked, and what can be done with them.</summary>
+    void ShowSelection()
+    {
+        var count = MessageList.SelectedItems.Count;
+        SelectBar.Visibility = Visibility.Visible;
+        ComposerArea.Visibility = Visibility.Collapsed;
+        SelectCount.Text = strings!.T("%lld selected", count);
+        SelectForwardText.Text = strings.T("Forward");
+        SelectQuoteText.Text = strings.T("Quote");
+        SelectCopyText.Text = strings.T("Copy");
+        SelectDeleteText.Text = strings.T("Delete");
+        SelectForward.IsEnabled = SelectDelete.IsEnabled = count > 0;
+        SelectQuote.IsEnabled = SelectCopy.IsEnabled = count == 1;
+    }
+
+    /// <summary>Leaves selecting: nothing picked, the select bar gone and the composer back.</summary>
+    void EndSelecting()
+    {
+        if (!selecting) return;
+        selecting = false;
+        MessageList.SelectionMode = ListViewSelectionMode.None;
+        SelectBar.Visibility = Visibility.Collapsed;
+        ComposerArea.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Quote: the picked message is what the next send replies to, shown over the composer.</summary>
+    void SelectQuote_Click(object sender, RoutedEventArgs e)
+    {
+        if (PickedMessages() is not [var m]) return;
+        EndSelecting();
+        editing = null;
+        replyingTo = m;
+        EditTitle.Text = strings!.T("Reply to %@", m.Outgoing ? strings.T("You") : Name(m.Sender));
+        EditPreview.Text = m.Kind == ChatMessage.KindText ? TextEntity.Masked(m.Body, m.EntitiesJson) : MediaPreview(m);
+        EditStrip.Visibility = Visibility.Visible;
+        Composer.Focus(FocusState.Programmatic);
+    }
+
+    /// <summary>Ends an edit or a reply: the strip over the composer goes and the next send is a plain message.</summary>
+    void EndEdit()
+    {
+        editing = null;
+        replyingTo = null;
+        EditStrip.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>Tells the open chat that the user types, again before the notice lapses there, and that they stopped once the text is gone.</summary>
+    void SendOwnTyping(bool typing)
+    {
+        if (openPeer is not { } peer || client is not { } c) return;
+        var now = DateTime.UtcNow;
+        if (typing ? now - typingSent < GroupTyping.Lifetime / 2 : typingSent == DateTime.MinValue) return;
+        typingSent = typing ? now : DateTime.MinValue;
+        if (RoomKind.IsRoom(peer)) c.SendGroupTyping(peer, typing);
+        else c.SendTyping(peer, typing ? (int)PeerActivity.Typing : 0);
+    }
+
+    /// <summary>The picture files the app sends as photos, and the videos.</summary>
+    static readonly string[] PhotoTypes = [".jpg", ".jpeg", ".png", ".gif", ".heic", ".webp", ".bmp"];
+    static readonly string[] VideoTypes = [".mp4", ".mov", ".m4v", ".webm"];
+
+    static bool IsPicture(string path) => PhotoTypes.Contains(System.IO.Path.GetExtension(path).ToLowerInvariant());
 
     /// <summary>One message's row: its text or what its media is, who sent it in a group, the time and the delivery mark.</summary>
     MessageRow MessageRowOf(ChatMessage m, Room? room, Brush own, Brush theirs) => new()

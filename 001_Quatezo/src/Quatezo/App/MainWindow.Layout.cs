@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         searchDelay = ui.CreateTimer();
         searchDelay.Interval = TimeSpan.FromMilliseconds(300);
         searchDelay.IsRepeating = false;
-        searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); };
+        searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); if (tab == "chats") SortChats(); };
         Culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
         // The strings ship next to the program (Strings/<language>.json).
         var folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
@@ -33,6 +33,7 @@ public sealed partial class MainWindow : Window
         connSkipTls = AppSettings.SkipTls;
         Title = "Quatezo";
         BuildLayout();
+        JoinChat();
         Content = Root;
         ExtendsContentIntoTitleBar = true;
         SetTitleBar(TitleArea);
@@ -311,6 +312,10 @@ public sealed partial class MainWindow : Window
         var rowStyle = new Style(typeof(ListViewItem));
         rowStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
         MessageList.ItemContainerStyle = rowStyle;
+        // Rows are elements with their MessageRow as DataContext, which whatever was pressed inside inherits.
+        MessageList.RightTapped += (_, e) => e.Handled = StartSelecting(e.OriginalSource);
+        MessageList.Holding += (_, e) => { if (e.HoldingState == Microsoft.UI.Input.HoldingState.Started) e.Handled = StartSelecting(e.OriginalSource); };
+        MessageList.SelectionChanged += (_, _) => { if (selecting) ShowSelection(); };
         WallpaperLayer.Children.Add(WallpaperDots);
         WallpaperLayer.Children.Add(MessageList);
         pane.Children.Add(WallpaperLayer);
@@ -352,6 +357,8 @@ public sealed partial class MainWindow : Window
         SelectBar.Children.Add(At(SelectCount, 0, 1));
         SelectBar.Children.Add(At(Stack(Orientation.Horizontal, SelectForward, SelectQuote, SelectCopy, SelectDelete), 0, 2));
         SelectBar.Visibility = Visibility.Collapsed;
+        SelectCancel.Click += (_, _) => EndSelecting();
+        SelectQuote.Click += SelectQuote_Click;
         return SelectBar;
     }
 
@@ -376,9 +383,13 @@ public sealed partial class MainWindow : Window
         AttachButton.Flyout = AttachMenu;
         EmojiButton = At(IconButton("\uE76E"), 0, 1);
         Composer = At(new RichEditor(), 0, 2);
+        Composer.TextChanged += (_, _) => SendOwnTyping(Composer.Text.Length > 0);
         // Recording covers the editor while a voice or video message is held.
         RecordingStrip = At(new Grid { Visibility = Visibility.Collapsed }, 0, 2);
         SendButton = At(IconButton("\uE724"), 0, 3);
+        // Other parts take this fill as the accent colour (read marks, own reactions).
+        SendButton.Background = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"];
+        SendButton.Foreground = (Brush)Application.Current.Resources["TextOnAccentFillColorPrimaryBrush"];
         SendButton.Click += SendButton_Click;
         RecordFill = new Ellipse { Width = 32, Height = 32 };
         RecordGlyph = new FontIcon { Glyph = "\uE720", FontSize = 16 };
