@@ -6,10 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Quatezo.App.Chat;
-using Quatezo.App.Controls;
-using Quatezo.App.Io;
-using Quatezo.App.Natives;
 using Quatezo.Core;
 
 namespace Quatezo.App;
@@ -67,6 +63,120 @@ public sealed partial class MainWindow : Window
     private async void SendMediaAsFile_Click(object sender, RoutedEventArgs e)
     {
         await AttachDocument([.. PhotoTypes, ".mp4", ".mov", ".m4v", ".webm"]);
+    }
+
+    /// <summary>Sends files to the open chat, each as a file, whatever they hold.</summary>
+    private async Task AttachDocument(string[] types)
+    {
+        foreach (var path in await PickFiles(types)) await SendDocument(path);
+    }
+
+    /// <summary>Sends one file as a file: a message to a peer, a post in a group or channel.</summary>
+    private async Task SendDocument(string path)
+    {
+        var peer = openPeer;
+        var s = session;
+        if (peer == null || s == null) return;
+        if (!RoomKind.IsRoom(peer)) s.SendFile(peer, path);
+        else if (await s.Groups.PublishPost(peer, "", null, [(path, new MediaPayload("", MediaPayload.File, Size: new FileInfo(path).Length, Name: Path.GetFileName(path)))], null) is { } error)
+            AppLog.Write("post: " + error);
+    }
+
+    /// <summary>
+    /// Sends a photo, GIF or video with its caption. A video past MaxVideoSeconds or MaxVideoBytes can only go
+    /// as a file, once the user agrees.
+    /// </summary>
+    private async Task SendMediaFile(string path, string caption)
+    {
+        var peer = openPeer;
+        var s = session;
+        if (peer == null || s == null) return;
+        try
+        {
+            MediaPayload meta;
+            if (IsPicture(path))
+            {
+                using var stream = File.OpenRead(path).AsRandomAccessStream();
+                var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
+                var pixels = await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, new Windows.Graphics.Imaging.BitmapTransform(),
+                    Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
+                var type = await IsAnimatedGif(path) ? MediaPayload.Gif : MediaPayload.Photo;
+                meta = new MediaPayload("", type, decoder.DecoderInformation.MimeTypes.FirstOrDefault(), new FileInfo(path).Length,
+                    (int) decoder.OrientedPixelWidth, (int) decoder.OrientedPixelHeight, null, await Thumbnail(pixels.DetachPixelData(), decoder.OrientedPixelWidth, decoder.OrientedPixelHeight));
+            }
+            else
+            {
+                var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+                var seconds = (await file.Properties.GetVideoPropertiesAsync()).Duration.TotalSeconds;
+                var bytes = new FileInfo(path).Length;
+                if (seconds > MaxVideoSeconds || bytes > MaxVideoBytes)
+                {
+                    var reason = seconds > MaxVideoSeconds
+                        ? strings.T("Videos longer than %lld minutes cannot be sent as videos.", MaxVideoSeconds / 60)
+                        : strings.T("Videos larger than %@ cannot be sent as videos.", $"{MaxVideoBytes / 1_000_000} MB");
+                    if (await ConfirmLargeVideo(reason)) await SendDocument(path);
+                    return;
+                }
+                meta = await VideoPayload(path, seconds, "", MediaPayload.Video);
+            }
+            meta = meta with { Caption = caption.Length > 0 ? caption : null };
+            if (!RoomKind.IsRoom(peer)) s.SendMedia(peer, path, meta);
+            else if (await s.Groups.PublishPost(peer, caption, null, [(path, meta)], null) is { } error) AppLog.Write("post: " + error);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Write("send media: " + ex.Message);
+        }
+    }
+
+    /// <summary>Sends each pasted or dropped file: pictures and videos as media, anything else as a file.</summary>
+    private async Task SendPaths(IReadOnlyList<string> paths)
+    {
+        foreach (var path in paths)
+        {
+            if (IsPicture(path) || VideoTypes.Contains(Path.GetExtension(path).ToLowerInvariant())) await SendMediaFile(path, "");
+            else await SendDocument(path);
+        }
+    }
+
+    /// <summary>Files or a picture pasted into the composer are sent; a paste of text stays the editor's.</summary>
+    private async void Composer_Paste(object sender, TextControlPasteEventArgs e)
+    {
+        var content = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
+        if (!content.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)
+            && !content.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap)) return;
+        e.Handled = true;
+        await SendPaths(await PastedFiles(content));
+    }
+
+    /// <summary>Files or a picture dropped on the open chat are sent to it.</summary>
+    private async void Chat_Drop(object sender, DragEventArgs e) => await SendPaths(await PastedFiles(e.DataView));
+
+    private void Chat_DragOver(object sender, DragEventArgs e)
+    {
+        if (openPeer != null && (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)
+            || e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap)))
+            e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
+    }
+
+    /// <summary>Hooks the chat's controls whose handlers sit in the parts built with this one (see ShowChat).</summary>
+    partial void JoinChat()
+    {
+        AttachMedia.Click += AttachMedia_Click;
+        AttachPhotoFile.Click += SendMediaAsFile_Click;
+        AttachFiles.Click += async (_, _) => await AttachDocument(["*"]);
+        Composer.Paste += Composer_Paste;
+        WallpaperLayer.AllowDrop = true;
+        WallpaperLayer.DragOver += Chat_DragOver;
+        WallpaperLayer.Drop += Chat_Drop;
+        SelectDelete.Click += (_, _) => { if (openPeer is { } peer) _ = DeleteSelectedAsync(PickedMessages(), peer); };
+        SelectForward.Click += (_, _) => _ = ForwardMessages(PickedMessages());
+        SelectCopy.Click += (_, _) =>
+        {
+            if (PickedMessages() is not [var m]) return;
+            EndSelecting();
+            _ = CopyAttachmentAsync(m.FilePath, m);
+        };
     }
 
     private async Task SetAvatarFromFile(string file, Func<ProfileDraft> current, Action<ProfileDraft> set, Button? busy = null)
@@ -127,7 +237,7 @@ public sealed partial class MainWindow : Window
                 // height given to the crop dialog.
                 var pixels = (await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform,
                     Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.ColorManageToSRgb)).DetachPixelData();
-                var cropped = await CropDialog(pixels, (int) scaledWidth, (int) scaledHeight);
+                var cropped = await CropAvatar((int) scaledWidth, (int) scaledHeight, pixels);
                 // A null result from the crop dialog means it was cancelled, so the draft is left
                 // as it was.
                 if (cropped == null) return;

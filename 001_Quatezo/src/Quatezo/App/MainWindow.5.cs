@@ -229,6 +229,14 @@ public sealed partial class MainWindow
 		}
 	}
 
+	/// <summary>One file of the given types, picked by the user; null when cancelled or failed.</summary>
+	private Task<string> Pick(string[] types)
+	{
+		var machine = new pu { clk = AsyncTaskMethodBuilder<string>.Create(), cll = this, types = types, clj = -1 };
+		machine.clk.Start(ref machine);
+		return machine.clk.Task;
+	}
+
 	[StructLayout(LayoutKind.Auto)]
 	private struct pu : IAsyncStateMachine
 	{
@@ -309,6 +317,14 @@ public sealed partial class MainWindow
 		}
 	}
 
+	/// <summary>Asks where to forward the messages of the open chat, then forwards them there.</summary>
+	private Task ForwardMessages(IReadOnlyList<ChatMessage> messages)
+	{
+		var machine = new px { clt = AsyncTaskMethodBuilder.Create(), clu = this, messages = messages, cls = -1 };
+		machine.clt.Start(ref machine);
+		return machine.clt.Task;
+	}
+
 	[StructLayout(LayoutKind.Auto)]
 	private struct px : IAsyncStateMachine
 	{
@@ -320,7 +336,7 @@ public sealed partial class MainWindow
 
 		public IReadOnlyList<ChatMessage> messages;
 
-		private mn clv;
+		private ForwardPicker clv;
 
 		private TaskAwaiter<ContentDialogResult> clw;
 
@@ -339,8 +355,8 @@ public sealed partial class MainWindow
 				TaskAwaiter<ContentDialogResult> awaiter;
 				if (num != 0)
 				{
-					clv = new mn();
-					clv.btw = clu;
+					clv = new ForwardPicker();
+					clv.owner = clu;
 					clv.messages = messages;
 					clv.s = mainWindow.session;
 					if (clv.s == null || clv.messages.Count == 0)
@@ -359,7 +375,7 @@ public sealed partial class MainWindow
 						return;
 					}
 					clv.target = null;
-					mn obj = clv;
+					ForwardPicker obj = clv;
 					global::Microsoft.UI.Xaml.Controls.ContentDialog contentDialog = new global::Microsoft.UI.Xaml.Controls.ContentDialog();
 					contentDialog.XamlRoot = mainWindow.Root.XamlRoot;
 					contentDialog.RequestedTheme = mainWindow.Root.ActualTheme;
@@ -370,19 +386,19 @@ public sealed partial class MainWindow
 					clv.field = tuple.Item1;
 					stackPanel = tuple.Item2;
 					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(clv.field, "forward.id");
-					mn obj2 = clv;
+					ForwardPicker obj2 = clv;
 					global::Microsoft.UI.Xaml.Controls.Button button = new global::Microsoft.UI.Xaml.Controls.Button();
 					button.Content = mainWindow.strings.T("Send to This ID");
 					button.IsEnabled = false;
 					obj2.send = button;
 					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(clv.send, "forwardMessage.sendToId");
-					clv.field.TextChanged += clv.btx;
-					clv.send.Click += clv.bty;
+					clv.field.TextChanged += clv.OnFieldChanged;
+					clv.send.Click += clv.OnSendClick;
 					clv.search = new global::Microsoft.UI.Xaml.Controls.TextBox
 					{
 						PlaceholderText = mainWindow.strings.T("Search chats")
 					};
-					mn obj3 = clv;
+					ForwardPicker obj3 = clv;
 					obj3.chats = new global::Microsoft.UI.Xaml.Controls.ListView
 					{
 						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
@@ -392,13 +408,13 @@ public sealed partial class MainWindow
 					// The chat list is captured once when the dialog opens. Search filtering works
 					// over this snapshot, so chats that arrive while the dialog is open do not
 					// appear.
-					clv.all = clv.s.Chats.Chats().Where(clv.btz).Select(clv.bua)
+					clv.all = clv.s.Chats.Chats().Where(clv.IsForwardable).Select(clv.ToEntry)
 						.ToList();
-					clv.search.TextChanged += clv.buc;
-					clv.chats.ItemClick += clv.bud;
+					clv.search.TextChanged += clv.OnSearchChanged;
+					clv.chats.ItemClick += clv.OnChatClick;
 					// The list is filled once before the dialog is shown, so it is not empty until
 					// the first search keystroke.
-					clv.bub();
+					clv.ShowChats();
 					stackPanel = new global::Microsoft.UI.Xaml.Controls.StackPanel
 					{
 						Spacing = 8.0,
@@ -444,7 +460,7 @@ public sealed partial class MainWindow
 					mainWindow.EndSelecting();
 					// Selection mode ends on the UI thread before the send moves off it. The task
 					// is not awaited, so errors in it do not reach this method's caller.
-					Task.Run(clv.bue);
+					Task.Run(clv.Forward);
 				}
 			}
 			catch (Exception exception)
@@ -569,6 +585,14 @@ public sealed partial class MainWindow
 		{
 			cly.SetStateMachine(stateMachine);
 		}
+	}
+
+	/// <summary>Files of the given types, picked by the user; empty when cancelled or failed.</summary>
+	private Task<IReadOnlyList<string>> PickFiles(string[] types)
+	{
+		var machine = new pz { cmd = AsyncTaskMethodBuilder<IReadOnlyList<string>>.Create(), cme = this, types = types, cmc = -1 };
+		machine.cmd.Start(ref machine);
+		return machine.cmd.Task;
 	}
 
 	[StructLayout(LayoutKind.Auto)]

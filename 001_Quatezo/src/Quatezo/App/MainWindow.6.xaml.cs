@@ -389,6 +389,19 @@ public sealed partial class MainWindow : Window
         if (m.Kind == "SYSTEM" || m.ModerationHidden)
             return SystemRow(m, label);
 
+        ForwardedMeta? forward = m.Forward;
+        // Card buttons are built only for messages from the moderation account whose actions load
+        // as a card; a blank sender never qualifies.
+        List<CardButton> buttons = m.ActionsJson is { } actions && m.Sender.Length > 0 && m.Sender == ModerationAccount
+            && ActionCard.Load(actions) is { } card
+            ? card.Items.Select(i => new CardButton
+            {
+                Card = card,
+                Item = i,
+                Title = i.Title,
+                Foreground = i.Destructive ? NotSentBrush : accent,
+            }).ToList()
+            : [];
         MessageRow row = new()
         {
             SenderLabel = room is not null && !room.IsChannel && !m.Outgoing ? Name(m.Sender) : "",
@@ -399,52 +412,102 @@ public sealed partial class MainWindow : Window
                 : m.Lost ? strings.T("Sent before this device was linked")
                 : strings.T("Waiting for the key…"),
             SuspectText = m.Suspect ? strings.T("Not encrypted") : "",
-        };
-        ForwardedMeta? forward = m.Forward;
-        row.ForwardLabel = forward is not null
-            ? strings.T("Forwarded from %@", forward.OriginalSenderName ?? forward.OriginalSenderId)
-            : "";
-        row.Quote = (m.Quote ?? []).Select(ToQuoteLine).ToList();
-        row.Side = m.Outgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left;
-        row.Fill = StandsOnChat(m) ? null : m.Outgoing ? own : theirs;
-        row.BubblePadding = StandsOnChat(m) ? new Thickness(0) : new Thickness(10, 8, 10, 8);
-        row.Caption = m.Edited ? strings.T("edited %@", Clock(m.TimestampMs)) : Clock(m.TimestampMs);
-        row.MarkGlyph = m.Mark switch
-        {
-            null => "",
-            DeliveryMark.Pending => "\uE823",
-            DeliveryMark.Failed => "\uE783",
-            _ => "\uE73E",
-        };
-        row.MarkBrush = m.Mark switch
-        {
-            DeliveryMark.Delivered or DeliveryMark.Read => SendButton.Background,
-            DeliveryMark.Failed => NotSentBrush,
-            _ => ConnectionLine.Foreground,
-        };
-        row.SecondCheck = m.Mark.GetValueOrDefault() == DeliveryMark.Read ? Visibility.Visible : Visibility.Collapsed;
-        // Card buttons are built only for messages from the moderation account whose actions load
-        // as a card; a blank sender never qualifies.
-        if (m.ActionsJson is { } actions && m.Sender.Length > 0 && m.Sender == ModerationAccount
-            && ActionCard.Load(actions) is { } card)
-            row.CardButtons = card.Items.Select(i => new CardButton
+            ForwardLabel = forward is not null
+                ? strings.T("Forwarded from %@", forward.OriginalSenderName ?? forward.OriginalSenderId)
+                : "",
+            Quote = (m.Quote ?? []).Select(ToQuoteLine).ToList(),
+            Side = m.Outgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left,
+            Fill = StandsOnChat(m) ? null : m.Outgoing ? own : theirs,
+            BubblePadding = StandsOnChat(m) ? new Thickness(0) : new Thickness(10, 8, 10, 8),
+            Caption = m.Edited ? strings.T("edited %@", Clock(m.TimestampMs)) : Clock(m.TimestampMs),
+            MarkGlyph = m.Mark switch
             {
-                Card = card,
-                Item = i,
-                Title = i.Title,
-                Foreground = i.Destructive ? NotSentBrush : accent,
-            }).ToList();
-        else
-            row.CardButtons = [];
-        row.Reactions = (m.Reactions ?? []).Select(r => new ReactionChip
-        {
-            Message = m,
-            Emoji = r.Emoji,
-            Text = r.Count > 1 ? $"{r.Emoji} {r.Count}" : r.Emoji,
-            Outline = r.Mine ? SendButton.Background : null,
-        }).ToList();
+                null => "",
+                DeliveryMark.Pending => "\uE823",
+                DeliveryMark.NotSent => "\uE783",
+                _ => "\uE73E",
+            },
+            MarkBrush = m.Mark switch
+            {
+                DeliveryMark.Delivered or DeliveryMark.Read => SendButton.Background,
+                DeliveryMark.NotSent => NotSentBrush,
+                _ => ConnectionLine.Foreground,
+            },
+            SecondCheck = m.Mark.GetValueOrDefault() == DeliveryMark.Read ? Visibility.Visible : Visibility.Collapsed,
+            CardButtons = buttons,
+            Reactions = (m.Reactions ?? []).Select(r => new ReactionChip
+            {
+                Message = m,
+                Emoji = r.Emoji,
+                Text = r.Count > 1 ? $"{r.Emoji} {r.Count}" : r.Emoji,
+                Outline = r.Mine ? SendButton.Background : null,
+            }).ToList(),
+        };
         return row;
     }
+
+    /// <summary>A group's system line, or a message moderation hid: a centred line with no bubble and no footer.</summary>
+    private MessageRow SystemRow(ChatMessage m, Brush label)
+    {
+        string text = m.ModerationHidden ? strings.T("This message was hidden by moderation") : GroupLine(m);
+        return new()
+        {
+            Message = m,
+            Body = text,
+            BodyView = new TextBlock { Text = text, Foreground = label, Opacity = 0.7, FontSize = 12, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center },
+            Side = HorizontalAlignment.Center,
+            BubblePadding = new Thickness(0),
+            FooterShown = Visibility.Collapsed,
+            MarkBrush = label,
+        };
+    }
+
+    /// <summary>Stickers and round video notes stand on the wallpaper without a bubble.</summary>
+    private static bool StandsOnChat(ChatMessage m) => m.MediaType is MediaPayload.Sticker or MediaPayload.VideoNote;
+
+    /// <summary>Who a quote names: the name it carries, else how this window names its sender.</summary>
+    private string QuoteName(QuoteItem q) =>
+        q.SenderName is { Length: > 0 } name ? name : q.SenderId is { Length: > 0 } id ? Name(id) : "";
+
+    /// <summary>
+    /// What the bubble shows of its message: the text with its formatting, spoilers masked and links opened only
+    /// after ConfirmOpenAsync; for media, what it is above the caption.
+    /// </summary>
+    private UIElement? MediaBlock(ChatMessage m, Brush label, Brush accent)
+    {
+        var text = m.Body.Length == 0 ? null
+            : RichText.Build(m.Body, TextEntity.Parse(m.EntitiesJson), label, accent, label, 14, (address, shown, typed) => _ = OpenLinkAsync(address, shown));
+        if (m.Kind == ChatMessage.KindText) return text;
+        var block = new StackPanel { Spacing = 4 };
+        // The media views (photo, video, voice, note, file, poll) take this line's place once they are built.
+        block.Children.Add(new TextBlock { Text = MediaPreview(m), Foreground = label, Opacity = 0.8, TextWrapping = TextWrapping.Wrap });
+        // A kind MediaPreview does not name already shows its text as that line.
+        if (text is not null && MediaPreview(m) != m.Body) block.Children.Add(text);
+        return block;
+    }
+
+    /// <summary>Opens a message's link in the browser once the user agrees to the address it really has.</summary>
+    private async Task OpenLinkAsync(string address, string shown)
+    {
+        if (await ConfirmOpenAsync(address, shown) && Uri.TryCreate(LinkAddress.Clean(address), UriKind.Absolute, out var uri))
+            await Launcher.LaunchUriAsync(uri);
+    }
+
+    /// <summary>Draws the open chat's messages as full rows; while selecting, the picked ones stay picked.</summary>
+    partial void DrawFullRows(IReadOnlyList<ChatMessage> messages, Room? room, Brush own, Brush theirs, ref bool drawn)
+    {
+        var picked = selecting ? PickedMessages().Select(m => m.Id).ToHashSet() : [];
+        var label = (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
+        var accent = (Brush)Application.Current.Resources["AccentTextFillColorPrimaryBrush"];
+        var bubbles = messages.Select(m => Bubble(ToMessageRow(m, room, label, accent, own, theirs), CardAction_Tapped)).ToList();
+        MessageList.ItemsSource = bubbles;
+        foreach (var bubble in bubbles.Where(b => IsPicked((MessageRow)b.DataContext, picked)))
+            MessageList.SelectedItems.Add(bubble);
+        if (bubbles.Count > 0) MessageList.ScrollIntoView(bubbles[^1]);
+        drawn = true;
+    }
+
+    partial void KeepMatching(List<ChatSummary> chats, string query) => chats.RemoveAll(c => !MatchesChatQuery(c, query));
 
     private QuoteLine ToQuoteLine(QuoteItem q) =>
         new() { MessageId = q.MessageId, Name = QuoteName(q), Text = q.Text };

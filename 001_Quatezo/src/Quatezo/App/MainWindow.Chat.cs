@@ -2,6 +2,7 @@ using System.Globalization;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
@@ -237,18 +238,43 @@ public sealed partial class MainWindow : Window
         SuspectText = m.Suspect ? strings!.T("Not encrypted") : "",
     };
 
-    /// <summary>The bubble a row is drawn as: the transcript has no template, so each row is its own element.</summary>
-    static Border Bubble(MessageRow r)
+    /// <summary>
+    /// The bubble a row is drawn as: the transcript has no template, so each row is its own element. A row with a
+    /// view shows it, never its raw Body (which holds spoilers unmasked); a card's buttons go to <paramref name="cardTapped"/>.
+    /// </summary>
+    static Border Bubble(MessageRow r, TappedEventHandler? cardTapped = null)
     {
         var panel = new StackPanel { Spacing = 2 };
         if (r.SenderLabel.Length > 0) panel.Children.Add(new TextBlock { Text = r.SenderLabel, FontSize = 12, FontWeight = FontWeights.SemiBold });
         if (r.ForwardLabel.Length > 0) panel.Children.Add(new TextBlock { Text = r.ForwardLabel, FontSize = 12, Opacity = 0.7 });
-        panel.Children.Add(new TextBlock { Text = r.Body, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true });
-        var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
+        foreach (var q in r.Quote)
+            panel.Children.Add(new Border
+            {
+                BorderBrush = r.MarkBrush, BorderThickness = new(2, 0, 0, 0), Padding = new(6, 0, 0, 0),
+                Child = Stack(Orientation.Vertical, new TextBlock { Text = q.Name, FontSize = 12, FontWeight = FontWeights.SemiBold },
+                    new TextBlock { Text = q.Text, FontSize = 12, Opacity = 0.8, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis }),
+            });
+        panel.Children.Add(r.BodyView ?? new TextBlock { Text = r.Body, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true });
+        if (r.WaitingText.Length > 0) panel.Children.Add(new TextBlock { Text = r.WaitingText, FontSize = 12, FontStyle = Windows.UI.Text.FontStyle.Italic, Opacity = 0.7 });
+        foreach (var b in r.CardButtons)
+        {
+            var button = new Button { Content = b.Title, Foreground = b.Foreground, DataContext = b, HorizontalAlignment = HorizontalAlignment.Stretch };
+            if (cardTapped is not null) button.Tapped += cardTapped;
+            panel.Children.Add(button);
+        }
+        var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right, Visibility = r.FooterShown };
         footer.Children.Add(new TextBlock { Text = r.Caption, FontSize = 11, Opacity = 0.7 });
         if (r.MarkGlyph.Length > 0) footer.Children.Add(new FontIcon { Glyph = r.MarkGlyph, FontSize = 11, Foreground = r.MarkBrush });
+        if (r.SecondCheck == Visibility.Visible) footer.Children.Add(new FontIcon { Glyph = r.MarkGlyph, FontSize = 11, Foreground = r.MarkBrush, Margin = new(-8, 0, 0, 0) });
         panel.Children.Add(footer);
         if (r.SuspectText.Length > 0) panel.Children.Add(new TextBlock { Text = r.SuspectText, FontSize = 11, Opacity = 0.7 });
+        if (r.Reactions.Count > 0)
+        {
+            var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+            foreach (var c in r.Reactions)
+                chips.Children.Add(new Border { Child = new TextBlock { Text = c.Text, FontSize = 12 }, Padding = new(6, 2, 6, 2), CornerRadius = new(10), BorderBrush = c.Outline, BorderThickness = new(c.Outline is null ? 0 : 1) });
+            panel.Children.Add(chips);
+        }
         return new Border
         {
             Child = panel, Background = r.Fill, Padding = r.BubblePadding, CornerRadius = new(12), MaxWidth = 480,
