@@ -98,11 +98,16 @@ public sealed partial class MainWindow : Window
             {
                 using var stream = File.OpenRead(path).AsRandomAccessStream();
                 var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
-                var pixels = await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, new Windows.Graphics.Imaging.BitmapTransform(),
+                var width = decoder.OrientedPixelWidth;
+                var height = decoder.OrientedPixelHeight;
+                // The preview is drawn from a frame of at most 256 pixels a side, as a video's is.
+                var scale = Math.Min(1d, 256d / Math.Max(1u, Math.Max(width, height)));
+                var transform = new Windows.Graphics.Imaging.BitmapTransform { ScaledWidth = Math.Max(1u, (uint) (width * scale)), ScaledHeight = Math.Max(1u, (uint) (height * scale)) };
+                var pixels = await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform,
                     Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
                 var type = await IsAnimatedGif(path) ? MediaPayload.Gif : MediaPayload.Photo;
                 meta = new MediaPayload("", type, decoder.DecoderInformation.MimeTypes.FirstOrDefault(), new FileInfo(path).Length,
-                    (int) decoder.OrientedPixelWidth, (int) decoder.OrientedPixelHeight, null, await Thumbnail(pixels.DetachPixelData(), decoder.OrientedPixelWidth, decoder.OrientedPixelHeight));
+                    (int) width, (int) height, null, await Thumbnail(pixels.DetachPixelData(), transform.ScaledWidth, transform.ScaledHeight));
             }
             else
             {
@@ -150,7 +155,15 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Files or a picture dropped on the open chat are sent to it.</summary>
-    private async void Chat_Drop(object sender, DragEventArgs e) => await SendPaths(await PastedFiles(e.DataView));
+    private async void Chat_Drop(object sender, DragEventArgs e)
+    {
+        // The dropped data is only readable until the deferral completes.
+        var deferral = e.GetDeferral();
+        IReadOnlyList<string> paths;
+        try { paths = await PastedFiles(e.DataView); }
+        finally { deferral.Complete(); }
+        await SendPaths(paths);
+    }
 
     private void Chat_DragOver(object sender, DragEventArgs e)
     {

@@ -312,9 +312,13 @@ public sealed partial class MainWindow : Window
         var rowStyle = new Style(typeof(ListViewItem));
         rowStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch));
         MessageList.ItemContainerStyle = rowStyle;
-        // Rows are elements with their MessageRow as DataContext, which whatever was pressed inside inherits.
-        MessageList.RightTapped += (_, e) => e.Handled = StartSelecting(e.OriginalSource);
-        MessageList.Holding += (_, e) => { if (e.HoldingState == Microsoft.UI.Input.HoldingState.Started) e.Handled = StartSelecting(e.OriginalSource); };
+        // Rows are elements with their MessageRow as DataContext, which whatever was pressed inside inherits;
+        // a press that selectable text already handled still counts.
+        MessageList.AddHandler(UIElement.RightTappedEvent, new Microsoft.UI.Xaml.Input.RightTappedEventHandler((_, e) => e.Handled |= StartSelecting(e.OriginalSource)), true);
+        MessageList.AddHandler(UIElement.HoldingEvent, new Microsoft.UI.Xaml.Input.HoldingEventHandler((_, e) =>
+        {
+            if (e.HoldingState == Microsoft.UI.Input.HoldingState.Started) e.Handled |= StartSelecting(e.OriginalSource);
+        }), true);
         MessageList.SelectionChanged += (_, _) => { if (selecting) ShowSelection(); };
         WallpaperLayer.Children.Add(WallpaperDots);
         WallpaperLayer.Children.Add(MessageList);
