@@ -342,6 +342,9 @@ public sealed partial class MainWindow : Window
 
     private static void MarkMediaPlayed(ChatSession s, string peer, ChatMessage m) => s.MediaPlayed(peer, m);
 
+    /// <summary>Whether a message's file can be fetched now: it has one, and no download of it is under way.</summary>
+    private static bool Fetchable(ChatMessage m) => m.FileId is not null && m.FileState != ChatStore.FileDownloading;
+
     /// <summary>The samples and waveform of a voice note file; null when it cannot be decoded.</summary>
     private static (short[], byte[])? DecodeVoiceFile(string path)
     {
