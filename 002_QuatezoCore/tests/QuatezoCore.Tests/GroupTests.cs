@@ -72,6 +72,20 @@ public sealed class GroupTests : SessionTests
 	}
 
 	[Fact]
+	public async Task AGroupPictureReachesTheOtherMembersAndAColourReplacesIt()
+	{
+		ChatSession a = Session(), b = Session();
+		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [b.Account], RoomKind.Group);
+		var id = room!.Id;
+
+		Assert.Null(await a.Groups.SetAvatar(id, [1, 2, 3], null, null));
+		await Until(() => b.Groups.Avatars.Picture(id).Image is [1, 2, 3]);
+
+		Assert.Null(await a.Groups.SetAvatar(id, null, "#E5484D", null));
+		Assert.Equal((null, "#E5484D", null), a.Groups.Avatars.Picture(id));
+	}
+
+	[Fact]
 	public async Task MembersComeInPagesUntilTheLast()
 	{
 		var others = Enumerable.Range(0, GroupService.MembersPage).Select(_ => NewName()).ToList();
