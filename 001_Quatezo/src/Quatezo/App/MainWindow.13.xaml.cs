@@ -10,7 +10,9 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
+using H.NotifyIcon.Core;
 using Quatezo.Core;
+using Windows.ApplicationModel.DataTransfer;
 
 namespace Quatezo.App;
 
@@ -60,60 +62,76 @@ public sealed partial class MainWindow : Window
             IsPrimaryButtonEnabled = false,
             DefaultButton = ContentDialogButton.Primary,
         };
-        GroupJoinCard? card = null;
+        GroupInfo? card = null;
         var busy = false;
         // The chat or space the user ended up in, opened once the dialog has closed.
         Room? opened = null;
+        // The parsed link of the card, and the room when the user already belongs to it.
+        GroupLink? link = null;
+        Room? joined = null;
         void Reset()
         {
             error.Text = "";
+            note.Text = "";
             cardPanel.Visibility = Visibility.Collapsed;
             dialog.PrimaryButtonText = strings.T("Join Group");
             card = null;
+            link = null;
+            joined = null;
             dialog.IsPrimaryButtonEnabled = false;
         }
         // Any edit to the link drops the previous card, error and button state, so the primary
-        // button never acts on a card for an older link.
-        linkBox.TextChanged += (_, _) => Reset();
+        // button never acts on a card for an older link; then the new link is looked up.
+        linkBox.TextChanged += async (_, _) =>
+        {
+            Reset();
+            var typed = linkBox.Text;
+            if (typed.Trim().Length == 0) return;
+            if (GroupLink.Parse(typed) is not { } parsed) { error.Text = strings.T("This is not a group invitation link."); return; }
+            if (s.Groups.JoinedRoom(parsed) is { } held)
+            {
+                joined = held;
+                note.Text = strings.T("You are already in %@.", Name(held.Id));
+                dialog.PrimaryButtonText = strings.T("Open Group");
+                dialog.IsPrimaryButtonEnabled = true;
+                return;
+            }
+            note.Text = strings.T("Checking the link…");
+            var (info, failure) = await s.Groups.Peek(parsed);
+            // A later edit has already started its own lookup.
+            if (linkBox.Text != typed) return;
+            note.Text = "";
+            if (info == null) { error.Text = strings.T(failure is { Length: > 0 } ? failure : "This link does not work any more."); return; }
+            card = info;
+            link = parsed;
+            cardPanel.Children.Clear();
+            cardPanel.Children.Add(Text(info.Name ?? info.RoomId, 18));
+            cardPanel.Children.Add(Text(strings.T(info.Type == RoomKind.Channel ? "Channel" : "Group"), 14, 0.7));
+            if (info.Members is { } members) cardPanel.Children.Add(Text(strings.T("%lld members", members), 14, 0.7));
+            if (info.Desc is { Length: > 0 } desc) cardPanel.Children.Add(Text(desc));
+            cardPanel.Visibility = Visibility.Visible;
+            dialog.IsPrimaryButtonEnabled = true;
+        };
         paste.Click += async (_, _) =>
         {
-            try { linkBox.Text = await Clipboards.ReadTextAsync(); }
-            catch { Log.Append("clipboard paste failed"); }
+            try { linkBox.Text = await Clipboard.GetContent().GetTextAsync(); }
+            catch { AppLog.Write("clipboard paste failed"); }
         };
         // Cancel is set first so the dialog stays open while the asynchronous work runs. The
         // handler then closes it with Hide in both branches, even when an error was shown.
         dialog.PrimaryButtonClick += async (_, e) =>
         {
             e.Cancel = true;
-            if (card == null)
-            {
-                busy = true;
-                dialog.IsPrimaryButtonEnabled = false;
-                try { await client.ReplyAllAvatars(); }
-                catch (Exception caught) { error.Text = strings.T(caught.Message); }
-                try
-                {
-                    var existing = s.Chats.FindForRoom(card!.RoomId);
-                    if (existing != null)
-                    {
-                        await existing.Send.ExitAsync(default);
-                        await existing.Send.Flush(default);
-                    }
-                    var chat = await s.GroupJoins.AcceptAsync(card!);
-                    var room = s.Chats.FindRoom(card!.RoomId);
-                    if (room != null) s.Chats.Rename(room.Id, card!.Name, card!.NameScope);
-                    if (chat.Role == null) s.Groups.Avatars.Send(card!.RoomId, null, new Dictionary<string, string>(card!.Space.Avatars));
-                    opened = room;
-                }
-                catch (Exception caught) { error.Text = strings.T(caught.Message); }
-                // The busy flag is cleared before Hide, on both the success and failure paths.
-                busy = false;
-                dialog.Hide();
-                return;
-            }
-            try { opened = await s.GroupJoins.FollowAsync(card!); }
-            catch (Exception caught) { error.Text = strings.T(caught.Message); }
+            if (joined != null) { opened = joined; dialog.Hide(); return; }
+            if (link == null) return;
+            busy = true;
+            dialog.IsPrimaryButtonEnabled = false;
+            // Join adopts the room with its name, role and picture, so it opens as it is.
+            var (room, failure) = await s.Groups.Join(link);
             busy = false;
+            // A refusal keeps the dialog open with its reason, so another link can be tried.
+            if (room == null) { error.Text = strings.T(failure is { Length: > 0 } ? failure : "Joining failed."); dialog.IsPrimaryButtonEnabled = true; return; }
+            opened = room;
             dialog.Hide();
         };
         // Starts in the empty state: no card, no error, and Join disabled until a card exists.
@@ -124,7 +142,9 @@ public sealed partial class MainWindow : Window
             linkBox.Text = initialLink;
             // Waits for the dispatcher to go idle so the work started by setting the text can
             // settle before the card is checked.
-            await Dispatcher.AppIdleAsync();
+            var idle = new TaskCompletionSource();
+            ui.TryEnqueue(DispatcherQueuePriority.Low, idle.SetResult);
+            await idle.Task;
             if (card != null) dialog.PrimaryButtonText = strings.T("Open Group");
         };
         await dialog.ShowAsync();
@@ -207,6 +227,46 @@ public sealed partial class MainWindow : Window
         }
         // The chat info is closed only after a successful leave.
         CloseChatInfo();
+    }
+
+    /// <summary>Asks an owner who takes the group over before leaving: one of the other members, null on Cancel.</summary>
+    private async Task<string?> PickSuccessor(Room room)
+    {
+        if (session is not { } s) return null;
+        var (page, failure) = await s.Groups.Members(room.Id, null);
+        if (page == null) AppLog.Write("members: " + failure);
+        var others = (page?.Members ?? []).Where(m => m.UserId != user).ToList();
+        var list = new ListView { ItemsSource = others.Select(m => Name(m.UserId)).ToList(), SelectionMode = ListViewSelectionMode.Single, MaxHeight = 360 };
+        AutomationProperties.SetAutomationId(list, "leaveGroup.successor");
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            RequestedTheme = Root.ActualTheme,
+            Title = strings.T("Transfer Ownership"),
+            Content = Stack(Orientation.Vertical, Text(strings.T("Pick who becomes the owner before you leave.")), list),
+            PrimaryButtonText = strings.T("Transfer"),
+            CloseButtonText = strings.T("Cancel"),
+            IsPrimaryButtonEnabled = false,
+        };
+        list.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = list.SelectedIndex >= 0;
+        return await dialog.ShowAsync() == ContentDialogResult.Primary ? others[list.SelectedIndex].UserId : null;
+    }
+
+    /// <summary>The contacts not in the group yet, a box each that puts the contact in or takes them out of <paramref name="picked"/>.</summary>
+    private UIElement MemberPicker(List<string> picked, HashSet<string> existing)
+    {
+        var list = new StackPanel { Spacing = 4 };
+        foreach (var c in contacts?.All() ?? [])
+        {
+            if (existing.Contains(c.QuatezoId)) continue;
+            var box = new CheckBox { Content = c.DisplayName ?? c.QuatezoId };
+            AutomationProperties.SetAutomationId(box, "addMembers." + c.QuatezoId);
+            box.Checked += (_, _) => picked.Add(c.QuatezoId);
+            box.Unchecked += (_, _) => picked.Remove(c.QuatezoId);
+            list.Children.Add(box);
+        }
+        if (list.Children.Count == 0) list.Children.Add(Text(strings.T("No contacts to add"), 14, 0.7));
+        return list;
     }
 
     private async Task LinkDeviceDialog()

@@ -113,6 +113,14 @@ public sealed partial class MainWindow : Window
         var own = new SolidColorBrush(WallpaperPaint.Rgb(wallpaper.OwnBubble(dark)));
         var theirs = new SolidColorBrush(WallpaperPaint.Rgb(dark ? 0x2B2B2Bu : 0xFFFFFFu));
         var room = RoomKind.IsRoom(peer) ? s.Chats.FindRoom(peer) : null;
+        // A room the user left, was removed from, or that was deleted keeps its history but takes no
+        // messages; only a left one can be joined again, by a new invitation.
+        var closed = room is { State: RoomKind.Left or RoomKind.Deleted };
+        RoomClosedPanel.Visibility = closed ? Visibility.Visible : Visibility.Collapsed;
+        ComposerArea.Visibility = closed ? Visibility.Collapsed : Visibility.Visible;
+        RoomClosedBar.Text = room?.State == RoomKind.Deleted ? strings!.T(room.IsChannel ? "This channel was deleted." : "This group was deleted.")
+            : strings!.T("You are no longer a member.");
+        RejoinButton.Visibility = room?.State == RoomKind.Left ? Visibility.Visible : Visibility.Collapsed;
         var bubbles = s.Chats.Messages(peer).Select(m => Bubble(MessageRowOf(m, room, own, theirs))).ToList();
         MessageList.ItemsSource = bubbles;
         if (bubbles.Count > 0) MessageList.ScrollIntoView(bubbles[^1]);
@@ -123,7 +131,7 @@ public sealed partial class MainWindow : Window
     {
         Message = m,
         Body = m.Kind == ChatMessage.KindText ? TextEntity.Masked(m.Body, m.EntitiesJson)
-            : m.Kind == ChatMessage.KindSystem ? GroupLine(m) : MediaPreview(m),
+            : m.Kind == ChatMessage.KindSystem ? GroupLine(m, room?.IsChannel == true) : MediaPreview(m),
         SenderLabel = room is { IsChannel: false } && !m.Outgoing ? Name(m.Sender) : "",
         ForwardLabel = m.Forward is { } f ? strings!.T("Forwarded from %@", f.OriginalSenderName ?? f.OriginalSenderId) : "",
         Side = m.Outgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left,
@@ -170,8 +178,31 @@ public sealed partial class MainWindow : Window
         _ => m.Body,
     };
 
-    /// <summary>A group's system line, as the store keeps its text.</summary>
-    static string GroupLine(ChatMessage m) => m.Body;
+    /// <summary>A group's system line: what its event did, said as a sentence of the strings file.</summary>
+    string GroupLine(ChatMessage m, bool channel)
+    {
+        var body = GroupEventBody.Parse(m.Body);
+        var members = body?.Members ?? [];
+        string Who(string id, bool first = false) => id == user ? strings!.T(first ? "You" : "you") : Name(id);
+        var who = Who(m.Sender, true);
+        var whom = string.Join(", ", members.Select(id => Who(id)));
+        // A member named alone as the one who did it joined, left or changed their own role.
+        var self = members.Count == 1 && members[0] == m.Sender;
+        var role = strings!.T(body?.Role == RoomKind.Admin ? "an admin" : "a member");
+        return m.SystemKind switch
+        {
+            GroupEventKind.Created => strings.T(channel || body?.Type == RoomKind.Channel ? "%@ created the channel" : "%@ created the group", who),
+            GroupEventKind.MemberAdded => self ? strings.T("%@ joined", who) : strings.T("%@ added %@", who, whom),
+            GroupEventKind.MemberRemoved => self ? strings.T("%@ left", who) : strings.T("%@ removed %@", who, whom),
+            GroupEventKind.RoleChanged => self ? strings.T("%@ became %@", who, role) : strings.T("%@ made %@ %@", who, whom, role),
+            GroupEventKind.OwnerChanged => strings.T("%@ is now the owner", body?.Owner is { } owner ? Who(owner, true) : whom),
+            GroupEventKind.MetaChanged => body?.Name is { Length: > 0 } name
+                ? strings.T(channel ? "%@ renamed the channel to “%@”" : "%@ renamed the group to “%@”", who, name)
+                : body?.Avatar != null ? strings.T("%@ changed the picture", who) : strings.T("%@ changed the details", who),
+            GroupEventKind.Deleted => strings.T(channel ? "%@ deleted the channel" : "%@ deleted the group", who),
+            _ => strings.T("%@ changed the group", who),
+        };
+    }
 
     /// <summary>A message's time: the hour today, the date before that.</summary>
     string Clock(long ms)
@@ -354,7 +385,7 @@ public sealed partial class MainWindow : Window
             Title = ChatTitle(c),
             // A chat whose history was cleared has no last message, so its line is empty.
             Preview = c.Last is null ? "" : (c.Last.Kind == "TEXT" ? TextEntity.Masked(c.Last.Body, c.Last.EntitiesJson)
-                : c.Last.Kind == "SYSTEM" ? GroupLine(c.Last)
+                : c.Last.Kind == "SYSTEM" ? GroupLine(c.Last, c.Kind == RoomKind.Channel)
                 : MediaPreview(c.Last)).ReplaceLineEndings(" "),
             Time = c.Last is null ? "" : Clock(c.Last.TimestampMs),
             Unread = c.Unread > 0 && c.Peer != openPeer ? c.Unread.ToString(Culture) : "",

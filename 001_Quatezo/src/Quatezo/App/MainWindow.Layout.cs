@@ -192,6 +192,9 @@ public sealed partial class MainWindow : Window
         SectionTitle = At(Text(strings!.T("Chats"), 20), 0, 0);
         SectionTitle.Margin = new(12, 4, 0, 4);
         NewChatButton = At(IconButton("\uE70F"), 0, 1);
+        var joinByLink = new MenuFlyoutItem { Text = strings.T("Join by Link") };
+        joinByLink.Click += (_, _) => _ = JoinDialog("");
+        NewChatButton.Flyout = new MenuFlyout { Items = { joinByLink } };
         ClearCallsText = new TextBlock();
         ClearCallsButton = At(new Button { Content = ClearCallsText, Visibility = Visibility.Collapsed }, 0, 2);
         ClearCallsButton.Click += ClearCalls_Click;
@@ -318,6 +321,8 @@ public sealed partial class MainWindow : Window
         pane.Children.Add(At(BuildSelectBar(), 3));
         RoomClosedBar = Text("");
         RejoinButton = new Button { Content = strings!.T("Join") };
+        // A room left behind is joined again through a new invitation link.
+        RejoinButton.Click += (_, _) => _ = JoinDialog("");
         RejoinError = Text("");
         RejoinError.Foreground = NotSentBrush;
         RoomClosedPanel = At(Stack(Orientation.Vertical, RoomClosedBar, RejoinButton, RejoinError), 3);
