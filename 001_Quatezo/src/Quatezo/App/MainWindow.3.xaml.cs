@@ -24,8 +24,18 @@ public sealed partial class MainWindow
 {
     private sealed partial class et
     {
+        public MainWindow avr = null!;
+        public Room room = null!;
+        /// <summary>Shows a failure on the page.</summary>
+        public Action<string> avw = null!;
+        public ChatSession s = null!;
+        public string roomId = null!;
+        /// <summary>The user is the room's owner or an admin.</summary>
+        public bool staff;
+        /// <summary>The page's root as put into SettingsHost.</summary>
+        public object page = null!;
         public void Leave() => avr.LeaveGroup(room, avw);
-        public void ReportGroup() => avr.Report(new ReportSubject(ReportTarget.Group, null, room.Id, null), room.Id, room);
+        public void ReportGroup() => avr.Report(new ReportSubject(ReportTarget.Room, null, room.Id, null), room.Id, room);
         public void Delete() => avr.DeleteGroup(room, avw);
         public async void ShareInvite()
         {
@@ -90,11 +100,11 @@ public sealed partial class MainWindow
         }
         public void Draw()
         {
-            var rows = all.Select<GroupMember, UIElement>(m => MainWindow.Row(MainWindow.MemberName(m.UserId),
+            var rows = all.Select<GroupMember, UIElement>(m => MainWindow.Row(MainWindow.Name(m.UserId),
                 m.Role == "member" ? null : MainWindow.strings.T(m.Role == "owner" ? "owner" : "admin"),
                 () => MainWindow.MemberActions(room, m, refresh ??= () => Reset()), null,
                 null, false, "groupInfo.member." + m.UserId,
-                MainWindow.MemberName(m.UserId) != m.UserId ? m.UserId : null)).ToList();
+                MainWindow.Name(m.UserId) != m.UserId ? m.UserId : null)).ToList();
             if (next != null) rows.Add(MainWindow.Row(MainWindow.strings.T("Show More"), null, () => LoadPage(), null,
                 MainWindow.SendButton.Background, false, "groupInfo.moreMembers"));
             host.Child = Group(rows);
@@ -149,7 +159,7 @@ public sealed partial class MainWindow
                     CloseButtonText = owner.MainWindow.strings.T("Cancel"),
                     Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = owner.MainWindow.strings.T(
                         "%@ becomes the owner and you become an admin. Only the new owner can undo this.",
-                        owner.MainWindow.MemberName(owner.member.UserId)) },
+                        owner.MainWindow.Name(owner.member.UserId)) },
                 };
                 // Anything but the Transfer button, including closing the dialog, cancels without
                 // calling the server.
@@ -249,7 +259,7 @@ public sealed partial class MainWindow
             // The drawn initial is remembered so NameChanged can skip redraws while the first
             // letter stays the same.
             var initial = drawnInitial = Initial();
-            var avatar = (FrameworkElement)MainWindow.RoomPicture(picture, initial, 100);
+            var avatar = (FrameworkElement)MainWindow.OwnAvatar(picture, 100, initial);
             avatar.HorizontalAlignment = HorizontalAlignment.Center;
             top.Children.Add(avatar);
             // The button reads Add when neither a picture nor a colour is set, otherwise Edit.
@@ -272,5 +282,121 @@ public sealed partial class MainWindow
             if (Initial() != drawnInitial) DrawTop();
         }
         public void Cancel(object _, RoutedEventArgs e) => MainWindow.ShowGroupInfo(room.Id);
+        public async void Save(object _, RoutedEventArgs e)
+        {
+            save.IsEnabled = false;
+            error.Text = "";
+            var title = name.Text.Trim();
+            var about = desc.Text.Trim();
+            string? failed = null;
+            // An unchanged name and description are not sent, so saving only a picture adds no
+            // rename line to the chat.
+            if (title != room.Title || about != (room.Desc ?? "")) failed = await s.Groups.Rename(room.Id, title, about);
+            if (failed == null && (picture.Avatar != before.Avatar || picture.AvatarColor != before.AvatarColor
+                || picture.AvatarEmoji != before.AvatarEmoji))
+                failed = await s.Groups.SetAvatar(room.Id, picture.Avatar, picture.AvatarColor, picture.AvatarEmoji);
+            if (failed != null) { error.Text = MainWindow.GroupError(failed); save.IsEnabled = true; return; }
+            MainWindow.ShowGroupInfo(room.Id);
+        }
+    }
+
+    /// <summary>The group page's rows under its facts: what staff may change, the members, and leaving,
+    /// reporting and deleting.</summary>
+    partial void GroupPage(StackPanel root, Room room, ChatSession s)
+    {
+        var failure = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap };
+        var staff = room.Role is RoomKind.Owner or RoomKind.Admin;
+        var info = new et { avr = this, room = room, s = s, roomId = room.Id, staff = staff, page = root,
+            avw = e => failure.Text = GroupError(e) };
+        var rows = new List<UIElement>();
+        if (staff) rows.Add(Row(strings!.T("Edit"), null, () => ShowGroupEdit(room), "\uE70F", null, false, "groupInfo.edit"));
+        if (staff || room.AddBy == "members")
+            rows.Add(Row(strings!.T(room.IsChannel ? "Add Subscribers" : "Add Members"), null, () => _ = AddGroupMembers(room),
+                "\uE8FA", null, false, "groupInfo.add"));
+        if (staff)
+        {
+            rows.Add(Row(strings!.T("Invitation Link"), null, info.ShareInvite, "\uE71B", null, false, "groupInfo.invite"));
+            // Index 1 lets every member add people, index 0 only the owner and admins.
+            var addBy = new ev { info = info, addBy = new UI.ComboBox { ItemsSource = new[] { strings.T("Admins"), strings.T("All Members") },
+                SelectedIndex = room.AddBy == "members" ? 1 : 0 } };
+            addBy.addBy.SelectionChanged += addBy.AddByChanged;
+            rows.Add(Row(strings.T(room.IsChannel ? "Who Can Add Subscribers" : "Who Can Add Members"), addBy.addBy, null, null, null, false,
+                "groupInfo.addBy"));
+        }
+        if (rows.Count > 0) root.Children.Add(Group(rows));
+        root.Children.Add(Heading(strings!.T(room.IsChannel ? "Subscribers" : "Members")));
+        var members = new ew { s = s, room = room, staff = staff, fail = info.avw, all = [], MainWindow = this, host = new Border() };
+        root.Children.Add(members.host);
+        _ = members.LoadPage();
+        var exits = new List<UIElement>();
+        if (room.Role != null)
+            exits.Add(Row(strings.T(room.IsChannel ? "Leave Channel" : "Leave Group"), null, info.Leave, null, NotSentBrush, false, "groupInfo.leave"));
+        if (ModerationAccount.Length > 0) exits.Add(Row(strings.T("Report"), null, info.ReportGroup, null, NotSentBrush, false, "groupInfo.report"));
+        if (room.Role == RoomKind.Owner)
+            exits.Add(Row(strings.T(room.IsChannel ? "Delete Channel" : "Delete Group"), null, info.Delete, null, NotSentBrush, false, "groupInfo.delete"));
+        if (exits.Count > 0) root.Children.Add(Group(exits));
+        root.Children.Add(failure);
+        Try(info.Refresh);
+    }
+
+    /// <summary>One member's actions: message them and, by the viewer's role, change their role or remove them;
+    /// none for yourself.</summary>
+    void MemberActions(Room room, GroupMember member, Action reload)
+    {
+        if (session is not { } s || member.UserId == user) return;
+        var menu = new StackPanel { Spacing = 8, MinWidth = 280 };
+        var actions = new ez { MainWindow = this, member = member, s = s, room = room, reload = reload, menu = menu,
+            dialog = new ContentDialog { XamlRoot = Root.XamlRoot, RequestedTheme = Root.ActualTheme, Title = Name(member.UserId),
+                Content = menu, CloseButtonText = strings!.T("Cancel") } };
+        var message = new UI.Button { Content = strings.T("Message"), HorizontalAlignment = HorizontalAlignment.Stretch };
+        AutomationProperties.SetAutomationId(message, "groupMember.message");
+        message.Click += actions.Message;
+        menu.Children.Add(message);
+        if (member.Role != RoomKind.Owner)
+        {
+            if (room.Role == RoomKind.Owner)
+            {
+                if (member.Role == RoomKind.Admin) actions.AddAction("Remove Admin", "groupMember.demote", false, actions.DemoteToMember);
+                else actions.AddAction("Make Admin", "groupMember.admin", false, actions.TransferToAdmin);
+                actions.AddAction("Transfer Ownership", "groupMember.owner", false, actions.Promote, confirmTransfer: true);
+            }
+            if (room.Role is RoomKind.Owner or RoomKind.Admin)
+                actions.AddAction(room.IsChannel ? "Remove Subscriber" : "Remove from Group", "groupMember.remove", true, actions.Remove);
+        }
+        _ = actions.dialog.ShowAsync();
+    }
+
+    /// <summary>The group's edit page: its picture, name and description, saved together.</summary>
+    void ShowGroupEdit(Room room)
+    {
+        if (session is not { } s) return;
+        var root = SettingsPage(strings!.T(room.IsChannel ? "Edit Channel" : "Edit Group"));
+        var (image, color, emoji) = s.Groups.Avatars.Picture(room.Id);
+        var before = new ProfileDraft { Avatar = image, AvatarColor = color, AvatarEmoji = emoji };
+        var edit = new fd
+        {
+            MainWindow = this, room = room, s = s, before = before,
+            // A copy, so a change made to the draft in place still differs from what was there.
+            picture = before with { },
+            top = new StackPanel { Spacing = 8 },
+            name = new UI.TextBox { Header = strings.T("Name"), Text = room.Title ?? "", MaxLength = GroupService.NameMax },
+            desc = new UI.TextBox { Header = strings.T("Description"), Text = room.Desc ?? "", MaxLength = GroupService.DescMax,
+                AcceptsReturn = true, TextWrapping = TextWrapping.Wrap },
+            error = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap },
+            save = new UI.Button { Content = strings.T("Save") },
+        };
+        edit.DrawTop();
+        edit.name.TextChanged += edit.NameChanged;
+        edit.save.IsEnabled = edit.name.Text.Trim().Length > 0;
+        edit.save.Click += edit.Save;
+        var cancel = new UI.Button { Content = strings.T("Cancel") };
+        cancel.Click += edit.Cancel;
+        AutomationProperties.SetAutomationId(edit.name, "groupEdit.name");
+        AutomationProperties.SetAutomationId(edit.desc, "groupEdit.desc");
+        AutomationProperties.SetAutomationId(edit.save, "groupEdit.save");
+        foreach (var part in new UIElement[] { edit.top, edit.name, edit.desc, edit.error, Stack(Orientation.Horizontal, edit.save, cancel) })
+            root.Children.Add(part);
+        SettingsHost.Content = root;
+        SettingsHost.Visibility = Visibility.Visible;
     }
 }

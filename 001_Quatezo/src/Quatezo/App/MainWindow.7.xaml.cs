@@ -242,32 +242,8 @@ public sealed partial class MainWindow
             CloseButtonText = strings.T("Cancel"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        dialog.PrimaryButtonClick += async (d, a) =>
-        {
-            // Cancelling keeps the dialog open with a message instead of closing on an empty
-            // choice.
-            if (s is null || picked.Count == 0)
-            {
-                error.Text = strings.T("Select someone first");
-                a.Cancel = true;
-                return;
-            }
-            // The deferral holds the dialog open while the add runs; on failure it stays open with
-            // the error, and the deferral is completed on both paths.
-            var deferral = a.GetDeferral();
-            try
-            {
-                await s.Groups.AddMembers(room.Id, picked);
-                deferral.Complete();
-            }
-            catch (Exception ex)
-            {
-                AppLog.Write($"[Groups] add: {ex.Message}");
-                error.Text = strings.T(ex.Message);
-                a.Cancel = true;
-                deferral.Complete();
-            }
-        };
+        // AddMembers answers a refusal rather than throwing, so fb keeps the dialog open with it.
+        dialog.PrimaryButtonClick += new fb { picked = picked, s = s, room = room, error = error, MainWindow = this, dialog = dialog }.Add;
         await dialog.ShowAsync();
         // Group info is reopened whether the dialog was confirmed or cancelled.
         ShowGroupInfo(room.Id);

@@ -287,11 +287,12 @@ public sealed partial class MainWindow : Window
     void ShowGroupInfo(string peer)
     {
         var root = SettingsPage(Name(peer));
-        if (session?.Chats.FindRoom(peer) is { } room)
+        if (session is { } s && s.Chats.FindRoom(peer) is { } room)
         {
             root.Children.Add(Text(strings!.T(room.IsChannel ? "Channel" : "Group"), 14, 0.7));
             if (room.Members is { } members) root.Children.Add(Text(strings.T("%lld members", members)));
             if (room.Desc is { Length: > 0 } desc) root.Children.Add(Text(desc));
+            GroupPage(root, room, s);
         }
         root.Children.Add(SharedSection(peer));
         var close = new Button { Content = strings!.T("Close") };
@@ -300,6 +301,9 @@ public sealed partial class MainWindow : Window
         SettingsHost.Content = root;
         SettingsHost.Visibility = Visibility.Visible;
     }
+
+    /// <summary>The rest of the group page (MainWindow.3.xaml.cs): staff rows, members, leave, report, delete.</summary>
+    partial void GroupPage(StackPanel root, Room room, ChatSession s);
 
     /// <summary>Asks why, then sends the report through the session; a refusal goes to the log.</summary>
     async void Report(ReportSubject subject, string from)
