@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
             catch { AppLog.Write("clipboard paste failed"); }
         };
         // Cancel is set first so the dialog stays open while the asynchronous work runs. The
-        // handler then closes it with Hide in both branches, even when an error was shown.
+        // handler closes it with Hide once there is a room to open; a refusal stays on screen.
         dialog.PrimaryButtonClick += async (_, e) =>
         {
             e.Cancel = true;
@@ -129,7 +129,6 @@ public sealed partial class MainWindow : Window
             // Join adopts the room with its name, role and picture, so it opens as it is.
             var (room, failure) = await s.Groups.Join(link);
             busy = false;
-            // A refusal keeps the dialog open with its reason, so another link can be tried.
             if (room == null) { error.Text = strings.T(failure is { Length: > 0 } ? failure : "Joining failed."); dialog.IsPrimaryButtonEnabled = true; return; }
             opened = room;
             dialog.Hide();
