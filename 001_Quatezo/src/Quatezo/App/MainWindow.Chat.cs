@@ -105,6 +105,9 @@ public sealed partial class MainWindow : Window
         }
         NothingOpen.Visibility = Visibility.Collapsed;
         ChatTitleText.Text = Name(peer);
+        // Safety codes and verification are between two people, so a room has neither.
+        LockButton.Visibility = RoomKind.IsRoom(peer) ? Visibility.Collapsed : Visibility.Visible;
+        VerifiedMark.Visibility = !RoomKind.IsRoom(peer) && client?.PeerVerified(peer) == true ? Visibility.Visible : Visibility.Collapsed;
         if (connected) ConnectionLine.Text = s.Activity(peer);
         wallpaper = WallpaperPrefs.Shown(peer);
         var dark = Root.ActualTheme == ElementTheme.Dark;

@@ -90,6 +90,7 @@ public sealed partial class MainWindow : Window
                 ShowConnection();
             });
             c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(host));
+            WatchKeys(c);
             client = c;
             session = new ChatSession(c, name, keys, DatabasePath(name));
             database = session.Db;

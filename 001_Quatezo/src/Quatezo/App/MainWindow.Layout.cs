@@ -114,9 +114,10 @@ public sealed partial class MainWindow : Window
         SignInBusy = new ProgressRing { IsActive = false, Width = 24, Height = 24 };
         SignInError = Text("");
         SignInError.Foreground = NotSentBrush;
-        // No recovery or sign-up flow exists in the app yet; the links stay hidden until one does.
-        ForgotButton = new HyperlinkButton { Content = strings.T("Forgot password?"), Visibility = Visibility.Collapsed };
-        CreateButton = new HyperlinkButton { Content = strings.T("Create Account"), Visibility = Visibility.Collapsed };
+        ForgotButton = new HyperlinkButton { Content = strings.T("Forgot password?") };
+        ForgotButton.Click += (_, _) => Flows().StartRecovery();
+        CreateButton = new HyperlinkButton { Content = strings.T("Create Account") };
+        CreateButton.Click += (_, _) => Flows().StartCreate();
         var advanced = new HyperlinkButton { Content = strings.T("Connection Settings") };
         SignInAdvanced = new Border { Visibility = Visibility.Collapsed };
         advanced.Click += (_, _) =>
@@ -137,10 +138,13 @@ public sealed partial class MainWindow : Window
         RestoreHint = Text("");
         RestorePhrase = new PasswordBox { PlaceholderText = strings.T("Code word") };
         RestoreButton = new Button { Content = strings.T("Restore") };
+        RestoreButton.Click += RestoreButton_Click;
         RestoreError = Text("");
         RestoreError.Foreground = NotSentBrush;
         RestoreLink = new HyperlinkButton { Content = strings.T("Restore by e-mail") };
+        RestoreLink.Click += (_, _) => Flows().StartRecoveryByEmail();
         ResetLink = new HyperlinkButton { Content = strings.T("Reset keys") };
+        ResetLink.Click += async (_, _) => await ConfirmResetKeys();
         RestorePanel = Stack(Orientation.Vertical, RestoreHint, RestorePhrase, RestoreButton, RestoreError, RestoreLink, ResetLink);
         RestorePanel.Width = 320;
         RestorePanel.HorizontalAlignment = HorizontalAlignment.Center;
@@ -283,6 +287,7 @@ public sealed partial class MainWindow : Window
         VerifiedMark = new FontIcon { Glyph = "\uE73E", FontSize = 12, Visibility = Visibility.Collapsed };
         LockGlyph = new FontIcon { Glyph = "\uE72E", FontSize = 12 };
         LockButton = new Button { Content = LockGlyph, Padding = new(4), BorderThickness = new(0), Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
+        LockButton.Click += (_, _) => ShowEncryption();
         ConnectionLine = Text("", 12, 0.7);
         // The title and the line under it open the chat's settings; the lock button inside does not.
         var title = At(Stack(Orientation.Vertical, Stack(Orientation.Horizontal, ChatTitleText, VerifiedMark, LockButton), ConnectionLine), 0, 1);
