@@ -337,9 +337,6 @@ public sealed partial class MainWindow : Window
         internal void Forward() => s.Forward(from, picked, messages);
     }
 
-    private static SafetyCode ReadSafetyCode(QuatezoClient c, string peer) =>
-        SafetyCode.Parse(c.SafetyCode(peer), c.SafetyBoard(peer));
-
     private static void MarkMediaPlayed(ChatSession s, string peer, ChatMessage m) => s.MediaPlayed(peer, m);
 
     /// <summary>Whether a message's file can be fetched now: it has one, and no download of it is under way.</summary>
@@ -362,8 +359,6 @@ public sealed partial class MainWindow : Window
 
     private static void SaveWaveform(ChatSession store, string fileId, (short[], byte[]) audio) =>
         store.Chats.SetWaveform(fileId, audio.Item2);
-
-    private static bool ResetKeys(QuatezoClient c, string typed) => c.ResetKeys(typed);
 
     private bool MatchesChatQuery(ChatSummary c, string query) =>
         query.Length == 0

@@ -12,6 +12,11 @@ public sealed partial class MainWindow
 {
     private readonly VerifyRuns verifyRuns = new();
 
+    private static SafetyCode ReadSafetyCode(QuatezoClient c, string peer) =>
+        SafetyCode.Parse(c.SafetyCode(peer), c.SafetyBoard(peer));
+
+    private static bool ResetKeys(QuatezoClient c, string typed) => c.ResetKeys(typed);
+
     /// <summary>The client's key events, as Connect subscribes them.</summary>
     private void WatchKeys(QuatezoClient c)
     {
