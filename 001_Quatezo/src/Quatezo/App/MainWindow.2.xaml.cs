@@ -17,9 +17,6 @@ using Windows.Foundation;
 using Windows.UI;
 using Quatezo.Core;
 using Quatezo.Native;
-using static Quatezo.App.VbHelpers;
-using static Quatezo.App.VbRows;
-using static Quatezo.App.VbSettings;
 
 namespace Quatezo.App;
 

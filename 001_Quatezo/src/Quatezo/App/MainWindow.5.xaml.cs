@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
                 owner.ShowSettingsList();
                 owner.Refresh();
                 owner.SettingsHost.Content = owner.LanguagePage();
-            }, identifier: "language." + (code.Length == 0 ? "system" : code));
+            }, accessibleName: "language." + (code.Length == 0 ? "system" : code));
         }
 
         internal UIElement Choice(string code)
