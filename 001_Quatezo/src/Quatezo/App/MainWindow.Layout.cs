@@ -93,9 +93,10 @@ public sealed partial class MainWindow : Window
         Root.Children.Add(OwnBubbleProbe);
         Root.Children.Add(TheirBubbleProbe);
         Root.Children.Add(At(BuildSignIn(), 1));
-        Shell = Columns(new GridLength(340), Star);
+        Shell = Columns(new GridLength(Math.Clamp(AppSettings.SidebarWidth, SidebarMin, SidebarMax)), Star);
         Shell.Visibility = Visibility.Collapsed;
         Shell.Children.Add(At(BuildSidebar(), 0, 0));
+        Shell.Children.Add(At(SidebarGrip(), 0, 0));
         Shell.Children.Add(At(BuildChatPane(), 0, 1));
         // The settings pages and the empty-chat notice cover the chat pane, so they get its paint.
         SettingsHost = At(new ScrollViewer { Visibility = Visibility.Collapsed, Background = PaneBrush() }, 0, 1);

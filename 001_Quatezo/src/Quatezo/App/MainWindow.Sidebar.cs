@@ -1,12 +1,38 @@
 using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 
 namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+    /// <summary>The strip on the sidebar's right edge that drags its width; it shows the west-east size cursor.</summary>
+    private sealed partial class ResizeGrip : Grid
+    {
+        public ResizeGrip()
+        {
+            Width = 6;
+            HorizontalAlignment = HorizontalAlignment.Right;
+            Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+            ProtectedCursor = InputSystemCursor.Create(InputSystemCursorShape.SizeWestEast);
+        }
+    }
+
+    /// <summary>The grip over the sidebar's right edge, hooked to a SidebarResize of column 0.</summary>
+    private ResizeGrip SidebarGrip()
+    {
+        var grip = new ResizeGrip();
+        var resize = new SidebarResize { grip = grip, owner = this, sidebar = Shell.ColumnDefinitions[0] };
+        grip.PointerPressed += resize.Pressed;
+        grip.PointerMoved += resize.Moved;
+        grip.PointerReleased += resize.Released;
+        grip.PointerCaptureLost += resize.CaptureLost;
+        return grip;
+    }
+
     /// <summary>Resizes the sidebar by dragging its grip, and remembers the width.</summary>
     private sealed class SidebarResize
     {
