@@ -75,8 +75,7 @@ public sealed partial class MainWindow : Window
     void OpenChat(string peer)
     {
         openPeer = peer;
-        SettingsHost.Content = null;
-        SettingsHost.Visibility = Visibility.Collapsed;
+        CloseSettingsPage();
         session?.Open(peer);
         ShowChat();
     }

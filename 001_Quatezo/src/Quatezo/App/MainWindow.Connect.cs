@@ -82,16 +82,21 @@ public sealed partial class MainWindow : Window
             var host = ConnectionDefaults.Host(server.Address);
             var echConfig = AppSettings.EchConfig(host);
             var c = await Task.Run(() => QuatezoClient.Open(server, device, name, signIn, keys, downloads, echConfig));
-            c.Connected += () => ui.TryEnqueue(() => { connected = true; ShowConnection(); });
+            c.Connected += () => ui.TryEnqueue(() => { connected = true; ShowConnection(); _ = AskTermsAsync(c, name); });
             c.Disconnected += reason => ui.TryEnqueue(() =>
             {
                 AppLog.Write("disconnected: " + reason);
                 connected = false;
                 ShowConnection();
+                // Signed out or erased from another device, or the account is gone: this device's session ends too.
+                if (client == c && !signingOut && reason is "remote_logout" or "remote_wipe" or "logged_out" or "account_deleted")
+                    _ = SessionEnded(name, wipe: reason is "remote_wipe" or "account_deleted");
             });
             c.EchBlocked += () => ui.TryEnqueue(() => _ = ConfirmCertificateFailure(host));
             client = c;
             session = new ChatSession(c, name, keys, DatabasePath(name));
+            session.VideosOnMetered = AppSettings.VideosOnMetered;
+            session.Chats.ShowRead = AppSettings.ReadReceipts;
             database = session.Db;
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
@@ -104,7 +109,11 @@ public sealed partial class MainWindow : Window
                 AppLog.Write("connect: " + error);
                 connectError = error;
             }
-            else AppSettings.SetEchConfig(host, c.EchConfig);
+            else
+            {
+                AppSettings.SetEchConfig(host, c.EchConfig);
+                _ = AskTermsAsync(c, name);
+            }
         }
         catch (IdentityException e)
         {
@@ -149,6 +158,8 @@ public sealed partial class MainWindow : Window
         RedrawConnectPage();
         client = null;
         connected = false;
+        // The terms are asked again for the next client.
+        termsShown = false;
         // The client goes first, so no event reaches the store once it is closed.
         await Task.Run(c.Dispose);
         session?.Dispose();

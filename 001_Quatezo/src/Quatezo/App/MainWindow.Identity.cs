@@ -289,4 +289,20 @@ public sealed partial class MainWindow
       await dialog.ShowAsync();
       c.EmailChanged -= Replied;
     }
+
+    /// <summary>The text of a code a password change failed with.</summary>
+    private string PasswordError(string code) => strings!.T(code switch
+    {
+      "codeword_wrong" => "The recovery phrase is wrong.",
+      "email_missing" => "Your account has no e-mail address to send the new password to.",
+      _ => "Something went wrong — try again",
+    });
+
+    /// <summary>The text of a code an e-mail change failed with.</summary>
+    private string EmailError(string code) => strings!.T(code switch
+    {
+      "codeword_wrong" => "The recovery phrase is wrong.",
+      "email_invalid" => "This e-mail address is not valid.",
+      _ => "Something went wrong — try again",
+    });
 }

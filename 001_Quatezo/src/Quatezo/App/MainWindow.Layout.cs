@@ -396,6 +396,8 @@ public sealed partial class MainWindow : Window
     private void ShowTab(string name)
     {
         EndCallsSelection();
+        // Leaving a tab takes its page off the chat pane.
+        if (name != tab) CloseSettingsPage();
         tab = name;
         SectionTitle.Text = strings!.T(name switch { "calls" => "Calls", "contacts" => "Contacts", "settings" => "Settings", _ => "Chats" });
         ChatList.Visibility = name == "chats" ? Visibility.Visible : Visibility.Collapsed;
@@ -421,6 +423,9 @@ public sealed partial class MainWindow : Window
         foreach (var (tag, label) in new[]
         {
             ("connect", "Connection"),
+            ("storage", "Data and Storage"),
+            ("password", "Change Password"),
+            ("email", "Change E-mail"),
         })
             SettingsList.Items.Add(new ListViewItem { Content = strings!.T(label), Tag = tag });
         SettingsList.ItemClick -= SettingsList_ItemClick;
@@ -432,11 +437,23 @@ public sealed partial class MainWindow : Window
         // A ListViewItem in Items is handed over as itself or as its content.
         var item = SettingsList.Items.OfType<ListViewItem>().FirstOrDefault(i => i == e.ClickedItem || i.Content == e.ClickedItem);
         if (item?.Tag is not string tag) return;
+        // These open a dialog over the current page instead of a page of their own.
+        if (tag == "password") { if (client is { } c) _ = ChangePassword(c); return; }
+        if (tag == "email") { if (client is { } c) _ = ChangeEmail(c); return; }
         settingsPage = tag;
         SettingsHost.Content = tag switch
         {
+            "storage" => StoragePage(),
             _ => ConnectPage(),
         };
         SettingsHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Takes the open settings (or chat or contact) page off the chat pane.</summary>
+    private void CloseSettingsPage()
+    {
+        SettingsHost.Content = null;
+        SettingsHost.Visibility = Visibility.Collapsed;
+        settingsPage = "";
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -7,6 +8,41 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
+    /// <summary>
+    /// Asks for the terms of use when the server says this build's version is not accepted yet. The dialog
+    /// cannot be dismissed, and any close but Accept signs the user out.
+    /// </summary>
+    private async Task AskTermsAsync(QuatezoClient c, string name)
+    {
+        if (termsShown || client != c) return;
+        // An unknown answer is asked again on the next Connected event; it is never taken as accepted.
+        var known = TermsOfUse.VersionIn(await Task.Run(() => c.Terms()));
+        if (known == null || !TermsOfUse.Pending(known) || termsShown || client != c) return;
+        termsShown = true;
+        // Before the window has loaded there is no XamlRoot to show the dialog on: wait for it.
+        if (Root.XamlRoot == null)
+        {
+            var loaded = new TaskCompletionSource();
+            Root.Loaded += (_, _) => loaded.TrySetResult();
+            await loaded.Task;
+        }
+        var failed = new TextBlock { Text = strings!.T("The terms could not be accepted. Try again."), Foreground = NotSentBrush,
+            TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot, RequestedTheme = Root.ActualTheme, Title = strings.T("Terms of Use"),
+            Content = Stack(Orientation.Vertical, Text(strings.T("The terms of use have changed. Accept them to keep using Quatezo.")), failed),
+            PrimaryButtonText = strings.T("Accept"), SecondaryButtonText = strings.T("Log Out"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        var prompt = new TermsPrompt { client = c, failed = failed, name = name };
+        dialog.Closing += prompt.Closing;
+        var result = ContentDialogResult.None;
+        try { result = await dialog.ShowAsync(); }
+        catch (Exception e) { AppLog.Write("terms: " + e.Message); }
+        if (result != ContentDialogResult.Primary && client == c) await SessionEnded(name, wipe: false);
+    }
+
     /// <summary>Accepts the current terms of use when the dialog's primary button is pressed.</summary>
     private sealed class TermsPrompt
     {

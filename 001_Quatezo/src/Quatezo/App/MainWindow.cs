@@ -189,6 +189,8 @@ public sealed partial class MainWindow : Window
     private const double SidebarMin = 300d;
     private const double SidebarMax = 460d;
     private bool termsShown;
+    // True while this device logs itself out, so its own "logged_out" disconnect is not taken for a remote one.
+    private bool signingOut;
     private ContentDialog? verifyDialog;
     private string? verifyDialogPeer;
     /// <summary>

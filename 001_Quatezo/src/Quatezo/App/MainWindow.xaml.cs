@@ -316,4 +316,20 @@ public sealed partial class MainWindow : Window
         if (wipe) await Task.Run(() => WipeAccount(name));
         DispatcherQueue.TryEnqueue(() => _ = Connect(true));
     }
+
+    /// <summary>Ends this device's session on the server while the client is open, then resets the window and
+    /// wipes the account's data here.</summary>
+    async Task LogoutAndWipe()
+    {
+        var name = vault.User;
+        if (string.IsNullOrEmpty(name)) return;
+        // Ending the session disconnects the client with "logged_out"; that is this sign-out, not a remote one.
+        signingOut = true;
+        try
+        {
+            if (client is { } c && vault.Load(name) is { } signIn) await Task.Run(() => c.Logout(signIn.SessionId));
+            await SessionEnded(name, wipe: true);
+        }
+        finally { signingOut = false; }
+    }
 }
