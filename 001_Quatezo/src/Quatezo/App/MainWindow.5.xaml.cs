@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
                 // new language.
                 owner.strings = LoadStrings();
                 owner.ApplyStrings();
-                owner.ShowSettingsList();
+                owner.ShowSettingsItems();
                 owner.Refresh();
                 owner.SettingsHost.Content = owner.LanguagePage();
             }, accessibleName: "language." + (code.Length == 0 ? "system" : code));
@@ -275,6 +275,40 @@ public sealed partial class MainWindow : Window
         {
             return Choice(code, NativeName(code));
         }
+    }
+
+    /// <summary>The privacy page: read receipts, activity, the chat backup and the blocked people.</summary>
+    private StackPanel PrivacyPage()
+    {
+        var page = SettingsPage(strings!.T("Privacy"));
+        if (client is not { } c || contacts is not { } list) return page;
+        var settings = new PrivacySettings { owner = this, c = c, list = list };
+        var receipts = new ToggleSwitch { IsOn = AppSettings.ReadReceipts };
+        receipts.Toggled += (_, _) => settings.SetReadReceipts(receipts.IsOn);
+        var activity = new ToggleSwitch { IsOn = !list.HideActivity };
+        activity.Toggled += (_, _) => settings.SetShowActivity(activity.IsOn);
+        page.Children.Add(Group(Row(strings.T("Read Receipts"), receipts, accessibleName: "privacy.readReceipts"),
+            Row(strings.T("Show Activity"), activity, accessibleName: "privacy.activity")));
+        var backup = new ToggleSwitch { IsOn = c.BackupState == "on" };
+        var toggle = new BackupToggle { backup = backup, settings = settings };
+        backup.Toggled += (_, _) => toggle.Toggle(backup.IsOn);
+        page.Children.Add(Group(Row(strings.T("Chat Backup"), backup, accessibleName: "privacy.backup")));
+        var blocked = list.Blocked();
+        page.Children.Add(Heading(strings.T("Blocked")));
+        page.Children.Add(blocked.Count > 0 ? Group(blocked.Select(settings.BlockedRow)) : Footnote(strings.T("No one is blocked.")));
+        return page;
+    }
+
+    /// <summary>The language page: the system's language, then each language the app has strings for, in its own name.</summary>
+    private StackPanel LanguagePage()
+    {
+        var page = SettingsPage(strings!.T("Language"));
+        var choices = new LanguageChoices { owner = this, current = AppSettings.Language };
+        var rows = new List<UIElement> { choices.Choice("", strings.T("System Language")) };
+        foreach (var file in Directory.GetFiles(StringsFolder, "*.json").Order())
+            rows.Add(choices.Choice(Path.GetFileNameWithoutExtension(file)));
+        page.Children.Add(Group(rows));
+        return page;
     }
 
     private sealed class LinkDialog

@@ -25,9 +25,7 @@ public sealed partial class MainWindow : Window
         searchDelay.IsRepeating = false;
         searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); };
         Culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
-        // The strings ship next to the program (Strings/<language>.json).
-        var folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
-        strings = new Localizer(folder, Localizer.Pick(folder, Culture));
+        strings = LoadStrings();
         connAddr = AppSettings.ConnectionAddress;
         connMode = AppSettings.ConnectionTransport;
         connSkipTls = AppSettings.SkipTls;
@@ -38,6 +36,55 @@ public sealed partial class MainWindow : Window
         SetTitleBar(TitleArea);
         ShowTab("chats");
         _ = Connect(true);
+    }
+
+    /// <summary>The strings ship next to the program (Strings/&lt;language&gt;.json).</summary>
+    private static string StringsFolder => System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
+
+    /// <summary>The strings of the chosen language, or of the system's when none is chosen.</summary>
+    private static Localizer LoadStrings()
+    {
+        var culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
+        return new Localizer(StringsFolder, Localizer.Pick(StringsFolder, culture));
+    }
+
+    /// <summary>A language's name in that language ("Deutsch" for "de"), or its code when unknown.</summary>
+    private static string NativeName(string code)
+    {
+        try
+        {
+            var culture = new CultureInfo(code);
+            return culture.TextInfo.ToTitleCase(culture.NativeName);
+        }
+        catch (CultureNotFoundException) { return code; }
+    }
+
+    /// <summary>Puts reloaded strings into the texts the layout was built with.</summary>
+    private void ApplyStrings()
+    {
+        TabChatsText.Text = strings!.T("Chats");
+        TabCallsText.Text = strings.T("Calls");
+        TabContactsText.Text = strings.T("Contacts");
+        TabSettingsText.Text = strings.T("Settings");
+        SearchBox.PlaceholderText = strings.T("Search");
+        PeopleTitle.Text = strings.T("People");
+        UserBox.PlaceholderText = strings.T("Username");
+        PasswordBox.PlaceholderText = strings.T("Password");
+        ConnectButton.Content = strings.T("Sign In");
+        AttachMedia.Text = strings.T("Photo or Video");
+        AttachPhotoFile.Text = strings.T("Photo as File");
+        AttachFiles.Text = strings.T("File");
+        AttachPoll.Text = strings.T("Poll");
+        SelectCancel.Content = strings.T("Cancel");
+        RejoinButton.Content = strings.T("Join");
+        SectionTitle.Text = strings.T(tab switch { "calls" => "Calls", "contacts" => "Contacts", "settings" => "Settings", _ => "Chats" });
+    }
+
+    /// <summary>Redraws the sidebar's lists, after a room is gone or the language changed.</summary>
+    private void Refresh()
+    {
+        SortChats();
+        if (tab == "calls") ShowCalls();
     }
 
     private static IKeyStore Keys() => new ProtectedKeyStore(System.IO.Path.Combine(AppLog.Folder, "keys"));
