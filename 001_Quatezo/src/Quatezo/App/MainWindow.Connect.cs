@@ -97,6 +97,9 @@ public sealed partial class MainWindow : Window
             session = new ChatSession(c, name, keys, DatabasePath(name));
             session.VideosOnMetered = AppSettings.VideosOnMetered;
             session.Chats.ShowRead = AppSettings.ReadReceipts;
+            // Media kept past the chosen days goes when the session opens, not only when the choice changes.
+            var opened = session;
+            _ = Task.Run(() => opened.RemoveExpiredMedia(AppSettings.KeepMediaDays));
             database = session.Db;
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
