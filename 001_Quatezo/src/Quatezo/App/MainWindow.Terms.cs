@@ -40,7 +40,7 @@ public sealed partial class MainWindow
         var result = ContentDialogResult.None;
         try { result = await dialog.ShowAsync(); }
         catch (Exception e) { AppLog.Write("terms: " + e.Message); }
-        if (result != ContentDialogResult.Primary && client == c) await SessionEnded(name, wipe: false);
+        if (result != ContentDialogResult.Primary) await SessionEnded(name, wipe: false);
     }
 
     /// <summary>Accepts the current terms of use when the dialog's primary button is pressed.</summary>
