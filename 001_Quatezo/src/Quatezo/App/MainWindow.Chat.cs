@@ -82,8 +82,7 @@ public sealed partial class MainWindow : Window
         SendOwnTyping(false);
         EndSelecting();
         openPeer = peer;
-        SettingsHost.Content = null;
-        SettingsHost.Visibility = Visibility.Collapsed;
+        CloseSettingsPage();
         session?.Open(peer);
         ShowChat();
     }

@@ -25,9 +25,7 @@ public sealed partial class MainWindow : Window
         searchDelay.IsRepeating = false;
         searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); if (tab == "chats") SortChats(); };
         Culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
-        // The strings ship next to the program (Strings/<language>.json).
-        var folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
-        strings = new Localizer(folder, Localizer.Pick(folder, Culture));
+        strings = LoadStrings();
         connAddr = AppSettings.ConnectionAddress;
         connMode = AppSettings.ConnectionTransport;
         connSkipTls = AppSettings.SkipTls;
@@ -39,6 +37,55 @@ public sealed partial class MainWindow : Window
         SetTitleBar(TitleArea);
         ShowTab("chats");
         _ = Connect(true);
+    }
+
+    /// <summary>The strings ship next to the program (Strings/&lt;language&gt;.json).</summary>
+    private static string StringsFolder => System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
+
+    /// <summary>The strings of the chosen language, or of the system's when none is chosen.</summary>
+    private static Localizer LoadStrings()
+    {
+        var culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
+        return new Localizer(StringsFolder, Localizer.Pick(StringsFolder, culture));
+    }
+
+    /// <summary>A language's name in that language ("Deutsch" for "de"), or its code when unknown.</summary>
+    private static string NativeName(string code)
+    {
+        try
+        {
+            var culture = new CultureInfo(code);
+            return culture.TextInfo.ToTitleCase(culture.NativeName);
+        }
+        catch (CultureNotFoundException) { return code; }
+    }
+
+    /// <summary>Puts reloaded strings into the texts the layout was built with.</summary>
+    private void ApplyStrings()
+    {
+        TabChatsText.Text = strings!.T("Chats");
+        TabCallsText.Text = strings.T("Calls");
+        TabContactsText.Text = strings.T("Contacts");
+        TabSettingsText.Text = strings.T("Settings");
+        SearchBox.PlaceholderText = strings.T("Search");
+        PeopleTitle.Text = strings.T("People");
+        UserBox.PlaceholderText = strings.T("Username");
+        PasswordBox.PlaceholderText = strings.T("Password");
+        ConnectButton.Content = strings.T("Sign In");
+        AttachMedia.Text = strings.T("Photo or Video");
+        AttachPhotoFile.Text = strings.T("Photo as File");
+        AttachFiles.Text = strings.T("File");
+        AttachPoll.Text = strings.T("Poll");
+        SelectCancel.Content = strings.T("Cancel");
+        RejoinButton.Content = strings.T("Join");
+        SectionTitle.Text = strings.T(tab switch { "calls" => "Calls", "contacts" => "Contacts", "settings" => "Settings", _ => "Chats" });
+    }
+
+    /// <summary>Redraws the sidebar's lists, after a room is gone or the language changed.</summary>
+    private void Refresh()
+    {
+        SortChats();
+        if (tab == "calls") ShowCalls();
     }
 
     private static IKeyStore Keys() => new ProtectedKeyStore(System.IO.Path.Combine(AppLog.Folder, "keys"));
@@ -94,9 +141,10 @@ public sealed partial class MainWindow : Window
         Root.Children.Add(OwnBubbleProbe);
         Root.Children.Add(TheirBubbleProbe);
         Root.Children.Add(At(BuildSignIn(), 1));
-        Shell = Columns(new GridLength(340), Star);
+        Shell = Columns(new GridLength(Math.Clamp(AppSettings.SidebarWidth, SidebarMin, SidebarMax)), Star);
         Shell.Visibility = Visibility.Collapsed;
         Shell.Children.Add(At(BuildSidebar(), 0, 0));
+        Shell.Children.Add(At(SidebarGrip(), 0, 0));
         Shell.Children.Add(At(BuildChatPane(), 0, 1));
         // The settings pages and the empty-chat notice cover the chat pane, so they get its paint.
         SettingsHost = At(new ScrollViewer { Visibility = Visibility.Collapsed, Background = PaneBrush() }, 0, 1);
@@ -420,6 +468,8 @@ public sealed partial class MainWindow : Window
     private void ShowTab(string name)
     {
         EndCallsSelection();
+        // Leaving a tab takes its page off the chat pane.
+        if (name != tab) CloseSettingsPage();
         tab = name;
         SectionTitle.Text = strings!.T(name switch { "calls" => "Calls", "contacts" => "Contacts", "settings" => "Settings", _ => "Chats" });
         ChatList.Visibility = name == "chats" ? Visibility.Visible : Visibility.Collapsed;
@@ -445,6 +495,9 @@ public sealed partial class MainWindow : Window
         foreach (var (tag, label) in new[]
         {
             ("connect", "Connection"),
+            ("storage", "Data and Storage"),
+            ("password", "Change Password"),
+            ("email", "Change E-mail"),
         })
             SettingsList.Items.Add(new ListViewItem { Content = strings!.T(label), Tag = tag });
         SettingsList.ItemClick -= SettingsList_ItemClick;
@@ -456,11 +509,23 @@ public sealed partial class MainWindow : Window
         // A ListViewItem in Items is handed over as itself or as its content.
         var item = SettingsList.Items.OfType<ListViewItem>().FirstOrDefault(i => i == e.ClickedItem || i.Content == e.ClickedItem);
         if (item?.Tag is not string tag) return;
+        // These open a dialog over the current page instead of a page of their own.
+        if (tag == "password") { if (client is { } c) _ = ChangePassword(c); return; }
+        if (tag == "email") { if (client is { } c) _ = ChangeEmail(c); return; }
         settingsPage = tag;
         SettingsHost.Content = tag switch
         {
+            "storage" => StoragePage(),
             _ => ConnectPage(),
         };
         SettingsHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Takes the open settings (or chat or contact) page off the chat pane.</summary>
+    private void CloseSettingsPage()
+    {
+        SettingsHost.Content = null;
+        SettingsHost.Visibility = Visibility.Collapsed;
+        settingsPage = "";
     }
 }
