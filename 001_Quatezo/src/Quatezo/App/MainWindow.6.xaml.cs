@@ -385,7 +385,7 @@ public sealed partial class MainWindow : Window
     private MessageRow ToMessageRow(ChatMessage m, Room? room, Brush label, Brush accent, Brush own, Brush theirs)
     {
         if (m.Kind == "SYSTEM" || m.ModerationHidden)
-            return SystemRow(m, label);
+            return SystemRow(m, room, label);
 
         ForwardedMeta? forward = m.Forward;
         // Card buttons are built only for messages from the moderation account whose actions load
@@ -445,9 +445,9 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>A group's system line, or a message moderation hid: a centred line with no bubble and no footer.</summary>
-    private MessageRow SystemRow(ChatMessage m, Brush label)
+    private MessageRow SystemRow(ChatMessage m, Room? room, Brush label)
     {
-        string text = m.ModerationHidden ? strings.T("This message was hidden by moderation") : GroupLine(m);
+        string text = m.ModerationHidden ? strings.T("This message was hidden by moderation") : GroupLine(m, room?.IsChannel == true);
         return new()
         {
             Message = m,

@@ -498,6 +498,7 @@ public sealed partial class MainWindow : Window
             ("storage", "Data and Storage"),
             ("password", "Change Password"),
             ("email", "Change E-mail"),
+            ("logout", "Log Out"),
         })
             SettingsList.Items.Add(new ListViewItem { Content = strings!.T(label), Tag = tag });
         SettingsList.ItemClick -= SettingsList_ItemClick;
@@ -512,6 +513,7 @@ public sealed partial class MainWindow : Window
         // These open a dialog over the current page instead of a page of their own.
         if (tag == "password") { if (client is { } c) _ = ChangePassword(c); return; }
         if (tag == "email") { if (client is { } c) _ = ChangeEmail(c); return; }
+        if (tag == "logout") { _ = ConfirmLogoutAsync(); return; }
         settingsPage = tag;
         SettingsHost.Content = tag switch
         {
