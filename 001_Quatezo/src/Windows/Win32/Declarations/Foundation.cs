@@ -2,6 +2,8 @@
 // recorder use, in the shape CsWin32 gives them (the generator itself is not at hand).
 using System.Runtime.InteropServices;
 
+#pragma warning disable CS0649 // interop structs are filled on the native side
+
 namespace Windows.Win32.Foundation;
 
 internal readonly struct HRESULT(int value)
