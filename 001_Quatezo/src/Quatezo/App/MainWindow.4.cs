@@ -58,4 +58,34 @@ public sealed partial class MainWindow : Window
         // Duration is passed in milliseconds, truncated, so 2.7499 seconds becomes 2749.
         return new MediaPayload(id, type, "video/mp4", new FileInfo(path).Length, width, height, (long)(seconds * 1000d), thumbnail, null, null, null, null, false, null, null);
     }
+
+    /// The small JPEG preview a media message carries, as base64 no longer than the payload
+    /// allows; null when even the smallest try does not fit.
+    private static async Task<string?> Thumbnail(byte[] bgra, uint w, uint h)
+    {
+        // Starts at 128 pixels on the longer side; lowers the quality first, then the size.
+        double scale = Math.Min(1d, 128d / Math.Max(1u, Math.Max(w, h)));
+        double quality = 0.7;
+        while (true)
+        {
+            uint outW = Math.Max(1u, (uint)(w * scale)), outH = Math.Max(1u, (uint)(h * scale));
+            string base64 = Convert.ToBase64String(await TinyJpeg(w, h, bgra, outW, outH, quality));
+            if (base64.Length <= MediaPayload.ThumbMaxLength)
+            {
+                return base64;
+            }
+            if (quality > 0.4)
+            {
+                quality -= 0.15;
+            }
+            else if (Math.Max(outW, outH) > 16)
+            {
+                scale *= 0.75;
+            }
+            else
+            {
+                return null;
+            }
+        }
+    }
 }
