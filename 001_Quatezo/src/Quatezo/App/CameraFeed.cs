@@ -285,6 +285,8 @@ internal sealed class CameraPreview(string cameraId)
     private const int MaxSide = 640;
 
     private readonly CameraFeed feed = new(cameraId, "[Camera test]");
+    // One test holds the camera at a time: a restarted test waits for the one before to let go.
+    private static readonly object Camera = new();
     private readonly object gate = new();
     private byte[] picture = [];
     private (int, int) pictureSize;
@@ -297,6 +299,12 @@ internal sealed class CameraPreview(string cameraId)
     public void Start() => new Thread(Run) { Name = "quatezo-camera-test", IsBackground = true }.Start();
 
     private void Run()
+    {
+        lock (Camera)
+            Show();
+    }
+
+    private void Show()
     {
         try
         {

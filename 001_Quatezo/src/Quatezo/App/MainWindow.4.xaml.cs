@@ -141,8 +141,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>The microphone and camera sections: access, device, and for the camera its
-    /// format.</summary>
-    private void MediaDevicePages(StackPanel mic, StackPanel camera)
+    /// format; cameraChanged runs when either camera choice changes.</summary>
+    private void MediaDevicePages(StackPanel mic, StackPanel camera, Action? cameraChanged = null)
     {
         async System.Threading.Tasks.Task Fill()
         {
@@ -162,11 +162,12 @@ public sealed partial class MainWindow : Window
                 DeviceClass.VideoCapture, "ms-settings:privacy-webcam", "")));
             // The format picker is created before the camera picker so SelectCamera can refill it
             // when the camera changes.
-            ComboBox format = CameraFormatPicker(null);
+            ComboBox format = CameraFormatPicker(cameraChanged);
             void SelectCamera(string id)
             {
                 AppSettings.CameraId = id;
                 FillCameraFormats(format);
+                cameraChanged?.Invoke();
             }
             camera.Children.Add(Row(strings.T("Camera", []),
                 DevicePicker(cameras, AppSettings.CameraId, SelectCamera, "media.camera")));

@@ -34,13 +34,15 @@ public sealed partial class MainWindow
         var page = SettingsPage(strings!.T("Microphone and Camera"));
         var mic = new StackPanel { Spacing = 8 };
         var camera = new StackPanel { Spacing = 8 };
-        MediaDevicePages(mic, camera);
+        var cameraView = CameraTestView(out CameraTest cameraTest);
+        // A running camera test follows the camera and format picked.
+        MediaDevicePages(mic, camera, cameraTest.Restart);
         page.Children.Add(Section(strings.T("Microphone")));
         page.Children.Add(Group(mic));
         page.Children.Add(Group(MicrophoneTestView()));
         page.Children.Add(Section(strings.T("Camera")));
         page.Children.Add(Group(camera));
-        page.Children.Add(Group(CameraTestView()));
+        page.Children.Add(Group(cameraView));
         // Leaving the page lets the microphone and camera go; the recording stays for the next visit.
         page.Unloaded += (_, _) =>
         {
@@ -100,9 +102,9 @@ public sealed partial class MainWindow
         return view;
     }
 
-    private StackPanel CameraTestView()
+    private StackPanel CameraTestView(out CameraTest test)
     {
-        var test = new CameraTest
+        test = new CameraTest
         {
             window = this,
             toggle = new Button(),
