@@ -266,7 +266,10 @@ internal static class CameraReader
     public static (string Subtype, List<(int, int)>)? Formats(string cameraId)
     {
         using var capture = new MediaCapture();
-        capture.InitializeAsync(Settings(cameraId)).AsTask().GetAwaiter().GetResult();
+        // Shared, so that listing works beside a camera test that holds the camera.
+        var settings = Settings(cameraId);
+        settings.SharingMode = MediaCaptureSharingMode.SharedReadOnly;
+        capture.InitializeAsync(settings).AsTask().GetAwaiter().GetResult();
         if (Source(capture) is not { } source || Subtype(source) is not { } subtype)
             return null;
         var sizes = source.SupportedFormats.Where(f => Is(f, subtype))

@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
             {
                 return base64;
             }
-            if (quality > 0.4)
+            if (quality > 0.5)
             {
                 quality -= 0.15;
             }
