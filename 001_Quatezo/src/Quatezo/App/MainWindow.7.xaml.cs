@@ -321,6 +321,15 @@ public sealed partial class MainWindow
         ShowMedia();
     }
 
+    /// <summary>The picture-in-picture's width as a share of the call surface.</summary>
+    private double pipShare = 0.28;
+
+    private void CloseClearCallDialog()
+    {
+        clearCallDialog?.Hide();
+        clearCallDialog = null;
+    }
+
     private async Task AskClearCall()
     {
         var current = call;

@@ -28,11 +28,14 @@ public sealed partial class MainWindow : Window
     void WatchSession(ChatSession s)
     {
         callLog = new CallLog(s.Db);
-        callLog.Changed += () => ui.TryEnqueue(() => { ShowCalls(); ShowCallsBadge(); });
         s.Chats.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowChat(); } });
         s.PeerProfiles.Changed += _ => ui.TryEnqueue(() => { if (session == s) SortChats(); });
         s.Contacts.Changed += () => ui.TryEnqueue(() => { if (session == s) SortChats(); });
+        StartCalls(s);
     }
+
+    /// <summary>The session's calls and their window (MainWindow.Calls.cs): its CallSession, which also records into the call log.</summary>
+    partial void StartCalls(ChatSession s);
 
     /// <summary>Fills the chat list from the store, the most recent chat first; rows already shown are updated in place.</summary>
     void SortChats()
@@ -297,10 +300,11 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A call needs the call screen and its media (CallMedia, CallAudio, CallBar in MainWindow.Calls.cs
-    /// and the parts that use them), which are not in the build yet; until then the attempt is logged.
+    /// Calls <paramref name="peer"/> through the session's CallSession. A one-to-one call gets a room of its own, "call-" and
+    /// a fresh GUID, as the Core call tests do: the room only carries this call's media, both sides join it from the invite,
+    /// and a new one for each call keeps a late frame of an earlier call out of the next.
     /// </summary>
-    void StartCall(string peer, string kind) => AppLog.Write($"{kind} call to {peer}: calls are not in this build yet");
+    void StartCall(string peer, string kind) => call?.StartCall(peer, "call-" + Guid.NewGuid().ToString("N"), kind);
 
     /// <summary>Ends the window's call, if one is under way, and lets its session go.</summary>
     void CloseCall()

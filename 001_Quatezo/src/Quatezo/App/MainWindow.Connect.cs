@@ -145,6 +145,8 @@ public sealed partial class MainWindow : Window
     private async Task CloseClient()
     {
         if (client is not { } c) return;
+        // The call goes with its client.
+        CloseCall();
         disconnecting = true;
         RedrawConnectPage();
         client = null;

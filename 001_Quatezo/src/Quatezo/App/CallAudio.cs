@@ -1,0 +1,116 @@
+using System;
+using System.Threading.Tasks;
+using Quatezo.Core;
+using Quatezo.Core.Calls;
+using Windows.Devices.Enumeration;
+using Windows.Media.Audio;
+using Windows.Media.Capture;
+using Windows.Media.MediaProperties;
+using Windows.Media.Render;
+
+namespace Quatezo.App;
+
+public sealed partial class MainWindow
+{
+    /// <summary>A call's sound: one AudioGraph at 48 kHz mono. The microphone chosen in settings is cut into 20 ms
+    /// frames, Opus-encoded and sent through the client; the speaker plays what the call's playout ring holds.</summary>
+    private sealed class CallAudio
+    {
+        private readonly QuatezoClient client;
+        private AudioGraph? graph;
+        private CallAudioSender? sender;
+        private Opus.Encoder? encoder;
+        // Bumped by every Start and Stop, so a graph still being built for an earlier start is thrown away.
+        private int generation;
+        private bool muted;
+        private (string Kind, uint Stream, CallPlayoutRing Ring)? running;
+        private DeviceInformation? speaker;
+
+        public event Action<bool>? SilenceChanged;
+
+        public CallAudio(QuatezoClient client) => this.client = client;
+
+        public bool Muted
+        {
+            set
+            {
+                muted = value;
+                if (sender is { } s) s.Muted = value;
+            }
+        }
+
+        /// <summary>Plays through <paramref name="device"/> (null: the system's communications default) from now on.</summary>
+        public void UseSpeaker(DeviceInformation? device)
+        {
+            speaker = device;
+            if (running is { } r) Start(r.Kind, r.Stream, r.Ring);
+        }
+
+        public async void Start(string kind, uint stream, CallPlayoutRing ring)
+        {
+            Stop();
+            var mine = generation;
+            running = (kind, stream, ring);
+            try
+            {
+                var format = AudioEncodingProperties.CreatePcm(48000, 1, 32);
+                format.Subtype = MediaEncodingSubtypes.Float;
+                var settings = new AudioGraphSettings(AudioRenderCategory.Communications)
+                {
+                    EncodingProperties = format,
+                    PrimaryRenderDevice = speaker,
+                    QuantumSizeSelectionMode = QuantumSizeSelectionMode.LowestLatency,
+                };
+                var made = await AudioGraph.CreateAsync(settings);
+                if (made.Status != AudioGraphCreationStatus.Success) throw new InvalidOperationException("audio graph: " + made.Status);
+                var g = made.Graph;
+                var microphone = await ChosenMicrophoneAsync();
+                var mic = await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties, microphone);
+                var output = await g.CreateDeviceOutputNodeAsync();
+                if (mine != generation || mic.Status != AudioDeviceNodeCreationStatus.Success || output.Status != AudioDeviceNodeCreationStatus.Success)
+                {
+                    if (mine == generation) AppLog.Write($"[Call] audio devices: {mic.Status} {output.Status}");
+                    g.Dispose();
+                    return;
+                }
+
+                var bitrate = CallSession.AudioBitrateFor(kind);
+                var e = new Opus.Encoder(bitrate);
+                var s = new CallAudioSender(e, bitrate, (packet, pts) => client.SendAudioFrame(stream, pts, packet), client.MediaTarget, SystemCallClock.Now)
+                {
+                    Muted = muted,
+                };
+                s.SilenceChanged += silent => SilenceChanged?.Invoke(silent);
+                var frames = new CallCaptureFrames();
+                var tap = g.CreateFrameOutputNode(g.EncodingProperties);
+                mic.DeviceInputNode.AddOutgoingConnection(tap);
+                g.QuantumStarted += (_, _) => frames.Add(ReadFrame(tap), pcm => s.Feed(pcm, SystemCallClock.Now));
+
+                var feed = g.CreateFrameInputNode(g.EncodingProperties);
+                feed.AddOutgoingConnection(output.DeviceOutputNode);
+                feed.QuantumStarted += (node, args) =>
+                {
+                    var samples = new float[args.RequiredSamples];
+                    ring.Read(samples);
+                    node.AddFrame(WriteFrame(samples));
+                };
+                (graph, sender, encoder) = (g, s, e);
+                g.Start();
+            }
+            catch (Exception ex)
+            {
+                AppLog.Write("[Call] audio: " + ex.Message);
+            }
+        }
+
+        public void Stop()
+        {
+            generation++;
+            running = null;
+            graph?.Stop();
+            graph?.Dispose();
+            encoder?.Dispose();
+            (graph, sender, encoder) = (null, null, null);
+        }
+    }
+}
