@@ -133,8 +133,12 @@ internal sealed unsafe class H264Transform : IDisposable
 {
     public readonly IMFTransform Mft;
 
-    public H264Transform(Guid clsid) =>
+    public H264Transform(Guid clsid)
+    {
+        // MF_VERSION
+        Mf.Check(PInvoke.MFStartup(0x20070u, 0));
         Mft = (IMFTransform)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true)!)!;
+    }
 
     public void Begin()
     {

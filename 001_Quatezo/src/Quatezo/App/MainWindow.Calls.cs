@@ -290,14 +290,15 @@ public sealed partial class MainWindow
         w.Closed += (_, _) =>
         {
             if (callWindow != w) return;
-            CloseCallWindow();
+            CloseCallWindow(true);
             bar.End();
         };
         (callWindow, callBar) = (w, bar);
         w.Activate();
     }
 
-    void CloseCallWindow()
+    /// <summary>Forgets the call window's parts and closes it, unless it is <paramref name="closing"/> already.</summary>
+    void CloseCallWindow(bool closing = false)
     {
         if (callWindow is not { } w) return;
         callWindow = null;
@@ -305,8 +306,11 @@ public sealed partial class MainWindow
         (remoteImage, remoteBitmap, remotePanel, remotePanelHost, incomingLayer, callTimeText) = (null, null, null, null, null, null);
         (localImage, localBitmap, fitPip) = (null, null, null);
         (remoteSeen, localSeen, remoteDrawn) = (0, 0, 0);
-        w.Close();
+        if (!closing) w.Close();
     }
+
+    /// <summary>The window's call was let go (CloseCall): its window goes as at the end of a call.</summary>
+    partial void CallClosed() => OnCallState(new CallState.Idle());
 
     /// <summary>Redraws the call window from the call's state.</summary>
     void ShowCall()

@@ -313,7 +313,10 @@ public sealed partial class MainWindow : Window
         call = null;
         if (c.State is not (CallState.Idle or CallState.Ended)) c.HangUp();
         c.Cleanup();
+        CallClosed();
     }
+
+    partial void CallClosed();
 
     bool CallMatches(CallHistoryEntry e, string query) =>
         query.Length == 0
