@@ -65,7 +65,10 @@ public sealed partial class MainWindow
                 if (made.Status != AudioGraphCreationStatus.Success) throw new InvalidOperationException("audio graph: " + made.Status);
                 var g = made.Graph;
                 var microphone = await ChosenMicrophoneAsync();
-                var mic = await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties, microphone);
+                // With no microphone chosen in settings, the system's default one.
+                var mic = microphone is null
+                    ? await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties)
+                    : await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties, microphone);
                 var output = await g.CreateDeviceOutputNodeAsync();
                 if (mine != generation || mic.Status != AudioDeviceNodeCreationStatus.Success || output.Status != AudioDeviceNodeCreationStatus.Success)
                 {
