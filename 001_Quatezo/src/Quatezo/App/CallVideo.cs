@@ -151,6 +151,7 @@ internal sealed unsafe class H264Transform : IDisposable
     public void Run(IMFSample input, Action<IMFSample> output, Action? streamChanged = null)
     {
         Marshal.ThrowExceptionForHR(Mft.ProcessInput(0, input, 0));
+        var changed = false;
         while (true)
         {
             MFT_OUTPUT_STREAM_INFO info;
@@ -173,9 +174,11 @@ internal sealed unsafe class H264Transform : IDisposable
             try
             {
                 if (hr == PInvoke.MF_E_TRANSFORM_NEED_MORE_INPUT) return;
-                if (hr == PInvoke.MF_E_TRANSFORM_STREAM_CHANGE)
+                // One change per input: a transform that keeps asking has not taken the new type, and that fails below.
+                if (hr == PInvoke.MF_E_TRANSFORM_STREAM_CHANGE && streamChanged is not null && !changed)
                 {
-                    streamChanged?.Invoke();
+                    changed = true;
+                    streamChanged();
                     continue;
                 }
                 Marshal.ThrowExceptionForHR(hr);
