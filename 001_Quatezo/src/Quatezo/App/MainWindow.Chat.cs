@@ -31,7 +31,8 @@ public sealed partial class MainWindow : Window
         callLog.Changed += () => ui.TryEnqueue(() => { ShowCalls(); ShowCallsBadge(); });
         s.Chats.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowChat(); } });
         s.PeerProfiles.Changed += _ => ui.TryEnqueue(() => { if (session == s) SortChats(); });
-        s.Contacts.Changed += () => ui.TryEnqueue(() => { if (session == s) SortChats(); });
+        s.Contacts.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowContacts(); } });
+        s.Client.UserSearchResult += json => ui.TryEnqueue(() => { if (session == s) { idSearch?.Invoke(json); ShowPeople(json); } });
     }
 
     /// <summary>Fills the chat list from the store, the most recent chat first; rows already shown are updated in place.</summary>
@@ -271,7 +272,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Asks why, then sends the report through the session; a refusal goes to the log.</summary>
-    async void Report(ReportSubject subject, string from)
+    async void Report(ReportSubject subject, string from, Room? room = null)
     {
         if (session is not { } s) return;
         var reasons = new RadioButtons { ItemsSource = ReportReason.All.Select(r => strings!.T(r.Title)).ToList(), SelectedIndex = 0 };

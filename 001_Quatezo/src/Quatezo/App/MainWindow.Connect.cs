@@ -96,6 +96,9 @@ public sealed partial class MainWindow : Window
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
             ownProfile = session.OwnProfile;
+            // The photo gallery is the screen's to attach (OwnProfile.Media).
+            profileMedia = new ProfileMedia(c);
+            ownProfile.Media = profileMedia;
             WatchSession(session);
             ShowShell();
             SortChats();
@@ -157,6 +160,7 @@ public sealed partial class MainWindow : Window
         contacts = null;
         profiles = null;
         ownProfile = null;
+        profileMedia = null;
         callLog = null;
         disconnecting = false;
         ShowConnection();

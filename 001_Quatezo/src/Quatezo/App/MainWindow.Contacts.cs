@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -17,33 +18,46 @@ public sealed partial class MainWindow : Window
     string user => session?.Account ?? vault.User ?? "";
 
     /// <summary>
-    /// A contact's page over the chat pane: the name, the ID and what can be done with them.
-    /// MainWindow.Contact.cs holds the fuller page under this name; this one gives way when it joins.
+    /// The contacts tab: the address book filtered by the search text (name or ID); the server's
+    /// user search for the same text fills the people list under it (ShowPeople).
     /// </summary>
-    void ShowContact(Contact c)
+    void ShowContacts()
     {
-        var page = SettingsPage(c.DisplayName ?? c.QuatezoId);
-        page.Children.Add(Text("@" + c.QuatezoId, 14, 0.7));
-        var chat = new Button { Content = strings!.T("Chat") };
-        chat.Click += (_, _) =>
-        {
-            ShowTab("chats");
-            OpenChat(c.QuatezoId);
-        };
-        var edit = new Button { Content = strings.T("Edit this contact") };
-        edit.Click += async (_, _) => await ContactDialog(c, "");
-        var delete = new Button { Content = strings.T("Delete"), Foreground = NotSentBrush };
-        delete.Click += async (_, _) =>
-        {
-            if (!await Dialogs.Confirm(this, strings.T("Delete Contact"), strings.T("Are you sure you want to delete this contact?"), strings.T("Delete"), true))
-                return;
-            contacts?.Delete(c.QuatezoId);
-            SettingsHost.Content = null;
-            SettingsHost.Visibility = Visibility.Collapsed;
-        };
-        page.Children.Add(Stack(Orientation.Horizontal, chat, edit, delete));
-        SettingsHost.Content = page;
-        SettingsHost.Visibility = Visibility.Visible;
+        PeoplePanel.Visibility = Visibility.Collapsed;
+        if (tab != "contacts") return;
+        var all = contacts?.All() ?? [];
+        var query = SearchBox.Text.Trim();
+        var shown = all.Where(c => (c.DisplayName ?? "").Contains(query, StringComparison.CurrentCultureIgnoreCase) || c.QuatezoId.Contains(ContactId(query), StringComparison.Ordinal)).ToList();
+        ContactList.ItemsSource = shown.Select(c => Avatar(new ChatRow { Peer = c.QuatezoId, Title = c.DisplayName ?? c.QuatezoId, Preview = "@" + c.QuatezoId })).ToList();
+        ContactsEmpty.Visibility = shown.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        ContactsEmptyTitle.Text = all.Count == 0 ? strings!.T("No contacts yet") : strings!.T("No Results");
+        ContactsEmptyHint.Text = all.Count == 0 ? "" : strings.T("No contacts matching \"%@\"", query);
+        if (ContactId(query).Length > 0) client?.SearchUsers(ContactId(query));
+    }
+
+    /// <summary>The accounts a user search found (UserSearchResult {"query","users":[{"username"}]}), while its text is still the one searched.</summary>
+    void ShowPeople(string json)
+    {
+        using var doc = JsonDocument.Parse(json);
+        if (tab != "contacts" || doc.RootElement.Str("query") != ContactId(SearchBox.Text)) return;
+        PeopleList.Items.Clear();
+        if (doc.RootElement.TryGetProperty("users", out var users))
+            foreach (var u in users.EnumerateArray())
+                if (u.Str("username") is { } peer && peer != user)
+                    PeopleList.Items.Add(Avatar(new ChatRow { Peer = peer, Title = Name(peer), Preview = "@" + peer }));
+        PeopleTitle.Text = strings!.T("People");
+        PeoplePanel.Visibility = PeopleList.Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    void ContactList_ItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is ChatRow row && contacts?.Find(row.Peer) is { } c) ShowContact(c);
+    }
+
+    /// <summary>A person found by the search is offered as a new contact with their ID filled in.</summary>
+    async void PeopleList_ItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is ChatRow row) await ContactDialog(contacts?.Find(row.Peer), row.Peer);
     }
 
     static TextBlock Heading(string text) =>

@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         searchDelay = ui.CreateTimer();
         searchDelay.Interval = TimeSpan.FromMilliseconds(300);
         searchDelay.IsRepeating = false;
-        searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); };
+        searchDelay.Tick += (_, _) => { if (tab == "calls") ShowCalls(); if (tab == "contacts") ShowContacts(); };
         Culture = AppSettings.Language.Length > 0 ? new CultureInfo(AppSettings.Language) : CultureInfo.CurrentUICulture;
         // The strings ship next to the program (Strings/<language>.json).
         var folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Strings");
@@ -203,11 +203,13 @@ public sealed partial class MainWindow : Window
         SearchBox.TextChanged += (_, _) => { searchDelay.Stop(); searchDelay.Start(); };
         sidebar.Children.Add(SearchBox);
 
-        ChatsArea = At(new Grid(), 2);
+        // Rows: the tab's list, and under it the people a contacts search found.
+        ChatsArea = At(Rows(Star, Auto), 2);
         ChatList = List();
         ChatList.ItemClick += ChatList_ItemClick;
         EmptyState = Empty(out EmptyTitle, out EmptyHint);
         ContactList = List();
+        ContactList.ItemClick += ContactList_ItemClick;
         ContactsEmpty = Empty(out ContactsEmptyTitle, out ContactsEmptyHint);
         CallList = List();
         CallList.SelectionMode = ListViewSelectionMode.None;
@@ -223,7 +225,8 @@ public sealed partial class MainWindow : Window
         SettingsList = List();
         PeopleTitle = Text(strings.T("People"), 13, 0.7);
         PeopleList = List();
-        PeoplePanel = Stack(Orientation.Vertical, PeopleTitle, PeopleList);
+        PeopleList.ItemClick += PeopleList_ItemClick;
+        PeoplePanel = At(Stack(Orientation.Vertical, PeopleTitle, PeopleList), 1);
         PeoplePanel.Visibility = Visibility.Collapsed;
         CallsSelectCancel = new Button();
         CallsSelectCancel.Click += CallsSelectCancel_Click;
@@ -410,6 +413,7 @@ public sealed partial class MainWindow : Window
             icon.Foreground = text.Foreground = n == name ? accent : tabOff;
         if (name == "chats") SortChats();
         if (name == "calls") ShowCalls();
+        ShowContacts();
         if (name == "settings") ShowSettingsItems();
     }
 
