@@ -56,6 +56,18 @@ public class AccountTests
 	}
 
 	[Fact]
+	public void TheDeviceListNamesEachSessionAndMarksThisOne()
+	{
+		var (user, _, registration) = Registered();
+		var other = Identity.Login(Service, Device(), user, registration.Password);
+		using var client = Open(user, registration.Session);
+
+		var devices = DeviceSession.Parse(client.Sessions())!;
+		Assert.Equal(registration.Session.SessionId, Assert.Single(devices, d => d.Current).Id);
+		Assert.Contains(devices, d => d.Id == other.SessionId && !d.Current && d.Label == "tests");
+	}
+
+	[Fact]
 	public async Task BothSidesReadOneSafetyCodeAndVerifyEachOther()
 	{
 		string alice = NewName(), bob = NewName(), carol = NewName();
