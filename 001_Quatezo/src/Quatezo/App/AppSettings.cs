@@ -50,6 +50,9 @@ internal static class AppSettings
     /// <summary>The interface language; empty means the system's.</summary>
     public static string Language { get => Get("language", ""); set => Set("language", value); }
 
+    /// <summary>The emoji picked last, most recent first (EmojiCatalog.NoteUsed keeps the list).</summary>
+    public static IReadOnlyList<string> RecentEmoji { get => Get<string[]>("emoji.recent", []); set => Set("emoji.recent", value.ToArray()); }
+
     /// <summary>The ECH config last exported by a server (by host name); empty bootstraps a new one.</summary>
     public static string EchConfig(string name) => Get("ech." + name, "");
     public static void SetEchConfig(string name, string config) => Set("ech." + name, config);

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     /// or null when the dialog is cancelled.</summary>
     async Task<byte[]> CropAvatar(int w, int h, byte[] working)
     {
-        var state = new AvatarCropState();
+        var state = new AvatarCropper();
         state.w = w;
         state.h = h;
         state.working = working;
@@ -98,10 +98,10 @@ public sealed partial class MainWindow : Window
         // shows the picture placed.
         state.Layout();
         state.grabbed = null;
-        state.stage.PointerPressed += state.OnPointerPressed;
-        state.stage.PointerMoved += state.OnPointerMoved;
-        state.stage.PointerReleased += state.OnPointerReleased;
-        state.stage.PointerWheelChanged += state.OnPointerWheelChanged;
+        state.stage.PointerPressed += state.OnPressed;
+        state.stage.PointerMoved += state.OnMoved;
+        state.stage.PointerReleased += state.OnReleased;
+        state.stage.PointerWheelChanged += state.OnWheel;
 
         var panel = new StackPanel
         {
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         state.crop = Quatezo.Core.AvatarCrop.Square(state.w, state.h, CropViewport, state.zoom, state.x, state.y);
         // Encoding runs off the UI thread so a large picture does not freeze the window while the
         // dialog closes.
-        return await Task.Run(state.EncodeAsync);
+        return await Task.Run(state.Export);
     }
 
     /// <summary>Delete the account on the server after the user types their ID, then wipe this device.</summary>
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         // The client is closed before the wipe so nothing writes local data while it is being
         // removed.
         await CloseClient();
-        await LogoutAndWipe();
+        await SessionEnded(state.self, wipe: true);
         var done = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
@@ -211,6 +211,68 @@ public sealed partial class MainWindow : Window
             CloseButtonText = strings.T("OK")
         };
         await done.ShowAsync();
+    }
+
+    /// <summary>
+    /// The cropped avatar at the largest of AvatarCrop.OutputSides that fits AvatarStillMaxBytes (else
+    /// the smallest): PNG when it has transparency, otherwise JPEG at PhotoQuality.
+    /// </summary>
+    static async Task<byte[]> Encode(byte[] working, int w, int h, CropSquare crop, bool transparent)
+    {
+        byte[] encoded = [];
+        foreach (var side in AvatarCrop.OutputSides)
+        {
+            var pixels = AvatarCrop.Render(working, w, h, crop, side, transparent);
+            encoded = transparent
+                ? await EncodeAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, side, pixels)
+                : await EncodeAsync(Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId, side, pixels, PhotoQuality);
+            if (encoded.Length <= AvatarStillMaxBytes) break;
+        }
+        return encoded;
+    }
+
+    /// <summary>
+    /// The delete-account dialog: Delete is offered once the typed ID is the account's, while
+    /// connected and nothing is in flight; the dialog stays open until the server answers.
+    /// </summary>
+    private sealed class DeleteAccountState
+    {
+        public MainWindow owner = null!;
+        public QuatezoClient? client;
+        public TextBox typed = null!;
+        public TextBlock note = null!;
+        public ContentDialog dialog = null!;
+        public string self = "";
+        public bool deleting, deleted;
+
+        internal void OnTyped(object sender, TextChangedEventArgs e) =>
+            dialog.IsPrimaryButtonEnabled = !deleting && owner.connected && ContactId(typed.Text) == self;
+
+        internal void OnDeleteClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            args.Cancel = true;
+            if (deleting) return;
+            deleting = true;
+            dialog.IsPrimaryButtonEnabled = false;
+            note.Text = owner.strings!.T("Deleting…");
+            if (client?.DeleteAccount() == true) return;
+            Failed();
+        }
+
+        /// <summary>The server's answer, from the client's thread; "deleted" closes the dialog.</summary>
+        internal void OnAccountDeleted(string status) => owner.ui.TryEnqueue(() =>
+        {
+            if (status != "deleted") { Failed(); return; }
+            deleted = true;
+            dialog.Hide();
+        });
+
+        void Failed()
+        {
+            deleting = false;
+            note.Text = owner.strings!.T("The account could not be deleted. Try again.");
+            OnTyped(typed, null!);
+        }
     }
 
     /// <summary>Delete a group or channel for everyone once the user confirms.</summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -63,7 +64,7 @@ public sealed partial class MainWindow : Window
         stack.Children.Add(EmojiPanel(e => { emoji = e; Render(); }));
         void Render()
         {
-            preview.Child = Avatars.EmojiImage(color, emoji, 96);
+            preview.Child = OwnAvatar(new ProfileDraft { AvatarColor = color, AvatarEmoji = emoji }, 96);
             // Done stays disabled until an emoji has been chosen. Render keeps it in step with
             // every change.
             dialog.IsPrimaryButtonEnabled = emoji is not null;
@@ -191,6 +192,73 @@ public sealed partial class MainWindow : Window
         }
         if (reload)
             await LoadDevices(page);
+    }
+
+    /// <summary>The Devices settings page; LoadDevices fills it once the client's list is read.</summary>
+    StackPanel DevicesSettings()
+    {
+        var page = SettingsPage(strings!.T("Devices"));
+        _ = LoadDevices(page);
+        return page;
+    }
+
+    /// <summary>
+    /// (Re)fills the devices page under its title: this device, the others each with its sign-out,
+    /// signing out all others, and linking another device.
+    /// </summary>
+    async Task LoadDevices(StackPanel page)
+    {
+        if (client is not { } c) return;
+        var devices = DeviceSession.Parse(await Task.Run(c.Sessions));
+        while (page.Children.Count > 1) page.Children.RemoveAt(1);
+        if (devices is null)
+        {
+            page.Children.Add(Footnote(strings!.T("The device list could not be read. Try again.")));
+            return;
+        }
+        var sessions = new DevicesPage { window = this, page = page, c = c };
+        // A sweeping sign-out spares the sessions named here: this device's own.
+        await Task.Run(new KeptSessions { ids = new JsonArray([.. devices.Where(d => d.Current).Select(d => JsonValue.Create(d.Id))]).ToJsonString(), sessions = sessions }.Keep);
+        string Title(DeviceSession d) => d.Label.Length > 0 ? d.Label : strings!.T("Unknown device");
+        page.Children.Add(Heading(strings!.T("This Device")));
+        page.Children.Add(Group(devices.Where(d => d.Current).Select(d => Row(Title(d)))));
+        var others = devices.Where(d => !d.Current).ToList();
+        if (others.Count > 0)
+        {
+            page.Children.Add(Heading(strings.T("Other Devices")));
+            page.Children.Add(Group(others.Select(d => Row(Title(d), onActivate: new SessionEnd { s = d, sessions = sessions }.End))));
+            page.Children.Add(Group(Row(strings.T("Sign Out on All Other Devices"), onActivate: sessions.EndAllSessions, backing: NotSentBrush, accessibleName: "devices.endAll")));
+        }
+        page.Children.Add(Group(Row(strings.T("Link Another Device"), onActivate: sessions.LinkAnotherDevice, backing: SendButton.Background, accessibleName: "devices.link")));
+    }
+
+    /// <summary>
+    /// What to tell about RemoteLogout's answer ("" when the server was not reached), and whether
+    /// the device list has changed.
+    /// </summary>
+    string? DevicesMessage(string reply, out bool reload)
+    {
+        reload = false;
+        if (reply.Length == 0) return strings!.T("The server could not be reached. Try again.");
+        using var doc = JsonDocument.Parse(reply);
+        var answer = doc.RootElement;
+        switch (answer.Str("error") ?? answer.Str("status"))
+        {
+            case "signed_out":
+                reload = true;
+                return answer.TryGetProperty("count", out var n) && n.TryGetInt64(out var count) && count == 0 ? strings!.T("No other device was signed in.") : null;
+            case "confirmation_sent":
+                return strings!.T("A confirmation link was sent to your email. The devices are signed out once you open it.");
+            case "session_not_found":
+                reload = true;
+                return strings!.T("This device is no longer signed in.");
+            case "codeword_wrong":
+                return strings!.T("The recovery phrase is not correct.");
+            case "email_missing":
+                return strings!.T("Your account has no email address to send a confirmation to.");
+            default:
+                return strings!.T("Something went wrong — try again");
+        }
     }
 
     /// <summary>Tells whether the call with the peer is end-to-end encrypted.</summary>

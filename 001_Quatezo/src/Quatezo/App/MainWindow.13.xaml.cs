@@ -243,9 +243,8 @@ public sealed partial class MainWindow : Window
             await info.ShowAsync();
             return;
         }
-        // The linking runs off the UI thread. The confirmation callback always answers true, so no
-        // extra prompt appears during linking.
-        var ok = await Task.Run(() => linkClient.AcceptLink(code));
+        // The linking runs off the UI thread, retried while the link may not have reached the server yet.
+        var ok = await Task.Run(new LinkAcceptance { c = linkClient, text = code }.Accept);
         var result = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,

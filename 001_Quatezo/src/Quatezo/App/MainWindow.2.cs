@@ -21,15 +21,19 @@ public sealed partial class MainWindow
 	// The signed-in devices of the account: ending one session or all of them, and linking another
 	sealed partial class DevicesPage
 	{
+		public MainWindow window = null!;
+		public StackPanel page = null!;
+		public QuatezoClient c = null!;
+
 		internal async void EndAllSessions()
 		{
 			// A null session ends all sessions rather than one
-			await window.EndSession(page, null);
+			await window.SignOutDevicesAsync(page, null);
 		}
 
 		internal async void LinkAnotherDevice()
 		{
-			await window.LinkDevice();
+			await window.LinkDeviceDialog();
 		}
 	}
 
@@ -48,7 +52,7 @@ public sealed partial class MainWindow
 
 		internal async void End()
 		{
-			await sessions.window.EndSession(sessions.page, s);
+			await sessions.window.SignOutDevicesAsync(sessions.page, s);
 		}
 	}
 
@@ -418,6 +422,50 @@ public sealed partial class MainWindow
 			{
 			}
 		}
+	}
+
+	/// <summary>The emoji picker: a search box over the grid, recent first; a pick is noted as recent and handed to onPick.</summary>
+	UIElement EmojiPanel(Action<string> onPick)
+	{
+		ProbeEmoji();
+		var picker = new EmojiPicker
+		{
+			onPick = onPick,
+			search = new TextBox { PlaceholderText = strings!.T("Search Emoji") },
+			grid = new GridView { IsItemClickEnabled = true, SelectionMode = ListViewSelectionMode.None, FontSize = 20, Height = 240 },
+			window = this,
+		};
+		picker.search.TextChanged += picker.SearchChanged;
+		picker.grid.ItemClick += picker.Picked;
+		picker.Filter();
+		return new StackPanel { Spacing = 8, Width = 320, Children = { picker.search, picker.grid } };
+	}
+
+	/// <summary>The catalog, read again once the probe has found the emoji the font does not draw.</summary>
+	EmojiCatalog Emoji => emojiCatalog is { } c && c.Missing == emojiMissing ? c : emojiCatalog = EmojiCatalog.Load(emojiMissing);
+
+	static string WindowsBuild => Environment.OSVersion.Version.Build.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+	static string EmojiCachePath => Path.Combine(AppLog.Folder, "emoji-missing.json");
+
+	/// <summary>Finds out once which emoji the font does not draw: from the cache of this Windows build, else by measuring them.</summary>
+	void ProbeEmoji()
+	{
+		if (emojiMissing != null || emojiProbing) return;
+		try
+		{
+			if (JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(EmojiCachePath))?.GetValueOrDefault(WindowsBuild) is { } cached)
+			{
+				emojiMissing = [.. cached];
+				return;
+			}
+		}
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+		{
+		}
+		emojiProbing = true;
+		var probe = new EmojiProbe { all = Emoji.All, probe = new TextBlock { FontSize = 20 }, missing = [], window = this };
+		DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, probe.MeasureBatch);
 	}
 
 	sealed class EmojiPicker

@@ -17,9 +17,6 @@ using Windows.Foundation;
 using Windows.UI;
 using Quatezo.Core;
 using Quatezo.Native;
-using static Quatezo.App.VbHelpers;
-using static Quatezo.App.VbRows;
-using static Quatezo.App.VbSettings;
 
 namespace Quatezo.App;
 
@@ -58,7 +55,7 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetAutomationId(save, "profile.save");
         var spinning = new ProgressRing { IsActive = true, Width = 20, Height = 20 };
-        UIElement saveButton = spinning;
+        FrameworkElement saveButton = spinning;
         Grid.SetColumn(save, 1);
         Grid.SetColumn(saveButton, 1);
         // While a save is in flight the header shows a spinner in place of the button, so a second
@@ -149,7 +146,7 @@ public sealed partial class MainWindow : Window
             "Fields marked with a globe are visible to other Quatezo users; a lock keeps a field to yourself.")));
         page.Children.Add(Group(Row(strings!.T("Delete Account"),
             icon: "\uE74D", backing: NotSentBrush,
-            onActivate: DeleteAccountDialog, accessibleName: "profile.deleteAccount")));
+            onActivate: () => _ = DeleteAccount(), accessibleName: "profile.deleteAccount")));
 
         var error = ownProfile?.SaveError;
         // A save error is shown only while no save is running, and it goes in at index 1, directly
@@ -232,7 +229,7 @@ public sealed partial class MainWindow : Window
             var clone = current() with { Avatar = data, AvatarMime = mime, AvatarColor = null };
             set(clone);
         });
-        item("Choose Emoji", "\uE76E", async () => await EmojiAvatarDialog(current, set));
+        item("Choose Emoji", "\uE76E", async () => await ProfilePhotoDialog(current, set));
 
         // color paints the paper behind the initials or a transparent picture
         var color = new MenuFlyoutSubItem { Text = strings!.T("Choose Color"), Icon = new FontIcon { Glyph = "\uE790" } };
@@ -253,7 +250,7 @@ public sealed partial class MainWindow : Window
         {
             var vis = new MenuFlyoutSubItem { Text = strings!.T("Visible to"),
                 Icon = new FontIcon { Glyph = VisibilityGlyph(d.AvatarVisibility) } };
-            foreach (var v in new[] { ProfileVisibility.Everyone, ProfileVisibility.MyContacts })
+            foreach (var v in new[] { ProfileVisibility.Everyone, ProfileVisibility.Contacts })
             {
                 var it = new ToggleMenuFlyoutItem
                 {
@@ -309,7 +306,7 @@ public sealed partial class MainWindow : Window
         return strings!.T(v switch
         {
             ProfileVisibility.Everyone => "Everyone",
-            ProfileVisibility.MyContacts => "My Contacts",
+            ProfileVisibility.Contacts => "My Contacts",
             _ => "Only Me"
         });
     }
@@ -317,11 +314,11 @@ public sealed partial class MainWindow : Window
     private static string VisibilityGlyph(ProfileVisibility v) => v switch
     {
         ProfileVisibility.Everyone => "\uE774",    // Globe
-        ProfileVisibility.MyContacts => "\uE716",  // People
+        ProfileVisibility.Contacts => "\uE716",  // People
         _ => "\uE72E"                              // Lock
     };
 
-    private UIElement OwnAvatar(ProfileDraft d, double size = 100, string? letters = null)
+    private Grid OwnAvatar(ProfileDraft d, double size = 100, string? letters = null)
     {
         var grid = new Grid { Width = size, Height = size, HorizontalAlignment = HorizontalAlignment.Left };
         // the chosen color, otherwise a gray gradient

@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window
                 // height given to the crop dialog.
                 var pixels = (await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform,
                     Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.ColorManageToSRgb)).DetachPixelData();
-                var cropped = await CropDialog(pixels, (int) scaledWidth, (int) scaledHeight);
+                var cropped = await CropAvatar((int) scaledWidth, (int) scaledHeight, pixels);
                 // A null result from the crop dialog means it was cancelled, so the draft is left
                 // as it was.
                 if (cropped == null) return;
