@@ -77,12 +77,9 @@ internal static class AnimatedGif
             }
             await encoder.FlushAsync();
 
-            var result = new byte[output.Size];
-            output.Seek(0);
-            using var reader = new DataReader(output);
-            await reader.LoadAsync((uint)output.Size);
-            reader.ReadBytes(result);
-            return result;
+            using var result = new MemoryStream();
+            await output.GetInputStreamAt(0).AsStreamForRead().CopyToAsync(result);
+            return result.ToArray();
         }
         catch (Exception e)
         {

@@ -13,7 +13,10 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Foundation;
+using Windows.Graphics.Imaging;
+using Windows.Storage.Streams;
 using Windows.UI;
 using Quatezo.Core;
 using Quatezo.Native;
@@ -184,6 +187,170 @@ public sealed partial class MainWindow : Window
         // Every draft change rebuilds the whole form, so any control in it lasts only until the
         // next edit and no state should be kept on it.
         SettingsHost.Content = ProfileForm();
+    }
+
+    /// <summary>
+    /// Follows the own profile (called with WatchSession): the first read and a successful save
+    /// become the draft, and an open form leaves its spinner and shows the save's result.
+    /// </summary>
+    private void WatchProfile(ChatSession s)
+    {
+        if (profileMedia is { } media) media.Changed += () => ui.TryEnqueue(() => { if (profileMedia == media) ShowMedia(); });
+        s.OwnProfile.Changed += () => ui.TryEnqueue(() =>
+        {
+            if (session != s) return;
+            if (profileDraft == null || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null)) profileDraft = s.OwnProfile.Profile;
+            profileSaving = s.OwnProfile.Saving;
+            if (settingsPage == "profile") SettingsHost.Content = ProfileForm();
+        });
+    }
+
+    /// <summary>Gallery photos a profile holds (the server's limit).</summary>
+    private const int MediaMaxItems = 10;
+
+    /// <summary>
+    /// Brings the photos strip up to the gallery: thumbnails into the tiles (asking for those not
+    /// held), the footer's spinner or error, and whether Add is offered. Runs on each ProfileMedia change.
+    /// </summary>
+    private void ShowMedia()
+    {
+        if (profileMedia is not { } media || mediaTiles is not { } tiles) return;
+        foreach (var tile in tiles.Where(t => t.Picture == null))
+            if (media.Thumb(tile.Id) is { } thumb)
+            {
+                var image = new BitmapImage();
+                StreamFrom(image, thumb);
+                tile.Picture = image;
+            }
+        media.NeedThumbs(user, tiles.Where(t => t.Picture == null).Select(t => t.Id));
+        if (mediaFooter != null)
+            mediaFooter.Child = mediaEncoding || media.Changing ? new ProgressRing { IsActive = true, Width = 16, Height = 16 }
+                : media.Error is { } error ? new TextBlock { Text = ProfileError(error), Foreground = NotSentBrush, FontSize = 12, TextWrapping = TextWrapping.Wrap }
+                : null;
+        mediaEnable?.Invoke();
+    }
+
+    /// <summary>
+    /// A picked file as a gallery photo: a GIF as it is when small enough, else made into the avatar
+    /// animation; a still as a JPEG whose longest side shrinks until it fits MediaMaxBytes. Null when unusable.
+    /// </summary>
+    private static async Task<byte[]?> MediaItem(string path)
+    {
+        var bytes = await File.ReadAllBytesAsync(path);
+        if (bytes is [0x47, 0x49, 0x46, ..])
+            return bytes.Length <= MediaMaxBytes ? bytes : await AnimatedGif.Make(path, AvatarCrop.OutputSides[0]);
+        using var input = new InMemoryRandomAccessStream();
+        await input.WriteAsync(bytes.AsBuffer());
+        input.Seek(0);
+        var decoder = await BitmapDecoder.CreateAsync(input);
+        for (var side = PhotoMaxSide; side >= 320; side /= 2)
+        {
+            var scale = Math.Min(1d, (double)side / Math.Max(decoder.OrientedPixelWidth, decoder.OrientedPixelHeight));
+            var transform = new BitmapTransform
+            {
+                ScaledWidth = Math.Max(1u, (uint)Math.Round(decoder.OrientedPixelWidth * scale)),
+                ScaledHeight = Math.Max(1u, (uint)Math.Round(decoder.OrientedPixelHeight * scale)),
+                InterpolationMode = BitmapInterpolationMode.Fant,
+            };
+            var pixels = (await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, transform,
+                ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb)).DetachPixelData();
+            using var output = new InMemoryRandomAccessStream();
+            var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, output,
+                new BitmapPropertySet { ["ImageQuality"] = new BitmapTypedValue((float)PhotoQuality, PropertyType.Single) });
+            encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, transform.ScaledWidth, transform.ScaledHeight, 96, 96, pixels);
+            await encoder.FlushAsync();
+            if (output.Size > MediaMaxBytes) continue;
+            using var result = new MemoryStream();
+            await output.GetInputStreamAt(0).AsStreamForRead().CopyToAsync(result);
+            return result.ToArray();
+        }
+        return null;
+    }
+
+    /// <summary>The draft being edited; never null.</summary>
+    private ProfileDraft Edited() => profileDraft ?? ownProfile?.Profile ?? new();
+
+    /// <summary>Sends the draft; the form shows the spinner until OwnProfile.Changed tells the result.</summary>
+    private void SaveProfile()
+    {
+        if (ownProfile is not { } own || profileDraft is not { } d) return;
+        profileSaving = true;
+        own.Save(d);
+        SettingsHost.Content = ProfileForm();
+    }
+
+    /// <summary>What OwnProfile.SaveError's code means to the user.</summary>
+    private string ProfileError(string code) => strings!.T(code switch
+    {
+        "not_connected" => "Not connected",
+        "timeout" => "The server did not answer. Try again.",
+        "too_long" => "A field is too long.",
+        "too_many" => "There are too many photos.",
+        "bad_request" => "The server did not accept the profile.",
+        "cannot_use" => "This picture cannot be used.",
+        _ => "Something went wrong — try again",
+    });
+
+    private static void TransportError(Exception e) => AppLog.Write("avatar: " + e.Message);
+
+    private static void StreamFrom(BitmapImage image, byte[] data) => image.SetSource(new MemoryStream(data).AsRandomAccessStream());
+
+    /// <summary>The files the "GIF or Sticker" item offers; they become animated or still avatars.</summary>
+    private static readonly string[] GifAndStickerFilter = [".gif", ".webp", ".png"];
+
+    /// <summary>
+    /// A picture for the avatar from a file, through SetAvatarFromFile (stills are cropped, GIFs made
+    /// into the avatar animation): its bytes and type, or nulls when nothing came of it.
+    /// </summary>
+    private async Task<(byte[]?, string?)> PickPhoto(string[]? types = null)
+    {
+        if (await Pick(types ?? PhotoTypes) is not { } file) return (null, null);
+        ProfileDraft? picked = null;
+        await SetAvatarFromFile(file, () => new ProfileDraft(), d => picked = d);
+        if (picked?.Avatar is not { } data) return (null, null);
+        return (data, data is [0x47, 0x49, 0x46, ..] ? "image/gif" : data is [0x89, 0x50, 0x4E, 0x47, ..] ? "image/png" : "image/jpeg");
+    }
+
+    /// <summary>
+    /// A profile field: its box, handing the text over when it loses focus or on Enter (each
+    /// hand-over rebuilds the form, so not on every key), and the button choosing who sees it.
+    /// </summary>
+    private UIElement FieldRow(string automationId, string label, ProfileField value, Action<ProfileField> changed, bool tall = false) =>
+        FieldLine(automationId, label, value.Value, value.Visibility, text => changed(value with { Value = text }), v => changed(value with { Visibility = v }), tall, null);
+
+    private UIElement FieldRow(string automationId, string label, PhoneNumber value, Action<PhoneNumber> changed, bool movable, Action onRemove) =>
+        FieldLine(automationId, label, value.Value, value.Visibility, text => changed(value with { Value = text }), v => changed(value with { Visibility = v }), false, onRemove);
+
+    private Grid FieldLine(string automationId, string label, string text, ProfileVisibility visibility,
+        Action<string> typed, Action<ProfileVisibility> shown, bool tall, Action? onRemove)
+    {
+        var box = new TextBox { PlaceholderText = label, Text = text, IsSpellCheckEnabled = false, AcceptsReturn = tall, TextWrapping = tall ? TextWrapping.Wrap : TextWrapping.NoWrap };
+        if (tall) box.MinHeight = SlideThreshold;
+        AutomationProperties.SetAutomationId(box, automationId);
+        AutomationProperties.SetName(box, label);
+        void HandOver() { if (box.Text != text) typed(box.Text); }
+        box.LostFocus += (_, _) => HandOver();
+        box.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter && !tall) HandOver(); };
+        var who = new MenuFlyout();
+        foreach (var v in new[] { ProfileVisibility.Everyone, ProfileVisibility.Contacts, ProfileVisibility.OnlyMe })
+        {
+            var it = new ToggleMenuFlyoutItem { Text = VisibilityName(v), IsChecked = v == visibility };
+            it.Click += (_, _) => shown(v);
+            who.Items.Add(it);
+        }
+        var whoButton = IconButton(VisibilityGlyph(visibility));
+        whoButton.Flyout = who;
+        AutomationProperties.SetName(whoButton, VisibilityName(visibility));
+        var line = Columns(Star, Auto, Auto);
+        line.Children.Add(At(box, 0, 0));
+        line.Children.Add(At(whoButton, 0, 1));
+        if (onRemove != null)
+        {
+            var remove = At(IconButton("\uE74D"), 0, 2);
+            remove.Click += (_, _) => onRemove();
+            line.Children.Add(remove);
+        }
+        return line;
     }
 
     private MenuFlyout AvatarMenu(ProfileDraft d, Func<ProfileDraft> current, Action<ProfileDraft> set,

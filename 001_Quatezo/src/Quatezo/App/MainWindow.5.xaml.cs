@@ -31,8 +31,44 @@ public sealed partial class MainWindow : Window
 
     // MARK: - Profile photo viewer
 
+    /// <summary>
+    /// Shows a profile's photos large in a dark dialog, from the one at <paramref name="at"/>;
+    /// one's own can be deleted there. Pictures fill in as ProfileMedia receives them.
+    /// </summary>
+    private async Task ShowPhotoViewer(ProfileMedia media, List<string> ids, int at, string username, bool own)
+    {
+        if (ids.Count == 0) return;
+        var viewer = new ProfileViewer
+        {
+            bfo = this, media = media, ids = ids, at = at, username = username, own = own,
+            page = new Grid { Width = 560, Height = 480, Background = new SolidColorBrush(Colors.Black) },
+            thumbs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center },
+        };
+        viewer.dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            RequestedTheme = ElementTheme.Dark,
+            Content = new StackPanel { Spacing = 8, Children = { viewer.page, viewer.thumbs } },
+        };
+        viewer.dialog.KeyUp += viewer.OnKeyUp;
+        media.Changed += viewer.Refresh;
+        viewer.Show();
+        try { await viewer.dialog.ShowAsync(); }
+        finally { media.Changed -= viewer.Refresh; }
+    }
+
     private sealed partial class ProfileViewer
     {
+        public MainWindow bfo = null!;
+        public ProfileMedia media = null!;
+        public List<string> ids = null!;
+        public int at;
+        public string username = "";
+        public bool own;
+        public Grid page = null!;
+        public StackPanel thumbs = null!;
+        public ContentDialog dialog = null!;
+
         /// <summary>
         /// Rebuilds the whole viewer from `ids` and `at`, so every navigation, delete and refresh
         /// goes through here. `page` and `thumbs` are cleared first so nothing stacks up.
