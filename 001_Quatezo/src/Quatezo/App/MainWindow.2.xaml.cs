@@ -25,6 +25,13 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>The Profile settings page, editing the profile as last saved.</summary>
+    private UIElement ProfilePage()
+    {
+        profileDraft = ownProfile?.Profile;
+        return ProfileForm();
+    }
+
     private UIElement ProfileForm()
     {
         // The draft is a record and every edit builds a new one with "with", so d stays the
