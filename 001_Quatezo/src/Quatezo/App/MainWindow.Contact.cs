@@ -96,8 +96,7 @@ public sealed partial class MainWindow
 
       if (await dialog.ShowAsync() == ContentDialogResult.Primary)
       {
-        // Blank phone or email boxes are kept as empty strings; only the surrounding spaces are
-        // trimmed.
+        // Phones and emails are trimmed; Contact.Stored drops the blank boxes.
         contact = contact with
         {
           QuatezoId = id,
