@@ -206,7 +206,10 @@ public sealed partial class MainWindow : Window
         s.OwnProfile.Changed += () => ui.TryEnqueue(() =>
         {
             if (session != s) return;
-            if (profileDraft == null || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null)) profileDraft = s.OwnProfile.Profile;
+            var saved = s.OwnProfile.Profile;
+            if (profileDraft == null || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null)) profileDraft = saved;
+            // The gallery changes apart from the form's save, so the draft takes the server's list as it stands.
+            else if (saved != null) profileDraft = profileDraft with { Media = saved.Media };
             profileSaving = s.OwnProfile.Saving;
             if (settingsPage == "profile") SettingsHost.Content = ProfileForm();
         });
