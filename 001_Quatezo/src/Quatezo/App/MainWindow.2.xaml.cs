@@ -61,7 +61,8 @@ public sealed partial class MainWindow : Window
         var save = new Button
         {
             Content = strings!.T("Save"),
-            Style = (Style)Application.Current.Resources["AccentButtonStyle"]
+            Style = (Style)Application.Current.Resources["AccentButtonStyle"],
+            AllowFocusOnInteraction = false
         };
         AutomationProperties.SetAutomationId(save, "profile.save");
         var spinning = new ProgressRing { IsActive = true, Width = 20, Height = 20 };
@@ -283,6 +284,8 @@ public sealed partial class MainWindow : Window
     /// <summary>Sends the draft; the form shows the spinner until OwnProfile.Changed tells the result.</summary>
     private void SaveProfile()
     {
+        // The button takes no focus, so the box being typed in hands its text over here.
+        fieldPending?.Invoke();
         if (ownProfile is not { } own || profileDraft is not { } d) return;
         profileSaving = true;
         own.Save(d);
@@ -331,6 +334,9 @@ public sealed partial class MainWindow : Window
     private UIElement FieldRow(string automationId, string label, PhoneNumber value, Action<PhoneNumber> changed, bool movable, Action onRemove) =>
         FieldLine(automationId, label, value.Value, value.Visibility, text => changed(value with { Value = text }), v => changed(value with { Visibility = v }), false, onRemove);
 
+    /// <summary>The hand-over of the field being typed in, until it happens.</summary>
+    private Action? fieldPending;
+
     private Grid FieldLine(string automationId, string label, string text, ProfileVisibility visibility,
         Action<string> typed, Action<ProfileVisibility> shown, bool tall, Action? onRemove)
     {
@@ -338,7 +344,14 @@ public sealed partial class MainWindow : Window
         if (tall) box.MinHeight = SlideThreshold;
         AutomationProperties.SetAutomationId(box, automationId);
         AutomationProperties.SetName(box, label);
-        void HandOver() { if (box.Text != text) typed(box.Text); }
+        void HandOver()
+        {
+            fieldPending = null;
+            if (box.Text == text) return;
+            text = box.Text;
+            typed(text);
+        }
+        box.TextChanged += (_, _) => fieldPending = HandOver;
         box.LostFocus += (_, _) => HandOver();
         box.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter && !tall) HandOver(); };
         var who = new MenuFlyout();
