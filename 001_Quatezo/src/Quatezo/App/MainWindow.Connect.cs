@@ -105,6 +105,9 @@ public sealed partial class MainWindow : Window
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
             ownProfile = session.OwnProfile;
+            // The photo gallery is the screen's to attach (OwnProfile.Media).
+            profileMedia = new ProfileMedia(c);
+            ownProfile.Media = profileMedia;
             WatchSession(session);
             ShowShell();
             SortChats();
@@ -174,6 +177,7 @@ public sealed partial class MainWindow : Window
         contacts = null;
         profiles = null;
         ownProfile = null;
+        profileMedia = null;
         callLog = null;
         disconnecting = false;
         ShowConnection();
