@@ -172,8 +172,8 @@ public sealed partial class MainWindow : Window
             e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
     }
 
-    /// <summary>Hooks the chat's controls whose handlers sit in the parts built with this one (see ShowChat).</summary>
-    partial void JoinChat()
+    /// <summary>Hooks the chat's attach menu, paste and drop, and the select bar's actions.</summary>
+    private void JoinChat()
     {
         AttachMedia.Click += AttachMedia_Click;
         AttachPhotoFile.Click += SendMediaAsFile_Click;

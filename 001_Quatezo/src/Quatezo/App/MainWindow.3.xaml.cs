@@ -302,7 +302,7 @@ public sealed partial class MainWindow
 
     /// <summary>The group page's rows under its facts: what staff may change, the members, and leaving,
     /// reporting and deleting.</summary>
-    partial void GroupPage(StackPanel root, Room room, ChatSession s)
+    private void GroupPage(StackPanel root, Room room, ChatSession s)
     {
         var failure = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap };
         var staff = room.Role is RoomKind.Owner or RoomKind.Admin;

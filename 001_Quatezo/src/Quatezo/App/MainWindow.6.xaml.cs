@@ -492,7 +492,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Draws the open chat's messages as full rows; while selecting, the picked ones stay picked.</summary>
-    partial void DrawFullRows(IReadOnlyList<ChatMessage> messages, Room? room, Brush own, Brush theirs, ref bool drawn)
+    private void DrawFullRows(IReadOnlyList<ChatMessage> messages, Room? room, Brush own, Brush theirs)
     {
         var picked = selecting ? PickedMessages().Select(m => m.Id).ToHashSet() : [];
         var label = (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"];
@@ -502,10 +502,9 @@ public sealed partial class MainWindow : Window
         foreach (var bubble in bubbles.Where(b => IsPicked((MessageRow)b.DataContext, picked)))
             MessageList.SelectedItems.Add(bubble);
         if (bubbles.Count > 0) MessageList.ScrollIntoView(bubbles[^1]);
-        drawn = true;
     }
 
-    partial void KeepMatching(List<ChatSummary> chats, string query) => chats.RemoveAll(c => !MatchesChatQuery(c, query));
+    private void KeepMatching(List<ChatSummary> chats, string query) => chats.RemoveAll(c => !MatchesChatQuery(c, query));
 
     private QuoteLine ToQuoteLine(QuoteItem q) =>
         new() { MessageId = q.MessageId, Name = QuoteName(q), Text = q.Text };

@@ -107,7 +107,7 @@ public sealed partial class MainWindow
     /// the UI thread through CallSignals (which drops those of a replaced session), audio and video frames straight from the
     /// receive thread; the client's other call events go through CallEvents.
     /// </summary>
-    partial void StartCalls(ChatSession s)
+    private void StartCalls(ChatSession s)
     {
         var c = s.Client;
         var media = new CallMedia(c);
@@ -311,7 +311,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The window's call was let go (CloseCall): its window goes as at the end of a call.</summary>
-    partial void CallClosed() => OnCallState(new CallState.Idle());
+    private void CallClosed() => OnCallState(new CallState.Idle());
 
     /// <summary>Redraws the call window from the call's state.</summary>
     void ShowCall()

@@ -35,11 +35,9 @@ public sealed partial class MainWindow : Window
         s.PeerProfiles.Changed += _ => ui.TryEnqueue(() => { if (session == s) SortChats(); });
         s.Contacts.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowContacts(); } });
         s.Client.UserSearchResult += json => ui.TryEnqueue(() => { if (session == s) { idSearch?.Invoke(json); ShowPeople(json); } });
+        WatchProfile(s);
         StartCalls(s);
     }
-
-    /// <summary>The session's calls and their window (MainWindow.Calls.cs): its CallSession, which also records into the call log.</summary>
-    partial void StartCalls(ChatSession s);
 
     /// <summary>Fills the chat list from the store, the most recent chat first; rows already shown are updated in place.</summary>
     void SortChats()
@@ -137,20 +135,9 @@ public sealed partial class MainWindow : Window
         RoomClosedBar.Text = room?.State == RoomKind.Deleted ? strings!.T(room.IsChannel ? "This channel was deleted." : "This group was deleted.")
             : strings!.T("You are no longer a member.");
         RejoinButton.Visibility = room?.State == RoomKind.Left ? Visibility.Visible : Visibility.Collapsed;
-        var drawn = false;
-        DrawFullRows(s.Chats.Messages(peer), room, own, theirs, ref drawn);
-        if (drawn) return;
-        var bubbles = s.Chats.Messages(peer).Select(m => Bubble(MessageRowOf(m, room, own, theirs))).ToList();
-        MessageList.ItemsSource = bubbles;
-        if (bubbles.Count > 0) MessageList.ScrollIntoView(bubbles[^1]);
+        DrawFullRows(s.Chats.Messages(peer), room, own, theirs);
     }
 
-    // Where the chat's parts that wait on other files (MainWindow.3.cs, MainWindow.6.xaml.cs) join the
-    // window: the select bar, attach menu, paste and drop; the full rows; the chat list's filter.
-    // Until those files are built, the plain forms here stand.
-    partial void JoinChat();
-    partial void DrawFullRows(IReadOnlyList<ChatMessage> messages, Room? room, Brush own, Brush theirs, ref bool drawn);
-    partial void KeepMatching(List<ChatSummary> chats, string query);
 
     /// <summary>A right-tap or long press on a message starts selecting, with that message picked.</summary>
     bool StartSelecting(object source)
@@ -388,9 +375,62 @@ public sealed partial class MainWindow : Window
         var messages = session?.Chats.Messages(peer) ?? [];
         var section = new StackPanel { Spacing = 4, Margin = new(0, TileGap, 0, 0) };
         section.Children.Add(Text(strings!.T("Shared"), 16));
+        if (session is not { } s) return section;
+        // The groups in common fill their row once the server has answered.
+        var groups = new CommonGroups { owner = this, peer = peer, s = s, common = new ContentControl() };
+        var rows = new List<UIElement>();
         foreach (var kind in SharedMedia.Kinds)
-            section.Children.Add(Text(strings.T("%@: %lld", strings.T(kind.ToString()), messages.Count(m => SharedMedia.Holds(kind, m))), 14, 0.8));
+        {
+            var entry = new SharedMediaEntry { kind = kind, groups = groups };
+            var count = messages.Count(entry.Holds);
+            rows.Add(Row(strings.T(kind.ToString()), count.ToString(Culture), count > 0 ? entry.Open : null));
+        }
+        rows.Add(groups.common);
+        section.Children.Add(Group(rows));
+        _ = groups.Load();
         return section;
+    }
+
+    /// <summary>The groups the user shares with the peer; a click opens one.</summary>
+    void ShowCommonGroups(string peer, IReadOnlyList<Room> rooms)
+    {
+        var page = SettingsPage(strings!.T("Groups in Common"));
+        page.Children.Add(Group(rooms.Select(r => Row(r.Title ?? r.Id, null, () => OpenChat(r.Id)))));
+        SettingsHost.Content = page;
+        SettingsHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>One kind of what the chat shared, newest first: pictures as a grid, the rest a line each.</summary>
+    void ShowSharedList(string peer, SharedKind kind)
+    {
+        if (session is not { } s) return;
+        var page = SettingsPage(strings!.T(kind.ToString()));
+        var items = s.Chats.Messages(peer).Where(m => SharedMedia.Holds(kind, m)).Reverse().ToList();
+        if (SharedMedia.IsGrid(kind))
+        {
+            var grid = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal, ItemWidth = SharedCell, ItemHeight = SharedCell };
+            foreach (var m in items)
+            {
+                var cell = new Button { Padding = new(0), Margin = new(2), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
+                cell.Content = m.FilePath is { } path && File.Exists(path)
+                    ? new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(path)), Stretch = Stretch.UniformToFill }
+                    : Text(MediaPreview(m), 12, 0.7);
+                cell.Click += (_, _) => OpenShared(m);
+                grid.Children.Add(cell);
+            }
+            page.Children.Add(grid);
+        }
+        else page.Children.Add(Group(items.Select(m => Row(MediaPreview(m), Clock(m.TimestampMs), () => OpenShared(m)))));
+        SettingsHost.Content = page;
+        SettingsHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Opens a shared file with its app; one not here yet is downloaded first.</summary>
+    async void OpenShared(ChatMessage m)
+    {
+        if (m.FilePath is { } path && File.Exists(path))
+            await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
+        else if (Fetchable(m)) session?.Download(m.FileId);
     }
 
     /// <summary>The wallpapers a chat can take; picking one keeps it for the chat and draws the chat again.</summary>
@@ -430,9 +470,6 @@ public sealed partial class MainWindow : Window
         SettingsHost.Content = root;
         SettingsHost.Visibility = Visibility.Visible;
     }
-
-    /// <summary>The rest of the group page (MainWindow.3.xaml.cs): staff rows, members, leave, report, delete.</summary>
-    partial void GroupPage(StackPanel root, Room room, ChatSession s);
 
     /// <summary>Asks why, then sends the report through the session; a refusal goes to the log.</summary>
     async void Report(ReportSubject subject, string from, Room? room = null)
@@ -477,7 +514,6 @@ public sealed partial class MainWindow : Window
         CallClosed();
     }
 
-    partial void CallClosed();
 
     bool CallMatches(CallHistoryEntry e, string query) =>
         query.Length == 0

@@ -498,8 +498,14 @@ public sealed partial class MainWindow : Window
         SettingsList.Items.Clear();
         foreach (var (tag, label) in new[]
         {
-            ("connect", "Connection"),
+            ("profile", "Profile"),
+            ("devices", "Devices"),
+            ("privacy", "Privacy"),
             ("storage", "Data and Storage"),
+            ("media", "Microphone and Camera"),
+            ("voice", "Voice to Text"),
+            ("language", "Language"),
+            ("connect", "Connection"),
             ("password", "Change Password"),
             ("email", "Change E-mail"),
             ("logout", "Log Out"),
@@ -521,7 +527,13 @@ public sealed partial class MainWindow : Window
         settingsPage = tag;
         SettingsHost.Content = tag switch
         {
+            "profile" => ProfilePage(),
+            "devices" => DevicesSettings(),
+            "privacy" => PrivacyPage(),
             "storage" => StoragePage(),
+            "media" => MediaDevicesPage(),
+            "voice" => VoicePage(),
+            "language" => LanguagePage(),
             _ => ConnectPage(),
         };
         SettingsHost.Visibility = Visibility.Visible;
