@@ -2,7 +2,7 @@
  * process shares; no network, no encryption. This file: files and media. The server keeps a copy
  * of each uploaded file; the recipient is told of it (FileAvailable for a file, a MessageEvent of
  * kind "media" carrying the media JSON for media), the sender gets Progress, and a download writes
- * the bytes into the downloader's download_dir and raises FileReceived. */
+ * the bytes into the downloader's download_dir (media in its type's folder) and raises FileReceived. */
 #include "server.h"
 
 #include <stdio.h>
@@ -23,6 +23,7 @@ static stored *files;
 typedef struct download {
 	uint64_t h;
 	char *file_id;
+	char *type; /* media type: the file lands in "<download_dir>/<type>", as MediaLibrary reads it */
 	int cancelled;
 	struct download *next;
 } download;
@@ -257,9 +258,15 @@ static void run_download(void *arg)
 	if (d->cancelled) post(d->h, CB_FILE_CANCEL, S(d->file_id, "cancelled"), N(), NULL, 0);
 	else if (c && !f) post(d->h, CB_FILE_CANCEL, S(d->file_id, "gone"), N(), NULL, 0);
 	else if (c) {
-		const char *dir = empty(c->download_dir) ? temp_dir() : c->download_dir;
-		mkdir(dir, 0700);
-		char *path = free_path(dir, f);
+		sb dir = {0};
+		sb_printf(&dir, "%s", empty(c->download_dir) ? temp_dir() : c->download_dir);
+		mkdir(dir.s, 0700);
+		if (!empty(d->type)) {
+			sb_printf(&dir, "/%s", d->type);
+			mkdir(dir.s, 0700);
+		}
+		char *path = free_path(dir.s, f);
+		free(dir.s);
 		FILE *out = fopen(path, "wb");
 		int written = out && fwrite(f->bytes, 1, (size_t)f->size, out) == (size_t)f->size;
 		if (out && fclose(out)) written = 0;
@@ -273,11 +280,12 @@ static void run_download(void *arg)
 		free(path);
 	}
 	free(d->file_id);
+	free(d->type);
 	free(d);
 }
 
 /* 0 when the file is known and the caller may have it (its sender or recipient, or a room's file). */
-static int start_download(uint64_t h, const char *file_id, const char *room)
+static int start_download(uint64_t h, const char *file_id, const char *room, const char *type)
 {
 	LOCK();
 	client *c = client_conn(h);
@@ -288,6 +296,7 @@ static int start_download(uint64_t h, const char *file_id, const char *room)
 		download *d = calloc(1, sizeof *d);
 		d->h = h;
 		d->file_id = xstrdup(file_id);
+		d->type = empty(type) ? NULL : xstrdup(type);
 		d->next = downloads;
 		downloads = d;
 		later(0, run_download, d);
@@ -296,17 +305,16 @@ static int start_download(uint64_t h, const char *file_id, const char *room)
 	return ok ? 0 : 1;
 }
 
-EXPORT int Quatezo_DownloadFile(uint64_t h, const char *file_id) { return start_download(h, file_id, NULL); }
+EXPORT int Quatezo_DownloadFile(uint64_t h, const char *file_id) { return start_download(h, file_id, NULL, NULL); }
 
 EXPORT int Quatezo_DownloadMedia(uint64_t h, const char *file_id, const char *media_type)
 {
-	(void)media_type;
-	return start_download(h, file_id, NULL);
+	return start_download(h, file_id, NULL, media_type);
 }
 
 EXPORT int Quatezo_DownloadChannelMedia(uint64_t h, const char *room_id, const char *file_id)
 {
-	return empty(room_id) ? 1 : start_download(h, file_id, room_id);
+	return empty(room_id) ? 1 : start_download(h, file_id, room_id, NULL);
 }
 
 /* Sealed media needs keys, and this stand-in has none: such a download never starts. */

@@ -41,7 +41,7 @@ public sealed class FileTests : SessionTests
 		var (a, b, file, voice, doc, voicePath) = await Downloaded();
 		Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(file.FilePath!));
 		Assert.Equal(File.ReadAllBytes(voicePath), File.ReadAllBytes(voice.FilePath!));
-		Assert.Equal(Path.GetDirectoryName(file.FilePath), Path.GetDirectoryName(voice.FilePath));
+		Assert.Equal(Path.Combine(Path.GetDirectoryName(file.FilePath)!, MediaPayload.Voice), Path.GetDirectoryName(voice.FilePath));
 
 		using var decoder = new Opus.Decoder();
 		var (_, waveform) = VoiceMessage.Decode(File.ReadAllBytes(voice.FilePath!), decoder)!.Value;
@@ -85,6 +85,22 @@ public sealed class FileTests : SessionTests
 		var rows = c.Chats.Messages(b.Account);
 		Assert.Equal(File.ReadAllBytes(file.FilePath!), File.ReadAllBytes(rows.Single(m => m.Kind == ChatMessage.KindFile).FilePath!));
 		Assert.Equal(File.ReadAllBytes(voice.FilePath!), File.ReadAllBytes(rows.Single(m => m.MediaType == MediaPayload.Voice).FilePath!));
+	}
+
+	[Fact]
+	public async Task ADownloadedGifIsInTheGifLibrary()
+	{
+		ChatSession a = Session(), b = Session();
+		var gif = Path.Combine(folder, "wave.gif");
+		File.WriteAllBytes(gif, RandomNumberGenerator.GetBytes(500));
+		a.SendMedia(b.Account, gif, new MediaPayload("", MediaPayload.Gif, "image/gif"));
+		await Until(() => b.Chats.Messages(a.Account).Count == 1 && a.Chats.Messages(b.Account).All(m => !m.Pending));
+		Assert.True(b.Download(b.Chats.Messages(a.Account).Single().FileId));
+		await Until(() => b.Chats.Messages(a.Account).Single().FileState == ChatStore.FileDownloaded);
+		var path = b.Chats.Messages(a.Account).Single().FilePath!;
+		var library = new MediaLibrary(Path.GetDirectoryName(Path.GetDirectoryName(path))!, MediaPayload.Gif);
+		Assert.Equal([path], library.All());
+		Assert.Empty(new MediaLibrary(Path.GetDirectoryName(Path.GetDirectoryName(path))!, MediaPayload.Sticker).All());
 	}
 
 	[Fact]
