@@ -224,14 +224,8 @@ public sealed partial class MainWindow : Window
             clone.AvatarColor = null;
             set(clone);
         });
-        item("Choose GIF or Sticker", "\uF0E2", async () =>
-        {
-            (var data, var mime) = await PickPhoto(GifAndStickerFilter);
-            if (data == null) return;
-            // A GIF or sticker clears the color, but an existing emoji is kept in the draft.
-            var clone = current() with { Avatar = data, AvatarMime = mime, AvatarColor = null };
-            set(clone);
-        });
+        // A GIF or sticker from the library, sized into an animated avatar.
+        item("Choose GIF or Sticker", "\uF0E2", async () => await PickAnimatedAvatarAsync(current, set));
         item("Choose Emoji", "\uE76E", async () => await EmojiAvatarDialog(current, set));
 
         // color paints the paper behind the initials or a transparent picture

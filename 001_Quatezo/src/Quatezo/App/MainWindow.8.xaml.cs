@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
     // MARK: - Animated avatar
 
     /// <summary>Let the user pick an animated image or a sticker and use it as the avatar.</summary>
-    private async Task PickAnimatedAvatarAsync(Func<ProfileDraft> current, Action<ProfileDraft> set, Button busy)
+    private async Task PickAnimatedAvatarAsync(Func<ProfileDraft> current, Action<ProfileDraft> set, Button? busy = null)
     {
         string? chosen = null;
         var dialog = new ContentDialog
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
         // Null when the dialog was cancelled, so the avatar is left unchanged.
         if (chosen is not null)
         {
-            await this.AvatarFromFile(chosen, current, set, busy);
+            await this.SetAvatarFromFile(chosen, current, set, busy);
         }
     }
 

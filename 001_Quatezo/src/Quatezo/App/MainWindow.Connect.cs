@@ -96,6 +96,9 @@ public sealed partial class MainWindow : Window
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
             ownProfile = session.OwnProfile;
+            // The GIFs and stickers downloaded into the account's folder, as the media picker lists them.
+            gifLibrary = new MediaLibrary(downloads, MediaPayload.Gif);
+            stickerLibrary = new MediaLibrary(downloads, MediaPayload.Sticker);
             WatchSession(session);
             ShowShell();
             SortChats();
@@ -157,6 +160,7 @@ public sealed partial class MainWindow : Window
         contacts = null;
         profiles = null;
         ownProfile = null;
+        gifLibrary = stickerLibrary = null;
         callLog = null;
         disconnecting = false;
         ShowConnection();

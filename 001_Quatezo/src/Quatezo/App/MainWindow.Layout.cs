@@ -388,8 +388,15 @@ public sealed partial class MainWindow : Window
         foreach (var e in new FrameworkElement[] { AttachButton, EmojiButton, Composer, RecordingStrip, SendButton, RecordButton })
             line.Children.Add(e);
         ComposerArea.Children.Add(line);
+        RecordButtonEvents();
+        EmojiButtonEvents();
         return ComposerArea;
     }
+
+    /// <summary>Hold to record, slide away to cancel (MainWindow.Record.cs).</summary>
+    partial void RecordButtonEvents();
+    /// <summary>The media picker under the emoji button (MainWindow.Picker.cs).</summary>
+    partial void EmojiButtonEvents();
 
     /// <summary>Shows a tab's list in the sidebar; the other lists are hidden.</summary>
     private void ShowTab(string name)
