@@ -50,11 +50,11 @@ public sealed partial class MainWindow : Window
             yield return new TextBlock { Text = strings!.T("Saved"), FontSize = 11, Opacity = 0.7, HorizontalAlignment = HorizontalAlignment.Center };
     }
 
-    /// <summary>Sends a photo, GIF, sticker, voice or video message to the open chat: to a peer as a
-    /// media message, to a group or channel as a post with that one file.</summary>
-    private async Task SendToOpenChat(string path, MediaPayload meta)
+    /// <summary>Sends a photo, GIF, sticker, voice or video message to a chat: to a peer as a media
+    /// message, to a group or channel as a post with that one file.</summary>
+    private async Task SendMediaTo(string peer, string path, MediaPayload meta)
     {
-        if (openPeer is not { } peer || session is not { } s) return;
+        if (session is not { } s) return;
         if (!RoomKind.IsRoom(peer)) s.SendMedia(peer, path, meta);
         else if (await s.Groups.PublishPost(peer, "", null, [(path, meta)], null) is { } error) AppLog.Write("post: " + error);
         ShowChat();

@@ -60,8 +60,9 @@ public sealed partial class MainWindow : Window
             void Send(string path, string type)
             {
                 flyout.Hide();
+                if (openPeer is not { } peer) return;
                 var mime = "image/" + Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-                _ = SendToOpenChat(path, new MediaPayload("", type, mime));
+                _ = SendMediaTo(peer, path, new MediaPayload("", type, mime));
             }
             flyout.Content = MediaPickerPanel(["emoji", "gif", "stickers"],
                 path => Send(path, MediaPayload.Gif),

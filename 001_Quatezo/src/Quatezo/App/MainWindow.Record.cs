@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
     private async Task StopRecordingAsync()
     {
         if (recordPhase != RecordPhase.Recording) return;
-        if ((DateTime.UtcNow - recordingStarted).TotalMilliseconds < MinRecordingMs || openPeer is null)
+        if (RecordedMs() < MinRecordingMs || openPeer is not { } peer)
         {
             CancelRecording();
             return;
@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
         var id = recordingId!;
         try
         {
-            await FinishAndSend(path, id);
+            await FinishAndSend(peer, path, id);
         }
         finally
         {
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task FinishAndSend(string path, string id)
+    private async Task FinishAndSend(string peer, string path, string id)
     {
         if (videoNote is { } note)
         {
@@ -209,13 +209,13 @@ public sealed partial class MainWindow : Window
             // The note's picture is the one its first frames showed while recording.
             if (first is { } picture) recordedThumb = await Thumbnail(picture.Bgra, (uint)picture.Side, (uint)picture.Side);
             var meta = await VideoPayload(path, seconds, id, MediaPayload.VideoNote);
-            await SendToOpenChat(path, meta with { Mime = "video/mp4", Thumb = recordedThumb ?? meta.Thumb });
+            await SendMediaTo(peer, path, meta with { Mime = "video/mp4", Thumb = recordedThumb ?? meta.Thumb });
             return;
         }
         lock (recordGate)
             recorded = new RecordingResults { owner = this, note = null! }.FinishVoiceNote();
         if (recorded is not { } voice) { TryDelete(path); return; }
-        await SendToOpenChat(path, new MediaPayload(id, MediaPayload.Voice, "audio/ogg", DurationMs: voice.Item1));
+        await SendMediaTo(peer, path, new MediaPayload(id, MediaPayload.Voice, "audio/ogg", DurationMs: voice.Item1));
         // The sender's row shows the same waveform the recipient decodes from the file.
         session?.Chats.SetWaveform(id, voice.Item2);
     }
@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
     private void RecordTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer timer, object _)
     {
         if (recordPhase != RecordPhase.Recording) return;
-        var ms = (long)(DateTime.UtcNow - recordingStarted).TotalMilliseconds;
+        var ms = RecordedMs();
         var limit = videoNote is not null ? VideoNoteRecorder.MaxSeconds * 1000L : MaxRecordingMs;
         if (recordTime is not null) recordTime.Text = TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss");
         if (recordMeter is not null) recordMeter.Width = 80 * (videoNote is not null ? videoLevel : recording?.Level ?? 0f);
@@ -306,6 +306,9 @@ public sealed partial class MainWindow : Window
             };
         if (ms >= limit) _ = StopRecordingAsync();
     }
+
+    /// <summary>How long the recording has run: a video message from when its camera opened.</summary>
+    private long RecordedMs() => videoNote?.ElapsedMs ?? (long)(DateTime.UtcNow - recordingStarted).TotalMilliseconds;
 
     private void HideRecording()
     {
