@@ -261,7 +261,7 @@ static void run_download(void *arg)
 		sb dir = {0};
 		sb_printf(&dir, "%s", empty(c->download_dir) ? temp_dir() : c->download_dir);
 		mkdir(dir.s, 0700);
-		if (!empty(d->type)) {
+		if (!empty(d->type) && !strpbrk(d->type, "/\\.")) { /* a type naming another folder is not followed */
 			sb_printf(&dir, "/%s", d->type);
 			mkdir(dir.s, 0700);
 		}
