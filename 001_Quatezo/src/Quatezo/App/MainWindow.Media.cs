@@ -60,10 +60,10 @@ public sealed partial class MainWindow : Window
         && m.FileState is not (ChatStore.FileDownloading or ChatStore.FileCancelled or ChatStore.FileUploading)
         && (m.FilePath is null || !File.Exists(m.FilePath));
 
-    private static bool Here(ChatMessage m) => m.FilePath is { } path && File.Exists(path);
+    private static bool Downloaded(ChatMessage m) => m.FilePath is { } path && File.Exists(path);
 
     /// <summary>Opens a downloaded file in the app the system has for it.</summary>
-    private static async void OpenFile(string path)
+    private static async void OpenDownloaded(string path)
     {
         try { await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(path)); }
         catch (Exception e) { AppLog.Write("open file: " + e.Message); }
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         if (Fetchable(m) && m.FileState == ChatStore.FileIdle && fetched.Add(m.FileId!)) session?.Download(m.FileId);
     }
 
-    private static ImageSource? Bytes(byte[]? data)
+    private static ImageSource? PictureOf(byte[]? data)
     {
         if (data is not { Length: > 0 }) return null;
         var picture = new BitmapImage();
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
         var scale = Math.Min(1d, Math.Min(most / Math.Max(1d, w), most / Math.Max(1d, h)));
         var picture = new Image
         {
-            Source = !video && Here(m) ? new BitmapImage(new Uri(m.FilePath!)) : Bytes(m.Thumb),
+            Source = !video && Downloaded(m) ? new BitmapImage(new Uri(m.FilePath!)) : PictureOf(m.Thumb),
             Stretch = Stretch.UniformToFill,
         };
         var cell = new Grid
@@ -103,8 +103,8 @@ public sealed partial class MainWindow : Window
             CornerRadius = new CornerRadius(TileRadius),
         };
         cell.Children.Add(picture);
-        if (video || !Here(m))
-            cell.Children.Add(Badge(video && Here(m) ? "\uE768"
+        if (video || !Downloaded(m))
+            cell.Children.Add(MediaBadge(video && Downloaded(m) ? "\uE768"
                 : m.FileState == ChatStore.FileDownloading ? null : video ? "\uE896" : null,
                 m.DurationMs is { } ms ? TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss") : null));
         if (m.Spoiler)
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
         cell.Tapped += (_, e) =>
         {
             e.Handled = true;
-            if (Here(m)) OpenFile(m.FilePath!);
+            if (Downloaded(m)) OpenDownloaded(m.FilePath!);
             else if (Fetchable(m)) session?.Download(m.FileId);
         };
         return cell;
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
     private const double StickerShown = 160d;
 
     /// <summary>What lies over a picture: a glyph in a dark circle (or a spinner while it downloads) and the length.</summary>
-    private static UIElement Badge(string? glyph, string? length)
+    private static UIElement MediaBadge(string? glyph, string? length)
     {
         var over = new Grid();
         var white = new SolidColorBrush(Microsoft.UI.Colors.White);
@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
     /// <summary>A file: its name and size, and one button that downloads it, shows it coming, or opens it.</summary>
     private UIElement FileView(ChatMessage m, Brush label, Brush accent)
     {
-        var here = Here(m);
+        var here = Downloaded(m);
         var coming = m.FileState == ChatStore.FileDownloading;
         var action = new Button
         {
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
         ToolTipService.SetToolTip(action, strings!.T(here ? "Open" : "Download"));
         action.Click += (_, _) =>
         {
-            if (Here(m)) OpenFile(m.FilePath!);
+            if (Downloaded(m)) OpenDownloaded(m.FilePath!);
             else if (Fetchable(m)) session?.Download(m.FileId);
         };
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
     {
         FetchShown(m);
         // A received note's waveform is read from its file once, then kept in the store.
-        if (m.Thumb is not { Length: > 0 } && Here(m) && session is { } store && m.FileId is { } id)
+        if (m.Thumb is not { Length: > 0 } && Downloaded(m) && session is { } store && m.FileId is { } id)
             _ = Task.Run(() => { if (DecodeVoiceFile(m.FilePath!) is { } audio) SaveWaveform(store, id, audio); });
         var wave = m.Thumb is { Length: > 0 } t ? t : new byte[VoiceMessage.Bars];
         var bars = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
         var playing = voiceId == m.Id && voicePlayer?.PlaybackSession.PlaybackState == MediaPlaybackState.Playing;
         var glyph = new FontIcon { Glyph = playing ? "\uE769" : m.FileState == ChatStore.FileDownloading ? "\uE896" : "\uE768", FontSize = 16 };
         var play = new Button { Width = 40, Height = 40, Padding = new Thickness(0), CornerRadius = new CornerRadius(20), Content = glyph,
-            IsEnabled = Here(m) || Fetchable(m) };
+            IsEnabled = Downloaded(m) || Fetchable(m) };
         var length = new TextBlock { FontSize = 12, Foreground = label, VerticalAlignment = VerticalAlignment.Center,
             Text = TimeSpan.FromMilliseconds(m.DurationMs ?? 0).ToString(@"m\:ss") };
         void Draw(double progress)
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
         if (voiceId == m.Id) voiceDraw = Draw;
         play.Click += async (_, _) =>
         {
-            if (!Here(m)) { if (Fetchable(m)) session?.Download(m.FileId); return; }
+            if (!Downloaded(m)) { if (Fetchable(m)) session?.Download(m.FileId); return; }
             if (voiceId == m.Id && voicePlayer is { } player)
             {
                 if (player.PlaybackSession.PlaybackState == MediaPlaybackState.Playing) { player.Pause(); glyph.Glyph = "\uE768"; }
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 Child = m.FileState == ChatStore.FileDownloading
                     ? new ProgressRing { IsActive = true, Width = 24, Height = 24, Foreground = white }
-                    : new FontIcon { Glyph = Here(m) ? "\uE768" : "\uE896", FontSize = 18, Foreground = white } },
+                    : new FontIcon { Glyph = Downloaded(m) ? "\uE768" : "\uE896", FontSize = 18, Foreground = white } },
             length = new Border { Background = dark, CornerRadius = new CornerRadius(6), Padding = new Thickness(6, 2, 6, 2),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(8),
                 Child = new TextBlock { Text = TimeSpan.FromMilliseconds(m.DurationMs ?? 0).ToString(@"m\:ss"), FontSize = 11, Foreground = white } },
@@ -291,7 +291,7 @@ public sealed partial class MainWindow : Window
         // The played receipt goes once the note has played to its end.
         ring.ended = () => { if (session is { } s && openPeer is { } peer) MarkMediaPlayed(s, peer, m); };
         var round = new Grid { CornerRadius = new CornerRadius(NoteRadius), Background = new SolidColorBrush(Microsoft.UI.Colors.Black) };
-        round.Children.Add(new Image { Source = Bytes(m.Thumb), Stretch = Stretch.UniformToFill });
+        round.Children.Add(new Image { Source = PictureOf(m.Thumb), Stretch = Stretch.UniformToFill });
         round.Children.Add(ring.surface);
         ring.holder.Children.Add(round);
         ring.holder.Children.Add(ring.ring);
@@ -380,9 +380,9 @@ public sealed partial class MainWindow : Window
             var choice = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Background = null, BorderThickness = new Thickness(0),
                 Content = new StackPanel { Spacing = 2, Children = { line, bar } },
-                // A single answer, and a quiz, are cast once; several answers can be changed.
-                IsEnabled = RoomKind.IsRoom(openPeer ?? "") && (poll.Multiple && poll.Quiz is null || !voted) };
-            choice.Click += (_, _) => Vote(m, poll, option, mine.Contains(option));
+                // A quiz is answered once; a poll's pick can be changed or, tapped again, withdrawn.
+                IsEnabled = RoomKind.IsRoom(openPeer ?? "") && (poll.Quiz is null || !voted) };
+            choice.Click += (_, _) => VotePoll(m, option, mine.Contains(option));
             panel.Children.Add(choice);
         }
         panel.Children.Add(new TextBlock { FontSize = 12, Foreground = label,
@@ -392,12 +392,11 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
-    /// <summary>Casts a vote in the open group's poll: one option toggled in a poll of several answers, else the answer whole.</summary>
-    private void Vote(ChatMessage m, PollPayload poll, int option, bool remove)
+    /// <summary>Casts or withdraws one option of the open group's poll.</summary>
+    private void VotePoll(ChatMessage m, int option, bool remove)
     {
         if (session is not { } s || openPeer is not { } room || !RoomKind.IsRoom(room)) return;
-        var several = poll.Multiple && poll.Quiz is null;
-        s.Groups.Vote(room, m.Id, several ? option : null, remove, several ? null : [option], json => s.Client.SendVote(room, json));
+        s.Groups.Vote(room, m.Id, option, remove, null, json => s.Client.SendVote(room, json));
         ShowChat();
     }
 }

@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
             HideRecording();
             var kept = await Task.Run(results.FinishVideoNote);
             DisposeRecorder();
-            if (!kept) { TryDelete(path); return; }
+            if (!kept) { DropRecordingFile(path); return; }
             // The note's picture is the one its first frames showed while recording.
             if (first is { } picture) recordedThumb = await Thumbnail(picture.Bgra, (uint)picture.Side, (uint)picture.Side);
             var meta = await VideoPayload(path, seconds, id, MediaPayload.VideoNote);
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window
         }
         lock (recordGate)
             recorded = new RecordingResults { owner = this, note = null! }.FinishVoiceNote();
-        if (recorded is not { } voice) { TryDelete(path); return; }
+        if (recorded is not { } voice) { DropRecordingFile(path); return; }
         await SendMediaTo(peer, path, new MediaPayload(id, MediaPayload.Voice, "audio/ogg", DurationMs: voice.Item1));
         // The sender's row shows the same waveform the recipient decodes from the file.
         session?.Chats.SetWaveform(id, voice.Item2);
@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
         StopCapture();
         var path = recordingPath;
         lock (recordGate) DisposeRecorder();
-        if (path is not null) TryDelete(path);
+        if (path is not null) DropRecordingFile(path);
         recorded = null;
     }
 
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
         HideRecording();
     }
 
-    private static void TryDelete(string path)
+    private static void DropRecordingFile(string path)
     {
         try { File.Delete(path); }
         catch (IOException e) { AppLog.Write("recording: " + e.Message); }
