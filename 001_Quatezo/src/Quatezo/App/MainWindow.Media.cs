@@ -104,8 +104,7 @@ public sealed partial class MainWindow : Window
         };
         cell.Children.Add(picture);
         if (video || !Downloaded(m))
-            cell.Children.Add(MediaBadge(video && Downloaded(m) ? "\uE768"
-                : m.FileState == ChatStore.FileDownloading ? null : video ? "\uE896" : null,
+            cell.Children.Add(MediaBadge(m.FileState == ChatStore.FileDownloading ? null : Downloaded(m) ? "\uE768" : "\uE896",
                 m.DurationMs is { } ms ? TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss") : null));
         if (m.Spoiler)
         {
@@ -208,7 +207,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
             if (await Task.Run(() => DecodeVoiceFile(m.FilePath!)) is not { } audio) return;
-            PlayVoice(m, audio.Item1, () => { glyph.Glyph = "\uE768"; });
+            PlayVoice(m, audio.Item1);
             voiceDraw = Draw;
             glyph.Glyph = "\uE769";
         };
@@ -221,7 +220,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Plays a voice message's samples (decoded, since playback knows WAV) in place of any
     /// voice or video message playing, and tells the sender it was heard.</summary>
-    private void PlayVoice(ChatMessage m, short[] pcm, Action stopped)
+    private void PlayVoice(ChatMessage m, short[] pcm)
     {
         StopVoice();
         if (notePlaying is { } note) { note.Item1.Pause(); note.Item1.Source = null; notePlaying = null; }
@@ -234,9 +233,9 @@ public sealed partial class MainWindow : Window
         player.MediaEnded += (_, _) => ui.TryEnqueue(() =>
         {
             if (voicePlayer != player) return;
-            voiceDraw?.Invoke(0);
             StopVoice();
-            stopped();
+            // Drawn again, so the note's view shows it at rest.
+            ShowChat();
         });
         voiceTimer = ui.CreateTimer();
         voiceTimer.Interval = TimeSpan.FromMilliseconds(100);
@@ -272,7 +271,7 @@ public sealed partial class MainWindow : Window
         {
             owner = this,
             m = m,
-            token = string.Intern(m.Id),
+            token = new object(),
             perimeter = perimeter,
             ringWidth = NoteRing,
             surface = new MediaPlayerElement { Stretch = Stretch.UniformToFill, Visibility = Visibility.Collapsed },

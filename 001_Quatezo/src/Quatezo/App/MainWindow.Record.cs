@@ -134,18 +134,20 @@ public sealed partial class MainWindow : Window
         if (created.Status != AudioGraphCreationStatus.Success) return "audio graph: " + created.Status;
         // The press may have ended while the graph was made.
         if (recordPhase != RecordPhase.Recording) { created.Graph.Dispose(); return null; }
-        graph = created.Graph;
+        var g = graph = created.Graph;
         var microphone = await ChosenMicrophoneAsync();
+        // A cancel while waiting has disposed this graph.
+        if (graph != g) return null;
         var input = microphone is null
-            ? await graph.CreateDeviceInputNodeAsync(MediaCategory.Speech, format)
-            : await graph.CreateDeviceInputNodeAsync(MediaCategory.Speech, format, microphone);
+            ? await g.CreateDeviceInputNodeAsync(MediaCategory.Speech, format)
+            : await g.CreateDeviceInputNodeAsync(MediaCategory.Speech, format, microphone);
+        if (graph != g) return null;
         if (input.Status != AudioDeviceNodeCreationStatus.Success) return "microphone: " + input.Status;
-        if (graph is null) return null;
-        frameOutput = graph.CreateFrameOutputNode(format);
+        frameOutput = g.CreateFrameOutputNode(format);
         input.DeviceInputNode.AddOutgoingConnection(frameOutput);
-        graph.QuantumStarted += Captured;
+        g.QuantumStarted += Captured;
         capturing = true;
-        graph.Start();
+        g.Start();
         return null;
     }
 
@@ -269,7 +271,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The strip over the editor: the time recorded, the sound level and how to cancel.</summary>
     private void ShowRecordingStrip()
     {
-        recordTime = new TextBlock { VerticalAlignment = VerticalAlignment.Center, };
+        recordTime = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         recordMeter = new Rectangle { Height = 4, Width = 0, RadiusX = 2, RadiusY = 2, VerticalAlignment = VerticalAlignment.Center,
             Fill = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"] };
         var hint = new TextBlock { Text = strings!.T("Slide away to cancel"), Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
@@ -298,11 +300,13 @@ public sealed partial class MainWindow : Window
         var limit = videoNote is not null ? VideoNoteRecorder.MaxSeconds * 1000L : MaxRecordingMs;
         if (recordTime is not null) recordTime.Text = TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss");
         if (recordMeter is not null) recordMeter.Width = 80 * (videoNote is not null ? videoLevel : recording?.Level ?? 0f);
+        // The ring fills as the note nears its limit; the dash array is in stroke widths.
+        var perimeter = 4 * (NoteOverlaySide - 2 * NoteOverlayRadius) + 2 * Math.PI * NoteOverlayRadius;
         if (noteRing is not null && videoNote is not null)
             noteRing.StrokeDashArray = new DoubleCollection
             {
-                Math.Min(1d, ms / (double)limit) * NoteOverlaySide * 4d / NoteRing,
-                NoteOverlaySide * 8d / NoteRing,
+                Math.Min(1d, ms / (double)limit) * perimeter / NoteRing,
+                perimeter * 2 / NoteRing,
             };
         if (ms >= limit) _ = StopRecordingAsync();
     }
@@ -333,7 +337,7 @@ public sealed partial class MainWindow : Window
         {
             RadiusX = NoteOverlayRadius, RadiusY = NoteOverlayRadius, StrokeThickness = NoteRing,
             Stroke = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"],
-            StrokeDashArray = new DoubleCollection { 0d, NoteOverlaySide * 8d / NoteRing },
+            StrokeDashArray = new DoubleCollection { 0d, NoteOverlaySide * 8 / NoteRing },
         };
         var face = new Grid { Width = NoteOverlaySide, Height = NoteOverlaySide };
         face.Children.Add(new Border { CornerRadius = new CornerRadius(NoteOverlayRadius), Child = noteImage, Background = new SolidColorBrush(Microsoft.UI.Colors.Black) });
