@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Quatezo.Core;
+using Windows.Graphics.Imaging;
 
 namespace Quatezo.App;
 
@@ -57,12 +58,21 @@ public sealed partial class MainWindow : Window
         EmojiButton.Click += (_, _) =>
         {
             var flyout = new Flyout();
-            void Send(string path, string type)
+            async void Send(string path, string type)
             {
                 flyout.Hide();
                 if (openPeer is not { } peer) return;
                 var mime = "image/" + Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-                _ = SendMediaTo(peer, path, new MediaPayload("", type, mime));
+                // The size goes with it, so the chat lays the picture out before it has arrived.
+                (int, int)? size = null;
+                try
+                {
+                    using var stream = File.OpenRead(path).AsRandomAccessStream();
+                    var decoder = await BitmapDecoder.CreateAsync(stream);
+                    size = ((int)decoder.PixelWidth, (int)decoder.PixelHeight);
+                }
+                catch (Exception e) { AppLog.Write("picked media: " + e.Message); }
+                await SendMediaTo(peer, path, new MediaPayload("", type, mime, W: size?.Item1, H: size?.Item2));
             }
             flyout.Content = MediaPickerPanel(["emoji", "gif", "stickers"],
                 path => Send(path, MediaPayload.Gif),
