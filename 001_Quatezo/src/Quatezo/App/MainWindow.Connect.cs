@@ -78,6 +78,9 @@ public sealed partial class MainWindow : Window
             var keys = Keys();
             var downloads = DownloadFolder(name);
             Directory.CreateDirectory(downloads);
+            // The GIFs and stickers downloaded into the account's folder, as the media picker lists them.
+            gifLibrary = new MediaLibrary(downloads, MediaPayload.Gif);
+            stickerLibrary = new MediaLibrary(downloads, MediaPayload.Sticker);
             // The ECH config belongs to the server, so it is kept under the server's host name.
             var host = ConnectionDefaults.Host(server.Address);
             var echConfig = AppSettings.EchConfig(host);
@@ -96,9 +99,6 @@ public sealed partial class MainWindow : Window
             contacts = session.Contacts;
             profiles = session.PeerProfiles;
             ownProfile = session.OwnProfile;
-            // The GIFs and stickers downloaded into the account's folder, as the media picker lists them.
-            gifLibrary = new MediaLibrary(downloads, MediaPayload.Gif);
-            stickerLibrary = new MediaLibrary(downloads, MediaPayload.Sticker);
             WatchSession(session);
             ShowShell();
             SortChats();
@@ -156,11 +156,11 @@ public sealed partial class MainWindow : Window
         await Task.Run(c.Dispose);
         session?.Dispose();
         session = null;
+        gifLibrary = stickerLibrary = null;
         database = null;
         contacts = null;
         profiles = null;
         ownProfile = null;
-        gifLibrary = stickerLibrary = null;
         callLog = null;
         disconnecting = false;
         ShowConnection();

@@ -54,12 +54,6 @@ public sealed partial class MainWindow : Window
         };
     }
 
-    /// <summary>Whether the file can be asked for: known to the server, not here, and not already coming.</summary>
-    private static bool Fetchable(ChatMessage m) =>
-        m.FileId is not null
-        && m.FileState is not (ChatStore.FileDownloading or ChatStore.FileCancelled or ChatStore.FileUploading)
-        && (m.FilePath is null || !File.Exists(m.FilePath));
-
     private static bool Downloaded(ChatMessage m) => m.FilePath is { } path && File.Exists(path);
 
     /// <summary>Opens a downloaded file in the app the system has for it.</summary>
@@ -72,7 +66,7 @@ public sealed partial class MainWindow : Window
     /// <summary>Pictures, voice and video messages are fetched as soon as they are shown; videos and files on request.</summary>
     private void FetchShown(ChatMessage m)
     {
-        if (Fetchable(m) && m.FileState == ChatStore.FileIdle && fetched.Add(m.FileId!)) session?.Download(m.FileId);
+        if (!Downloaded(m) && Fetchable(m) && m.FileState == ChatStore.FileIdle && fetched.Add(m.FileId!)) session?.Download(m.FileId);
     }
 
     private static ImageSource? PictureOf(byte[]? data)
