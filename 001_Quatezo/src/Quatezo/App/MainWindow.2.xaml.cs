@@ -224,8 +224,11 @@ public sealed partial class MainWindow : Window
             clone.AvatarColor = null;
             set(clone);
         });
-        // A GIF or sticker from the library, sized into an animated avatar.
-        item("Choose GIF or Sticker", "\uF0E2", async () => await PickAnimatedAvatarAsync(current, set));
+        item("Choose GIF or Sticker", "\uF0E2", async () =>
+        {
+            // A GIF or sticker from the library, sized into an animated avatar.
+            await PickAnimatedAvatarAsync(current, set);
+        });
         item("Choose Emoji", "\uE76E", async () => await EmojiAvatarDialog(current, set));
 
         // color paints the paper behind the initials or a transparent picture

@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
         if (m.Spoiler)
         {
             var cover = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb(235, 40, 40, 40)),
-                Child = new TextBlock { Text = strings!.T("Spoiler"), Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
+                Child = new TextBlock { Text = strings!.T("Contains a spoiler"), Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
             cover.Tapped += (_, e) => { e.Handled = true; cell.Children.Remove(cover); };
             cell.Children.Add(cover);
@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
         var panel = new StackPanel { Spacing = 6, MinWidth = 260 };
         panel.Children.Add(new TextBlock { Text = poll.Question, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { FontSize = 12, Foreground = label,
-            Text = strings!.T(poll.Quiz is not null ? "Quiz" : poll.Multiple ? "Poll, several answers" : "Poll") });
+            Text = strings!.T(poll.Quiz is not null ? "Graded quiz" : poll.Multiple ? "Multiple-choice poll" : "Poll") });
         var counts = m.VoteCounts ?? [];
         var mine = m.MyVotes ?? [];
         var total = Math.Max(1, counts.Sum());
@@ -379,7 +379,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(choice);
         }
         panel.Children.Add(new TextBlock { FontSize = 12, Foreground = label,
-            Text = strings.T("%@ votes", counts.Sum().ToString(Culture)) });
+            Text = strings.T("Total votes: %@", counts.Sum().ToString(Culture)) });
         if (voted && poll.Quiz?.Explanation is { } why)
             panel.Children.Add(new TextBlock { Text = why, FontSize = 12, TextWrapping = TextWrapping.Wrap });
         return panel;

@@ -274,7 +274,7 @@ public sealed partial class MainWindow : Window
         recordTime = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         recordMeter = new Rectangle { Height = 4, Width = 0, RadiusX = 2, RadiusY = 2, VerticalAlignment = VerticalAlignment.Center,
             Fill = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"] };
-        var hint = new TextBlock { Text = strings!.T("Slide away to cancel"), Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
+        var hint = new TextBlock { Text = strings!.T("Release to send, slide away to cancel"), Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(new FontIcon { Glyph = "\uE7C8", FontSize = 12, Foreground = NotSentBrush });
         row.Children.Add(recordTime);
