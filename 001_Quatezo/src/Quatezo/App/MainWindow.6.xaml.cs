@@ -475,12 +475,13 @@ public sealed partial class MainWindow : Window
     {
         var text = m.Body.Length == 0 ? null
             : RichText.Build(m.Body, TextEntity.Parse(m.EntitiesJson), label, accent, label, 14, (address, shown, typed) => _ = OpenLinkAsync(address, shown));
-        if (m.Kind == ChatMessage.KindText) return text;
+        // A poll post is stored as a text message, so only a text without a view is the text alone.
+        var view = MediaView(m, label, accent);
+        if (m.Kind == ChatMessage.KindText && view is null) return text;
         var block = new StackPanel { Spacing = 4 };
-        // The media views (photo, video, voice, note, file, poll) take this line's place once they are built.
-        block.Children.Add(new TextBlock { Text = MediaPreview(m), Foreground = label, Opacity = 0.8, TextWrapping = TextWrapping.Wrap });
+        block.Children.Add(view ?? new TextBlock { Text = MediaPreview(m), Foreground = label, Opacity = 0.8, TextWrapping = TextWrapping.Wrap });
         // A kind MediaPreview does not name already shows its text as that line.
-        if (text is not null && MediaPreview(m) != m.Body) block.Children.Add(text);
+        if (text is not null && (view is not null || MediaPreview(m) != m.Body)) block.Children.Add(text);
         return block;
     }
 

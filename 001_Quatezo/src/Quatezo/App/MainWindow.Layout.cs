@@ -469,11 +469,6 @@ public sealed partial class MainWindow : Window
         return ComposerArea;
     }
 
-    /// <summary>Hold to record, slide away to cancel (MainWindow.Record.cs).</summary>
-    partial void RecordButtonEvents();
-    /// <summary>The media picker under the emoji button (MainWindow.Picker.cs).</summary>
-    partial void EmojiButtonEvents();
-
     /// <summary>Shows a tab's list in the sidebar; the other lists are hidden.</summary>
     private void ShowTab(string name)
     {

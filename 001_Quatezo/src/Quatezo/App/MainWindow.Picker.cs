@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>The composer's emoji button: an emoji goes into the text at the caret, a GIF or
     /// sticker is sent to the open chat at once.</summary>
-    partial void EmojiButtonEvents()
+    private void EmojiButtonEvents()
     {
         EmojiButton.Click += (_, _) =>
         {

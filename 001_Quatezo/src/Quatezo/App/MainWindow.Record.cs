@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
     private TextBlock? recordTime;
     private Rectangle? recordMeter;
 
-    partial void RecordButtonEvents()
+    private void RecordButtonEvents()
     {
         RecordFill.Fill = (Brush)Application.Current.Resources["AccentFillColorDefaultBrush"];
         RecordGlyph.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
