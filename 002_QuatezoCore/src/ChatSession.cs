@@ -239,8 +239,10 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Deletes one message here, and for everyone when asked; false when the client refused.</summary>
 	public bool Delete(string peer, ChatMessage message, bool everyone)
 	{
-		// A media message goes through the media delete, which also lets the server drop the file.
-		var sent = message.MediaType is { } type ? Client.DeleteMediaMessage(peer, message.Id, everyone ? "both" : "self", type)
+		// A room's message is deleted for its members through the group route, and for me only here;
+		// a media message goes through the media delete, which also lets the server drop the file.
+		var sent = RoomKind.IsRoom(peer) ? !everyone || Client.DeleteGroupMessage(peer, message.Id) is not null
+			: message.MediaType is { } type ? Client.DeleteMediaMessage(peer, message.Id, everyone ? "both" : "self", type)
 			: Client.DeleteMessage(peer, message.Id, everyone ? "both" : "self");
 		if (sent) Chats.AddEvent(new MessageEvent(Guid.NewGuid().ToString(), peer, message.Id, Account,
 			MessageEvent.KindDelete, ChatStore.Now(), everyone ? null : MessageEvent.LocalDelete));

@@ -68,8 +68,9 @@ public sealed class GroupTests : SessionTests
 
 		Assert.NotNull(a.Client.SendPostEdit(id, post.Id, "Salad today", null, null));
 		await Until(() => b.Chats.Messages(id).Single(m => m.Id == post.Id) is { Body: "Salad today", Edited: true });
-		Assert.NotNull(a.Client.DeleteGroupMessage(id, post.Id));
+		Assert.True(a.Delete(id, a.Chats.Messages(id).Single(m => m.Id == post.Id), everyone: true));
 		await Until(() => b.Chats.Messages(id).All(m => m.Id != post.Id));
+		Assert.DoesNotContain(a.Chats.Messages(id), m => m.Id == post.Id);
 	}
 
 	[Fact]

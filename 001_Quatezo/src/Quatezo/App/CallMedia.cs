@@ -52,6 +52,8 @@ public sealed partial class MainWindow
                 decoder = new Opus.Decoder();
                 jitter = new AudioJitterBuffer(decoder, playout);
             }
+            // Core unmutes a new call without telling the media, so each call starts unmuted here too.
+            Audio.Muted = false;
             Audio.Start(kind, localStreamId, playout);
             if (kind == "video") SetCamera(true);
         }

@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
             // A later edit has already started its own lookup.
             if (linkBox.Text != typed) return;
             note.Text = "";
-            if (info == null) { error.Text = strings.T(failure is { Length: > 0 } ? failure : "This link does not work any more."); return; }
+            if (info == null) { error.Text = failure is { Length: > 0 } ? GroupError(failure) : strings.T("This link does not work any more."); return; }
             card = info;
             link = parsed;
             cardPanel.Children.Clear();
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
             // Join adopts the room with its name, role and picture, so it opens as it is.
             var (room, failure) = await s.Groups.Join(link);
             busy = false;
-            if (room == null) { error.Text = strings.T(failure is { Length: > 0 } ? failure : "Joining failed."); dialog.IsPrimaryButtonEnabled = true; return; }
+            if (room == null) { error.Text = failure is { Length: > 0 } ? GroupError(failure) : strings.T("Joining failed."); dialog.IsPrimaryButtonEnabled = true; return; }
             opened = room;
             dialog.Hide();
         };
@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
         var reason = await s.Groups.Leave(room.Id);
         // An owner cannot leave directly. Ownership goes to a picked member, then the leave is
         // retried once.
-        if (reason == "transfer ownership first")
+        if (reason == GroupService.OwnerMustTransfer)
         {
             var successor = await PickSuccessor(room);
             // Dismissing the picker aborts the whole leave without reporting a failure.

@@ -325,7 +325,9 @@ public sealed partial class MainWindow
         }
         if (rows.Count > 0) root.Children.Add(Group(rows));
         root.Children.Add(Heading(strings!.T(room.IsChannel ? "Subscribers" : "Members")));
-        var members = new ew { s = s, room = room, staff = staff, fail = info.avw, all = [], MainWindow = this, host = new Border() };
+        // A member action can change the user's own role too, so the whole page is drawn again from the refreshed room.
+        var members = new ew { s = s, room = room, staff = staff, fail = info.avw, all = [], MainWindow = this, host = new Border(),
+            refresh = () => ShowGroupInfo(room.Id) };
         root.Children.Add(members.host);
         _ = members.LoadPage();
         var exits = new List<UIElement>();

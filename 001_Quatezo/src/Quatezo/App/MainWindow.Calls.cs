@@ -175,7 +175,7 @@ public sealed partial class MainWindow
         }
         if (s is CallState.Incoming) StartRinging();
         else StopRinging();
-        if (s is CallState.Outgoing or CallState.Incoming) callEndedHere = false;
+        if (s is CallState.Outgoing or CallState.Incoming) callEndedHere = microphoneSilent = false;
         if (s is CallState.Active)
         {
             if (callTicker is null)
@@ -461,7 +461,7 @@ public sealed partial class MainWindow
                 CallState.Incoming => strings.T(video ? "Video call" : "Audio call"),
                 CallState.Connecting => strings.T("Connecting…"),
                 CallState.Active => Elapsed(SystemCallClock.Now - owner.connectedAtMs),
-                CallState.Ended e => strings.T(e.Reason.Length > 0 && !owner.callEndedHere ? e.Reason : "Call ended"),
+                CallState.Ended e => strings.T(e.Reason.Length > 0 && !owner.callEndedHere ? EndReason(e.Reason) : "Call ended"),
                 _ => "",
             };
             var live = s is CallState.Active or CallState.Connecting;
@@ -536,10 +536,25 @@ public sealed partial class MainWindow
             phone.Answer();
         }
 
-        /// <summary>Declines a ringing call, cancels a dialling one, hangs up one under way.</summary>
-        internal void End()
+        /// <summary>The server's end codes as sentences; Core's own reasons already are.</summary>
+        static string EndReason(string reason) => reason switch
         {
-            if (owner.call is not { } phone) return;
+            "declined_by_callee" => "Call declined",
+            "declined_elsewhere" => "Declined on another device",
+            "cancelled_by_caller" => "Call cancelled",
+            "busy" => "Busy",
+            "timeout" => "No answer",
+            "hangup" => "Call ended",
+            "connection_failed" => "Connection failed",
+            _ => reason,
+        };
+
+        /// <summary>Declines a ringing call, cancels a dialling one, hangs up one under way.</summary>
+        internal void End() => End(owner.call);
+
+        internal static void End(CallSession? phone)
+        {
+            if (phone is null) return;
             switch (phone.State)
             {
                 case CallState.Incoming: phone.Decline(); break;

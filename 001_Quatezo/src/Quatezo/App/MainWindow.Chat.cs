@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
         if (text.Length == 0 || openPeer is not { } peer || session is not { } s) return;
         Composer.Text = "";
         SendOwnTyping(false);
-        var quote = replyingTo is { } m ? [new QuoteItem(m.Id, m.Outgoing ? user : m.Sender, null, QuoteItem.Take(m.Body, QuoteItem.MaxTextLength), m.TimestampMs)] : (QuoteItem[]?)null;
+        var quote = replyingTo is { } m ? [new QuoteItem(m.Id, m.Outgoing ? user : m.Sender, null, QuoteItem.Take(m.Kind == ChatMessage.KindText ? TextEntity.Masked(m.Body, m.EntitiesJson) : MediaPreview(m), QuoteItem.MaxTextLength), m.TimestampMs)] : (QuoteItem[]?)null;
         EndEdit();
         if (!RoomKind.IsRoom(peer)) s.Send(peer, text, quote: quote);
         else if (await s.Groups.PublishPost(peer, text, null, [], null) is { } error) AppLog.Write("post: " + error);
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
         // messages; only a left one can be joined again, by a new invitation.
         var closed = room is { State: RoomKind.Left or RoomKind.Deleted };
         RoomClosedPanel.Visibility = closed ? Visibility.Visible : Visibility.Collapsed;
-        ComposerArea.Visibility = closed ? Visibility.Collapsed : Visibility.Visible;
+        ComposerArea.Visibility = closed || selecting ? Visibility.Collapsed : Visibility.Visible;
         RoomClosedBar.Text = room?.State == RoomKind.Deleted ? strings!.T(room.IsChannel ? "This channel was deleted." : "This group was deleted.")
             : strings!.T("You are no longer a member.");
         RejoinButton.Visibility = room?.State == RoomKind.Left ? Visibility.Visible : Visibility.Collapsed;
@@ -150,9 +150,10 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
-    /// <summary>The messages picked, in the chat's order.</summary>
+    /// <summary>The messages picked, in the chat's order; a system or hidden row carries nothing to act on.</summary>
     List<ChatMessage> PickedMessages() =>
-        MessageList.Items.OfType<Border>().Where(MessageList.SelectedItems.Contains).Select(b => ((MessageRow)b.DataContext).Message).ToList();
+        MessageList.Items.OfType<Border>().Where(MessageList.SelectedItems.Contains).Select(b => ((MessageRow)b.DataContext).Message)
+            .Where(m => m.Kind != ChatMessage.KindSystem && !m.ModerationHidden).ToList();
 
     /// <summary>The select bar in place of the composer: how many are picked, and what can be done with them.</summary>
     void ShowSelection()
@@ -166,7 +167,9 @@ public sealed partial class MainWindow : Window
         SelectCopyText.Text = strings.T("Copy");
         SelectDeleteText.Text = strings.T("Delete");
         SelectForward.IsEnabled = SelectDelete.IsEnabled = count > 0;
-        SelectQuote.IsEnabled = SelectCopy.IsEnabled = count == 1;
+        SelectCopy.IsEnabled = count == 1;
+        // A group post carries no quote, so a reply there would be sent without it.
+        SelectQuote.IsEnabled = count == 1 && openPeer is { } peer && !RoomKind.IsRoom(peer);
     }
 
     /// <summary>Leaves selecting: nothing picked, the select bar gone and the composer back.</summary>
@@ -176,7 +179,7 @@ public sealed partial class MainWindow : Window
         selecting = false;
         MessageList.SelectionMode = ListViewSelectionMode.None;
         SelectBar.Visibility = Visibility.Collapsed;
-        ComposerArea.Visibility = Visibility.Visible;
+        ComposerArea.Visibility = RoomClosedPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
     }
 
     /// <summary>Quote: the picked message is what the next send replies to, shown over the composer.</summary>
@@ -509,7 +512,7 @@ public sealed partial class MainWindow : Window
     {
         if (call is not { } c) return;
         call = null;
-        if (c.State is not (CallState.Idle or CallState.Ended)) c.HangUp();
+        CallBar.End(c);
         c.Cleanup();
         CallClosed();
     }

@@ -435,6 +435,10 @@ public sealed partial class MainWindow : Window
         EditPreview = new TextBlock { Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis };
         EditStrip = At(new Grid { Visibility = Visibility.Collapsed }, 0);
         EditStrip.Children.Add(Stack(Orientation.Vertical, EditTitle, EditPreview));
+        var endEdit = IconButton("\uE711");
+        endEdit.HorizontalAlignment = HorizontalAlignment.Right;
+        endEdit.Click += (_, _) => EndEdit();
+        EditStrip.Children.Add(endEdit);
         ComposerArea.Children.Add(EditStrip);
 
         var line = At(Columns(Auto, Auto, Star, Auto, Auto), 1);

@@ -44,8 +44,11 @@ public sealed partial class MainWindow
         page.Children.Add(Group(camera));
         page.Children.Add(Group(cameraView));
         // Leaving the page lets the microphone and camera go; the recording stays for the next visit.
+        // A page drawn again before this one left owns the tests by then.
+        var timer = diagnosticTimer;
         page.Unloaded += (_, _) =>
         {
+            if (diagnosticTimer != timer) return;
             diagnosticTimer?.Stop();
             StopDiagnostic(true);
             StopDiagnosticCamera();

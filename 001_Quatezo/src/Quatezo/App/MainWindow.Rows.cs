@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
+using Quatezo.Core;
 
 namespace Quatezo.App;
 
@@ -149,6 +150,8 @@ public sealed partial class MainWindow : Window
         "not allowed" => "You are not allowed to do this.",
         "not a member" => "You are not a member of this group.",
         "invalid invite" => "This invitation link is not valid.",
+        GroupService.OwnerMustTransfer => "Hand the group to another member before you leave.",
+        GroupService.NoLinkKey => "This link cannot open the group.",
         _ => error,
     });
 

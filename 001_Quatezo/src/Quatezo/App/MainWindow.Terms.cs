@@ -38,9 +38,13 @@ public sealed partial class MainWindow
         var prompt = new TermsPrompt { client = c, failed = failed, name = name };
         dialog.Closing += prompt.Closing;
         var result = ContentDialogResult.None;
-        try { result = await dialog.ShowAsync(); }
-        catch (Exception e) { AppLog.Write("terms: " + e.Message); }
-        if (result != ContentDialogResult.Primary) await SessionEnded(name, wipe: false);
+        // WinUI shows one dialog at a time: while another is open, the terms wait for it.
+        while (client == c)
+        {
+            try { result = await dialog.ShowAsync(); break; }
+            catch (Exception e) { AppLog.Write("terms: " + e.Message); await Task.Delay(1000); }
+        }
+        if (result != ContentDialogResult.Primary && client == c) await SessionEnded(name, wipe: false);
     }
 
     /// <summary>Accepts the current terms of use when the dialog's primary button is pressed.</summary>
