@@ -29,6 +29,7 @@ public sealed partial class MainWindow : Window
     private UIElement ProfilePage()
     {
         profileDraft = ownProfile?.Profile;
+        profileEdited = false;
         return ProfileForm();
     }
 
@@ -192,6 +193,7 @@ public sealed partial class MainWindow : Window
     private void SetProfileDraft(ProfileDraft d)
     {
         profileDraft = d;
+        profileEdited = true;
         // Every draft change rebuilds the whole form, so any control in it lasts only until the
         // next edit and no state should be kept on it.
         SettingsHost.Content = ProfileForm();
@@ -201,6 +203,10 @@ public sealed partial class MainWindow : Window
     /// Follows the own profile (called with WatchSession): the first read and a successful save
     /// become the draft, and an open form leaves its spinner and shows the save's result.
     /// </summary>
+    // Whether the draft holds edits not saved yet; until then it follows the server's profile, whose
+    // picture arrives after the profile itself.
+    private bool profileEdited;
+
     private void WatchProfile(ChatSession s)
     {
         if (profileMedia is { } media) media.Changed += () => ui.TryEnqueue(() => { if (profileMedia == media) ShowMedia(); });
@@ -208,7 +214,8 @@ public sealed partial class MainWindow : Window
         {
             if (session != s) return;
             var saved = s.OwnProfile.Profile;
-            if (profileDraft == null || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null)) profileDraft = saved;
+            if (profileDraft == null || !profileEdited || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null))
+                (profileDraft, profileEdited) = (saved, false);
             // The gallery changes apart from the form's save, so the draft takes the server's list as it stands.
             else if (saved != null) profileDraft = profileDraft with { Media = saved.Media };
             profileSaving = s.OwnProfile.Saving;

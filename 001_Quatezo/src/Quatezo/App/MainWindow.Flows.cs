@@ -177,7 +177,10 @@ public sealed partial class MainWindow
             w.FlowHost.Children.Clear();
             w.FlowHost.Visibility = Visibility.Collapsed;
             w.IsRecovery = false;
-            if (w.client != null) w.ShowShell();
+            if (w.client is not { } c) return;
+            w.ShowShell();
+            // Keys still waiting for the backup keep their panel.
+            w.ShowRestore(c.KeysState);
         }
 
         /// <summary>Runs one identity request off the UI thread; its refusal shows as the step's error.</summary>

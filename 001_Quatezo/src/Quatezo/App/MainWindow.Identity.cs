@@ -82,7 +82,7 @@ public sealed partial class MainWindow
         }
 
         AppLog.Write("change password: " + (status ?? "done"));
-        // From now on Continue closes the dialog instead of sending another request.
+        // From now on Continue closes the dialog for the link step instead of sending another request.
         sent = true;
         body.Children.Clear();
         body.Children.Add(new TextBlock
@@ -117,8 +117,14 @@ public sealed partial class MainWindow
 
       // Subscribed only while the dialog is shown, so later replies don't touch a closed dialog.
       c.PasswordChanged += Replied;
-      await dialog.ShowAsync();
+      var result = await dialog.ShowAsync();
       c.PasswordChanged -= Replied;
+      // Continue goes on to the mailed link, which brings the new password and code word.
+      if (sent && result == ContentDialogResult.Primary)
+      {
+        IsRecovery = true;
+        Flows().StartRedeem();
+      }
     }
 
     /// <summary>

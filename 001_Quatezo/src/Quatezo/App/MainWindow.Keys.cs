@@ -190,7 +190,9 @@ public sealed partial class MainWindow
                 break;
         }
         if (!open) return;
-        await d.ShowAsync();
+        // WinUI shows one dialog at a time; while another is open the run waits in verifyRuns.
+        try { await d.ShowAsync(); }
+        catch (Exception e) { AppLog.Write("verify: " + e.Message); }
         verifyDialog = null;
         verifyDialogPeer = null;
     }

@@ -327,7 +327,8 @@ public sealed partial class MainWindow : Window
         signingOut = true;
         try
         {
-            if (client is { } c && vault.Load(name) is { } signIn) await Task.Run(() => c.Logout(signIn.SessionId));
+            // The local keys go first (LeaveKeys), then this device's session.
+            if (client is { } c && vault.Load(name) is { } signIn) await Task.Run(() => { c.LeaveKeys(); c.Logout(signIn.SessionId); });
             await SessionEnded(name, wipe: true);
         }
         finally { signingOut = false; }
