@@ -210,11 +210,31 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Sends each message on to another chat, naming who said it first.</summary>
 	public void Forward(string from, string to, IReadOnlyList<ChatMessage> messages)
 	{
+		if (RoomKind.IsRoom(to))
+		{
+			_ = ForwardPosts(to, messages);
+			return;
+		}
 		var batch = messages.Count > 1 ? Guid.NewGuid().ToString() : null;
 		foreach (var m in messages)
 			if (m.FileId is not null) ForwardFile(to, m);
 			else Send(to, m.Body, m.EntitiesJson,
 				forward: m.Forward ?? new ForwardedMeta(m.Id, m.Outgoing ? Account : m.Sender, null, batch, m.TimestampMs));
+	}
+
+	/// <summary>
+	/// A group takes forwards as posts of its own, one after another, each with its file when this
+	/// device holds it; a post carries no forward line.
+	/// </summary>
+	async Task ForwardPosts(string room, IReadOnlyList<ChatMessage> messages)
+	{
+		foreach (var m in messages)
+		{
+			IReadOnlyList<(string, MediaPayload)> files = m.FilePath is { } path && File.Exists(path)
+				? [(path, new MediaPayload("", m.MediaType ?? MediaPayload.File, null, m.FileSize, m.Width, m.Height, m.DurationMs, Name: m.FileName))]
+				: [];
+			await Groups.PublishPost(room, m.Body, m.EntitiesJson, files, null);
+		}
 	}
 
 	/// <summary>Answers an action card by pressing one of its buttons.</summary>

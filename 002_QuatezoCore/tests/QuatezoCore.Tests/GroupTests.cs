@@ -74,6 +74,18 @@ public sealed class GroupTests : SessionTests
 	}
 
 	[Fact]
+	public async Task AMessageForwardedToAGroupIsPostedToItsMembers()
+	{
+		ChatSession a = Session(), b = Session(), c = Session();
+		var (room, _) = await b.Groups.CreateGroup("Walkers", "", [c.Account], RoomKind.Group);
+		a.Send(b.Account, "Rain at noon");
+		await Until(() => b.Chats.Messages(a.Account).Any(m => m.Body == "Rain at noon"));
+
+		b.Forward(a.Account, room!.Id, b.Chats.Messages(a.Account));
+		await Until(() => c.Chats.Messages(room.Id).Any(m => m.Body == "Rain at noon"));
+	}
+
+	[Fact]
 	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
 	{
 		ChatSession a = Session(), b = Session();
