@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.Marshalling;
 using System.Threading;
 using Quatezo.Core;
 using Quatezo.Core.Calls;
@@ -140,6 +141,28 @@ internal sealed unsafe class H264Transform : IDisposable
         Mft = (IMFTransform)Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true)!)!;
     }
 
+    /// <summary>A source-generated object's interface pointer, for the classic transform; the caller releases it.</summary>
+    private static nint Pointer<T>(T value) => (nint)ComInterfaceMarshaller<T>.ConvertToUnmanaged(value);
+
+    public void SetType(bool input, IMFMediaType type)
+    {
+        var p = Pointer(type);
+        try
+        {
+            if (input) Mft.SetInputType(0, p, 0);
+            else Mft.SetOutputType(0, p, 0);
+        }
+        finally { Marshal.Release(p); }
+    }
+
+    /// <summary>The transform's first output type, or null when it has none yet.</summary>
+    public IMFMediaType? FirstOutputType()
+    {
+        if (Mft.GetOutputAvailableType(0, 0, out var p) < 0) return null;
+        try { return UniqueComInterfaceMarshaller<IMFMediaType>.ConvertToManaged((void*)p); }
+        finally { Marshal.Release(p); }
+    }
+
     public void Begin()
     {
         Mft.ProcessMessage(MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, 0);
@@ -150,7 +173,9 @@ internal sealed unsafe class H264Transform : IDisposable
     /// (the decoder learning the picture's size) lets <paramref name="streamChanged"/> set the output type anew.</summary>
     public void Run(IMFSample input, Action<IMFSample> output, Action? streamChanged = null)
     {
-        Marshal.ThrowExceptionForHR(Mft.ProcessInput(0, input, 0));
+        var sample = Pointer(input);
+        try { Marshal.ThrowExceptionForHR(Mft.ProcessInput(0, sample, 0)); }
+        finally { Marshal.Release(sample); }
         var changed = false;
         while (true)
         {
@@ -165,11 +190,11 @@ internal sealed unsafe class H264Transform : IDisposable
                 mine.AddBuffer(buffer);
                 Mf.Release(buffer);
             }
-            var data = new MFT_OUTPUT_DATA_BUFFER { pSample = mine is null ? 0 : Marshal.GetComInterfaceForObject<IMFSample, IMFSample>(mine) };
+            var data = new MFT_OUTPUT_DATA_BUFFER { pSample = mine is null ? 0 : Pointer(mine) };
             uint status;
             var hr = Mft.ProcessOutput(0, 1, &data, &status);
             if (data.pEvents != 0) Marshal.Release(data.pEvents);
-            var got = data.pSample == 0 ? null : (IMFSample)Marshal.GetObjectForIUnknown(data.pSample);
+            var got = data.pSample == 0 ? null : UniqueComInterfaceMarshaller<IMFSample>.ConvertToManaged((void*)data.pSample);
             if (data.pSample != 0) Marshal.Release(data.pSample);
             try
             {
@@ -186,7 +211,9 @@ internal sealed unsafe class H264Transform : IDisposable
             }
             finally
             {
-                if ((mine ?? got) is { } s) Mf.Release(s);
+                // Each wrapper holds its own reference, even where both stand for one sample.
+                if (mine is not null) Mf.Release(mine);
+                if (got is not null) Mf.Release(got);
             }
         }
     }
@@ -277,9 +304,9 @@ internal sealed class H264Encoder : ICallVideoEncoder, IDisposable
         // The encoder takes its output type first, then the input it is to accept.
         var output = VideoType(PInvoke.MFVideoFormat_H264, w, h);
         Mf.SetUInt32(output, PInvoke.MF_MT_AVG_BITRATE, (uint)bitrate);
-        t.Mft.SetOutputType(0, output, 0);
+        t.SetType(false, output);
         var input = Nv12Type(w, h);
-        t.Mft.SetInputType(0, input, 0);
+        t.SetType(true, input);
         Mf.Release(output);
         Mf.Release(input);
         t.Begin();
@@ -303,7 +330,7 @@ internal sealed class H264Decoder : IDisposable
         Mf.Check(PInvoke.MFCreateMediaType(out IMFMediaType input));
         Mf.SetGuid(input, PInvoke.MF_MT_MAJOR_TYPE, PInvoke.MFMediaType_Video);
         Mf.SetGuid(input, PInvoke.MF_MT_SUBTYPE, PInvoke.MFVideoFormat_H264);
-        transform.Mft.SetInputType(0, input, 0);
+        transform.SetType(true, input);
         Mf.Release(input);
         PickOutput();
         transform.Begin();
@@ -312,8 +339,8 @@ internal sealed class H264Decoder : IDisposable
     // The decoder lists NV12 first among its outputs, and NV12 is what ToBgra reads.
     private void PickOutput()
     {
-        if (transform.Mft.GetOutputAvailableType(0, 0, out var type) < 0) return;
-        transform.Mft.SetOutputType(0, type, 0);
+        if (transform.FirstOutputType() is not { } type) return;
+        transform.SetType(false, type);
         Mf.Release(type);
     }
 
