@@ -59,6 +59,9 @@ public sealed partial class ChatSession : IDisposable
 	/// <summary>Fires once the client is connected and the session's services have started.</summary>
 	public event Action? Connected;
 
+	/// <summary>A peer's typing or presence changed (see <see cref="Activity"/>); the messages did not.</summary>
+	public event Action<string>? ActivityChanged;
+
 	public string MyAccount() => Account;
 
 	/// <summary>Where the services of the other parts start, each time the client connects.</summary>
@@ -137,7 +140,7 @@ public sealed partial class ChatSession : IDisposable
 	void Note(string peer, Func<(PeerActivity? Activity, bool Online, long LastSeen), (PeerActivity?, bool, long)> change)
 	{
 		lock (peers) peers[peer] = change(peers.GetValueOrDefault(peer));
-		Chats.Touch();
+		ActivityChanged?.Invoke(peer);
 	}
 
 	/// <summary>The line under a peer's name: typing, online, or last seen.</summary>

@@ -28,6 +28,16 @@ public sealed class ChatSessionTests : SessionTests
 	}
 
 	[Fact]
+	public async Task APeersTypingShowsInItsActivityLine()
+	{
+		ChatSession a = Session(), b = Session();
+		var changed = Box<string>();
+		b.ActivityChanged += peer => { if (b.Activity(peer) == "typing…") changed.TrySetResult(peer); };
+		a.Client.SendTyping(b.Account, 1);
+		Assert.Equal(a.Account, await changed.Task.WaitAsync(Wait));
+	}
+
+	[Fact]
 	public async Task AnEditAndAReactionChangeTheMessageOnBothSides()
 	{
 		var (a, b, sent) = await Sent("hello");

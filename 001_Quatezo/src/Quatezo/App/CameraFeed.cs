@@ -56,6 +56,10 @@ internal sealed unsafe class CameraFeed(string cameraId, string logTag) : IDispo
                 source.SetFormatAsync(chosen).AsTask().GetAwaiter().GetResult();
                 if (Start())
                     return true;
+                // A feed stopped while it waited says nothing about the size.
+                lock (gate)
+                    if (stopped)
+                        return false;
                 AppLog.Write($"{logTag} the camera gives no frames at {size}; its own format is used");
                 AppSettings.AddStalledFormat(subtype, size);
                 FellFrom = size;

@@ -33,6 +33,8 @@ public sealed partial class MainWindow : Window
         callLog = new CallLog(s.Db);
         s.Chats.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowChat(); } });
         s.PeerProfiles.Changed += _ => ui.TryEnqueue(() => { if (session == s) SortChats(); });
+        // Typing and presence only change the line under the open chat's title, so the messages are not drawn again.
+        s.ActivityChanged += peer => ui.TryEnqueue(() => { if (session == s && peer == openPeer && connected) ConnectionLine.Text = s.Activity(peer); });
         s.Contacts.Changed += () => ui.TryEnqueue(() => { if (session == s) { SortChats(); ShowContacts(); } });
         s.Client.UserSearchResult += json => ui.TryEnqueue(() => { if (session == s) { idSearch?.Invoke(json); ShowPeople(json); } });
         WatchProfile(s);
@@ -292,6 +294,7 @@ public sealed partial class MainWindow : Window
         "photo" => strings!.T("Photo"),
         "video" => strings!.T("Video"),
         "gif" => strings!.T("GIF"),
+        "sticker" => strings!.T("Sticker"),
         "voice" => strings!.T("Voice message"),
         "video_note" => strings!.T("Video message"),
         _ => m.Body,

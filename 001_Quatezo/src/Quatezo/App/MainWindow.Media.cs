@@ -212,12 +212,18 @@ public sealed partial class MainWindow : Window
         return row;
     }
 
+    /// <summary>Stops the video message playing, inline or large; its ring goes back to still.</summary>
+    private void StopNote()
+    {
+        if (notePlaying is { } note) { note.Item1.Pause(); note.Item1.Source = null; notePlaying = null; }
+    }
+
     /// <summary>Plays a voice message's samples (decoded, since playback knows WAV) in place of any
     /// voice or video message playing, and tells the sender it was heard.</summary>
     private void PlayVoice(ChatMessage m, short[] pcm)
     {
         StopVoice();
-        if (notePlaying is { } note) { note.Item1.Pause(); note.Item1.Source = null; notePlaying = null; }
+        StopNote();
         var player = new MediaPlayer
         {
             Source = MediaSource.CreateFromStream(new MemoryStream(VoiceMessage.Wav(pcm)).AsRandomAccessStream(), "audio/wav"),
@@ -302,7 +308,8 @@ public sealed partial class MainWindow : Window
     {
         if (m.FilePath is not { } path) return;
         if (noteLarge is { } shown) shown.IsOpen = false;
-        voicePlayer?.Pause();
+        StopVoice();
+        StopNote();
         var overlay = new NoteOverlay { owner = this, token = new object(), move = new TranslateTransform() };
         var player = new MediaPlayer { Source = MediaSource.CreateFromUri(new Uri(path)), IsLoopingEnabled = false };
         var surface = new MediaPlayerElement { Stretch = Stretch.UniformToFill };

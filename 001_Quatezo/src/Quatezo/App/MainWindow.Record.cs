@@ -191,6 +191,7 @@ public sealed partial class MainWindow : Window
         {
             await FinishAndSend(peer, path, id);
         }
+        catch (Exception e) { AppLog.Write("recording: " + e.Message); }
         finally
         {
             recordPhase = RecordPhase.Idle;
@@ -236,6 +237,8 @@ public sealed partial class MainWindow : Window
     /// <summary>Drops the recording: nothing is sent and its file is deleted.</summary>
     private void CancelRecording()
     {
+        // A recording being finished is the send's to close; a late failure of its recorder does not drop it.
+        if (recordPhase == RecordPhase.Finishing) return;
         holdTimer?.Stop();
         recordPhase = RecordPhase.Idle;
         StopCapture();
