@@ -84,7 +84,7 @@ public sealed partial class ChatSession
 	{
 		if (fileId is null || Chats.FileOwner(fileId) is not { } owner) return false;
 		Chats.SetFileState(fileId, ChatStore.FileDownloading);
-		var started = owner.Kind == RoomKind.Channel ? Client.DownloadChannelMedia(owner.Peer, fileId)
+		var started = owner.Kind is RoomKind.Channel or RoomKind.Group ? Client.DownloadChannelMedia(owner.Peer, fileId)
 			: owner.MediaType is { } type ? Client.DownloadMedia(fileId, type)
 			: Client.DownloadFile(fileId);
 		if (!started) Chats.SetFileState(fileId, owner.State);

@@ -48,8 +48,12 @@ public sealed partial class ChatStore
 	public void SetFileState(string fileId, string state, string? path = null)
 	{
 		lock (db)
+		{
 			Exec("UPDATE chat_messages SET fileState = $s, filePath = COALESCE($p, filePath) WHERE fileId = $f",
 				("$s", state), ("$p", path), ("$f", fileId));
+			Exec("UPDATE post_attachments SET state = $s, filePath = COALESCE($p, filePath) WHERE fileId = $f",
+				("$s", state), ("$p", path), ("$f", fileId));
+		}
 		Touch();
 	}
 
@@ -57,21 +61,29 @@ public sealed partial class ChatStore
 	public void ForgetFile(string fileId)
 	{
 		lock (db)
+		{
 			Exec("UPDATE chat_messages SET fileState = $s, filePath = NULL WHERE fileId = $f", ("$s", FileIdle), ("$f", fileId));
+			Exec("UPDATE post_attachments SET state = $s, filePath = NULL WHERE fileId = $f", ("$s", FileIdle), ("$f", fileId));
+		}
 		Touch();
 	}
 
-	/// <summary>The media type of the message carrying the file (null for a plain file), its transfer state, and its
-	/// chat's peer and kind; null when no message carries it.</summary>
+	/// <summary>The media type of the message or post attachment carrying the file (null for a plain file), its
+	/// transfer state, and its chat's peer (a post's room) and kind; null when none carries it.</summary>
 	public (string? MediaType, string State, string Peer, string Kind)? FileOwner(string fileId)
 	{
 		lock (db)
-		{
-			using var cmd = db.Command("SELECT m.mediaType, m.fileState, c.peerQuatezoId, c.kind FROM chat_messages m "
-				+ "JOIN chats c ON c.id = m.chatId WHERE m.fileId = $f LIMIT 1", ("$f", fileId));
-			using var reader = cmd.ExecuteReader();
-			return reader.Read() ? (S(reader, 0), reader.GetString(1), reader.GetString(2), reader.GetString(3)) : null;
-		}
+			return Owner("SELECT m.mediaType, m.fileState, c.peerQuatezoId, c.kind FROM chat_messages m "
+				+ "JOIN chats c ON c.id = m.chatId WHERE m.fileId = $f LIMIT 1", fileId)
+				?? Owner("SELECT a.mediaType, a.state, a.roomId, c.kind FROM post_attachments a "
+				+ "JOIN chats c ON c.peerQuatezoId = a.roomId WHERE a.fileId = $f LIMIT 1", fileId);
+	}
+
+	(string? MediaType, string State, string Peer, string Kind)? Owner(string sql, string fileId)
+	{
+		using var cmd = db.Command(sql, ("$f", fileId));
+		using var reader = cmd.ExecuteReader();
+		return reader.Read() ? (S(reader, 0), reader.GetString(1), reader.GetString(2), reader.GetString(3)) : null;
 	}
 
 	/// <summary>Every downloaded file: its id, media type (null for a plain file), local path and message time.</summary>

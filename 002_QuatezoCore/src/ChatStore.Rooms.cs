@@ -268,6 +268,26 @@ public sealed partial class ChatStore
 			("$h", media.H), ("$duration", media.DurationMs), ("$thumb", Thumb(media.Thumb)), ("$path", path),
 			("$state", state));
 
+	/// <summary>The rows with their posts' files, by position.</summary>
+	private List<ChatMessage> WithPostFiles(string chatId, List<ChatMessage> rows)
+	{
+		var files = new Dictionary<string, List<PostFile>>();
+		using (var cmd = db.Command("""
+			SELECT a.messageRowId, a.fileId, a.position, a.mediaType, a.mime, a.size, a.width, a.height, a.durationMs, a.thumb,
+				a.filePath, a.state
+			FROM post_attachments a JOIN chat_messages m ON m.id = a.messageRowId WHERE m.chatId = $chat ORDER BY a.position
+			""", ("$chat", chatId)))
+		using (var r = cmd.ExecuteReader())
+			while (r.Read())
+			{
+				if (!files.TryGetValue(r.GetString(0), out var list)) files[r.GetString(0)] = list = [];
+				list.Add(new PostFile(r.GetString(1), r.GetInt32(2), S(r, 3), S(r, 4), L(r, 5),
+					r.IsDBNull(6) ? null : r.GetInt32(6), r.IsDBNull(7) ? null : r.GetInt32(7), L(r, 8),
+					r.IsDBNull(9) ? null : (byte[])r[9], S(r, 10), r.GetString(11)));
+			}
+		return rows.Select(m => files.TryGetValue(m.RowId!, out var list) ? m with { PostFiles = list } : m).ToList();
+	}
+
 	/// <summary>Our own post while its files upload; returns its row id.</summary>
 	public string InsertPendingPost(string roomId, string sender, bool outgoing, string text, string? entitiesJson,
 		string? pollJson, IReadOnlyList<(string Path, MediaPayload Meta)> drafts)

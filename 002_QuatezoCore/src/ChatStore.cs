@@ -239,7 +239,7 @@ public sealed partial class ChatStore
 		lock (db)
 		{
 			if (ChatId(peer) is not { } chat) return [];
-			return Fold(peer, Rows(" WHERE chatId = $c ORDER BY timestamp, rowid", ("$c", chat)));
+			return Fold(peer, WithPostFiles(chat, Rows(" WHERE chatId = $c ORDER BY timestamp, rowid", ("$c", chat))));
 		}
 	}
 
@@ -264,7 +264,10 @@ public sealed partial class ChatStore
 	public void SetWaveform(string fileId, byte[] waveform)
 	{
 		lock (db)
+		{
 			Exec("UPDATE chat_messages SET mediaThumb = $w WHERE fileId = $f", ("$w", waveform), ("$f", fileId));
+			Exec("UPDATE post_attachments SET thumb = $w WHERE fileId = $f", ("$w", waveform), ("$f", fileId));
+		}
 		Touch();
 	}
 

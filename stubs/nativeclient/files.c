@@ -12,6 +12,7 @@
 /* A file in the server's keeping. Media and files are messages too, under their file id. */
 typedef struct stored {
 	char *file_id, *filename, *sender, *target;
+	char *type; /* a room's file: its media type from the post's meta, the folder its download lands in */
 	unsigned char *bytes;
 	long size;
 	struct stored *next;
@@ -85,12 +86,12 @@ static stored *keep(const char *file_id, const char *filename, const char *sende
 	return f;
 }
 
-long store_file(const char *file_id, const char *path, const char *sender, const char *target)
+long store_file(const char *file_id, const char *path, const char *sender, const char *target, const char *type)
 {
 	long size = 0;
 	unsigned char *bytes = read_all(path, &size);
 	if (!bytes) return -1;
-	keep(file_id, base_name(path), sender, target, bytes, size);
+	set_str(&keep(file_id, base_name(path), sender, target, bytes, size)->type, type);
 	return size;
 }
 
@@ -99,7 +100,7 @@ static void drop(stored *gone)
 	for (stored **at = &files; *at; at = &(*at)->next)
 		if (*at == gone) {
 			*at = gone->next;
-			free(gone->file_id); free(gone->filename); free(gone->sender); free(gone->target); free(gone->bytes);
+			free(gone->file_id); free(gone->filename); free(gone->sender); free(gone->target); free(gone->type); free(gone->bytes);
 			free(gone);
 			return;
 		}
@@ -296,6 +297,7 @@ static int start_download(uint64_t h, const char *file_id, const char *room, con
 		download *d = calloc(1, sizeof *d);
 		d->h = h;
 		d->file_id = xstrdup(file_id);
+		if (empty(type)) type = f->type; /* a room's download names no type: the file's own */
 		d->type = empty(type) ? NULL : xstrdup(type);
 		d->next = downloads;
 		downloads = d;

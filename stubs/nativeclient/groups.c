@@ -637,7 +637,7 @@ EXPORT char *Quatezo_GroupOp(uint64_t h, const char *op_json)
 }
 
 /* The file is read (it must exist) and kept among the server's files as the room's, where
- * DownloadChannelMedia finds it; the block is the meta with the server's file id and size. */
+ * DownloadChannelMedia finds it and files it by the meta's type; the block is the meta with the server's file id and size. */
 EXPORT char *Quatezo_UploadPostFile(uint64_t h, const char *room_id, const char *local_path, const char *meta_json)
 {
 	LOCK();
@@ -645,7 +645,7 @@ EXPORT char *Quatezo_UploadPostFile(uint64_t h, const char *room_id, const char 
 	json *meta = json_parse(meta_json);
 	char *id = new_id("pf");
 	long size = c && active(room_find(room_id), c->username) && meta && meta->type == J_OBJ
-		? store_file(id, local_path, c->username, room_id) : -1;
+		? store_file(id, local_path, c->username, room_id, json_str(meta, "type")) : -1;
 	if (size < 0) {
 		free(id);
 		json_free(meta);

@@ -224,9 +224,9 @@ int e2ee_save(client *c, const char *name, const char *data);
 struct msg *carried(const char *id, const char *sender, const char *target, int64_t ts);
 
 /* Keeps a copy of the file at path among the server's files (files.c) under file_id, from sender
- * to target (a user, or a room for a channel post's file); its size, or -1 when it cannot be read.
- * Lock held. */
-long store_file(const char *file_id, const char *path, const char *sender, const char *target);
+ * to target (a user, or a room for a post's file, with its media type); its size, or -1 when it
+ * cannot be read. Lock held. */
+long store_file(const char *file_id, const char *path, const char *sender, const char *target, const char *type);
 
 /* ── Mailed links (identity.c). A one-use token of a link type ("" registration, "recovery_redeem",
  * "email_change", "remote_logout"); the link the service would mail,

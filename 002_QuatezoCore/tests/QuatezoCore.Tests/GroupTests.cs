@@ -86,6 +86,27 @@ public sealed class GroupTests : SessionTests
 	}
 
 	[Fact]
+	public async Task APhotoPostedToAGroupShowsInTheOtherMembersPostAndDownloads()
+	{
+		ChatSession a = Session(), b = Session();
+		var (room, _) = await a.Groups.CreateGroup("Walkers", "", [b.Account], RoomKind.Group);
+		var id = room!.Id;
+		var photo = Path.Combine(Folder(), "hill.jpg");
+		File.WriteAllBytes(photo, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+
+		Assert.Null(await a.Groups.PublishPost(id, "The hill", null, [(photo, new MediaPayload("", MediaPayload.Photo, "image/jpeg"))], null));
+		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "The hill"));
+		var file = Assert.Single(b.Chats.Messages(id).Single(m => m.Body == "The hill").PostFiles!);
+		Assert.Equal((MediaPayload.Photo, 3000L, ChatStore.FileIdle), (file.MediaType, file.Size, file.State));
+
+		Assert.True(b.Download(file.FileId));
+		await Until(() => b.Chats.Messages(id).Single(m => m.Body == "The hill").PostFiles![0].State == ChatStore.FileDownloaded);
+		var path = b.Chats.Messages(id).Single(m => m.Body == "The hill").PostFiles![0].FilePath!;
+		Assert.Equal(File.ReadAllBytes(photo), File.ReadAllBytes(path));
+		Assert.Equal(MediaPayload.Photo, Path.GetFileName(Path.GetDirectoryName(path)));
+	}
+
+	[Fact]
 	public async Task AnOwnerLeavesOnlyAfterHandingTheGroupOn()
 	{
 		ChatSession a = Session(), b = Session();
