@@ -637,7 +637,8 @@ EXPORT char *Quatezo_GroupOp(uint64_t h, const char *op_json)
 }
 
 /* The file is read (it must exist) and kept among the server's files as the room's, where
- * DownloadChannelMedia finds it and files it by the meta's type; the block is the meta with the server's file id and size. */
+ * DownloadChannelMedia finds it and files it by the meta's type; the block is the meta with the
+ * server's file id and size. */
 EXPORT char *Quatezo_UploadPostFile(uint64_t h, const char *room_id, const char *local_path, const char *meta_json)
 {
 	LOCK();
