@@ -91,8 +91,12 @@ public sealed partial class ChatStore
 	{
 		lock (db)
 		{
+			// A post's plain file is stored with the type "file"; here, as in chat_messages, it has none.
 			using var cmd = db.Command("SELECT fileId, mediaType, filePath, timestamp FROM chat_messages "
-				+ "WHERE fileState = $s AND filePath IS NOT NULL", ("$s", FileDownloaded));
+				+ "WHERE fileState = $s AND filePath IS NOT NULL "
+				+ "UNION ALL SELECT a.fileId, NULLIF(a.mediaType, $file), a.filePath, m.timestamp FROM post_attachments a "
+				+ "JOIN chat_messages m ON m.id = a.messageRowId WHERE a.state = $s AND a.filePath IS NOT NULL",
+				("$s", FileDownloaded), ("$file", MediaPayload.File));
 			using var reader = cmd.ExecuteReader();
 			var list = new List<(string, string?, string, long)>();
 			while (reader.Read()) list.Add((reader.GetString(0), S(reader, 1), reader.GetString(2), reader.GetInt64(3)));

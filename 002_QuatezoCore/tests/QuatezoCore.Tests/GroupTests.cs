@@ -104,6 +104,10 @@ public sealed class GroupTests : SessionTests
 		var path = b.Chats.Messages(id).Single(m => m.Body == "The hill").PostFiles![0].FilePath!;
 		Assert.Equal(File.ReadAllBytes(photo), File.ReadAllBytes(path));
 		Assert.Equal(MediaPayload.Photo, Path.GetFileName(Path.GetDirectoryName(path)));
+
+		b.ClearMedia(MediaPayload.Photo);
+		Assert.False(File.Exists(path));
+		Assert.Equal(ChatStore.FileIdle, b.Chats.Messages(id).Single(m => m.Body == "The hill").PostFiles![0].State);
 	}
 
 	[Fact]
