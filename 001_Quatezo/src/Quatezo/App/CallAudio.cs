@@ -20,6 +20,8 @@ public sealed partial class MainWindow
         private AudioGraph? graph;
         private CallAudioSender? sender;
         private Opus.Encoder? encoder;
+        // Held while the audio thread feeds the encoder and while Stop disposes it.
+        private readonly object gate = new();
         // Bumped by every Start and Stop, so a graph still being built for an earlier start is thrown away.
         private int generation;
         private bool muted;
@@ -48,7 +50,8 @@ public sealed partial class MainWindow
 
         public async void Start(string kind, uint stream, CallPlayoutRing ring)
         {
-            Stop();
+            // A restart of the same stream (another speaker) keeps the sender, so its timestamps go on where they were.
+            Stop(running?.Stream == stream);
             var mine = generation;
             running = (kind, stream, ring);
             try
@@ -70,24 +73,38 @@ public sealed partial class MainWindow
                     ? await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties)
                     : await g.CreateDeviceInputNodeAsync(MediaCategory.Communications, g.EncodingProperties, microphone);
                 var output = await g.CreateDeviceOutputNodeAsync();
-                if (mine != generation || mic.Status != AudioDeviceNodeCreationStatus.Success || output.Status != AudioDeviceNodeCreationStatus.Success)
+                // Without a microphone the call is still heard: only the output is needed.
+                if (mine != generation || output.Status != AudioDeviceNodeCreationStatus.Success)
                 {
                     if (mine == generation) AppLog.Write($"[Call] audio devices: {mic.Status} {output.Status}");
                     g.Dispose();
                     return;
                 }
 
-                var bitrate = CallSession.AudioBitrateFor(kind);
-                var e = new Opus.Encoder(bitrate);
-                var s = new CallAudioSender(e, bitrate, (packet, pts) => client.SendAudioFrame(stream, pts, packet), client.MediaTarget, SystemCallClock.Now)
+                if (mic.Status != AudioDeviceNodeCreationStatus.Success) AppLog.Write($"[Call] no microphone: {mic.Status}");
+                else
                 {
-                    Muted = muted,
-                };
-                s.SilenceChanged += silent => SilenceChanged?.Invoke(silent);
-                var frames = new CallCaptureFrames();
-                var tap = g.CreateFrameOutputNode(g.EncodingProperties);
-                mic.DeviceInputNode.AddOutgoingConnection(tap);
-                g.QuantumStarted += (_, _) => frames.Add(ReadFrame(tap), pcm => s.Feed(pcm, SystemCallClock.Now));
+                    var bitrate = CallSession.AudioBitrateFor(kind);
+                    encoder ??= new Opus.Encoder(bitrate);
+                    if (sender is null)
+                    {
+                        sender = new CallAudioSender(encoder, bitrate, (packet, pts) => client.SendAudioFrame(stream, pts, packet), client.MediaTarget, SystemCallClock.Now)
+                        {
+                            Muted = muted,
+                        };
+                        sender.SilenceChanged += silent => SilenceChanged?.Invoke(silent);
+                    }
+                    var s = sender;
+                    var frames = new CallCaptureFrames();
+                    var tap = g.CreateFrameOutputNode(g.EncodingProperties);
+                    mic.DeviceInputNode.AddOutgoingConnection(tap);
+                    g.QuantumStarted += (_, _) => frames.Add(ReadFrame(tap), pcm =>
+                    {
+                        // A sender that Stop has let go has a disposed encoder.
+                        lock (gate)
+                            if (sender == s) s.Feed(pcm, SystemCallClock.Now);
+                    });
+                }
 
                 var feed = g.CreateFrameInputNode(g.EncodingProperties);
                 feed.AddOutgoingConnection(output.DeviceOutputNode);
@@ -97,7 +114,7 @@ public sealed partial class MainWindow
                     ring.Read(samples);
                     node.AddFrame(WriteFrame(samples));
                 };
-                (graph, sender, encoder) = (g, s, e);
+                graph = g;
                 g.Start();
             }
             catch (Exception ex)
@@ -106,14 +123,19 @@ public sealed partial class MainWindow
             }
         }
 
-        public void Stop()
+        public void Stop(bool keepSender = false)
         {
             generation++;
             running = null;
             graph?.Stop();
             graph?.Dispose();
-            encoder?.Dispose();
-            (graph, sender, encoder) = (null, null, null);
+            graph = null;
+            if (keepSender) return;
+            lock (gate)
+            {
+                encoder?.Dispose();
+                (sender, encoder) = (null, null);
+            }
         }
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Quatezo.Core;
 using Quatezo.Core.Calls;
 
@@ -21,6 +21,9 @@ public sealed partial class MainWindow
         private AudioJitterBuffer? jitter;
         private H264Decoder? remote;
         private CallVideo? camera;
+        // The call's video encoder and sender, kept while the camera is turned off and on.
+        private H264Encoder? videoEncoder;
+        private CallVideoSender? videoSender;
         public CallSession phone = null!;
         public readonly CallAudio Audio;
 
@@ -71,6 +74,9 @@ public sealed partial class MainWindow
                 remote?.Dispose();
                 (ring, jitter, decoder, remote) = (null, null, null, null);
             }
+            // Disposed once the camera's thread has let go, which may take the camera's opening.
+            if (videoEncoder is { } e) Task.Run(() => { lock (CameraPreview.Camera) e.Dispose(); });
+            (videoEncoder, videoSender) = (null, null);
             VideoChanged?.Invoke();
         }
 
@@ -93,7 +99,7 @@ public sealed partial class MainWindow
                     remote ??= new H264Decoder();
                     drawn = remote.Decode(payload, keyframe);
                 }
-                catch (COMException e)
+                catch (Exception e)
                 {
                     AppLog.Write("[Call] video decode: " + e.Message);
                     return;
@@ -113,7 +119,16 @@ public sealed partial class MainWindow
             }
             else
             {
-                var v = new CallVideo(client, phone, AppSettings.CameraId);
+                var encoder = videoEncoder ??= new H264Encoder();
+                var v = new CallVideo(AppSettings.CameraId, encoder, (w, h) =>
+                {
+                    if (videoSender is null)
+                    {
+                        videoSender = new CallVideoSender(new CallVideoLink(client, phone), encoder, w, h, QuatezoClient.VideoQualityCeiling(w, h));
+                        encoder.SetBitrate(videoSender.Bitrate);
+                    }
+                    return videoSender;
+                });
                 v.LocalChanged += () => LocalVideoChanged?.Invoke();
                 camera = v;
             }

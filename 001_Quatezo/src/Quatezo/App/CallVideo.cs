@@ -48,22 +48,29 @@ internal sealed class CallVideo : IDisposable
 {
     private const int Fps = 30;
     private readonly CameraFeed feed;
-    private readonly CallVideoLink link;
+    private readonly H264Encoder encoder;
+    // The call's one sender, made at the first frame's size: a camera turned on again goes on with its timestamps.
+    private readonly Func<int, int, CallVideoSender> senderFor;
     private readonly Thread thread;
     public readonly CallPicture Local = new();
     public event Action? LocalChanged;
 
-    public CallVideo(QuatezoClient client, CallSession phone, string cameraId)
+    public CallVideo(string cameraId, H264Encoder encoder, Func<int, int, CallVideoSender> senderFor)
     {
         feed = new CameraFeed(cameraId, "[Call]");
-        link = new CallVideoLink(client, phone);
+        (this.encoder, this.senderFor) = (encoder, senderFor);
         thread = new Thread(Run) { Name = "quatezo-call-camera", IsBackground = true };
         thread.Start();
     }
 
     private void Run()
     {
-        var encoder = new H264Encoder();
+        lock (CameraPreview.Camera)
+            Send();
+    }
+
+    private void Send()
+    {
         CallVideoSender? sender = null;
         FrameScaler? scaler = null;
         (int W, int H, int ToW, int ToH) scalerFor = default;
@@ -79,8 +86,7 @@ internal sealed class CallVideo : IDisposable
             {
                 try
                 {
-                    sender ??= new CallVideoSender(link, encoder, size.Width, size.Height,
-                        QuatezoClient.VideoQualityCeiling(size.Width, size.Height));
+                    sender ??= senderFor(size.Width, size.Height);
                     sender.UseCamera(size.Width, size.Height);
                     var (w, h) = sender.Size;
                     var now = SystemCallClock.Now;
@@ -121,7 +127,6 @@ internal sealed class CallVideo : IDisposable
         finally
         {
             scaler?.Dispose();
-            encoder.Dispose();
             feed.Dispose();
         }
     }

@@ -292,8 +292,8 @@ internal sealed class CameraPreview(string cameraId)
     private const int MaxSide = 640;
 
     private readonly CameraFeed feed = new(cameraId, "[Camera test]");
-    // One test holds the camera at a time: a restarted test waits for the one before to let go.
-    private static readonly object Camera = new();
+    // One test or call camera holds the camera at a time: a restarted one waits for the one before to let go.
+    internal static readonly object Camera = new();
     private readonly object gate = new();
     private byte[] picture = [];
     private (int, int) pictureSize;
