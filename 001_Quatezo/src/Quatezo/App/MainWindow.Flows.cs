@@ -147,6 +147,8 @@ public sealed partial class MainWindow
                 AppSettings.AutoConnect = true;
                 username = phrase = "";
                 Close();
+                // A client signed in already (a recovery from the settings) gives way to the new session.
+                if (w.client != null) await w.CloseClient();
                 await w.Connect(false);
             };
             Step(T("Keep your password and code word"), password, word, go);

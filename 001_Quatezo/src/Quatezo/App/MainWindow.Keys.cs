@@ -190,9 +190,12 @@ public sealed partial class MainWindow
                 break;
         }
         if (!open) return;
-        // WinUI shows one dialog at a time; while another is open the run waits in verifyRuns.
-        try { await d.ShowAsync(); }
-        catch (Exception e) { AppLog.Write("verify: " + e.Message); }
+        // WinUI shows one dialog at a time: while another is open, the run waits for it.
+        while (client != null && verifyRuns.Runs.ContainsKey(peer))
+        {
+            try { await d.ShowAsync(); break; }
+            catch (Exception e) { AppLog.Write("verify: " + e.Message); await Task.Delay(1000); }
+        }
         verifyDialog = null;
         verifyDialogPeer = null;
     }
@@ -207,6 +210,12 @@ public sealed partial class MainWindow
             VerifyRuns.Step.Pieces => await Task.Run(() => c.VerifyConfirm(peer, run.Id, yes)),
             _ => false,
         };
+        // An event that came in meanwhile has already moved the run on.
+        if (verifyRuns.Runs.GetValueOrDefault(peer) != run)
+        {
+            ShowVerify(peer);
+            return;
+        }
         // Accepting waits for the pieces; confirming waits for the peer's side, a mismatch ends the run.
         verifyRuns.Set(peer, run with { Step = !ok ? VerifyRuns.Step.Failed : run.Step == VerifyRuns.Step.Incoming ? VerifyRuns.Step.Waiting
             : yes ? VerifyRuns.Step.Confirmed : VerifyRuns.Step.Failed });

@@ -524,7 +524,7 @@ public sealed partial class MainWindow : Window
     private void SettingsList_ItemClick(object sender, ItemClickEventArgs e)
     {
         // A ListViewItem in Items is handed over as itself or as its content.
-        var item = SettingsList.Items.OfType<ListViewItem>().FirstOrDefault(i => i == e.ClickedItem || i.Content == e.ClickedItem);
+        var item = SettingsList.Items.OfType<ListViewItem>().FirstOrDefault(i => i == e.ClickedItem || Equals(i.Content, e.ClickedItem));
         if (item?.Tag is not string tag) return;
         // These open a dialog over the current page instead of a page of their own.
         if (tag == "password") { if (client is { } c) _ = ChangePassword(c); return; }

@@ -309,6 +309,8 @@ public sealed partial class MainWindow : Window
         settingsPage = "";
         Shell.Visibility = Visibility.Collapsed;
         RestorePanel.Visibility = Visibility.Collapsed;
+        FlowHost.Children.Clear();
+        FlowHost.Visibility = Visibility.Collapsed;
         SignInPanel.Visibility = Visibility.Visible;
         ConnectionLine.Text = "";
         SignInError.Text = "";
