@@ -233,9 +233,11 @@ public sealed partial class ChatSession : IDisposable
 	{
 		foreach (var m in messages)
 		{
+			// A direct message holds one file, a post its list.
 			IReadOnlyList<(string, MediaPayload)> files = m.FilePath is { } path && File.Exists(path)
 				? [(path, new MediaPayload("", m.MediaType ?? MediaPayload.File, null, m.FileSize, m.Width, m.Height, m.DurationMs, Name: m.FileName))]
-				: [];
+				: (m.PostFiles ?? []).Where(f => f.FilePath is { } p && File.Exists(p))
+					.Select(f => (f.FilePath!, new MediaPayload("", f.MediaType ?? MediaPayload.File, f.Mime, f.Size, f.Width, f.Height, f.DurationMs))).ToList();
 			await Groups.PublishPost(room, m.Body, m.EntitiesJson, files, null);
 		}
 	}

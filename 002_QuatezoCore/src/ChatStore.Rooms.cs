@@ -116,8 +116,9 @@ public sealed partial class ChatStore
 				WHERE peerQuatezoId = $room AND targetMessageId = $target AND kind = 'delete'
 				""", ("$room", roomId), ("$target", messageId));
 			using var r = cmd.ExecuteReader();
+			// A delete for me alone is this account's own, kept only in this store.
 			while (r.Read())
-				if (DeleteCounts(r.GetString(0), S(r, 1), sender)) return true;
+				if (S(r, 1) == MessageEvent.LocalDelete || DeleteCounts(r.GetString(0), S(r, 1), sender)) return true;
 			return false;
 		}
 	}

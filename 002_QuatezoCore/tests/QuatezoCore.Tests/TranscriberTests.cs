@@ -41,14 +41,17 @@ public sealed class TranscriberTests : SessionTests
 		var body = RandomNumberGenerator.GetBytes(400_000);
 		var speech = Started(body, false, end.Token);
 		var percents = new List<int>();
-		speech.Changed += _ => percents.Add(speech.ModelPercent);
+		speech.Changed += _ => { lock (percents) percents.Add(speech.ModelPercent); };
 		speech.DownloadModel();
 		Assert.Equal(Transcriber.ModelState.Downloading, speech.Model);
 		await Until(() => speech.Model != Transcriber.ModelState.Downloading);
 		Assert.Equal(Transcriber.ModelState.Ready, speech.Model);
 		Assert.Equal(body, File.ReadAllBytes(Path.Combine(folder, Transcriber.ModelFile)));
-		Assert.Equal(100, percents[^1]);
-		Assert.Contains(percents, p => p is > 0 and < 100);
+		lock (percents)
+		{
+			Assert.Equal(100, percents[^1]);
+			Assert.Contains(percents, p => p is > 0 and < 100);
+		}
 		speech.DeleteModel();
 		Assert.Equal(Transcriber.ModelState.Missing, speech.Model);
 	}
