@@ -30,13 +30,14 @@ public sealed partial class ChatStore
 			if (RowId(chat, fileId) is not null || IsDeleted(peer, fileId)) return false;
 			Exec("INSERT INTO chat_messages (id, chatId, kind, senderQuatezoId, isOutgoing, body, timestamp, serverMessageId, "
 				+ "pendingSince, entitiesJson, fileId, fileName, fileSize, filePath, fileState, mediaType, mediaMime, mediaWidth, "
-				+ "mediaHeight, mediaDurationMs, mediaExpiresAt, mediaSpoiler) "
-				+ "VALUES ($id, $c, $k, $s, $o, $b, $at, $f, $p, $en, $f, $n, $size, $path, $state, $t, $mime, $w, $h, $d, $exp, $sp)",
+				+ "mediaHeight, mediaDurationMs, mediaExpiresAt, mediaSpoiler, mediaThumb) "
+				+ "VALUES ($id, $c, $k, $s, $o, $b, $at, $f, $p, $en, $f, $n, $size, $path, $state, $t, $mime, $w, $h, $d, $exp, $sp, $th)",
 				("$id", Guid.NewGuid().ToString()), ("$c", chat), ("$k", media is null ? ChatMessage.KindFile : ChatMessage.KindMedia),
 				("$s", sender), ("$o", outgoing ? 1 : 0), ("$b", media?.Caption ?? ""), ("$at", at), ("$f", fileId),
 				("$p", outgoing ? at : null), ("$en", media?.EntitiesJson), ("$n", fileName), ("$size", size), ("$path", path),
 				("$state", outgoing ? FileUploading : FileIdle), ("$t", media?.Type), ("$mime", media?.Mime), ("$w", media?.W),
-				("$h", media?.H), ("$d", media?.DurationMs), ("$exp", media?.ExpiresAt), ("$sp", media?.Spoiler == true ? 1 : 0));
+				("$h", media?.H), ("$d", media?.DurationMs), ("$exp", media?.ExpiresAt), ("$sp", media?.Spoiler == true ? 1 : 0),
+				("$th", Thumb(media?.Thumb)));
 			Exec("UPDATE chats SET lastMessageAt = MAX(COALESCE(lastMessageAt, 0), $at), unreadCount = unreadCount + $u WHERE id = $c",
 				("$at", at), ("$u", unread && !outgoing ? 1 : 0), ("$c", chat));
 		}

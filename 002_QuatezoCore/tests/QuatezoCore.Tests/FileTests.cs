@@ -104,6 +104,18 @@ public sealed class FileTests : SessionTests
 	}
 
 	[Fact]
+	public async Task APhotoArrivesWithItsThumbnail()
+	{
+		ChatSession a = Session(), b = Session();
+		var photo = Path.Combine(folder, "photo.jpg");
+		File.WriteAllBytes(photo, RandomNumberGenerator.GetBytes(500));
+		byte[] thumb = [1, 2, 3, 4, 5];
+		a.SendMedia(b.Account, photo, new MediaPayload("", MediaPayload.Photo, "image/jpeg", Thumb: Convert.ToBase64String(thumb)));
+		await Until(() => b.Chats.Messages(a.Account).Count == 1);
+		Assert.Equal(thumb, b.Chats.Messages(a.Account).Single().Thumb);
+	}
+
+	[Fact]
 	public async Task AWithdrawnUploadIsCancelledOnBothSides()
 	{
 		ChatSession a = Session(), b = Session();

@@ -105,7 +105,7 @@ internal sealed unsafe class CameraFeed(string cameraId, string logTag) : IDispo
     private void Arrived(MediaFrameReader sender, MediaFrameArrivedEventArgs args)
     {
         using MediaFrameReference? frame = sender.TryAcquireLatestFrame();
-        SoftwareBitmap? bitmap = frame?.VideoMediaFrame?.SoftwareBitmap;
+        using SoftwareBitmap? bitmap = frame?.VideoMediaFrame?.SoftwareBitmap;
         if (bitmap is null || bitmap.BitmapPixelFormat != BitmapPixelFormat.Nv12)
             return;
         int width = bitmap.PixelWidth & ~1, height = bitmap.PixelHeight & ~1;

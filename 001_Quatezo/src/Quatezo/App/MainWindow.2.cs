@@ -95,6 +95,7 @@ public sealed partial class MainWindow
 		public TextBlock time = null!;
 		public List<Border> bars = null!;
 		public TextBlock error = null!;
+		public bool starting;
 
 		internal void UseOpus(bool useOpus)
 		{
@@ -128,8 +129,8 @@ public sealed partial class MainWindow
 				play.Content = Labelled(playing ? "\uE71A" : "\uE768", window.strings.T(playing ? "Stop" : "Play"));
 				// Recording cannot start while playback runs, and playback needs something
 				// recorded and no recording in progress
-				@record.IsEnabled = !playing;
-				play.IsEnabled = !test.Recording && (playing || test.Recorded.Count > 0);
+				@record.IsEnabled = !starting && !playing;
+				play.IsEnabled = !starting && !test.Recording && (playing || test.Recorded.Count > 0);
 
 				// 48000 samples make one second, so a Recorded count of 96000 shows as 0:02;
 				// during playback the clock follows PlayedAt instead of the recorded length
@@ -159,7 +160,10 @@ public sealed partial class MainWindow
 				return;
 			}
 
+			starting = true;
+			Refresh();
 			var failure = await window.StartDiagnosticRecording(test);
+			starting = false;
 			if (failure != null)
 				error.Text = failure;
 			Refresh();
@@ -175,7 +179,10 @@ public sealed partial class MainWindow
 				return;
 			}
 
+			starting = true;
+			Refresh();
 			var failure = await window.StartDiagnosticPlayback(test);
+			starting = false;
 			if (failure != null)
 				error.Text = failure;
 			Refresh();

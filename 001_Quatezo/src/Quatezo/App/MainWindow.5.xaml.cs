@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
         internal (long, byte[])? FinishVoiceNote()
         {
             // Returns null when there is no recorder or when finishing throws.
-            try { return owner.recording?.Finish(); }
+            try { lock (owner.recordGate) return owner.recording?.Finish(); }
             catch (Exception ex)
             {
                 AppLog.Write("voice recording: " + ex.Message);

@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
             }
             // The token, not the player, ties a playing note to this ring, so a tap on the ring
             // that owns the playing note only pauses or resumes it.
-            if (owner.notePlaying is { } current && current.Item2 == token)
+            if (owner.notePlaying is { } current && Equals(current.Item2, token))
             {
                 if (current.Item1.PlaybackSession.PlaybackState == MediaPlaybackState.Playing)
                 {
@@ -144,6 +144,27 @@ public sealed partial class MainWindow : Window
             owner.voicePlayer?.Pause();
             MediaPlayer player = new() { Source = MediaSource.CreateFromUri(new Uri(path)) };
             owner.notePlaying = (player, token);
+            Show(player);
+            // MediaEnded is raised off the UI thread, so the work is queued on the UI queue. The
+            // check inside skips a player that has since been replaced or stopped, so this ring is
+            // not reset and the newer player is not disposed.
+            player.MediaEnded += (_, _) => owner.ui.TryEnqueue(() =>
+            {
+                if (owner.notePlaying is not { } now || now.Item1 != player)
+                    return;
+                owner.notePlaying = null;
+                (owner.noteView ?? this).Reset();
+                player.Dispose();
+                ended?.Invoke();
+            });
+            player.Play();
+        }
+
+        /// <summary>Shows the note's player in this ring with its progress; also a view drawn anew
+        /// over a note still playing.</summary>
+        internal void Show(MediaPlayer player)
+        {
+            owner.noteView = this;
             surface.SetMediaPlayer(player);
             surface.Visibility = ring.Visibility = Visibility.Visible;
             icon.Visibility = length.Visibility = Visibility.Collapsed;
@@ -165,19 +186,6 @@ public sealed partial class MainWindow : Window
                     perimeter / ringWidth * 2d,
                 };
             });
-            // MediaEnded is raised off the UI thread, so the work is queued on the UI queue. The
-            // check inside skips a player that has since been replaced or stopped, so this ring is
-            // not reset and the newer player is not disposed.
-            player.MediaEnded += (_, _) => owner.ui.TryEnqueue(() =>
-            {
-                if (owner.notePlaying is not { } now || now.Item1 != player)
-                    return;
-                owner.notePlaying = null;
-                Reset();
-                player.Dispose();
-                ended?.Invoke();
-            });
-            player.Play();
         }
 
         internal void OnTapped(object sender, TappedRoutedEventArgs e)
@@ -213,7 +221,8 @@ public sealed partial class MainWindow : Window
 
         private void StopOwn()
         {
-            if (owner.notePlaying is { } current && current.Item2 == token)
+            // A view drawn since over the same note has taken its player.
+            if (owner.notePlaying is { } current && Equals(current.Item2, token) && owner.noteView == this)
             {
                 owner.notePlaying = null;
                 Reset();

@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
         foreach (var level in wave)
             bars.Children.Add(new Rectangle { Width = 2, Height = 3 + 21 * level / 255d, RadiusX = 1, RadiusY = 1,
                 VerticalAlignment = VerticalAlignment.Center, Fill = label });
-        var playing = voiceId == m.Id && voicePlayer?.PlaybackSession.PlaybackState == MediaPlaybackState.Playing;
+        var playing = voiceId == (m.FileId ?? m.Id) && voicePlayer?.PlaybackSession.PlaybackState == MediaPlaybackState.Playing;
         var glyph = new FontIcon { Glyph = playing ? "\uE769" : m.FileState == ChatStore.FileDownloading ? "\uE896" : "\uE768", FontSize = 16 };
         var play = new Button { Width = 40, Height = 40, Padding = new Thickness(0), CornerRadius = new CornerRadius(20), Content = glyph,
             IsEnabled = Downloaded(m) || Fetchable(m) };
@@ -190,11 +190,11 @@ public sealed partial class MainWindow : Window
             for (int i = 0; i < bars.Children.Count; i++)
                 ((Rectangle)bars.Children[i]).Fill = i < played ? accent : label;
         }
-        if (voiceId == m.Id) voiceDraw = Draw;
+        if (voiceId == (m.FileId ?? m.Id)) voiceDraw = Draw;
         play.Click += async (_, _) =>
         {
             if (!Downloaded(m)) { if (Fetchable(m)) session?.Download(m.FileId); return; }
-            if (voiceId == m.Id && voicePlayer is { } player)
+            if (voiceId == (m.FileId ?? m.Id) && voicePlayer is { } player)
             {
                 if (player.PlaybackSession.PlaybackState == MediaPlaybackState.Playing) { player.Pause(); glyph.Glyph = "\uE768"; }
                 else { player.Play(); glyph.Glyph = "\uE769"; }
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
             Source = MediaSource.CreateFromStream(new MemoryStream(VoiceMessage.Wav(pcm)).AsRandomAccessStream(), "audio/wav"),
         };
         voicePlayer = player;
-        voiceId = m.Id;
+        voiceId = m.FileId ?? m.Id;
         player.MediaEnded += (_, _) => ui.TryEnqueue(() =>
         {
             if (voicePlayer != player) return;
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
         {
             owner = this,
             m = m,
-            token = new object(),
+            token = m.FileId ?? m.Id,
             perimeter = perimeter,
             ringWidth = NoteRing,
             surface = new MediaPlayerElement { Stretch = Stretch.UniformToFill, Visibility = Visibility.Collapsed },
@@ -289,6 +289,12 @@ public sealed partial class MainWindow : Window
         };
         // The played receipt goes once the note has played to its end.
         ring.ended = () => { if (session is { } s && openPeer is { } peer) MarkMediaPlayed(s, peer, m); };
+        // The chat is drawn again on every change: a note playing goes on in its new view.
+        if (notePlaying is { } playing && Equals(playing.Item2, ring.token))
+        {
+            ring.Show(playing.Item1);
+            if (playing.Item1.PlaybackSession.PlaybackState != MediaPlaybackState.Playing) ring.icon.Visibility = Visibility.Visible;
+        }
         var round = new Grid { CornerRadius = new CornerRadius(NoteRadius), Background = new SolidColorBrush(Microsoft.UI.Colors.Black) };
         round.Children.Add(new Image { Source = PictureOf(m.Thumb), Stretch = Stretch.UniformToFill });
         round.Children.Add(ring.surface);

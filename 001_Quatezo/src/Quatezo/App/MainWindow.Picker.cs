@@ -72,7 +72,9 @@ public sealed partial class MainWindow : Window
                     size = ((int)decoder.PixelWidth, (int)decoder.PixelHeight);
                 }
                 catch (Exception e) { AppLog.Write("picked media: " + e.Message); }
-                await SendMediaTo(peer, path, new MediaPayload("", type, mime, W: size?.Item1, H: size?.Item2));
+                // The file may have gone from the library since it was listed.
+                try { await SendMediaTo(peer, path, new MediaPayload("", type, mime, W: size?.Item1, H: size?.Item2)); }
+                catch (Exception e) { AppLog.Write("send media: " + e.Message); }
             }
             flyout.Content = MediaPickerPanel(["emoji", "gif", "stickers"],
                 path => Send(path, MediaPayload.Gif),

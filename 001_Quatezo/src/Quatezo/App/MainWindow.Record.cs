@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         var input = microphone is null
             ? await g.CreateDeviceInputNodeAsync(MediaCategory.Speech, format)
             : await g.CreateDeviceInputNodeAsync(MediaCategory.Speech, format, microphone);
-        if (graph != g) return null;
+        if (graph != g || recordPhase != RecordPhase.Recording) return null;
         if (input.Status != AudioDeviceNodeCreationStatus.Success) return "microphone: " + input.Status;
         frameOutput = g.CreateFrameOutputNode(format);
         input.DeviceInputNode.AddOutgoingConnection(frameOutput);
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
             if (videoNote is { } note)
             {
                 note.FeedAudio(frame);
-                videoLevel = Math.Min(1f, DiagnosticAudio.Level(frame) * 4f);
+                videoLevel = DiagnosticAudio.Level(frame);
             }
             else if (recording is { } voice)
             {
@@ -210,13 +210,20 @@ public sealed partial class MainWindow : Window
             DisposeRecorder();
             if (!kept) { DropRecordingFile(path); return; }
             // The note's picture is the one its first frames showed while recording.
-            if (first is { } picture) recordedThumb = await Thumbnail(picture.Bgra, (uint)picture.Side, (uint)picture.Side);
-            var meta = await VideoPayload(path, seconds, id, MediaPayload.VideoNote);
+            try { if (first is { } picture) recordedThumb = await Thumbnail(picture.Bgra, (uint)picture.Side, (uint)picture.Side); }
+            catch (Exception e) { AppLog.Write("video message picture: " + e.Message); }
+            MediaPayload meta;
+            try { meta = await VideoPayload(path, seconds, id, MediaPayload.VideoNote); }
+            catch (Exception e)
+            {
+                AppLog.Write("video message: " + e.Message);
+                meta = new MediaPayload(id, MediaPayload.VideoNote, W: VideoNoteRecorder.Side, H: VideoNoteRecorder.Side,
+                    DurationMs: (long)(seconds * 1000d));
+            }
             await SendMediaTo(peer, path, meta with { Mime = "video/mp4", Thumb = recordedThumb ?? meta.Thumb });
             return;
         }
-        lock (recordGate)
-            recorded = new RecordingResults { owner = this, note = null! }.FinishVoiceNote();
+        recorded = new RecordingResults { owner = this, note = null! }.FinishVoiceNote();
         if (recorded is not { } voice) { DropRecordingFile(path); return; }
         await SendMediaTo(peer, path, new MediaPayload(id, MediaPayload.Voice, "audio/ogg", DurationMs: voice.Item1));
         // The sender's row shows the same waveform the recipient decodes from the file.
@@ -243,25 +250,33 @@ public sealed partial class MainWindow : Window
         recordPhase = RecordPhase.Idle;
         StopCapture();
         var path = recordingPath;
-        lock (recordGate) DisposeRecorder();
-        if (path is not null) DropRecordingFile(path);
+        var note = videoNote;
+        DisposeRecorder();
+        // The note's worker still holds the file until it closes its writer.
+        if (note is not null && path is not null) _ = Task.Run(() => { note.Finish(); DropRecordingFile(path); });
+        else if (path is not null) DropRecordingFile(path);
         recorded = null;
     }
 
-    /// <summary>Closes the graph, the voice encoder and file, and the video recorder, and puts the editor back.</summary>
+    /// <summary>Closes the graph, the voice encoder and file, and the video recorder, and puts the editor back.
+    /// The graph is disposed outside the lock: its audio thread may be waiting for it in Captured.</summary>
     private void DisposeRecorder()
     {
-        capturing = false;
-        graph?.Dispose();
-        graph = null;
-        frameOutput = null;
-        recording = null;
-        recordingFile?.Dispose();
-        recordingFile = null;
-        recordingEncoder?.Dispose();
-        recordingEncoder = null;
-        videoNote?.Dispose();
-        videoNote = null;
+        var g = graph;
+        lock (recordGate)
+        {
+            capturing = false;
+            graph = null;
+            frameOutput = null;
+            recording = null;
+            recordingFile?.Dispose();
+            recordingFile = null;
+            recordingEncoder?.Dispose();
+            recordingEncoder = null;
+            videoNote?.Dispose();
+            videoNote = null;
+        }
+        g?.Dispose();
         HideRecording();
     }
 

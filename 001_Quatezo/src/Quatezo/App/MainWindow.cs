@@ -214,6 +214,8 @@ public sealed partial class MainWindow : Window
     /// Pairs the active note player with the object it belongs to. Null means no note is playing.
     /// </summary>
     private (MediaPlayer, object)? notePlaying;
+    /// <summary>The inline view showing the playing note; a chat drawn again hands it to the new view.</summary>
+    private VoiceNoteRing? noteView;
     private Popup? noteLarge;
     private MediaPlayer? voicePlayer;
     private string? voiceId;
