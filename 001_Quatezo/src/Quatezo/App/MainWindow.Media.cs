@@ -216,6 +216,8 @@ public sealed partial class MainWindow : Window
     private void StopNote()
     {
         if (notePlaying is { } note) { note.Item1.Pause(); note.Item1.Source = null; notePlaying = null; }
+        noteView?.Reset();
+        noteView = null;
     }
 
     /// <summary>Plays a voice message's samples (decoded, since playback knows WAV) in place of any
