@@ -164,6 +164,8 @@ public sealed partial class MainWindow : Window
         /// over a note still playing.</summary>
         internal void Show(MediaPlayer player)
         {
+            // The view drawn before this one lets the player and its progress timer go.
+            if (owner.noteView is { } old && old != this) old.Reset();
             owner.noteView = this;
             surface.SetMediaPlayer(player);
             surface.Visibility = ring.Visibility = Visibility.Visible;

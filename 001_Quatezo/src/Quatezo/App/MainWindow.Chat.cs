@@ -85,6 +85,7 @@ public sealed partial class MainWindow : Window
     {
         SendOwnTyping(false);
         EndSelecting();
+        EndEdit();
         openPeer = peer;
         CloseSettingsPage();
         session?.Open(peer);
@@ -391,9 +392,13 @@ public sealed partial class MainWindow : Window
             var count = messages.Count(entry.Holds);
             rows.Add(Row(strings.T(kind.ToString()), count.ToString(Culture), count > 0 ? entry.Open : null));
         }
-        rows.Add(groups.common);
+        // Groups in common are a person's; a room's page has none.
+        if (!RoomKind.IsRoom(peer))
+        {
+            rows.Add(groups.common);
+            _ = groups.Load();
+        }
         section.Children.Add(Group(rows));
-        _ = groups.Load();
         return section;
     }
 
@@ -434,9 +439,13 @@ public sealed partial class MainWindow : Window
     /// <summary>Opens a shared file with its app; one not here yet is downloaded first.</summary>
     async void OpenShared(ChatMessage m)
     {
-        if (m.FilePath is { } path && File.Exists(path))
-            await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
-        else if (Fetchable(m)) session?.Download(m.FileId);
+        try
+        {
+            if (m.FilePath is { } path && File.Exists(path))
+                await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
+            else if (Fetchable(m)) session?.Download(m.FileId);
+        }
+        catch (Exception e) { AppLog.Write("open: " + e.Message); }
     }
 
     /// <summary>The wallpapers a chat can take; picking one keeps it for the chat and draws the chat again.</summary>
@@ -600,6 +609,7 @@ public sealed partial class MainWindow : Window
         // whose data is being removed.
         if (this.openPeer == peer)
         {
+            this.SendOwnTyping(false);
             this.openPeer = null;
             this.session?.Open(null);
             this.ShowChat();

@@ -256,7 +256,8 @@ public sealed partial class MainWindow : Window
         }
         await session!.Store.DeleteHistory(peer);
         unreadShown = 0;
-        ((ChatRow)ChatList.SelectedItem)!.ClearSnippet();
+        // The open chat's row is not listed while the search hides it or before it has a message.
+        (ChatList.SelectedItem as ChatRow)?.ClearSnippet();
         SortChats();
         MessageList.ItemsSource = null;
         if (both && connected && client is { } cc)
@@ -283,6 +284,8 @@ public sealed partial class MainWindow : Window
     }
     async Task SessionEnded(string name, bool wipe)
     {
+        SendOwnTyping(false);
+        EndEdit();
         await CloseClient();
         client = null;
         session = null;
