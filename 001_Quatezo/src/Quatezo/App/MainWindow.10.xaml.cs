@@ -201,8 +201,12 @@ public sealed partial class MainWindow : Window
         AppSettings.AutoConnect = false;
         // The client is closed before the wipe so nothing writes local data while it is being
         // removed.
-        await CloseClient();
-        await SessionEnded(state.self, wipe: true);
+        try
+        {
+            await CloseClient();
+            await SessionEnded(state.self, wipe: true);
+        }
+        finally { signingOut = false; }
         var done = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
@@ -246,7 +250,7 @@ public sealed partial class MainWindow : Window
         public bool deleting, deleted;
 
         internal void OnTyped(object sender, TextChangedEventArgs e) =>
-            dialog.IsPrimaryButtonEnabled = !deleting && owner.connected && ContactId(typed.Text) == self;
+            dialog.IsPrimaryButtonEnabled = !deleting && owner.connected && ContactId(typed.Text) == ContactId(self);
 
         internal void OnDeleteClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
@@ -264,6 +268,8 @@ public sealed partial class MainWindow : Window
         {
             if (status != "deleted") { Failed(); return; }
             deleted = true;
+            // This deletion ends the session itself, not the disconnect that may come with it.
+            owner.signingOut = true;
             dialog.Hide();
         });
 

@@ -312,7 +312,9 @@ public sealed partial class MainWindow : Window
             Content = ok ? strings.T("The new device can now read and send encrypted messages.") : strings.T("The new device did not answer. Keep its code on the screen and scan again."),
             CloseButtonText = strings.T("OK"),
         };
-        await result.ShowAsync();
+        // The page stayed live during the retries, so another dialog may be open by now.
+        try { await result.ShowAsync(); }
+        catch (Exception e) { AppLog.Write("link: " + e.Message); }
     }
 
     #endregion

@@ -114,10 +114,15 @@ public sealed partial class MainWindow : Window
             };
             // The caption changes only on Save; the grid is not reloaded, since the caption text
             // in this cell is not updated here.
-            if (await dlg.ShowAsync() == ContentDialogResult.Primary)
+            // Inside the avatar's picker dialog no second dialog can open.
+            try
             {
-                library.SetCaption(path, box.Text);
+                if (await dlg.ShowAsync() == ContentDialogResult.Primary)
+                {
+                    library.SetCaption(path, box.Text);
+                }
             }
+            catch (Exception e) { AppLog.Write("caption: " + e.Message); }
         };
         MenuFlyoutItem save = new() { Text = strings.T("Save", []) };
         save.Click += (_, _) =>
