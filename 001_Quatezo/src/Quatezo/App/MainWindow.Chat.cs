@@ -423,8 +423,8 @@ public sealed partial class MainWindow : Window
             foreach (var m in items)
             {
                 var cell = new Button { Padding = new(0), Margin = new(2), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
-                cell.Content = m.FilePath is { } path && File.Exists(path)
-                    ? new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(path)), Stretch = Stretch.UniformToFill }
+                cell.Content = Downloaded(m)
+                    ? new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(m.FilePath!)), Stretch = Stretch.UniformToFill }
                     : Text(MediaPreview(m), 12, 0.7);
                 cell.Click += (_, _) => OpenShared(m);
                 grid.Children.Add(cell);
@@ -437,15 +437,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Opens a shared file with its app; one not here yet is downloaded first.</summary>
-    async void OpenShared(ChatMessage m)
+    void OpenShared(ChatMessage m)
     {
-        try
-        {
-            if (m.FilePath is { } path && File.Exists(path))
-                await Windows.System.Launcher.LaunchFileAsync(await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
-            else if (Fetchable(m)) session?.Download(m.FileId);
-        }
-        catch (Exception e) { AppLog.Write("open: " + e.Message); }
+        if (Downloaded(m)) OpenDownloaded(m.FilePath!);
+        else if (Fetchable(m)) session?.Download(m.FileId);
     }
 
     /// <summary>The wallpapers a chat can take; picking one keeps it for the chat and draws the chat again.</summary>

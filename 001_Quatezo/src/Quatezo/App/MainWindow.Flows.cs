@@ -14,6 +14,18 @@ public sealed partial class MainWindow
 
     private AccountFlows Flows() => flows ??= new AccountFlows(this);
 
+    /// <summary>FlowHost over the sign-in form, in place of the shell: with a flow's step, or empty as the
+    /// cover under the key restore panel.</summary>
+    private void ShowFlowHost(UIElement? step)
+    {
+        FlowHost.Children.Clear();
+        if (step != null) FlowHost.Children.Add(step);
+        FlowHost.Background = PaneBrush();
+        Shell.Visibility = Visibility.Collapsed;
+        SignInPanel.Visibility = Visibility.Visible;
+        FlowHost.Visibility = Visibility.Visible;
+    }
+
     internal sealed class AccountFlows
     {
         readonly MainWindow w;
@@ -165,13 +177,8 @@ public sealed partial class MainWindow
             panel.Width = 320;
             panel.HorizontalAlignment = HorizontalAlignment.Center;
             panel.VerticalAlignment = VerticalAlignment.Center;
-            w.FlowHost.Children.Clear();
-            w.FlowHost.Children.Add(panel);
-            w.FlowHost.Background = PaneBrush();
             w.RestorePanel.Visibility = Visibility.Collapsed;
-            w.Shell.Visibility = Visibility.Collapsed;
-            w.SignInPanel.Visibility = Visibility.Visible;
-            w.FlowHost.Visibility = Visibility.Visible;
+            w.ShowFlowHost(panel);
         }
 
         void Close()

@@ -54,11 +54,7 @@ public sealed partial class MainWindow
         {
             RestoreHint.Text = strings!.T("Enter your code word to restore your encryption keys on this device.");
             // FlowHost, empty, covers the sign-in form under the panel.
-            FlowHost.Children.Clear();
-            FlowHost.Background = PaneBrush();
-            FlowHost.Visibility = Visibility.Visible;
-            Shell.Visibility = Visibility.Collapsed;
-            SignInPanel.Visibility = Visibility.Visible;
+            ShowFlowHost(null);
         }
         else if (shown)
         {
@@ -190,12 +186,7 @@ public sealed partial class MainWindow
                 break;
         }
         if (!open) return;
-        // WinUI shows one dialog at a time: while another is open, the run waits for it.
-        while (client != null && verifyRuns.Runs.ContainsKey(peer))
-        {
-            try { await d.ShowAsync(); break; }
-            catch (Exception e) { AppLog.Write("verify: " + e.Message); await Task.Delay(1000); }
-        }
+        await ShowWhenFree(d, () => client != null && verifyRuns.Runs.ContainsKey(peer), "verify");
         verifyDialog = null;
         verifyDialogPeer = null;
     }

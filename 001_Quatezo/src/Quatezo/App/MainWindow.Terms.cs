@@ -37,14 +37,22 @@ public sealed partial class MainWindow
         };
         var prompt = new TermsPrompt { client = c, failed = failed, name = name };
         dialog.Closing += prompt.Closing;
-        var result = ContentDialogResult.None;
-        // WinUI shows one dialog at a time: while another is open, the terms wait for it.
-        while (client == c)
-        {
-            try { result = await dialog.ShowAsync(); break; }
-            catch (Exception e) { AppLog.Write("terms: " + e.Message); await Task.Delay(1000); }
-        }
+        var result = await ShowWhenFree(dialog, () => client == c, "terms");
         if (result != ContentDialogResult.Primary && client == c) await SessionEnded(name, wipe: false);
+    }
+
+    /// <summary>
+    /// Shows the dialog once no other is open (WinUI shows one at a time), trying again each second
+    /// while it is still <paramref name="wanted"/>; None when it no longer is.
+    /// </summary>
+    private static async Task<ContentDialogResult> ShowWhenFree(ContentDialog dialog, Func<bool> wanted, string what)
+    {
+        while (wanted())
+        {
+            try { return await dialog.ShowAsync(); }
+            catch (Exception e) { AppLog.Write(what + ": " + e.Message); await Task.Delay(1000); }
+        }
+        return ContentDialogResult.None;
     }
 
     /// <summary>Accepts the current terms of use when the dialog's primary button is pressed.</summary>
