@@ -42,6 +42,12 @@ public sealed partial class ChatSession : IDisposable
 		client.MessageSent += Chats.MarkSent;
 		client.SendFailed += Chats.MarkFailed;
 		client.ChatCleared += json => { if (Str(json, "peer") is { } peer) Chats.DeleteHistory(peer); };
+		// What arrives before this device holds its keys waits in its chat; once they are ready each
+		// held payload goes back to be opened, and arrives as the message.
+		client.Pending += (sender, target, id, kind, ts, payload) =>
+			Chats.AddWaiting(sender == account ? target : sender, sender, id, kind, ts, payload);
+		client.KeysStateChanged += state => { if (state == "ready") foreach (var payload in Chats.Held()) client.SubmitHeld(payload); };
+		client.Lost += _ => Chats.MarkLost();
 		client.Typing += (room, user, state) => Note(user, p => p with { Activity = PeerActivityText.Of(state) });
 		client.Presence += (user, online, lastSeen) => Note(user, p => p with { Online = online, LastSeen = lastSeen });
 		client.Connected += OnConnected;

@@ -40,7 +40,8 @@ public sealed partial class ChatStore
 		"SELECT id, serverMessageId, senderQuatezoId, isOutgoing, body, timestamp, pendingSince, sendFailure, quotedJson, "
 		+ "forwardedOriginalMessageId, forwardedOriginalSenderId, forwardedOriginalSenderName, forwardedBatchId, "
 		+ "forwardedOriginalTimestamp, entitiesJson, kind, actionsJson, systemKind, fileId, fileName, fileSize, filePath, "
-		+ "fileState, mediaType, mediaWidth, mediaHeight, mediaDurationMs, mediaThumb, pollJson, voteCountsJson, myVotesJson FROM chat_messages";
+		+ "fileState, mediaType, mediaWidth, mediaHeight, mediaDurationMs, mediaThumb, pollJson, voteCountsJson, myVotesJson, "
+		+ "(SELECT lost FROM e2ee_marks WHERE messageId = serverMessageId) FROM chat_messages";
 
 	const string SelectEvent =
 		"SELECT eventId, peerQuatezoId, targetMessageId, senderQuatezoId, kind, timestamp, text, emoji, remove, "
@@ -194,6 +195,12 @@ public sealed partial class ChatStore
 		lock (db)
 		{
 			var chat = ChatFor(peer);
+			// The message a waiting row stood for takes its place.
+			if (db.Scalar("SELECT 1 FROM e2ee_marks WHERE messageId = $id", ("$id", m.MessageId)) is not null)
+			{
+				Exec("DELETE FROM chat_messages WHERE chatId = $c AND serverMessageId = $id", ("$c", chat), ("$id", m.MessageId));
+				Exec("DELETE FROM e2ee_marks WHERE messageId = $id", ("$id", m.MessageId));
+			}
 			if (RowId(chat, m.MessageId) is not null || IsDeleted(peer, m.MessageId)) return false;
 			Insert(chat, m.MessageId, m.Sender, outgoing, text, at, null, m.EntitiesJson, quote, forward, actions);
 			Exec("UPDATE chats SET lastMessageAt = MAX(COALESCE(lastMessageAt, 0), $at), unreadCount = unreadCount + $u WHERE id = $c",
@@ -201,6 +208,46 @@ public sealed partial class ChatStore
 		}
 		Touch();
 		return true;
+	}
+
+	/// <summary>
+	/// A sealed item this device holds no key for yet: a waiting row in the chat under the item's id
+	/// and time, with its payload kept for <see cref="Held"/>.
+	/// </summary>
+	public void AddWaiting(string peer, string sender, string messageId, string kind, long at, byte[] payload)
+	{
+		lock (db)
+		{
+			var chat = ChatFor(peer);
+			if (RowId(chat, messageId) is not null) return;
+			Insert(chat, messageId, sender, sender == self, "", at, null, null, null, null, null);
+			Exec("INSERT OR REPLACE INTO e2ee_marks (messageId, kind, showsRow, payload) VALUES ($id, $k, 1, $p)",
+				("$id", messageId), ("$k", kind), ("$p", payload));
+			Exec("UPDATE chats SET lastMessageAt = MAX(COALESCE(lastMessageAt, 0), $at) WHERE id = $c", ("$at", at), ("$c", chat));
+		}
+		Touch();
+	}
+
+	/// <summary>The payloads of the rows still waiting (not lost), to hand back once the keys are ready.</summary>
+	public List<byte[]> Held()
+	{
+		lock (db)
+		{
+			using var cmd = db.Command("SELECT payload FROM e2ee_marks WHERE lost = 0 AND payload IS NOT NULL "
+				+ "AND messageId IN (SELECT serverMessageId FROM chat_messages)");
+			using var reader = cmd.ExecuteReader();
+			var list = new List<byte[]>();
+			while (reader.Read()) list.Add((byte[])reader[0]);
+			return list;
+		}
+	}
+
+	/// <summary>The keys of every row still waiting will never come.</summary>
+	public void MarkLost()
+	{
+		lock (db)
+			Exec("UPDATE e2ee_marks SET lost = 1 WHERE lost = 0");
+		Touch();
 	}
 
 	/// <summary>Stores a message this device is sending; it stays pending until <see cref="MarkSent"/>.</summary>
@@ -411,6 +458,8 @@ public sealed partial class ChatStore
 			Poll = PollPayload.Parse(S(r, 28)),
 			VoteCounts = S(r, 29) is { } votes ? JsonSerializer.Deserialize<List<long>>(votes) : [],
 			MyVotes = OpenPollTally.Ints(S(r, 30)),
+			Waiting = !r.IsDBNull(31),
+			Lost = L(r, 31) is 1,
 		};
 	}
 

@@ -6,12 +6,22 @@
 
 #include <stdlib.h>
 
+/* A message sealed to a session whose keys waited, until the session hands it back or loses it. */
+typedef struct held {
+	char *session, *id;
+	struct held *next;
+} held;
+
 /* Per-account key state (account slot "keys"). */
 typedef struct keys {
 	int generation;           /* bumped by ResetKeys: every safety code of the account changes */
 	int backup_on;
 	char **verified;          /* peers this account has verified                              */
 	int nverified;
+	char **ready;             /* sessions holding the keys: the first to enable them, then each
+	                           * linked, restored or reset one; the others' keys wait           */
+	int nready;
+	held *held;
 } keys;
 
 /* One verification run between two users; `from` started it. */
@@ -39,20 +49,30 @@ static keys *keys_of(account *a)
 	return *slot;
 }
 
+static int listed(char **list, int n, const char *name)
+{
+	for (int i = 0; i < n; i++)
+		if (!strcmp(list[i], name)) return 1;
+	return 0;
+}
+
+static void list_add(char ***list, int *n, const char *name)
+{
+	if (listed(*list, *n, name)) return;
+	*list = realloc(*list, sizeof **list * (size_t)(*n + 1));
+	(*list)[(*n)++] = xstrdup(name);
+}
+
 static int is_verified(account *a, const char *peer)
 {
 	keys *k = keys_of(a);
-	for (int i = 0; i < k->nverified; i++)
-		if (!strcmp(k->verified[i], peer)) return 1;
-	return 0;
+	return listed(k->verified, k->nverified, peer);
 }
 
 static void verify(account *a, const char *peer)
 {
 	keys *k = keys_of(a);
-	if (is_verified(a, peer)) return;
-	k->verified = realloc(k->verified, sizeof *k->verified * (size_t)(k->nverified + 1));
-	k->verified[k->nverified++] = xstrdup(peer);
+	list_add(&k->verified, &k->nverified, peer);
 }
 
 static void unverify(account *a, const char *peer)
@@ -278,15 +298,7 @@ EXPORT int Quatezo_E2EEKeepSessions(uint64_t h, const char *sessions_json)
 	return 1;
 }
 
-/* Nothing is ever held back for keys here, and there are no keys to leave: both fail (0). */
-EXPORT int Quatezo_E2EESubmitHeld(uint64_t h, const void *payload, int payload_len)
-{
-	(void)h;
-	(void)payload;
-	(void)payload_len;
-	return 0;
-}
-
+/* There are no keys to leave: fails (0). */
 EXPORT int Quatezo_E2EELeave(uint64_t h)
 {
 	(void)h;
@@ -295,12 +307,86 @@ EXPORT int Quatezo_E2EELeave(uint64_t h)
 
 /* ── Key state and device linking. */
 
-/* "ready" once EnableE2EE has run, "" before. */
+/* "" before EnableE2EE; "ready" for a session that holds the account's keys; "waiting" for a later
+ * session until another device accepts its link code, its backup is restored or its keys are reset. */
+static const char *key_state(client *c)
+{
+	account *a = c->e2ee_enabled ? account_find(c->e2ee_user) : NULL;
+	if (!c->e2ee_enabled) return "";
+	return a && !listed(keys_of(a)->ready, keys_of(a)->nready, c->e2ee_session) ? "waiting" : "ready";
+}
+
+void keys_enabled(client *c)
+{
+	account *a = account_find(c->e2ee_user);
+	if (a && !keys_of(a)->nready) list_add(&keys_of(a)->ready, &keys_of(a)->nready, c->e2ee_session);
+}
+
+/* The session now holds the keys; its handles hear "ready". */
+static void keys_given(account *a, const char *session_id)
+{
+	keys *k = keys_of(a);
+	if (empty(session_id) || listed(k->ready, k->nready, session_id)) return;
+	list_add(&k->ready, &k->nready, session_id);
+	FOR_USER_HANDLES(c, a->username)
+		if (c->e2ee_enabled && !strcmp(c->e2ee_session, session_id)) post(c->id, CB_E2EE_STATE, S("ready"), N(), NULL, 0);
+}
+
+/* Takes the session's held item with that id (all of them for a NULL id); how many were taken. */
+static int unhold(keys *k, const char *session_id, const char *id)
+{
+	int taken = 0;
+	for (held **at = &k->held; *at;) {
+		held *x = *at;
+		if (!strcmp(x->session, session_id) && (!id || !strcmp(x->id, id))) {
+			*at = x->next;
+			free(x->session);
+			free(x->id);
+			free(x);
+			taken++;
+		} else at = &x->next;
+	}
+	return taken;
+}
+
+int sealed(client *c, const char *message_json)
+{
+	if (strcmp(key_state(c), "waiting")) return 0;
+	json *m = json_parse(message_json);
+	held *x = calloc(1, sizeof *x);
+	x->session = xstrdup(c->e2ee_session);
+	x->id = xstrdup(json_str(m, "message_id"));
+	keys *k = keys_of(account_find(c->e2ee_user));
+	x->next = k->held;
+	k->held = x;
+	post(c->id, CB_E2EE_PENDING, S(json_str(m, "sender"), json_str(m, "target"), x->id, "message"), N(json_int(m, "ts", 0)),
+		message_json, (int)strlen(message_json));
+	json_free(m);
+	return 1;
+}
+
+/* A payload Pending carried comes as the message once the session's keys are ready (1); before that,
+ * or for an item it was not given or lost to a key reset, it fails (0). */
+EXPORT int Quatezo_E2EESubmitHeld(uint64_t h, const void *payload, int payload_len)
+{
+	LOCK();
+	client *c = client_conn(h);
+	char *text = payload && payload_len > 0 ? strndup(payload, (size_t)payload_len) : NULL;
+	json *m = json_parse(text);
+	const char *id = json_str(m, "message_id");
+	int ok = c && id && !strcmp(key_state(c), "ready") && unhold(keys_of(account_find(c->e2ee_user)), c->e2ee_session, id);
+	if (ok) post(h, CB_MESSAGE_JSON, S(text), N(), NULL, 0);
+	json_free(m);
+	free(text);
+	UNLOCK();
+	return ok;
+}
+
 EXPORT char *Quatezo_E2EEState(uint64_t h)
 {
 	LOCK();
 	client *c = client_get(h);
-	char *state = c ? ret_str(c->e2ee_enabled ? "ready" : "") : NULL;
+	char *state = c ? ret_str(key_state(c)) : NULL;
 	UNLOCK();
 	return state;
 }
@@ -325,8 +411,7 @@ EXPORT char *Quatezo_E2EELinkCode(uint64_t h)
 	return ret_str(l->code);
 }
 
-/* Accepted once, by another device of the same account; the device that showed it gets the keys
- * (E2EEState "ready"). */
+/* Accepted once, by another device of the same account; the session that showed it gets the keys. */
 EXPORT int Quatezo_E2EEAcceptLink(uint64_t h, const char *code)
 {
 	LOCK();
@@ -334,10 +419,9 @@ EXPORT int Quatezo_E2EEAcceptLink(uint64_t h, const char *code)
 	linkcode *found = NULL;
 	for (linkcode *l = links; l && c && !empty(code); l = l->next)
 		if (!l->used && l->h != h && !strcmp(l->code, code) && !strcmp(l->username, c->username)) found = l;
-	if (found) {
-		found->used = 1;
-		post(found->h, CB_E2EE_STATE, S("ready"), N(), NULL, 0);
-	}
+	client *shown = found ? client_get(found->h) : NULL;
+	if (found) found->used = 1;
+	if (shown) keys_given(account_of(c), shown->e2ee_session);
 	UNLOCK();
 	return found ? 1 : 0;
 }
@@ -524,12 +608,14 @@ EXPORT char *Quatezo_E2EEBackupState(uint64_t h)
 	return state;
 }
 
-/* Restores when the backup is on and the code word is the account's. */
+/* Restores when the backup is on and the code word is the account's: the session gets the keys. */
 EXPORT int Quatezo_E2EERestoreBackup(uint64_t h, const char *codeword)
 {
 	LOCK();
-	account *a = account_of(client_conn(h));
+	client *c = client_conn(h);
+	account *a = account_of(c);
 	int ok = a && keys_of(a)->backup_on && codeword_ok(a, codeword);
+	if (ok) keys_given(a, c->e2ee_session);
 	UNLOCK();
 	return ok ? 1 : 0;
 }
@@ -545,11 +631,13 @@ EXPORT int Quatezo_E2EEUseCodeword(uint64_t h, const char *codeword)
 
 /* Checks the password, starts a new key generation (every safety code of the account changes and
  * others' verifications of it lapse) and tells other users: PeerKeys(user, "reset"). The stand-in keeps
- * no list of who talks to whom, so every other connected user hears it. */
+ * no list of who talks to whom, so every other connected user hears it. The session gets the new keys;
+ * what was sealed to it before is lost (E2EELost "keys_reset"). */
 EXPORT int Quatezo_E2EEResetKeys(uint64_t h, const char *password)
 {
 	LOCK();
-	account *a = account_of(client_conn(h));
+	client *c = client_conn(h);
+	account *a = account_of(c);
 	if (!a || empty(password) || strcmp(a->password, password)) { UNLOCK(); return 0; }
 	keys_of(a)->generation++;
 	for (account *o = accounts; o; o = o->next)
@@ -557,15 +645,17 @@ EXPORT int Quatezo_E2EEResetKeys(uint64_t h, const char *password)
 			unverify(o, a->username);
 			post_user(o->username, 0, 0, CB_PEER_KEYS, S(a->username, "reset"), N(), NULL, 0);
 		}
+	if (c->e2ee_enabled && unhold(keys_of(a), c->e2ee_session, NULL)) post(h, CB_E2EE_LOST, S("keys_reset"), N(), NULL, 0);
+	if (c->e2ee_enabled) keys_given(a, c->e2ee_session);
 	UNLOCK();
 	return 1;
 }
 
-/* ── Hooks: a handle with keys enabled hears "ready" once connected; its kept list goes with it. */
+/* ── Hooks: a handle with keys enabled hears their state once connected; its kept list goes with it. */
 
 static void keys_ready(client *c)
 {
-	if (c->e2ee_enabled) post(c->id, CB_E2EE_STATE, S("ready"), N(), NULL, 0);
+	if (c->e2ee_enabled) post(c->id, CB_E2EE_STATE, S(key_state(c)), N(), NULL, 0);
 }
 
 static void drop_keep(client *c)

@@ -392,7 +392,7 @@ static void *deliver(void *unused)
 		}
 		client *c = client_get(e->h);
 		sync_delivered(c, e->cb, e->number, e->s[0]);
-		cbptr f = c ? c->cb[e->cb] : NULL;
+		cbptr f = c && !(e->cb == CB_MESSAGE_JSON && sealed(c, e->s[0])) ? c->cb[e->cb] : NULL;
 		if (f) {
 			delivering = e->h;
 			UNLOCK();
@@ -583,6 +583,7 @@ EXPORT int Quatezo_EnableE2EE(uint64_t h, const char *user, const char *session_
 		c->e2ee_load = load_cb;
 		c->e2ee_save = save_cb;
 		c->e2ee_enabled = 1;
+		keys_enabled(c);
 	}
 	UNLOCK();
 	return c ? 1 : 0;

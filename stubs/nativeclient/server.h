@@ -219,6 +219,12 @@ void sync_delivered(client *c, int cb, int64_t number, const char *s0);
 char *e2ee_load(client *c, const char *name);
 int e2ee_save(client *c, const char *name, const char *data);
 
+/* Key state (account.c), lock held. keys_enabled: EnableE2EE's handle; the account's first session to
+ * enable keys holds them. sealed: a message for a handle whose keys wait is held for its session and
+ * handed over through E2EEPending instead (1), with the message JSON as the payload; else 0. */
+void keys_enabled(client *c);
+int sealed(client *c, const char *message_json);
+
 /* A direct message the server carried (messages.c), recorded so receipts, reactions and deletes
  * can find it; files.c records its media and file messages this way. Lock held. */
 struct msg *carried(const char *id, const char *sender, const char *target, int64_t ts);

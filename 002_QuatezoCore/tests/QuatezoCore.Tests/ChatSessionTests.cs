@@ -27,6 +27,28 @@ public sealed class ChatSessionTests : SessionTests
 		Assert.Equal(0, b.Chats.Chats().Single().Unread);
 	}
 
+	// Issue 26: a later device's keys wait; what arrives meanwhile waits with them.
+	[Fact]
+	public async Task ANewDevicesMessagesWaitForItsLinkAndAreLostToAKeyReset()
+	{
+		ChatSession first = Session(), peer = Session();
+		var second = Session(first.Account);
+		Assert.Equal(("ready", "waiting"), (first.Client.KeysState, second.Client.KeysState));
+		peer.Send(first.Account, "hello");
+		await Until(() => second.Chats.Messages(peer.Account).SingleOrDefault() is { Waiting: true, Body: "" });
+
+		Assert.True(first.Client.AcceptLink(second.Client.LinkCode!));
+		await Until(() => second.Chats.Messages(peer.Account).SingleOrDefault() is { Waiting: false, Body: "hello" });
+		Assert.Equal("ready", second.Client.KeysState);
+
+		var third = Session(first.Account);
+		peer.Send(first.Account, "again");
+		await Until(() => third.Chats.Messages(peer.Account).SingleOrDefault()?.Waiting == true);
+		Assert.True(third.Client.ResetKeys("secret"));
+		await Until(() => third.Chats.Messages(peer.Account).SingleOrDefault() is { Waiting: true, Lost: true });
+		Assert.Empty(third.Chats.Held());
+	}
+
 	[Fact]
 	public async Task APeersTypingShowsInItsActivityLine()
 	{

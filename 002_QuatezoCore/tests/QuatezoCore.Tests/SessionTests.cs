@@ -7,8 +7,8 @@ public abstract class SessionTests : IDisposable
 {
 	readonly List<ChatSession> sessions = [];
 
-	/// <summary>A signed-in user with its session, subscribed before the client connects.</summary>
-	protected ChatSession Session() => Accounts.Session(NewName(), sessions);
+	/// <summary>A signed-in user (a new one by default) with its session, subscribed before the client connects.</summary>
+	protected ChatSession Session(string? user = null) => Accounts.Session(user ?? NewName(), sessions);
 
 	public void Dispose() => Close(sessions);
 

@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
 using Quatezo.Core;
 
 namespace Quatezo.App;
@@ -42,17 +43,23 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Keys that are neither off ("") nor "ready" wait for the backup: the restore panel covers the
-    /// window until they are restored or reset.
+    /// Keys that are neither off ("") nor "ready" wait for the backup or a link: the restore panel, with
+    /// this device's link code, covers the window until they are restored, linked or reset.
     /// </summary>
     private void ShowRestore(string state)
     {
         var waiting = state is not ("" or "ready");
         var shown = RestorePanel.Visibility == Visibility.Visible;
-        RestorePanel.Visibility = waiting ? Visibility.Visible : Visibility.Collapsed;
+        RestorePanel.Visibility = LinkBanner.Visibility = waiting ? Visibility.Visible : Visibility.Collapsed;
         if (waiting)
         {
             RestoreHint.Text = strings!.T("Enter your code word to restore your encryption keys on this device.");
+            if (!shown && client?.LinkCode is { } code)
+            {
+                LinkBannerText.Text = strings.T("To link this device, enter this code on a device that is already signed in, under Settings → Devices → Link a Device.");
+                LinkCodeBox.Text = code;
+                LinkQrImage.Source = QrPicture(LinkQr.Modules(code));
+            }
             // FlowHost, empty, covers the sign-in form under the panel.
             ShowFlowHost(null);
         }
@@ -62,6 +69,22 @@ public sealed partial class MainWindow
             FlowHost.Visibility = Visibility.Collapsed;
             if (client != null) ShowShell();
         }
+    }
+
+    /// <summary>QR modules as a picture, four pixels a module, dark on white.</summary>
+    private static WriteableBitmap? QrPicture(bool[,]? modules)
+    {
+        if (modules is null) return null;
+        const int scale = 4;
+        var side = modules.GetLength(0) * scale;
+        var pixels = new byte[side * side * 4];
+        for (var i = 0; i < side * side; i++)
+        {
+            var shade = modules[i / side / scale, i % side / scale] ? (byte)0 : (byte)255;
+            pixels[i * 4] = pixels[i * 4 + 1] = pixels[i * 4 + 2] = shade;
+            pixels[i * 4 + 3] = 255;
+        }
+        return WallpaperPaint.ToBitmap(pixels, side, side);
     }
 
     /// <summary>Asks for the password before new keys replace the ones the backup holds.</summary>

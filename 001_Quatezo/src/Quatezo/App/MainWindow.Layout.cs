@@ -194,7 +194,12 @@ public sealed partial class MainWindow : Window
         RestoreLink.Click += (_, _) => Flows().StartRecoveryByEmail();
         ResetLink = new HyperlinkButton { Content = strings.T("Reset keys") };
         ResetLink.Click += async (_, _) => await ConfirmResetKeys();
-        RestorePanel = Stack(Orientation.Vertical, RestoreHint, RestorePhrase, RestoreButton, RestoreError, RestoreLink, ResetLink);
+        // While the keys wait, this device's link code shows above the panel, for a device already signed in.
+        LinkBannerText = Text("");
+        LinkCodeBox = new TextBox { IsReadOnly = true };
+        LinkQrImage = new Image { Width = 160, Height = 160 };
+        LinkBanner = new Border { Child = Stack(Orientation.Vertical, LinkBannerText, LinkCodeBox, LinkQrImage), Padding = new(12), Visibility = Visibility.Collapsed };
+        RestorePanel = Stack(Orientation.Vertical, LinkBanner, RestoreHint, RestorePhrase, RestoreButton, RestoreError, RestoreLink, ResetLink);
         RestorePanel.Width = 320;
         RestorePanel.HorizontalAlignment = HorizontalAlignment.Center;
         RestorePanel.VerticalAlignment = VerticalAlignment.Center;
@@ -357,12 +362,6 @@ public sealed partial class MainWindow : Window
         header.Children.Add(title);
         header.Children.Add(WallpaperButton);
         pane.Children.Add(At(header, 0));
-
-        LinkBannerText = Text("");
-        LinkCodeBox = new TextBox { IsReadOnly = true };
-        LinkQrImage = new Image { Width = 160, Height = 160 };
-        LinkBanner = At(new Border { Child = Stack(Orientation.Vertical, LinkBannerText, LinkCodeBox, LinkQrImage), Padding = new(12), Visibility = Visibility.Collapsed }, 1);
-        pane.Children.Add(LinkBanner);
 
         WallpaperLayer = At(new Grid(), 2);
         WallpaperDots = new Image { Stretch = Stretch.None };

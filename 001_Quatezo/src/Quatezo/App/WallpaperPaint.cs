@@ -143,7 +143,7 @@ internal static class WallpaperPaint
         return ToBitmap(pixels, width, height);
     }
 
-    private static WriteableBitmap ToBitmap(byte[] pixels, int width, int height)
+    internal static WriteableBitmap ToBitmap(byte[] pixels, int width, int height)
     {
         // The buffer is written as a whole, so pixels must hold exactly width × height × 4 bytes.
         var bitmap = new WriteableBitmap(width, height);
