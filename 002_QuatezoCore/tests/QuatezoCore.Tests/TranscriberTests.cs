@@ -80,4 +80,16 @@ public sealed class TranscriberTests : SessionTests
 		File.WriteAllText(Path.Combine(folder, Transcriber.ModelFile), "<html>not found</html>");
 		Assert.Null(await speech.Check(new float[SpeechAudio.SampleRate]));
 	}
+
+	// Issue 28: a voice message's transcript, kept beside its file.
+	[Fact]
+	public void ATranscriptIsKeptBesideItsRecording()
+	{
+		var note = Path.Combine(folder, "note.ogg");
+		Assert.Null(Transcript.Load(note));
+		File.WriteAllText(Transcript.PathFor(note), "{not json");
+		Assert.Null(Transcript.Load(note));
+		new Transcript("Hello there", "en").Save(note);
+		Assert.Equal(new Transcript("Hello there", "en"), Transcript.Load(note));
+	}
 }

@@ -209,7 +209,31 @@ public sealed partial class MainWindow : Window
         row.Children.Add(play);
         row.Children.Add(bars);
         row.Children.Add(length);
-        return row;
+        var view = new StackPanel { Spacing = 4, Children = { row } };
+        // What was heard goes under the note; a null answer or empty text gets the phrase test's message.
+        TextBlock Heard(Transcript? heard) => new()
+        {
+            Text = heard is null ? strings!.T("The recording could not be recognized.")
+                : heard.Text.Length == 0 ? strings!.T("No speech was recognized.") : heard.Text,
+            Foreground = label, TextWrapping = TextWrapping.Wrap, MaxWidth = MediaMaxWidth,
+        };
+        if (Downloaded(m) && Transcript.Load(m.FilePath!) is { } saved) view.Children.Add(Heard(saved));
+        else if (Downloaded(m) && Speech.Model == Transcriber.ModelState.Ready)
+        {
+            var transcribe = new Button { Content = strings!.T("Transcribe") };
+            transcribe.Click += async (_, _) =>
+            {
+                transcribe.Content = strings.T("Recognizing…");
+                transcribe.IsEnabled = false;
+                var path = m.FilePath!;
+                var heard = await Task.Run(() => DecodeVoiceFile(path)) is { } audio ? await Speech.Check(SpeechAudio.From48k(audio.Item1)) : null;
+                heard?.Save(path);
+                view.Children.Remove(transcribe);
+                view.Children.Add(Heard(heard));
+            };
+            view.Children.Add(transcribe);
+        }
+        return view;
     }
 
     /// <summary>Stops the video message playing, inline or large; its ring goes back to still.</summary>
