@@ -80,4 +80,17 @@ public sealed class ProfileTests : SessionTests
 		Assert.False(media.Changing);
 		Assert.Null(media.Error);
 	}
+
+	[Fact]
+	public async Task AChangeThatSucceedsClearsTheLastError()
+	{
+		var a = await Ready();
+		var own = a.OwnProfile;
+		var media = own.Media = new ProfileMedia(a.Client);
+		media.Delete("missing");
+		await Until(() => media.Error == "not_found");
+		media.Add([[1]]);
+		await Until(() => own.Profile!.Media.Count == 1 && !media.Changing);
+		Assert.Null(media.Error);
+	}
 }

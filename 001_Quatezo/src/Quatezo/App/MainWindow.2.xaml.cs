@@ -216,8 +216,8 @@ public sealed partial class MainWindow : Window
             var saved = s.OwnProfile.Profile;
             if (profileDraft == null || !profileEdited || (profileSaving && !s.OwnProfile.Saving && s.OwnProfile.SaveError == null))
                 (profileDraft, profileEdited) = (saved, false);
-            // The gallery changes apart from the form's save, so the draft takes the server's list as it stands.
-            else if (saved != null) profileDraft = profileDraft with { Media = saved.Media };
+            // The gallery and the e-mail change apart from the form's save, so the draft takes the server's as they stand.
+            else if (saved != null) profileDraft = profileDraft with { Media = saved.Media, Email = saved.Email };
             profileSaving = s.OwnProfile.Saving;
             if (settingsPage == "profile") SettingsHost.Content = ProfileForm();
         });

@@ -373,8 +373,7 @@ public sealed partial class MainWindow
     {
         if (session is not { } s) return;
         var root = SettingsPage(strings!.T(room.IsChannel ? "Edit Channel" : "Edit Group"));
-        var (image, color, emoji) = s.Groups.Avatars.Picture(room.Id);
-        var before = new ProfileDraft { Avatar = image, AvatarColor = color, AvatarEmoji = emoji };
+        var before = RoomPicture(s, room.Id);
         var edit = new fd
         {
             MainWindow = this, room = room, s = s, before = before,

@@ -57,6 +57,16 @@ public sealed partial class MainWindow : Window
         finally { media.Changed -= viewer.Refresh; }
     }
 
+    /// <summary>A peer's profile photos, when the profile loaded for them has any; a room has none.</summary>
+    private void ShowPeerPhotos(string peer)
+    {
+        if (profileMedia is not { } media || profiles?.Find(peer)?.Media is not { Count: > 0 } photos) return;
+        List<string> ids = [.. photos.Select(m => m.Id)];
+        // The viewer's strip shows thumbnails held, so the peer's are asked for.
+        media.NeedThumbs(peer, ids);
+        _ = ShowPhotoViewer(media, ids, 0, peer, own: false);
+    }
+
     private sealed partial class ProfileViewer
     {
         public MainWindow bfo = null!;

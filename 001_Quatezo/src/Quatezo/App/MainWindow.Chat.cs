@@ -344,10 +344,10 @@ public sealed partial class MainWindow : Window
         return peer;
     }
 
-    /// <summary>Gives a row its face: the picture of the peer's profile when it has one, over their initial on their colour.</summary>
+    /// <summary>Gives a row its face: the picture of the peer's profile, or of the room, when it has one, over their initial on their colour.</summary>
     ChatRow Avatar(ChatRow row)
     {
-        var profile = RoomKind.IsRoom(row.Peer) ? null : profiles?.Find(row.Peer);
+        var profile = RoomKind.IsRoom(row.Peer) ? (session is { } s ? RoomPicture(s, row.Peer) : null) : profiles?.Find(row.Peer);
         // With no colour chosen, the peer's ID picks one of the palette, the same on every run.
         var color = profile?.AvatarColor ?? ProfileDraft.Palette[row.Peer.Sum(ch => ch) % ProfileDraft.Palette.Count];
         row.AvatarFill = new SolidColorBrush(WallpaperPaint.Rgb(uint.TryParse(color.TrimStart('#'), NumberStyles.HexNumber, null, out var rgb) ? rgb : 0x808080u));
@@ -361,6 +361,13 @@ public sealed partial class MainWindow : Window
             row.AvatarPicture = picture;
         }
         return row;
+    }
+
+    /// <summary>A room's picture, colour and emoji as held here, in the fields a profile keeps them.</summary>
+    static ProfileDraft RoomPicture(ChatSession s, string room)
+    {
+        var (image, color, emoji) = s.Groups.Avatars.Picture(room);
+        return new ProfileDraft { Avatar = image, AvatarColor = color, AvatarEmoji = emoji };
     }
 
     static Ellipse RoundPicture(ImageSource picture, double side) =>
@@ -466,6 +473,7 @@ public sealed partial class MainWindow : Window
     void ShowGroupInfo(string peer)
     {
         var root = SettingsPage(Name(peer));
+        root.Children.Add(Face(peer));
         if (session is { } s && s.Chats.FindRoom(peer) is { } room)
         {
             root.Children.Add(Text(strings!.T(room.IsChannel ? "Channel" : "Group"), 14, 0.7));

@@ -189,6 +189,7 @@ public sealed partial class MainWindow
     void ShowContact(Contact c)
     {
       var details = SettingsPage(c.DisplayName ?? c.QuatezoId);
+      details.Children.Add(Face(c.QuatezoId));
       details.Children.Add(Text("@" + c.QuatezoId, 14, 0.7));
 
       details.Children.Add(Heading(strings.T("Actions")));

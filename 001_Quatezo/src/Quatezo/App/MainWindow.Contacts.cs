@@ -130,12 +130,14 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// The ID of the form when it can be saved; otherwise the error says why and the dialog stays
     /// open. The format is checked before uniqueness, and the contact's own current ID is not taken.
+    /// The account's own ID, which the form's hint already refuses, is not accepted either.
     /// </summary>
     string AcceptedContactId(TextBox box, TextBlock error, Contact? existing, Contacts list, ContentDialogButtonClickEventArgs args)
     {
         var id = ContactId(box.Text);
         var taken = id.Length is < 1 or > 24 || !id.All(ch => ch is (>= 'a' and <= 'z') or (>= '0' and <= '9') or '_')
             ? strings!.T("Invalid quatezoId format. Must be 1–24 lowercase Latin letters, digits, and underscores (a-z0-9_).")
+            : id == user ? strings!.T("This ID cannot be chosen here")
             : id != existing?.QuatezoId && list.Find(id) != null
                 ? strings!.T("A contact with Quatezo ID %@ already exists. Please use a different ID or edit the existing contact.", id)
                 : null;

@@ -257,6 +257,8 @@ public sealed partial class MainWindow
         {
           await Task.Run(() => Identity.ConfirmEmailChange(server, device, token));
           done = true;
+          // The Profile page's Email row shows the own profile, so it is read again with the new address.
+          ownProfile?.Refresh();
           body.Children.Clear();
           body.Children.Add(new TextBlock
           {

@@ -147,17 +147,7 @@ public sealed partial class MainWindow : Window
         title.Children.Add(heading);
         title.Children.Add(close);
         root.Children.Insert(0, title);
-        var av = Avatar(new ChatRow { Peer = peer, Title = Name(peer) });
-        var circle = new Grid { Width = 72, Height = 72, HorizontalAlignment = HorizontalAlignment.Center };
-        circle.Children.Add(new Ellipse { Fill = av.AvatarFill });
-        circle.Children.Add(new TextBlock
-        {
-            Text = av.Initial, FontSize = av.InitialSize * 1.6, Foreground = av.InitialBrush,
-            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-        });
-        if (av.AvatarPicture is { } pic) circle.Children.Add(RoundPicture(pic, 72));
-        root.Children.Add(circle);
+        root.Children.Add(Face(peer));
         root.Children.Add(new TextBlock
         {
             Text = Name(peer), FontSize = 20, FontWeight = Microsoft.UI.Text.FontWeights.Bold,
@@ -230,6 +220,22 @@ public sealed partial class MainWindow : Window
         }
         SettingsHost.Content = root;
         SettingsHost.Visibility = Visibility.Visible;
+    }
+    /// <summary>A peer's or room's face, large, for its page; a tap on it shows a peer's profile photos.</summary>
+    Grid Face(string peer)
+    {
+        var av = Avatar(new ChatRow { Peer = peer, Title = Name(peer) });
+        var circle = new Grid { Width = 72, Height = 72, HorizontalAlignment = HorizontalAlignment.Center };
+        circle.Children.Add(new Ellipse { Fill = av.AvatarFill });
+        circle.Children.Add(new TextBlock
+        {
+            Text = av.Initial, FontSize = av.InitialSize * 1.6, Foreground = av.InitialBrush,
+            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        });
+        if (av.AvatarPicture is { } pic) circle.Children.Add(RoundPicture(pic, 72));
+        circle.Tapped += (_, _) => ShowPeerPhotos(peer);
+        return circle;
     }
     void CloseChatInfo()
     {
