@@ -34,6 +34,7 @@ public sealed partial class App : Application, IXamlMetadataProvider
         // QuatezoSeparator is read as a ThemeResource by templates built at run time.
         Resources.ThemeDictionaries["Light"] = new ResourceDictionary { ["QuatezoSeparator"] = new SolidColorBrush(ColorHelper.FromArgb(255, 224, 224, 224)) };
         Resources.ThemeDictionaries["Dark"] = new ResourceDictionary { ["QuatezoSeparator"] = new SolidColorBrush(ColorHelper.FromArgb(255, 56, 56, 56)) };
+        AppLog.Enabled = AppSettings.Logging;
         OpenWindow();
     }
 

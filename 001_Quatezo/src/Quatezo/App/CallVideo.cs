@@ -82,7 +82,7 @@ internal sealed class CallVideo : IDisposable
                 AppLog.Write("[Call] the camera did not open");
                 return;
             }
-            while (feed.Next(() => (feed.Width, feed.Height), out _, out (int Width, int Height) size, null) is { } frame)
+            while (feed.Next(out (int Width, int Height) size) is { } frame)
             {
                 try
                 {

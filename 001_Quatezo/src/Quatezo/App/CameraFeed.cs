@@ -23,7 +23,6 @@ internal sealed unsafe class CameraFeed(string cameraId, string logTag) : IDispo
     private MediaFrameSource? source;
     private MediaFrameReader? reader;
     private IMFSample? latest;
-    private long latestTime;
     private int version, taken;
     private bool stopped;
 
@@ -133,72 +132,30 @@ internal sealed unsafe class CameraFeed(string cameraId, string logTag) : IDispo
             if (latest is not null)
                 Mf.Release(latest);
             latest = sample;
-            latestTime = frame!.SystemRelativeTime?.Ticks ?? 0;
             (Width, Height) = (width, height);
             version++;
             Monitor.PulseAll(gate);
         }
     }
 
-    // The next new frame, at the size `want` gives, for the caller to release; null once
-    // stopped. `look` sees each frame before it is handed on.
-    public IMFSample? Next(Func<(int Width, int Height)> want, out long time, out (int Width, int Height) size,
-        Action<IMFSample>? look = null)
+    // The next new frame and its size, for the caller to release; null once stopped.
+    public IMFSample? Next(out (int Width, int Height) size)
     {
-        IMFSample frame;
-        int width, height;
         lock (gate)
         {
             while (!stopped && (version == taken || latest is null))
                 Monitor.Wait(gate);
             if (stopped)
             {
-                time = 0;
                 size = default;
                 return null;
             }
-            frame = latest!;
+            IMFSample frame = latest!;
             latest = null;
             taken = version;
-            time = latestTime;
-            (width, height) = (Width, Height);
+            size = (Width, Height);
+            return frame;
         }
-
-        size = want();
-        if (size != (width, height))
-        {
-            try
-            {
-                frame.ConvertToContiguousBuffer(out IMFMediaBuffer buffer);
-                try
-                {
-                    byte* source = Nv12.Lock(buffer, width, out int stride);
-                    try
-                    {
-                        byte* target = Nv12.NewBuffer(size.Width, size.Height, out IMFMediaBuffer output);
-                        Nv12.Resize(source, stride, width, height, target, size.Width, size.Height);
-                        IMFSample resized = Nv12.Seal(output, size.Width, size.Height);
-                        Mf.Release(frame);
-                        frame = resized;
-                    }
-                    finally
-                    {
-                        Nv12.Unlock(buffer);
-                    }
-                }
-                finally
-                {
-                    Mf.Release(buffer);
-                }
-            }
-            catch
-            {
-                Mf.Release(frame);
-                throw;
-            }
-        }
-        look?.Invoke(frame);
-        return frame;
     }
 
     // Ends Next for the reader; the camera itself is let go in Dispose.
@@ -322,7 +279,7 @@ internal sealed class CameraPreview(string cameraId)
             }
             Opened?.Invoke(feed.Width, feed.Height, feed.FellFrom);
             byte[] bgra = [];
-            while (feed.Next(() => (feed.Width, feed.Height), out _, out var size) is { } frame)
+            while (feed.Next(out var size) is { } frame)
             {
                 try
                 {

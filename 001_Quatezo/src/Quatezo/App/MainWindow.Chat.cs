@@ -223,28 +223,6 @@ public sealed partial class MainWindow : Window
 
     static bool IsPicture(string path) => PhotoTypes.Contains(System.IO.Path.GetExtension(path).ToLowerInvariant());
 
-    /// <summary>One message's row: its text or what its media is, who sent it in a group, the time and the delivery mark.</summary>
-    MessageRow MessageRowOf(ChatMessage m, Room? room, Brush own, Brush theirs) => new()
-    {
-        Message = m,
-        Body = m.Kind == ChatMessage.KindText ? TextEntity.Masked(m.Body, m.EntitiesJson)
-            : m.Kind == ChatMessage.KindSystem ? GroupLine(m, room?.IsChannel == true) : MediaPreview(m),
-        SenderLabel = room is { IsChannel: false } && !m.Outgoing ? Name(m.Sender) : "",
-        ForwardLabel = m.Forward is { } f ? strings!.T("Forwarded from %@", f.OriginalSenderName ?? f.OriginalSenderId) : "",
-        Side = m.Outgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left,
-        Fill = m.Outgoing ? own : theirs,
-        Caption = m.Edited ? strings!.T("edited %@", Clock(m.TimestampMs)) : Clock(m.TimestampMs),
-        MarkGlyph = m.Mark switch
-        {
-            null => "",
-            DeliveryMark.Pending => "\uE823",
-            DeliveryMark.NotSent => "\uE783",
-            _ => "\uE73E",
-        },
-        MarkBrush = m.Mark == DeliveryMark.NotSent ? NotSentBrush : ConnectionLine.Foreground,
-        SuspectText = m.Suspect ? strings!.T("Not encrypted") : "",
-    };
-
     /// <summary>
     /// The bubble a row is drawn as: the transcript has no template, so each row is its own element. A row with a
     /// view shows it, never its raw Body (which holds spoilers unmasked); a card's buttons go to <paramref name="cardTapped"/>.
@@ -423,8 +401,11 @@ public sealed partial class MainWindow : Window
             foreach (var m in items)
             {
                 var cell = new Button { Padding = new(0), Margin = new(2), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
-                cell.Content = Downloaded(m)
-                    ? new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(m.FilePath!)), Stretch = Stretch.UniformToFill }
+                // A video's file is no picture: it shows its preview.
+                var picture = m.MediaType == MediaPayload.Video ? PictureOf(m.Thumb)
+                    : Downloaded(m) ? new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(m.FilePath!)) : null;
+                cell.Content = picture is not null
+                    ? new Image { Source = picture, Stretch = Stretch.UniformToFill }
                     : Text(MediaPreview(m), 12, 0.7);
                 cell.Click += (_, _) => OpenShared(m);
                 grid.Children.Add(cell);

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Quatezo.Core;
 using Windows.Media.Core;
 using Windows.Media.Playback;
+using Windows.Networking.Connectivity;
 using Path = System.IO.Path;
 
 namespace Quatezo.App;
@@ -63,11 +64,16 @@ public sealed partial class MainWindow : Window
         catch (Exception e) { AppLog.Write("open file: " + e.Message); }
     }
 
-    /// <summary>Pictures, voice and video messages are fetched as soon as they are shown; videos and files on request.</summary>
+    /// <summary>Pictures, voice and video messages are fetched as soon as they are shown, videos too unless the
+    /// connection is metered and the storage setting keeps them off it; files on request.</summary>
     private void FetchShown(ChatMessage m)
     {
         if (!Downloaded(m) && Fetchable(m) && m.FileState == ChatStore.FileIdle && fetched.Add(m.FileId!)) session?.Download(m.FileId);
     }
+
+    /// <summary>Whether the system counts the internet connection as charged by use.</summary>
+    private static bool Metered() =>
+        NetworkInformation.GetInternetConnectionProfile()?.GetConnectionCost().NetworkCostType != NetworkCostType.Unrestricted;
 
     private static ImageSource? PictureOf(byte[]? data)
     {
@@ -81,7 +87,7 @@ public sealed partial class MainWindow : Window
     /// small preview. A tap opens the file in its app, or fetches it.</summary>
     private UIElement PictureView(ChatMessage m, Brush accent, bool video)
     {
-        if (!video) FetchShown(m);
+        if (!video || session?.VideosOnMetered == true || !Metered()) FetchShown(m);
         var most = m.MediaType == MediaPayload.Sticker ? StickerShown : MediaMaxWidth;
         double w = m.Width ?? most, h = m.Height ?? most;
         var scale = Math.Min(1d, Math.Min(most / Math.Max(1d, w), most / Math.Max(1d, h)));

@@ -254,11 +254,12 @@ public sealed partial class MainWindow
             test.Output = null;
             test.Input = null;
             test.Recording = false;
+            // Emptied in place: a page that took this test while it ran keeps a working one.
+            if (!keep)
+                (test.Recorded, test.Levels) = ([], []);
         }
         graph?.Stop();
         graph?.Dispose();
-        if (!keep)
-            diagnostic = new();
     }
 
     private void StopDiagnosticCamera()

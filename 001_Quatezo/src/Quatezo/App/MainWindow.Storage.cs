@@ -114,6 +114,7 @@ public sealed partial class MainWindow
 
         internal void Logging(bool on)
         {
+            AppSettings.Logging = on;
             AppLog.Enabled = on;
             ShowLog();
         }

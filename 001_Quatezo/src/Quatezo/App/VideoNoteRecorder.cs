@@ -203,8 +203,7 @@ internal sealed class VideoNoteRecorder : IDisposable
                 clock.Start();
 
             byte[] bgra = [];
-            while (feed.Next(() => (feed.Width, feed.Height),
-                             out _, out (int Width, int Height) size, null) is { } frame)
+            while (feed.Next(out (int Width, int Height) size) is { } frame)
             {
                 // Each frame is stamped when it arrives, in 100 ns units on the same clock that
                 // gates the audio.
