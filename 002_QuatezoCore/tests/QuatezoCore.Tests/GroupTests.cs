@@ -46,10 +46,14 @@ public sealed class GroupTests : SessionTests
 		var (channel, _) = await a.Groups.CreateGroup("News", "", [b.Account], RoomKind.Channel);
 		var id = channel!.Id;
 
-		Assert.Null(await a.Groups.PublishPost(id, "Lunch?", null, [], new PollPayload("Lunch?", ["soup", "salad"], false, null)));
-		await Until(() => b.Chats.Messages(id).Any(m => m.Body == "Lunch?"));
-		var post = b.Chats.Messages(id).Single(m => m.Body == "Lunch?");
-		Assert.Equal(["soup", "salad"], post.Poll!.Options);
+		// Posted as the attach menu's poll is: a quiz with its explanation, and no text of its own.
+		var quiz = new PollPayload("Lunch?", ["soup", "salad"], false, new PollQuiz([1], "The soup is gone."));
+		Assert.Null(await a.Groups.PublishPost(id, "", null, [], quiz));
+		await Until(() => b.Chats.Messages(id).Any(m => m.Poll is not null));
+		var post = b.Chats.Messages(id).Single(m => m.Poll is not null);
+		Assert.Equal(("Lunch?", "The soup is gone."), (post.Poll!.Question, post.Poll.Quiz!.Explanation));
+		Assert.Equal(["soup", "salad"], post.Poll.Options);
+		Assert.Equal([1], post.Poll.Quiz.Correct);
 
 		b.Groups.Vote(id, post.Id, 1, false, null, vote => b.Client.SendVote(id, vote));
 		a.Groups.WantReactions(id, post.Id);

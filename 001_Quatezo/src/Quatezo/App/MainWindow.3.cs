@@ -178,6 +178,7 @@ public sealed partial class MainWindow : Window
         AttachMedia.Click += AttachMedia_Click;
         AttachPhotoFile.Click += SendMediaAsFile_Click;
         AttachFiles.Click += async (_, _) => await AttachDocument(["*"]);
+        AttachPoll.Click += AttachPoll_Click;
         Composer.Paste += Composer_Paste;
         WallpaperLayer.AllowDrop = true;
         WallpaperLayer.DragOver += Chat_DragOver;

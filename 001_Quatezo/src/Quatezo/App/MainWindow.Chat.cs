@@ -121,6 +121,8 @@ public sealed partial class MainWindow : Window
         ChatTitleText.Text = Name(peer);
         // Safety codes and verification are between two people, so a room has neither.
         LockButton.Visibility = RoomKind.IsRoom(peer) ? Visibility.Collapsed : Visibility.Visible;
+        // Polls are room posts; a direct chat has no way to carry one.
+        AttachPoll.Visibility = RoomKind.IsRoom(peer) ? Visibility.Visible : Visibility.Collapsed;
         VerifiedMark.Visibility = !RoomKind.IsRoom(peer) && client?.PeerVerified(peer) == true ? Visibility.Visible : Visibility.Collapsed;
         if (connected) ConnectionLine.Text = s.Activity(peer);
         wallpaper = WallpaperPrefs.Shown(peer);
