@@ -374,7 +374,8 @@ EXPORT int Quatezo_E2EESubmitHeld(uint64_t h, const void *payload, int payload_l
 	char *text = payload && payload_len > 0 ? strndup(payload, (size_t)payload_len) : NULL;
 	json *m = json_parse(text);
 	const char *id = json_str(m, "message_id");
-	int ok = c && id && !strcmp(key_state(c), "ready") && unhold(keys_of(account_find(c->e2ee_user)), c->e2ee_session, id);
+	account *a = c ? account_find(c->e2ee_user) : NULL;
+	int ok = a && id && !strcmp(key_state(c), "ready") && unhold(keys_of(a), c->e2ee_session, id);
 	if (ok) post(h, CB_MESSAGE_JSON, S(text), N(), NULL, 0);
 	json_free(m);
 	free(text);

@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
         row.AvatarFill = new SolidColorBrush(WallpaperPaint.Rgb(uint.TryParse(color.TrimStart('#'), NumberStyles.HexNumber, null, out var rgb) ? rgb : 0x808080u));
         row.InitialBrush = new SolidColorBrush(Microsoft.UI.Colors.White);
         row.Initial = profile?.AvatarEmoji ?? (row.Title.Length > 0 ? StringInfo.GetNextTextElement(row.Title).ToUpper(Culture) : "");
-        row.AvatarKey = $"{row.Peer}|{color}|{profile?.Avatar?.Length ?? 0}";
+        row.AvatarKey = $"{row.Peer}|{color}|{profile?.AvatarEmoji}|{profile?.Avatar?.Length ?? 0}";
         if (profile?.Avatar is { } bytes)
         {
             var picture = new BitmapImage();

@@ -54,7 +54,9 @@ public sealed partial class MainWindow
         if (waiting)
         {
             RestoreHint.Text = strings!.T("Enter your code word to restore your encryption keys on this device.");
-            if (!shown && client?.LinkCode is { } code)
+            // A code is fetched once connected, and afresh each time the panel comes up.
+            if (!shown) (LinkCodeBox.Text, LinkQrImage.Source) = ("", null);
+            if (LinkCodeBox.Text.Length == 0 && client?.LinkCode is { } code)
             {
                 LinkBannerText.Text = strings.T("To link this device, enter this code on a device that is already signed in, under Settings → Devices → Link a Device.");
                 LinkCodeBox.Text = code;

@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
         RestoreLink.Click += (_, _) => Flows().StartRecoveryByEmail();
         ResetLink = new HyperlinkButton { Content = strings.T("Reset keys") };
         ResetLink.Click += async (_, _) => await ConfirmResetKeys();
-        // While the keys wait, this device's link code shows above the panel, for a device already signed in.
+        // While the keys wait, this device's link code heads the panel, for a device already signed in.
         LinkBannerText = Text("");
         LinkCodeBox = new TextBox { IsReadOnly = true };
         LinkQrImage = new Image { Width = 160, Height = 160 };

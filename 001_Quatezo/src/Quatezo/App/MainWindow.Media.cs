@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Whether the system counts the internet connection as charged by use.</summary>
     private static bool Metered() =>
-        NetworkInformation.GetInternetConnectionProfile()?.GetConnectionCost().NetworkCostType != NetworkCostType.Unrestricted;
+        NetworkInformation.GetInternetConnectionProfile()?.GetConnectionCost().NetworkCostType is NetworkCostType.Fixed or NetworkCostType.Variable;
 
     private static ImageSource? PictureOf(byte[]? data)
     {
@@ -233,7 +233,8 @@ public sealed partial class MainWindow : Window
                 transcribe.IsEnabled = false;
                 var path = m.FilePath!;
                 var heard = await Task.Run(() => DecodeVoiceFile(path)) is { } audio ? await Speech.Check(SpeechAudio.From48k(audio.Item1)) : null;
-                heard?.Save(path);
+                try { heard?.Save(path); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { AppLog.Write("transcript: " + e.Message); }
                 view.Children.Remove(transcribe);
                 view.Children.Add(Heard(heard));
             };
