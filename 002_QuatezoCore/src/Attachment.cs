@@ -8,8 +8,8 @@ public sealed record PollPayload(string Question, IReadOnlyList<string> Options,
 {
     public static PollPayload? Parse(string? json)
     {
-        // Returns null for empty input, malformed JSON, a non-object root, or a missing or
-        // non-array "options".
+        // Returns null for empty input, malformed JSON, a non-object root, a missing or
+        // non-array "options", or a correct entry that is no int.
         if(string.IsNullOrEmpty(json)) { return null; }
         try {
             using var doc = JsonDocument.Parse(json);
@@ -38,7 +38,7 @@ public sealed record PollPayload(string Question, IReadOnlyList<string> Options,
                                        .ToList(),
                                    root.TryGetProperty("multiple", out var m) && m.ValueKind == JsonValueKind.True, quiz,
                                    root.TryGetProperty("open", out var op) && op.ValueKind == JsonValueKind.True);
-        } catch(JsonException) { return null; }
+        } catch(Exception e) when(e is JsonException or FormatException) { return null; }
     }
 
     public string ToJson()
@@ -92,7 +92,7 @@ public static class OpenPollTally
         }
         // Mine applies the same range filter as the counts and is sorted ascending, e.g. [2,0,2]
         // gives [0,2].
-        var mine = latest.TryGetValue(self!, out var mv)
+        var mine = self is not null && latest.TryGetValue(self, out var mv)
             ? mv.Options.Distinct().Where(o => o >= 0 && o < options).Order().ToList()
             : new List<int>();
         return (counts, mine);
@@ -100,15 +100,15 @@ public static class OpenPollTally
 
     public static IReadOnlyList<int> Ints(string? json)
     {
-        // Returns empty for empty input, malformed JSON or a non-array root; non-number entries
-        // are skipped.
+        // Returns empty for empty input, malformed JSON, a non-array root or a number that is no
+        // int; non-number entries are skipped.
         if(string.IsNullOrEmpty(json)) { return Array.Empty<int>(); }
         try {
             using var doc = JsonDocument.Parse(json);
             return doc.RootElement.ValueKind == JsonValueKind.Array
                 ? doc.RootElement.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number).Select(x => x.GetInt32()).ToList()
                 : new List<int>();
-        } catch(JsonException) { return Array.Empty<int>(); }
+        } catch(Exception e) when(e is JsonException or FormatException) { return Array.Empty<int>(); }
     }
 }
 

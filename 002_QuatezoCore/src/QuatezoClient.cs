@@ -425,7 +425,7 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
                 ? el.GetString() ?? "" : "";
             // A missing or non-integer ts becomes 0. For example, "ts":"12" is a string and also
             // yields 0.
-            var ts = root.TryGetProperty("ts", out var tsEl) && tsEl.TryGetInt64(out var tsVal) ? tsVal : 0L;
+            var ts = root.TryGetProperty("ts", out var tsEl) && tsEl.ValueKind == JsonValueKind.Number && tsEl.TryGetInt64(out var tsVal) ? tsVal : 0L;
             // Only a non-empty array is kept as raw JSON; an empty array, a missing field or a
             // non-array all become null, so consumers can test for null alone.
             var entities = root.TryGetProperty("entities", out var entEl) && entEl.ValueKind == JsonValueKind.Array && entEl.GetArrayLength() > 0
@@ -437,7 +437,8 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
                 Body: Str("body"), TimestampMs: ts, EntitiesJson: entities,
                 Security: Str("security") is { Length: > 0 } s ? s : null);
         }
-        catch (JsonException)
+        // A root that is no object fails TryGetProperty with InvalidOperationException.
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return null;
         }

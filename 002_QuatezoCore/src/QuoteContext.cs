@@ -38,9 +38,9 @@ public sealed record QuoteItem(
     {
         if (o.ValueKind != JsonValueKind.Object) return null;
         var id = Str(o, "message_id") ?? "";
-        var sender = Str(o, "sender_id") ?? "";
-        // From rejects an empty or missing id or sender, so a null SenderId never round-trips.
-        if (id.Length == 0 || sender.Length == 0 || Str(o, "text") is not { } text) return null;
+        var sender = Str(o, "sender_id");
+        // From rejects an empty or missing id; a quote sent with no sender keeps a null SenderId.
+        if (id.Length == 0 || Str(o, "text") is not { } text) return null;
         return new QuoteItem(id, sender, Str(o, "sender_name"), text,
                              o.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var v) ? v : null);
     }

@@ -153,7 +153,8 @@ public sealed class RichTextState
 			// before.
 			if (!all) result = result.Insert(starts[i], numbered ? $"{i + 1}. " : "• ");
 		}
-		var last = Math.Min(starts[^1], result.Length);
+		// Every edit lies within the selected lines, so the last one ends as far on as the text grew.
+		var last = Math.Min(end + result.Length - Text.Length, result.Length);
 		return (result, RichText.Lines(result, last, last).End);
 	}
 

@@ -68,7 +68,7 @@ public sealed record VerifyEvent(
             return new VerifyEvent(peer, JsonText.Str(root, "id") ?? "", kind, pieces);
         }
         catch (System.Exception e) when (
-            e is JsonException or KeyNotFoundException or System.InvalidOperationException)
+            e is JsonException or KeyNotFoundException or System.InvalidOperationException or System.FormatException)
         {
             return null;
         }

@@ -38,6 +38,7 @@ public sealed class AudioPlayoutQueue
 
     private int? next;
     private bool started;
+    private bool startedBefore;
     private bool waitedForGap;
     private int emptyPulls;
     private int pullsSinceSkip;
@@ -109,8 +110,9 @@ public sealed class AudioPlayoutQueue
 
             // The first packet of a call starts at the floor and lets
             // measurement earn the slack back.
-            if (counters.Played == 0)
+            if (!startedBefore)
             {
+                startedBefore = true;
                 transitCount = transitAt = 0;
                 Target = MinTarget;
                 counters.TargetPeakMs = 0;

@@ -497,8 +497,9 @@ public sealed class CallSession
             return;
         }
 
-        // A device holding keys remembers an invite that arrived unencrypted.
-        if (DeviceHasKeys() && signaling.CallInviteEncrypted(callId) == false)
+        // A device holding keys remembers an invite that arrived unencrypted; one turned away as
+        // busy leaves the ringing call's mark alone.
+        if (state is CallState.Idle && DeviceHasKeys() && signaling.CallInviteEncrypted(callId) == false)
         {
             ClearIncomingCallId = callId;
         }

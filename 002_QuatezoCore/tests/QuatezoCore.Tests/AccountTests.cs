@@ -93,6 +93,8 @@ public class AccountTests
 		Assert.True(b.VerifyConfirm(alice, id, true));
 		await Until(aliceEvents, e => e.Kind == "verified");
 		Assert.True(a.PeerVerified(bob) && b.PeerVerified(alice));
+		// A piece whose number is no whole int is malformed, and so is the event.
+		Assert.Null(VerifyEvent.Parse($$"""{"peer":"{{bob}}","id":"{{id}}","event":"pieces","pieces":[{"k":1.5,"c":0}]}"""));
 	}
 
 	[Fact]

@@ -50,6 +50,23 @@ public sealed class ChatSessionTests : SessionTests
 	}
 
 	[Fact]
+	public async Task AReplyArrivesWithItsQuoteEvenOfNoKnownSender()
+	{
+		ChatSession a = Session(), b = Session();
+		a.Send(b.Account, "me too", quote: [new QuoteItem("m1", null, null, "hello", null)]);
+		await Until(() => b.Chats.Messages(a.Account).Count == 1);
+		Assert.Equal(("me too", "hello"), b.Chats.Messages(a.Account).Single() is var m ? (m.Body, Assert.Single(m.Quote!).Text) : default);
+	}
+
+	[Fact]
+	public void AListOverSeveralLinesLeavesTheCaretAtTheEndOfTheLast()
+	{
+		var state = new RichTextState();
+		state.Changed("soup\nsalad", 10);
+		Assert.Equal(("• soup\n• salad", 14), state.ListToggled(false, 0, 10));
+	}
+
+	[Fact]
 	public async Task APeersTypingShowsInItsActivityLine()
 	{
 		ChatSession a = Session(), b = Session();

@@ -61,6 +61,16 @@ public sealed class GroupTests : SessionTests
 	}
 
 	[Fact]
+	public void APollTalliesWithNoVoterOfOnesOwnAndReadsNoFractionalIndex()
+	{
+		var (counts, mine) = OpenPollTally.Count([new("bob", [0], 1)], 2, false, null);
+		Assert.Equal([1, 0], counts);
+		Assert.Empty(mine);
+		Assert.Empty(OpenPollTally.Ints("[1.5]"));
+		Assert.Null(PollPayload.Parse("""{"question":"Lunch?","options":["soup","salad"],"quiz":{"correct":1.5}}"""));
+	}
+
+	[Fact]
 	public async Task AChannelPostsEditAndDeleteReachTheOtherMember()
 	{
 		ChatSession a = Session(), b = Session();
