@@ -387,17 +387,16 @@ public sealed partial class MainWindow : Window
         bool visibility = true)
     {
         var menu = new MenuFlyout();
-        MenuFlyoutItem item(string label, string glyph, Action act)
+        MenuFlyoutItem item(string label, string glyph, Func<Task> act)
         {
             var it = new MenuFlyoutItem { Text = strings!.T(label), Icon = new FontIcon { Glyph = glyph } };
             // A failing action is reported through TransportError instead of escaping the click
-            // handler, but only for what throws before act returns; an async lambda here is an
-            // async void, so its later failures are not caught by this try.
-            it.Click += (_, _) =>
+            // handler, also when it fails after its first await.
+            it.Click += async (_, _) =>
             {
                 try
                 {
-                    act();
+                    await act();
                 }
                 catch (Exception ex) { TransportError(ex); }
             };
@@ -460,7 +459,7 @@ public sealed partial class MainWindow : Window
 
         menu.Items.Add(new MenuFlyoutSeparator());
         ((Control)item("Remove", "\uE74D", () =>
-            set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null })))
+            { set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null }); return Task.CompletedTask; }))
             .Foreground = NotSentBrush;
         return menu;
     }

@@ -112,14 +112,14 @@ public sealed partial class MainWindow : Window
                 CloseButtonText = strings.T("Cancel", []),
                 DefaultButton = ContentDialogButton.Primary,
             };
-            // The caption changes only on Save; the grid is not reloaded, since the caption text
-            // in this cell is not updated here.
+            // The caption changes only on Save, and this cell shows it at once.
             // Inside the avatar's picker dialog no second dialog can open.
             try
             {
                 if (await dlg.ShowAsync() == ContentDialogResult.Primary)
                 {
                     library.SetCaption(path, box.Text);
+                    caption.Text = library.Caption(path);
                 }
             }
             catch (Exception e) { AppLog.Write("caption: " + e.Message); }

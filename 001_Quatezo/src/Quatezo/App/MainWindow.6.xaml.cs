@@ -134,12 +134,13 @@ public sealed partial class MainWindow : Window
                 icon.Visibility = Visibility.Collapsed;
                 return;
             }
-            // Only one note plays at a time: the note from another ring is paused and its source
-            // is dropped before this one starts, and the voice player is paused as well.
+            // Only one note plays at a time: the note from another ring is paused and its player
+            // let go before this one starts, and the voice player is paused as well.
             if (owner.notePlaying is { } other)
             {
                 other.Item1.Pause();
                 other.Item1.Source = null;
+                other.Item1.Dispose();
             }
             owner.voicePlayer?.Pause();
             MediaPlayer player = new() { Source = MediaSource.CreateFromUri(new Uri(path)) };

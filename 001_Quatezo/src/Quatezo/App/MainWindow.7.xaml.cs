@@ -339,8 +339,9 @@ public sealed partial class MainWindow
         }
         catch (Exception ex)
         {
+            // A question that cannot be shown counts as Cancel.
             AppLog.Write("[Call] clear call question: " + ex.Message);
-            return;
+            result = ContentDialogResult.None;
         }
         // If another warning replaced this one while it was shown, this result is dropped.
         if (clearCallDialog != dialog) return;

@@ -89,8 +89,8 @@ public sealed partial class MainWindow : Window
             dialog.PrimaryButtonText = this.strings.T("Confirm");
         }
         client.EmailChanged += OnCredentials;
-        // The deferral keeps the dialog open while the request runs; setting Cancel on failure
-        // keeps it open so the error shows next to the inputs.
+        // The deferral keeps the dialog open while the request runs; setting Cancel keeps it open
+        // after a sent request for the confirm step, and on failure so the error shows next to the inputs.
         dialog.PrimaryButtonClick += async (_, a) =>
         {
             var deferral = a.GetDeferral();
@@ -103,6 +103,7 @@ public sealed partial class MainWindow : Window
                 else if (!await Task.Run(() => client.ChangeEmail(email.Text, phrase.Password))) throw new InvalidOperationException(this.strings.T("Could not send the request — check your connection"));
                 if (!linkStep)
                 {
+                    a.Cancel = true;
                     done = true;
                 }
             }

@@ -107,12 +107,16 @@ public sealed partial class MainWindow
         if (sent)
           return;
         // Keeps the dialog open while the request is in flight; the reply handler re-enables the
-        // controls.
+        // controls, or this one when the request was not sent, since no reply will come.
         args.Cancel = true;
         error.Text = "";
         dialog.IsPrimaryButtonEnabled = false;
         phrase.IsEnabled = false;
-        c.ChangePassword(phrase.Password.Trim());
+        if (!c.ChangePassword(phrase.Password.Trim()))
+        {
+          phrase.IsEnabled = dialog.IsPrimaryButtonEnabled = true;
+          error.Text = strings.T("Could not send the request — check your connection");
+        }
       };
 
       // Subscribed only while the dialog is shown, so later replies don't touch a closed dialog.

@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
         replyingTo = null;
         unseenRequests = 0;
         UpdateBadge();
-        selectingCalls = false;
+        EndCallsSelection();
         SettingsHost.Content = null;
         SettingsHost.Visibility = Visibility.Collapsed;
         settingsPage = "";
