@@ -214,7 +214,7 @@ internal sealed class VideoNoteRecorder : IDisposable
                     IMFSample scaled = Scale(cropped.Sample, side);
                     try
                     {
-                        int dispAt = Nv12.ToBgraSmall(scaled, Side, Side, 256, ref bgra).Side;
+                        int shownSide = Nv12.ToBgraSmall(scaled, Side, Side, 256, ref bgra).Side;
                         lock (gate)
                         {
                             // The stop flag is checked under the lock, right before the write, so
@@ -231,13 +231,13 @@ internal sealed class VideoNoteRecorder : IDisposable
                             if (picture.Length != bgra.Length)
                                 picture = new byte[bgra.Length];
                             Buffer.BlockCopy(bgra, 0, picture, 0, bgra.Length);
-                            pictureSide = dispAt;
+                            pictureSide = shownSide;
                             pictureVersion++;
 
                             frames++;
                             // Kept exactly as shown.
                             if (frames <= PreviewFrame)
-                                First = ((byte[])bgra.Clone(), dispAt);
+                                First = ((byte[])bgra.Clone(), shownSide);
                         }
                         PictureReady?.Invoke();
                     }
@@ -351,8 +351,8 @@ internal sealed class VideoNoteRecorder : IDisposable
             finally
             {
                 output.Unlock();
-                if (input is IMF2DBuffer two2)
-                    two2.Unlock2D();
+                if (input is IMF2DBuffer locked2D)
+                    locked2D.Unlock2D();
                 else
                     input.Unlock();
             }
