@@ -40,7 +40,7 @@ public sealed partial class MainWindow
             result = new TextBlock { TextWrapping = TextWrapping.Wrap },
             detail = new TextBlock { Opacity = 0.6 },
         };
-        voice.say.Click += voice.DownloadModelClicked;
+        voice.say.Click += voice.SayClicked;
         page.Loaded += voice.Subscribe;
         page.Unloaded += voice.Unsubscribe;
         // Leaving the page ends a running test, so the microphone is not kept.
@@ -123,7 +123,7 @@ public sealed partial class MainWindow
 
         /// <summary>Stops a running test, downloads a missing model, or records a new test
         /// that stops itself after ten seconds.</summary>
-        internal async void DownloadModelClicked(object sender, RoutedEventArgs e)
+        internal async void SayClicked(object sender, RoutedEventArgs e)
         {
             // While a test is running the same button stops it, whatever the model state.
             if (test != null) await RecognizeAsync();
