@@ -282,11 +282,11 @@ internal sealed class H264Encoder : ICallVideoEncoder, IDisposable
     public void SetBitrate(int bps)
     {
         bitrate = bps;
-        (transform?.Mft as ICodecAPI)?.SetValue(PInvoke.CODECAPI_AVEncCommonMeanBitRate, (object)(uint)bps);
+        (transform?.Mft as ICodecAPI)?.SetValue(PInvoke.CODECAPI_AVEncCommonMeanBitRate, (uint)bps);
     }
 
     public void RequestKeyframe() =>
-        (transform?.Mft as ICodecAPI)?.SetValue(PInvoke.CODECAPI_AVEncVideoForceKeyFrame, (object)1u);
+        (transform?.Mft as ICodecAPI)?.SetValue(PInvoke.CODECAPI_AVEncVideoForceKeyFrame, 1u);
 
     /// <summary>Encodes one NV12 frame of w × h taken at <paramref name="nowMs"/>; each unit out goes to <paramref name="unit"/>
     /// with whether it holds an IDR slice.</summary>

@@ -97,7 +97,7 @@ internal sealed class VideoNoteRecorder : IDisposable
 
         void Describe(IMFMediaType type)
         {
-            Mf.SetPair(type, PInvoke.MF_MT_FRAME_SIZE, (uint)Side, (uint)Side);
+            Mf.SetPair(type, PInvoke.MF_MT_FRAME_SIZE, Side, Side);
             Mf.SetPair(type, PInvoke.MF_MT_FRAME_RATE, Fps, 1);
             Mf.SetPair(type, PInvoke.MF_MT_PIXEL_ASPECT_RATIO, 1, 1);
             Mf.SetUInt32(type, PInvoke.MF_MT_INTERLACE_MODE, (uint)MFVideoInterlaceMode.MFVideoInterlace_Progressive);
