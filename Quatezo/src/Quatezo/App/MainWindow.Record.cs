@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                recordingEncoder = new Quatezo.Core.Opus.Encoder(VoiceRecording.BitRate);
+                recordingEncoder = new Opus.Encoder(VoiceRecording.BitRate);
                 recordingFile = File.Create(recordingPath);
                 recording = new VoiceRecording(recordingEncoder, recordingFile);
             }
