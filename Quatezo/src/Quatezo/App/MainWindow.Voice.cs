@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             var rows = new List<UIElement>();
             foreach (var language in owner.TranscriptLanguages())
             {
-                var remove = new Button { Content = new FontIcon { Glyph = "\uE74D", FontSize = TileGap } };
+                var remove = new Button { Content = new FontIcon { Glyph = "\uE74D", FontSize = 12 } };
                 remove.Padding = new Thickness(6);
                 remove.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
                 remove.BorderThickness = new Thickness(0);
