@@ -113,12 +113,12 @@ internal static class RichText
                 ? (linked.Url, text.Substring(linked.Offset, linked.Length), true)
                 : bare != null ? (bare.Url, text.Substring(bare.Offset, bare.Length), false)
                 : ((string Url, string Text, bool Typed)?)null;
-            if (target is { } to2)
+            if (target is { } linkTarget)
             {
                 // A link opens only on click.
                 var h = new Hyperlink { Foreground = link };
                 // Each piece gets its own Hyperlink and handler, capturing this piece's target.
-                h.Click += (_, _) => open(to2.Url, to2.Text, to2.Typed);
+                h.Click += (_, _) => open(linkTarget.Url, linkTarget.Text, linkTarget.Typed);
                 h.Inlines.Add(run);
                 paragraph.Inlines.Add(h);
             }
