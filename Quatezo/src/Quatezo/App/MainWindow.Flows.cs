@@ -28,32 +28,32 @@ public sealed partial class MainWindow
 
     internal sealed class AccountFlows
     {
-        readonly MainWindow w;
+        readonly MainWindow owner;
         TextBlock error = new();
         // The name and code word of a sign-up in progress, which its mailed link confirms.
         string username = "", phrase = "";
 
-        public AccountFlows(MainWindow window) => w = window;
+        public AccountFlows(MainWindow window) => owner = window;
 
         /// <summary>A typed code word as it was given out: lower case, its groups joined by hyphens, whatever
         /// spaces or hyphens were typed between them.</summary>
         public static string Normalized(string typed) =>
             string.Join('-', typed.ToLowerInvariant().Split([' ', '-', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
 
-        string T(string key, params object[] args) => w.strings!.T(key, args);
+        string T(string key, params object[] args) => owner.strings!.T(key, args);
 
         /// <summary>Sign-up: a free name, then the code word and the e-mail address, then the mailed link.</summary>
         public void StartCreate()
         {
-            w.IsRecovery = false;
-            var name = new TextBox { PlaceholderText = T("Username"), Text = w.UserBox.Text.Trim() };
+            owner.IsRecovery = false;
+            var name = new TextBox { PlaceholderText = T("Username"), Text = owner.UserBox.Text.Trim() };
             var next = new Button { Content = T("Next") };
             next.Click += async (_, _) =>
             {
                 var user = name.Text.Trim();
                 if (user.Length == 0) return;
                 var free = false;
-                if (!await Run(next, () => free = Identity.CheckUsername(w.IdentityServer(), w.Device(), user))) return;
+                if (!await Run(next, () => free = Identity.CheckUsername(owner.IdentityServer(), owner.Device(), user))) return;
                 if (!free)
                 {
                     error.Text = Message("username_taken");
@@ -78,7 +78,7 @@ public sealed partial class MainWindow
             {
                 var address = email.Text.Trim();
                 if (address.Length == 0) return;
-                if (await Run(send, () => Identity.SubmitEmail(w.IdentityServer(), w.Device(), username, address, TermsOfUse.Version)))
+                if (await Run(send, () => Identity.SubmitEmail(owner.IdentityServer(), owner.Device(), username, address, TermsOfUse.Version)))
                     StartRedeem(T("A confirmation link was sent to %@. Click it, then press Confirm.", address));
             };
             Step(T("Create Account"), Text(T("Write your code word down and keep it safe: it gets your account back.")), word, email, terms, send);
@@ -87,8 +87,8 @@ public sealed partial class MainWindow
         /// <summary>Forgot password: the user name and code word, or a recovery link by e-mail.</summary>
         public void StartRecovery()
         {
-            w.IsRecovery = true;
-            var user = new TextBox { PlaceholderText = T("Username"), Text = w.UserBox.Text.Trim() };
+            owner.IsRecovery = true;
+            var user = new TextBox { PlaceholderText = T("Username"), Text = owner.UserBox.Text.Trim() };
             var word = new PasswordBox { PlaceholderText = T("Code word") };
             var recover = new Button { Content = T("Continue") };
             recover.Click += async (_, _) =>
@@ -96,7 +96,7 @@ public sealed partial class MainWindow
                 var name = user.Text.Trim();
                 if (name.Length == 0 || word.Password.Length == 0) return;
                 Registration? done = null;
-                if (await Run(recover, () => done = Identity.RecoverByPhrase(w.IdentityServer(), w.Device(), name, Normalized(word.Password))))
+                if (await Run(recover, () => done = Identity.RecoverByPhrase(owner.IdentityServer(), owner.Device(), name, Normalized(word.Password))))
                     Done(done!);
             };
             var byEmail = new HyperlinkButton { Content = T("I don't have my recovery phrase") };
@@ -106,14 +106,14 @@ public sealed partial class MainWindow
 
         public void StartRecoveryByEmail()
         {
-            w.IsRecovery = true;
-            var email = new TextBox { PlaceholderText = T("E-mail"), Text = w.client?.CurrentEmail ?? "" };
+            owner.IsRecovery = true;
+            var email = new TextBox { PlaceholderText = T("E-mail"), Text = owner.client?.CurrentEmail ?? "" };
             var send = new Button { Content = T("Send confirmation link") };
             send.Click += async (_, _) =>
             {
                 var address = email.Text.Trim();
                 if (address.Length == 0) return;
-                if (await Run(send, () => Identity.RecoverByEmail(w.IdentityServer(), w.Device(), address)))
+                if (await Run(send, () => Identity.RecoverByEmail(owner.IdentityServer(), owner.Device(), address)))
                     StartRedeem(T("Recovery email sent to %@.", address));
             };
             Step(T("Forgot password?"), email, send);
@@ -128,7 +128,7 @@ public sealed partial class MainWindow
             var confirm = new Button { Content = T("Confirm") };
             confirm.Click += async (_, _) =>
             {
-                var recovery = w.IsRecovery;
+                var recovery = owner.IsRecovery;
                 // A link of another kind, such as a recovery link during sign-up, gives no token.
                 if (ConfirmationLink.Token(link.Text, recovery ? ConfirmationLink.Recovery : ConfirmationLink.Registration) is not { } token)
                 {
@@ -137,11 +137,11 @@ public sealed partial class MainWindow
                 }
                 Registration? done = null;
                 if (await Run(confirm, () => done = recovery
-                    ? Identity.RecoveryRedeem(w.IdentityServer(), w.Device(), token)
-                    : Identity.ConfirmRegistration(w.IdentityServer(), w.Device(), token, username, phrase)))
+                    ? Identity.RecoveryRedeem(owner.IdentityServer(), owner.Device(), token)
+                    : Identity.ConfirmRegistration(owner.IdentityServer(), owner.Device(), token, username, phrase)))
                     Done(done!);
             };
-            Step(w.IsRecovery ? T("Forgot password?") : T("Create Account"), Text(hint), link, confirm);
+            Step(owner.IsRecovery ? T("Forgot password?") : T("Create Account"), Text(hint), link, confirm);
         }
 
         /// <summary>Shows the password and code word the server gave, then keeps the session and connects.</summary>
@@ -152,16 +152,16 @@ public sealed partial class MainWindow
             var go = new Button { Content = T("Continue") };
             go.Click += async (_, _) =>
             {
-                w.vault.Save(r.Username, r.Session);
-                w.UserBox.Text = r.Username;
-                w.connSave = true;
-                w.SaveConnection();
+                owner.vault.Save(r.Username, r.Session);
+                owner.UserBox.Text = r.Username;
+                owner.connSave = true;
+                owner.SaveConnection();
                 AppSettings.AutoConnect = true;
                 username = phrase = "";
                 Close();
                 // A client signed in already (a recovery from the settings) gives way to the new session.
-                if (w.client != null) await w.CloseClient();
-                await w.Connect(false);
+                if (owner.client != null) await owner.CloseClient();
+                await owner.Connect(false);
             };
             Step(T("Keep your password and code word"), password, word, go);
         }
@@ -170,26 +170,26 @@ public sealed partial class MainWindow
         void Step(string title, params UIElement[] children)
         {
             error = Text("");
-            error.Foreground = w.NotSentBrush;
+            error.Foreground = owner.NotSentBrush;
             var cancel = new HyperlinkButton { Content = T("Cancel") };
             cancel.Click += (_, _) => Close();
             var panel = Stack(Orientation.Vertical, [Text(title, 24), .. children, error, cancel]);
             panel.Width = 320;
             panel.HorizontalAlignment = HorizontalAlignment.Center;
             panel.VerticalAlignment = VerticalAlignment.Center;
-            w.RestorePanel.Visibility = Visibility.Collapsed;
-            w.ShowFlowHost(panel);
+            owner.RestorePanel.Visibility = Visibility.Collapsed;
+            owner.ShowFlowHost(panel);
         }
 
         void Close()
         {
-            w.FlowHost.Children.Clear();
-            w.FlowHost.Visibility = Visibility.Collapsed;
-            w.IsRecovery = false;
-            if (w.client is not { } c) return;
-            w.ShowShell();
+            owner.FlowHost.Children.Clear();
+            owner.FlowHost.Visibility = Visibility.Collapsed;
+            owner.IsRecovery = false;
+            if (owner.client is not { } c) return;
+            owner.ShowShell();
             // Keys still waiting for the backup keep their panel.
-            w.ShowRestore(c.KeysState);
+            owner.ShowRestore(c.KeysState);
         }
 
         /// <summary>Runs one identity request off the UI thread; its refusal shows as the step's error.</summary>
