@@ -111,7 +111,7 @@ public sealed partial class MainWindow
 
       // One entry per item: a text box with a delete button beside it.
       List<TextBox> Values(string heading, string placeholder, string add,
-          IReadOnlyList<string> values, string id)
+          IReadOnlyList<string> values, string automationId)
       {
         form.Children.Add(Heading(strings.T(heading)));
         StackPanel rows = new() { Spacing = 6 };
@@ -133,7 +133,7 @@ public sealed partial class MainWindow
           // Automation IDs use the count at creation time, so after a removal a new row can repeat
           // an index still held by another row.
           AutomationProperties.SetAutomationId(box,
-              id + "." + boxes.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+              automationId + "." + boxes.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
           Button remove = new()
           {
             Content = new FontIcon
@@ -163,13 +163,13 @@ public sealed partial class MainWindow
           Row(value);
         form.Children.Add(rows);
 
-        HyperlinkButton add1 = new()
+        HyperlinkButton more = new()
         {
           Content = strings.T(add),
           Padding = new Thickness(0),
         };
-        add1.Click += (_, _) => Row("");
-        form.Children.Add(add1);
+        more.Click += (_, _) => Row("");
+        form.Children.Add(more);
         // The same list object is returned, so rows added or removed later are reflected when the
         // dialog closes.
         return boxes;
