@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         Stack(Orientation.Horizontal, new FontIcon { Glyph = glyph, FontSize = 14 }, new TextBlock { Text = text });
 
     /// <summary>A text before an element, as a row's trailing part (a percent before Cancel).</summary>
-    static UIElement Labelled2(string text, UIElement after)
+    static UIElement TextBefore(string text, UIElement after)
     {
         var label = Text(text, 14, 0.7);
         label.VerticalAlignment = VerticalAlignment.Center;

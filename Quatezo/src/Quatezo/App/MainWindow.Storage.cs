@@ -54,7 +54,7 @@ public sealed partial class MainWindow
         var button = Action(strings!.T("Clear"), prompt.Ask, null);
         button.IsEnabled = bytes > 0;
         AutomationProperties.SetAutomationId(button, automationId);
-        return Row(title, Labelled2(Size(bytes), button), icon: icon);
+        return Row(title, TextBefore(Size(bytes), button), icon: icon);
     }
 
     /// <summary>The question asked before clearing one kind of media, or all of it for null.</summary>

@@ -76,7 +76,7 @@ public sealed partial class MainWindow
             // not-sent colour; any other state offers Download.
             UIElement action = owner.Speech.Model switch
             {
-                Transcriber.ModelState.Downloading => Labelled2($"{owner.Speech.ModelPercent}%", Action(owner.strings.T("Cancel"), owner.Speech.CancelDownload, null)),
+                Transcriber.ModelState.Downloading => TextBefore($"{owner.Speech.ModelPercent}%", Action(owner.strings.T("Cancel"), owner.Speech.CancelDownload, null)),
                 Transcriber.ModelState.Ready => Action(owner.strings.T("Delete"), owner.Speech.DeleteModel, owner.NotSentBrush),
                 _ => Action(owner.strings.T("Download"), owner.Speech.DownloadModel, null),
             };
