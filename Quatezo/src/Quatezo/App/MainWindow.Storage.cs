@@ -123,21 +123,21 @@ public sealed partial class MainWindow
     /// <summary>Empties all stored media.</summary>
     private sealed class MediaClearing
     {
-        public ChatSession s = null!;
+        public ChatSession session = null!;
 
         /// <summary>
         /// A null type clears media of every type.
         /// </summary>
-        internal void ClearAll() => s.ClearMedia(null);
+        internal void ClearAll() => session.ClearMedia(null);
     }
 
     /// <summary>Empties the stored media of one type.</summary>
     private sealed class MediaTypeClearing
     {
         public string type = null!;
-        public MediaClearing session = null!;
+        public MediaClearing clearing = null!;
 
-        internal void Clear() => session.s.ClearMedia(type);
+        internal void Clear() => clearing.session.ClearMedia(type);
     }
 
     /// <summary>Asks before clearing, then empties what is stored and re-reads what is left.</summary>
