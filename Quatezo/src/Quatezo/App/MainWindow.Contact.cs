@@ -141,7 +141,7 @@ public sealed partial class MainWindow
               Glyph = "\uE74D",
               FontSize = TileGap,
             },
-            Foreground = (Brush)NotSentBrush,
+            Foreground = NotSentBrush,
             Background = new SolidColorBrush(Colors.Transparent),
             BorderThickness = new Thickness(0),
           };

@@ -30,7 +30,7 @@ internal static class RichText
         Brush link,
         Brush spoiler,
         double size,
-        System.Action<string, string, bool> open)
+        Action<string, string, bool> open)
     {
         var block = new RichTextBlock {
             TextWrapping = TextWrapping.Wrap,
@@ -70,7 +70,7 @@ internal static class RichText
         var paragraph = new Paragraph();
         // One tap reveals every hidden text in the message.
         var hidden = new List<Run>();
-        var bounds = System.Linq.Enumerable.ToArray(cuts);
+        var bounds = Enumerable.ToArray(cuts);
         for (int i = 0; i + 1 < bounds.Length; i++)
         {
             int from = bounds[i], to = bounds[i + 1];
@@ -160,8 +160,8 @@ internal static class RichText
         if (e.Offset < 0 || e.Offset > text.Length) return e;
         // The search starts one before the offset, so an entity starting right after a newline
         // begins there. For "ab\ncd" with offset 4, the newline at 2 gives start 3.
-        var start = e.Offset == 0 ? 0 : text.LastIndexOf('\n', System.Math.Max(0, e.Offset - 1)) + 1;
-        var end = System.Math.Min(text.Length, e.Offset + e.Length);
+        var start = e.Offset == 0 ? 0 : text.LastIndexOf('\n', Math.Max(0, e.Offset - 1)) + 1;
+        var end = Math.Min(text.Length, e.Offset + e.Length);
         // Searching from end - 1 keeps an entity whose range ends with the newline itself from
         // swallowing the next line. For "ab\ncd", offset 4 and length 1 find no newline, so the
         // entity becomes offset 3, length 2.
