@@ -139,7 +139,7 @@ public sealed partial class MainWindow
             Content = new FontIcon
             {
               Glyph = "\uE74D",
-              FontSize = TileGap,
+              FontSize = 12,
             },
             Foreground = NotSentBrush,
             Background = new SolidColorBrush(Colors.Transparent),

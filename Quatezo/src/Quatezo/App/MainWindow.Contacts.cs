@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
         quatezoId.Text = existing?.QuatezoId ?? prefill;
         AutomationProperties.SetAutomationId(quatezoId, "contact.quatezoId");
         form.Children.Add(idRow);
-        TextBlock error = new() { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap, FontSize = TileGap, Visibility = Visibility.Collapsed };
+        TextBlock error = new() { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap, FontSize = 12, Visibility = Visibility.Collapsed };
         form.Children.Add(error);
         form.Children.Add(Footnote(strings.T("Format: 1–24 lowercase Latin letters, digits, and underscores (a-z0-9_)")));
 
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
         TextBox notes = FormBox(form, strings.T("Notes"), existing?.Notes, "contact.notes");
         notes.AcceptsReturn = true;
         notes.TextWrapping = TextWrapping.Wrap;
-        notes.MinHeight = SlideThreshold;
+        notes.MinHeight = 80;
 
         ContentDialog dialog = new()
         {
