@@ -72,8 +72,8 @@ internal static class AppSettings
     public static IReadOnlyList<string> RecentEmoji { get => Get<string[]>("emoji.recent", []); set => Set("emoji.recent", value.ToArray()); }
 
     /// <summary>The ECH config last exported by a server (by host name); empty bootstraps a new one.</summary>
-    public static string EchConfig(string name) => Get("ech." + name, "");
-    public static void SetEchConfig(string name, string config) => Set("ech." + name, config);
+    public static string EchConfig(string host) => Get("ech." + host, "");
+    public static void SetEchConfig(string host, string config) => Set("ech." + host, config);
 
     /// <summary>The chosen microphone and camera; empty means the system's default.</summary>
     public static string MicrophoneId { get => Get("media.microphone", ""); set => Set("media.microphone", value); }

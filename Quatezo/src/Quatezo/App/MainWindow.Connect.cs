@@ -151,11 +151,11 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Closes the client and connects again, reading the connection settings and the ECH config of
-    /// the server <paramref name="name"/> anew.
+    /// the server <paramref name="host"/> anew.
     /// </summary>
-    private async Task Reconnect(string name)
+    private async Task Reconnect(string host)
     {
-        AppLog.Write("reconnect: " + name);
+        AppLog.Write("reconnect: " + host);
         await CloseClient();
         await Connect(true);
     }
@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
         return page;
     }
 
-    private async Task ConfirmCertificateFailure(string name)
+    private async Task ConfirmCertificateFailure(string host)
     {
         AppLog.Write("the server's certificate could not be confirmed with ECH");
         // Only one certificate dialog is shown at a time, and none before the window has a
@@ -291,9 +291,9 @@ public sealed partial class MainWindow : Window
         finally { echDialogOpen = false; }
         // Cancel does nothing further; both other answers reconnect.
         if (answer == ContentDialogResult.None) return;
-        // Standard mode clears the saved ECH config for this name before reconnecting, so the
+        // Standard mode clears the saved ECH config for this host before reconnecting, so the
         // retry runs without ECH.
-        if (answer == ContentDialogResult.Secondary) AppSettings.SetEchConfig(name, "");
-        await Reconnect(name);
+        if (answer == ContentDialogResult.Secondary) AppSettings.SetEchConfig(host, "");
+        await Reconnect(host);
     }
 }
