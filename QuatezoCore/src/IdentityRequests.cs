@@ -28,15 +28,15 @@ public static class Identity
     /// error, or a transport failure.
     /// </summary>
     public static SignIn Login(Server server, DeviceInfo device, string username, string password)
-        => Read(Run(server, device, ih => NativeMethods.Quatezo_IdentityLoginFrom(
-            ih, username, password, device.Label, device.Platform, device.AppVersion)));
+        => Read(Run(server, device, handle => NativeMethods.Quatezo_IdentityLoginFrom(
+            handle, username, password, device.Label, device.Platform, device.AppVersion)));
 
     /// <summary>
     /// Renews the session. The answer may carry a refresh token that differs from the one sent, and the
     /// new one must replace the old one wherever it was stored.
     /// </summary>
     public static SignIn Refresh(Server server, DeviceInfo device, string sessionId, string refreshToken)
-        => Read(Run(server, device, ih => NativeMethods.Quatezo_IdentityRefresh(ih, sessionId, refreshToken)), sessionId);
+        => Read(Run(server, device, handle => NativeMethods.Quatezo_IdentityRefresh(handle, sessionId, refreshToken)), sessionId);
 
     /// <summary>
     /// Asks whether a name may be taken. The answer is advisory: racing for a name is resolved when the
@@ -48,7 +48,7 @@ public static class Identity
     {
         // The native call returns its answer as JSON; a refusal reason is checked before
         // "available", so a refused name throws even when the answer also says available.
-        var answer = Run(server, device, ih => NativeMethods.Quatezo_IdentityRegisterCheckUsername(ih, username));
+        var answer = Run(server, device, handle => NativeMethods.Quatezo_IdentityRegisterCheckUsername(handle, username));
         var reason = Str(answer, "reason");
         if (reason == "not_allowed") throw new IdentityException("username_not_allowed");
         if (reason == "reserved") throw new IdentityException("username_reserved");
@@ -67,7 +67,7 @@ public static class Identity
     {
         // This request gets 75000 ms instead of the default 20000, since it waits on the
         // confirmation e-mail being sent.
-        var answer = Run(server, device, ih => NativeMethods.Quatezo_IdentityRegisterSubmitEmailTerms(ih, username, email, termsVersion), 75000);
+        var answer = Run(server, device, handle => NativeMethods.Quatezo_IdentityRegisterSubmitEmailTerms(handle, username, email, termsVersion), 75000);
         // Any status other than "confirmation_sent" is an error even without an "error" field, so
         // a caller never assumes the mail went out when it did not.
         if (Str(answer, "status") != "confirmation_sent") throw new IdentityException("bad_response");
@@ -79,21 +79,21 @@ public static class Identity
     /// </summary>
     public static Registration ConfirmRegistration(Server server, DeviceInfo device, string token,
         string username, string phrase)
-        => Registered(Run(server, device, ih => phrase.Length == 0
-            ? NativeMethods.Quatezo_IdentityRegisterConfirm(ih, token)
-            : NativeMethods.Quatezo_IdentityRegisterConfirmWithCodeword(ih, token, username, phrase)), phrase);
+        => Registered(Run(server, device, handle => phrase.Length == 0
+            ? NativeMethods.Quatezo_IdentityRegisterConfirm(handle, token)
+            : NativeMethods.Quatezo_IdentityRegisterConfirmWithCodeword(handle, token, username, phrase)), phrase);
 
     /// <summary>
     /// Sends the recovery e-mail. The link it carries is completed with <see cref="RecoveryRedeem"/>.
     /// </summary>
     public static void RecoverByEmail(Server server, DeviceInfo device, string email)
-        => Run(server, device, ih => NativeMethods.Quatezo_IdentityRecoverByEmail(ih, email));
+        => Run(server, device, handle => NativeMethods.Quatezo_IdentityRecoverByEmail(handle, email));
 
     /// <summary>
     /// Completes recovery from its e-mail link, without the old code word.
     /// </summary>
     public static Registration RecoveryRedeem(Server server, DeviceInfo device, string token)
-        => Registered(Run(server, device, ih => NativeMethods.Quatezo_IdentityRecoveryRedeem(ih, token)), "");
+        => Registered(Run(server, device, handle => NativeMethods.Quatezo_IdentityRecoveryRedeem(handle, token)), "");
 
     /// <summary>
     /// Confirms a change of the account's e-mail address with the token its link carried
@@ -103,7 +103,7 @@ public static class Identity
     {
         // As with the e-mail submission, success is only the exact status "email_changed";
         // anything else throws.
-        var answer = Run(server, device, ih => NativeMethods.Quatezo_IdentityChangeEmailConfirm(ih, token));
+        var answer = Run(server, device, handle => NativeMethods.Quatezo_IdentityChangeEmailConfirm(handle, token));
         if (Str(answer, "status") != "email_changed") throw new IdentityException("bad_response");
     }
 
@@ -111,7 +111,7 @@ public static class Identity
     /// Recovers the account with its code word, and comes back signed in exactly as a login would.
     /// </summary>
     public static Registration RecoverByPhrase(Server server, DeviceInfo device, string username, string phrase)
-        => Registered(Run(server, device, ih => NativeMethods.Quatezo_IdentityRecoverByCodeword(ih, username, phrase)), phrase);
+        => Registered(Run(server, device, handle => NativeMethods.Quatezo_IdentityRecoverByCodeword(handle, username, phrase)), phrase);
 
     /// <summary>
     /// A fresh code word from the native core, or empty when none could be made.
@@ -170,14 +170,14 @@ public static class Identity
         // share or overlap a native connection.
         lock (Gate)
         {
-            var ih = NativeMethods.Quatezo_IdentityDial(config);
+            var handle = NativeMethods.Quatezo_IdentityDial(config);
             // A zero handle means the dial failed; the native last error is read at once, while
             // still inside the lock, so another dial cannot overwrite it.
-            if (ih == 0) throw new IdentityException("dial_failed: " + NativeText.Take(NativeMethods.Quatezo_IdentityLastError()));
+            if (handle == 0) throw new IdentityException("dial_failed: " + NativeText.Take(NativeMethods.Quatezo_IdentityLastError()));
             try
             {
                 // A null answer from the native core is treated as a malformed response.
-                var answer = NativeText.Take(request(ih)) ?? throw new IdentityException("bad_response");
+                var answer = NativeText.Take(request(handle)) ?? throw new IdentityException("bad_response");
                 JsonElement root;
                 // The root is cloned because the parsed document is not kept; without the copy the
                 // element would point into a document no longer held.
@@ -198,7 +198,7 @@ public static class Identity
             {
                 // The handle is closed whether the request succeeded, returned bad JSON or carried
                 // an error.
-                NativeMethods.Quatezo_IdentityClose(ih);
+                NativeMethods.Quatezo_IdentityClose(handle);
             }
         }
     }
