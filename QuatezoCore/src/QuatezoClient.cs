@@ -768,12 +768,12 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
         {
             // Only an upload whose sent count has reached a positive total counts as done.
             // Progress of 0/0 never completes the task.
-            if (direction == "upload" && Backend(id) == name && total > 0 && sent >= total)
+            if (direction == "upload" && FileNamePart(id) == name && total > 0 && sent >= total)
                 done.TrySetResult(true);
         }
         void OnCancel(string id, string reason)
         {
-            if (Backend(id) == name) done.TrySetResult(false);
+            if (FileNamePart(id) == name) done.TrySetResult(false);
         }
 
         // The handlers are subscribed before the native send starts, so an early completion or
@@ -977,7 +977,7 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
         GC.KeepAlive(callbacks);
     }
 
-    internal static string Backend(string id)
+    internal static string FileNamePart(string id)
     {
         // Returns the part of the id before the first '|', or the whole id when there is none. For
         // example, "log.txt|7" gives "log.txt".
