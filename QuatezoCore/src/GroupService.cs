@@ -1299,11 +1299,11 @@ public sealed class GroupService
 		{
 			// The encrypted route returns the room id through the usual answer, so it is adopted
 			// like any other room.
-			var app = await SdkOp(new GroupOpPayload { Op = "create" }, t
+			var answer = await SdkOp(new GroupOpPayload { Op = "create" }, t
 				=> t.CreateEncryptedGroup(name, desc,
 					JsonSerializer.Serialize(members)));
-			if (app.Ok != true || app.RoomId is not { } roomId)
-				return (null, app.Error ?? "");
+			if (answer.Ok != true || answer.RoomId is not { } roomId)
+				return (null, answer.Error ?? "");
 			NoteEncrypted(roomId);
 			return (await Adopt(new GroupInfo(roomId, "group", "owner", name, desc.Length > 0 ? desc : null,
 				null, null, null, null, null, null, null, true, null)), null);
@@ -1366,10 +1366,10 @@ public sealed class GroupService
 		if (IsEncrypted(room))
 		{
 			var request = new GroupOpPayload { Op = "avatar", RoomId = room };
-			var app = image is not null
+			var answer = image is not null
 				? await SdkOp(request, t => t.SetGroupPicture(room, Convert.ToBase64String(image)))
 				: await SdkOp(request, t => t.SetGroupPictureStyle(room, color ?? "", emoji ?? ""));
-			if (app.Ok != true) return app.Error ?? "";
+			if (answer.Ok != true) return answer.Error ?? "";
 			// An encrypted picture change is read back from the server's facts, not applied
 			// locally.
 			await RefreshInfo(new[] { room });
@@ -1413,11 +1413,11 @@ public sealed class GroupService
 				return (null, "no invitation yet");
 			return (new GroupLink(room, reply.Invite, key), null);
 		}
-		var app = await Op(new GroupOpPayload { Op = "invite", RoomId = room,
+		var answer = await Op(new GroupOpPayload { Op = "invite", RoomId = room,
 			Revoke = replace ? true : null });
-		if (app.Ok != true || string.IsNullOrEmpty(app.Invite))
-			return (null, app.Error ?? "");
-		return (new GroupLink(room, app.Invite, null), null);
+		if (answer.Ok != true || string.IsNullOrEmpty(answer.Invite))
+			return (null, answer.Error ?? "");
+		return (new GroupLink(room, answer.Invite, null), null);
 	}
 
 	/// <summary>The room the link names, when this account already belongs to it.</summary>
