@@ -800,7 +800,7 @@ public sealed class GroupService
 		var removing = counted.Mine.Contains(emoji);
 		// Three of one's own reactions is the limit. A fourth different emoji is refused before
 		// anything is sent.
-		if (!removing && counted.Mine.Count >= 3) return;
+		if (!removing && counted.Mine.Count >= MessageEvent.MaxReactionsPerUser) return;
 		// A null from send means nothing went out, so the stored counters are left untouched.
 		if (send(removing) is null) return;
 		if (removing)
