@@ -760,7 +760,7 @@ public sealed class QuatezoClient : ICallSignaling, IDisposable, IGroupTransport
         // Completion is matched on the file name alone, because the native side reports ids whose
         // part before '|' is compared to it. Two logs with the same file name sent at once could
         // complete each other.
-        var name = System.IO.Path.GetFileName(path);
+        var name = Path.GetFileName(path);
         // Continuations run asynchronously so the native callback thread that completes the task
         // does not also run the caller's continuation.
         var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
