@@ -4,7 +4,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 11: the account, its devices and end-to-end keys through QuatezoClient on the native client stand-in.
+// The account, its devices and end-to-end keys through QuatezoClient on the native client stand-in.
 public class AccountTests
 {
 	/// <summary>A user registered through its mailed link, so it has an e-mail address and a code word.</summary>

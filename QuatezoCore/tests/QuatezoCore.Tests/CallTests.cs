@@ -5,7 +5,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 10: calls between two CallSessions on the native client stand-in.
+// Calls between two CallSessions on the native client stand-in.
 public sealed class CallTests : IDisposable
 {
 	sealed record Phone(QuatezoClient Client, CallSession Session, Media Media, CallLog Log);

@@ -4,7 +4,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 4: direct chats through two ChatSessions on the native client stand-in.
+// Direct chats through two ChatSessions on the native client stand-in.
 public sealed class ChatSessionTests : SessionTests
 {
 	/// <summary>Alice sends Bob a text and waits until Bob holds it.</summary>
@@ -27,7 +27,7 @@ public sealed class ChatSessionTests : SessionTests
 		Assert.Equal(0, b.Chats.Chats().Single().Unread);
 	}
 
-	// Issue 26: a later device's keys wait; what arrives meanwhile waits with them.
+	// A later device's keys wait; what arrives meanwhile waits with them.
 	[Fact]
 	public async Task ANewDevicesMessagesWaitForItsLinkAndAreLostToAKeyReset()
 	{

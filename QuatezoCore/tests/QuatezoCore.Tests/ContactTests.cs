@@ -3,7 +3,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 8: the address book, blocking and activity privacy through ChatSession.Contacts on the native client stand-in.
+// The address book, blocking and activity privacy through ChatSession.Contacts on the native client stand-in.
 public sealed class ContactTests : IDisposable
 {
 	readonly List<ChatSession> devices = [];

@@ -3,7 +3,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 6: groups and channels through ChatSession.Groups on the native client stand-in.
+// Groups and channels through ChatSession.Groups on the native client stand-in.
 public sealed class GroupTests : SessionTests
 {
 	[Fact]

@@ -3,7 +3,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 9: the own profile, its avatar and photos, and peers' profiles, through ChatSession on the
+// The own profile, its avatar and photos, and peers' profiles, through ChatSession on the
 // native client stand-in.
 public sealed class ProfileTests : SessionTests
 {

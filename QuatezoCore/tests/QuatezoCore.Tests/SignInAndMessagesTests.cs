@@ -4,7 +4,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 3: sign-in, connect and direct messages through Core on the native client stand-in.
+// Sign-in, connect and direct messages through Core on the native client stand-in.
 public class SignInAndMessagesTests
 {
 	[Fact]

@@ -3,7 +3,7 @@ using static Quatezo.Core.Tests.Accounts;
 
 namespace Quatezo.Core.Tests;
 
-// Issue 14: the client's sync marks are saved when a ChatSession ends and seeded into the next one.
+// The client's sync marks are saved when a ChatSession ends and seeded into the next one.
 public sealed class SyncMarkTests : SessionTests
 {
 	[Fact]
