@@ -168,7 +168,7 @@ public sealed class AudioPlayoutQueue
         }
 
         // The frame due next is missing but later ones are here.
-        var skewed = frames.Keys.Min();
+        var oldest = frames.Keys.Min();
 
         // A single queued frame means the gap may just be reordering, so it gets one pull of grace
         // before skipping.
@@ -186,7 +186,7 @@ public sealed class AudioPlayoutQueue
         // A gap of more than five frames jumps straight to the oldest frame
         // held; a shorter one steps over the missing frame. When the frame
         // after it is here, the caller can rebuild the lost one from it.
-        this.next = skewed - next > 5 ? skewed : next + 1;
+        this.next = oldest - next > 5 ? oldest : next + 1;
 
         // This uses the local next, the missing frame's number, so next + 1 is the frame just
         // after the gap.

@@ -11,8 +11,8 @@ public sealed class CallVideoLink(QuatezoClient client, CallSession session) : I
     public CallMediaTarget Target() => client.MediaTarget();
 
     // The library packs a step's frame size as width << 32 | height, nothing at or below zero; CallVideoSender multiplies the pair into the step's
-    // pixel budget, so the pair is width and height, whatever its names say.
-    public (int MinBytes, int MaxBytes)? StepSize(int step) =>
+    // pixel budget, so the pair is width and height.
+    public (int Width, int Height)? StepSize(int step) =>
         QuatezoClient.VideoQualityStepSize(step) is var size and > 0 ? ((int)(size >> 32), (int)(size & 0xFFFFFFFFL)) : null;
 
     public int Send(byte[] unit, uint ptsMs, bool keyframe) => client.SendVideoFrame(session.LocalStreamId, ptsMs, keyframe, unit);

@@ -8,6 +8,6 @@ public interface ICallVideoLink
   void SetVideoBitrateRange(int floorBps, int startBps, int ceilingBps);
   int VideoQualityFloor();
   CallMediaTarget Target();
-  (int MinBytes, int MaxBytes)? StepSize(int step);
+  (int Width, int Height)? StepSize(int step);
   int Send(byte[] unit, uint ptsMs, bool keyframe);
 }

@@ -124,9 +124,9 @@ public static class SpsReorder
             // 2.
             int width = mbW * 16 - cropL, height = mbH * 16 * (2 - frameMbsOnly) - cropT;
             // Bit position of vui_parameters_present_flag, used by InOrder as the splice point.
-            int payloadStart = bits.At;
+            int vuiFlagAt = bits.At;
             if (bits.U(1) == 0)                          // vui_parameters_present
-                return new Parsed(rbsp, new Told(profile, width, height, refFrames, null, null), payloadStart, null);
+                return new Parsed(rbsp, new Told(profile, width, height, refFrames, null, null), vuiFlagAt, null);
             // Aspect idc 255 means Extended_SAR, which carries two 16-bit fields.
             if (bits.U(1) == 1 && bits.U(8) == 255) { bits.U(16); bits.U(16); }   // AR idc + sar dims
             if (bits.U(1) == 1) bits.U(1);               // overscan_appropriate
@@ -147,13 +147,13 @@ public static class SpsReorder
             int restrictionFlagAt = bits.At;
             if (bits.U(1) == 0)                          // bitstream_restriction_flag
                 return new Parsed(rbsp, new Told(profile, width, height, refFrames, null, null),
-                    payloadStart, restrictionFlagAt);
+                    vuiFlagAt, restrictionFlagAt);
             bits.U(1);                                   // motion_vectors_over_pic_bdr
             bits.Ue(); bits.Ue(); bits.Ue(); bits.Ue(); // the four denominators/lengths
             int reorder = bits.Ue();                     // max_num_reorder_frames
             int dpb = bits.Ue();                         // max_dec_frame_buffering
             return new Parsed(rbsp, new Told(profile, width, height, refFrames, reorder, dpb),
-                payloadStart, restrictionFlagAt);
+                vuiFlagAt, restrictionFlagAt);
         }
         catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException)
         {
