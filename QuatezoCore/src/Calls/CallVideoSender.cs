@@ -122,11 +122,9 @@ public sealed class CallVideoSender
         else if (status is SendIdrPending or SendFrameRejected)
         {
             // The far end needs a keyframe; ask for one, at most once per KeyframeAskEveryMs.
-            long now = nowMs;
-            long? last = lastKeyframeAskMs;
-            if (last is null || now - last.Value >= KeyframeAskEveryMs)
+            if (lastKeyframeAskMs is null || nowMs - lastKeyframeAskMs.Value >= KeyframeAskEveryMs)
             {
-                lastKeyframeAskMs = now;
+                lastKeyframeAskMs = nowMs;
                 encoder.RequestKeyframe();
             }
         }
