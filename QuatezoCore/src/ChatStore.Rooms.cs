@@ -239,7 +239,7 @@ public sealed partial class ChatStore
 			}
 			var rowId = InsertPostRow(chatId, sender, outgoing, at, text, entitiesJson, pollJson, media.Count, messageId, seq, null);
 			for (var i = 0; i < media.Count; i++)
-				InsertAttachment(rowId, chatId, i, media[i], null, "IDLE");
+				InsertAttachment(rowId, chatId, i, media[i], null, FileIdle);
 			return true;
 		}
 	}
@@ -299,7 +299,7 @@ public sealed partial class ChatStore
 			var now = Now();
 			var rowId = InsertPostRow(chatId, sender, outgoing, now, text, entitiesJson, pollJson, drafts.Count, null, null, now);
 			for (var i = 0; i < drafts.Count; i++)
-				InsertAttachment(rowId, chatId, i, drafts[i].Meta, drafts[i].Path, "UPLOADING");
+				InsertAttachment(rowId, chatId, i, drafts[i].Meta, drafts[i].Path, FileUploading);
 			return rowId;
 		}
 	}

@@ -321,7 +321,7 @@ public sealed class CallSession
     /// The range starts at 1, so a stream id is never zero, the value LocalStreamId holds before
     /// the first call.
     /// </summary>
-    private static uint NewStreamId() => (uint)System.Random.Shared.NextInt64(1L, 4294967295L);
+    private static uint NewStreamId() => (uint)System.Random.Shared.NextInt64(1L, uint.MaxValue);
 
     // Ends the call when no frame at all has arrived from the other side in time.
     private void ScheduleNoMediaWatchdog()

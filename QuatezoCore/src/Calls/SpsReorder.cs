@@ -67,7 +67,7 @@ public static class SpsReorder
     {
         // The low five bits of the header byte are the NAL unit type and 7 is SPS; fewer than four
         // bytes cannot hold profile, constraint flags and level after the header.
-        if (nal.Length < 4 || (nal[0] & 0x1F) != 7)
+        if (nal.Length < 4 || (nal[0] & 0x1F) != AnnexB.Sps)
             return null;
         try
         {
