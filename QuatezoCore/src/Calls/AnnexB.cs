@@ -18,13 +18,13 @@ public static class AnnexB
     public const int Pps = 8;
 
     /// <summary>The NAL type of a unit — its first byte's low five bits. Zero for an empty unit.</summary>
-    public static int Type(System.ReadOnlySpan<byte> nal) => nal.IsEmpty ? 0 : nal[0] & 0x1F;
+    public static int Type(ReadOnlySpan<byte> nal) => nal.IsEmpty ? 0 : nal[0] & 0x1F;
 
     /// <summary>Splits a stream into its NAL units at each 00 00 01 start code. Zero bytes trailing a unit that another start code follows are dropped
     /// with it.</summary>
-    public static System.Collections.Generic.List<byte[]> Split(System.ReadOnlySpan<byte> data)
+    public static List<byte[]> Split(ReadOnlySpan<byte> data)
     {
-        var starts = new System.Collections.Generic.List<int>();
+        var starts = new List<int>();
         // The scan stops two bytes before the end, so a start code needs all three bytes inside
         // the data.
         for (int i = 0; i + 2 < data.Length;)
@@ -41,7 +41,7 @@ public static class AnnexB
             }
         }
 
-        var units = new System.Collections.Generic.List<byte[]>(starts.Count);
+        var units = new List<byte[]>(starts.Count);
         for (int s = 0; s < starts.Count; s++)
         {
             int end = s + 1 < starts.Count ? starts[s + 1] - 3 : data.Length;
@@ -57,9 +57,9 @@ public static class AnnexB
     }
 
     /// <summary>The inverse of <see cref="Split"/>: units back to one stream, each with its own four-byte start code.</summary>
-    public static byte[] Join(System.Collections.Generic.IEnumerable<byte[]> units)
+    public static byte[] Join(IEnumerable<byte[]> units)
     {
-        using var stream = new System.IO.MemoryStream();
+        using var stream = new MemoryStream();
         foreach (var unit in units)
         {
             // Each unit gets 00 00 00 01, so Split of this output gives the units back, the extra

@@ -12,7 +12,7 @@ public sealed class CallSession
 
     private ICallClock clock;
 
-    private System.Action<string> log;
+    private Action<string> log;
 
     // How often, and how many times, a cancel that matched no live call is tried again against the state.
     private const int CancelRetryDelayMs = 100;
@@ -53,10 +53,10 @@ public sealed class CallSession
 
     private long lastConnectedAt;
 
-    private readonly System.Collections.Generic.HashSet<string> joinedRooms;
+    private readonly HashSet<string> joinedRooms;
 
     // Cancelled call id -> when we heard of it, so an incoming CallInvite for one of those ids is swallowed rather than rung.
-    private readonly System.Collections.Generic.Dictionary<string, long> recentlyCancelled;
+    private readonly Dictionary<string, long> recentlyCancelled;
 
     // One log line summarising the stale frames dropped over a call, rather than a line per frame.
     private readonly CallDropLog staleAudioLog;
@@ -68,11 +68,11 @@ public sealed class CallSession
     private string pendingCancelRoomId;
 
     // Disposed whenever replaced or no longer wanted, so a stale timer cannot end the wrong call.
-    private System.IDisposable inviteAckWatchdog;
+    private IDisposable inviteAckWatchdog;
 
-    private System.IDisposable noMediaWatchdog;
+    private IDisposable noMediaWatchdog;
 
-    private System.IDisposable midCallSilence;
+    private IDisposable midCallSilence;
 
     // Set while the state is Connecting or Active; frames arriving otherwise are dropped.
     private volatile bool mediaLive;
@@ -97,7 +97,7 @@ public sealed class CallSession
     private long lastMediaFrameAt;
 
     /// <summary>Wires the call to its signalling and media services, under a given "now" and optional trace sink.</summary>
-    public CallSession(ICallSignaling signaling, ICallMedia media, ICallClock clock, System.Action<string> log = null)
+    public CallSession(ICallSignaling signaling, ICallMedia media, ICallClock clock, Action<string> log = null)
     {
         this.signaling = signaling;
         this.media = media;
@@ -107,8 +107,8 @@ public sealed class CallSession
         // The replay window is measured from construction until Connected is first called, so an
         // invite in the first few seconds of a session is held too.
         lastConnectedAt = this.clock.NowMs;
-        joinedRooms = new System.Collections.Generic.HashSet<string>();
-        recentlyCancelled = new System.Collections.Generic.Dictionary<string, long>();
+        joinedRooms = new HashSet<string>();
+        recentlyCancelled = new Dictionary<string, long>();
         staleAudioLog = new CallDropLog(() => this.clock.NowMs);
         staleVideoLog = new CallDropLog(() => this.clock.NowMs);
         // -1 means no remote stream has been adopted yet; stream ids are never -1 as longs, since
@@ -149,14 +149,14 @@ public sealed class CallSession
     }
 
     /// <summary>Raised with every change of <see cref="State"/>.</summary>
-    public event System.Action<CallState> StateChanged;
+    public event Action<CallState> StateChanged;
 
     /// <summary>Raised when an incoming invite is turned away or swallowed, so the missed call can be recorded.</summary>
-    public event System.Action<string, string, string> BusyInviteRejected;
+    public event Action<string, string, string> BusyInviteRejected;
 
     /// <summary>Raised when an outgoing call would go out without end-to-end encryption — true to ask the user, false to withdraw the ask. The user's
     /// answer comes back to <see cref="ConfirmClearCall"/>.</summary>
-    public event System.Action<bool> ClearCallAsked;
+    public event Action<bool> ClearCallAsked;
 
     /// <summary>The reason given for asking the user before an outgoing call goes out unencrypted; null when nothing is being asked.</summary>
     public string ClearCallReason { get; private set; }
@@ -174,7 +174,7 @@ public sealed class CallSession
     public uint LocalStreamId => (uint)localStreamId;
 
     /// <summary>Whether this device holds call keys. "No" by default — see the constructor.</summary>
-    public System.Func<bool> DeviceHasKeys { get; set; }
+    public Func<bool> DeviceHasKeys { get; set; }
 
     private void Log(string line) => log?.Invoke("[Call] " + line);
 
@@ -200,7 +200,7 @@ public sealed class CallSession
         long stream = streamId;
         // Only the first frame after media starts sets the remote stream; later frames from any
         // other stream id are dropped until StopMedia or StartMedia resets it to -1.
-        long current = System.Threading.Interlocked.CompareExchange(ref remoteStreamId, stream, -1L);
+        long current = Interlocked.CompareExchange(ref remoteStreamId, stream, -1L);
         if (current != -1L && current != stream) return;
 
         MediaStalenessGuard guard = audioGuard;
@@ -225,7 +225,7 @@ public sealed class CallSession
         receivedMedia = true;
         // Written through Interlocked because frames arrive on media threads while the silence
         // monitor reads the value from the clock's callbacks.
-        System.Threading.Interlocked.Exchange(ref lastMediaFrameAt, clock.NowMs);
+        Interlocked.Exchange(ref lastMediaFrameAt, clock.NowMs);
         media.PushAudio((int)seq, payload);
     }
 
@@ -237,7 +237,7 @@ public sealed class CallSession
 
         // Audio and video share one adopted remote stream: whichever kind arrives first picks it.
         long stream = streamId;
-        long current = System.Threading.Interlocked.CompareExchange(ref remoteStreamId, stream, -1L);
+        long current = Interlocked.CompareExchange(ref remoteStreamId, stream, -1L);
         if (current != -1L && current != stream) return;
 
         MediaStalenessGuard guard = videoGuard;
@@ -258,7 +258,7 @@ public sealed class CallSession
         }
 
         receivedMedia = true;
-        System.Threading.Interlocked.Exchange(ref lastMediaFrameAt, clock.NowMs);
+        Interlocked.Exchange(ref lastMediaFrameAt, clock.NowMs);
         media.PushVideo(payload, keyframe, pts);
     }
 
@@ -280,8 +280,8 @@ public sealed class CallSession
         loggedFirstAudio = false;
         // Reset before media.Start so frames from the previous call's remote stream cannot be
         // adopted for this one.
-        System.Threading.Interlocked.Exchange(ref remoteStreamId, -1L);
-        System.Threading.Interlocked.Exchange(ref lastMediaFrameAt, 0L);
+        Interlocked.Exchange(ref remoteStreamId, -1L);
+        Interlocked.Exchange(ref lastMediaFrameAt, 0L);
         // Both timers are armed before media starts; each checks the state when it fires, so one
         // firing after the call has ended does nothing.
         ScheduleNoMediaWatchdog();
@@ -306,7 +306,7 @@ public sealed class CallSession
         CancelInviteAckWatchdog();
         midCallSilence?.Dispose();
         midCallSilence = null;
-        System.Threading.Interlocked.Exchange(ref lastMediaFrameAt, 0L);
+        Interlocked.Exchange(ref lastMediaFrameAt, 0L);
         audioGuard = null;
         videoGuard = null;
         IsMicMuted = false;
@@ -314,14 +314,14 @@ public sealed class CallSession
         // mediaLive check.
         mediaLive = false;
         media.Stop();
-        System.Threading.Interlocked.Exchange(ref remoteStreamId, -1L);
+        Interlocked.Exchange(ref remoteStreamId, -1L);
     }
 
     /// <summary>
     /// The range starts at 1, so a stream id is never zero, the value LocalStreamId holds before
     /// the first call.
     /// </summary>
-    private static uint NewStreamId() => (uint)System.Random.Shared.NextInt64(1L, uint.MaxValue);
+    private static uint NewStreamId() => (uint)Random.Shared.NextInt64(1L, uint.MaxValue);
 
     // Ends the call when no frame at all has arrived from the other side in time.
     private void ScheduleNoMediaWatchdog()
@@ -349,7 +349,7 @@ public sealed class CallSession
         {
             if (state is CallState.Active)
             {
-                long last = System.Threading.Interlocked.Read(ref lastMediaFrameAt);
+                long last = Interlocked.Read(ref lastMediaFrameAt);
                 // A zero timestamp means no frame yet this call; that case is left to the no-media
                 // watchdog. With a 3000 ms check period, silence is noticed 25000 to 28000 ms
                 // after the last frame.
@@ -842,5 +842,5 @@ public sealed class CallSession
         joinedRooms.Clear();
     }
 
-    private static readonly System.Collections.Generic.HashSet<int> CallFrameTypes = new System.Collections.Generic.HashSet<int> { 64, 67, 69, 70, 71, 72 };
+    private static readonly HashSet<int> CallFrameTypes = new HashSet<int> { 64, 67, 69, 70, 71, 72 };
 }

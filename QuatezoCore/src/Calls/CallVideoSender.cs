@@ -52,7 +52,7 @@ public sealed class CallVideoSender
     public int TooLarge { get; private set; }
 
     /// <summary>Raised when the encoder's size changes mid-call, with the new width and height.</summary>
-    public event System.Action<int, int> Resized;
+    public event Action<int, int> Resized;
 
     private long firstMs = -1L;
     private int frameDivisor = 1;
@@ -107,7 +107,7 @@ public sealed class CallVideoSender
         if (firstMs < 0) firstMs = nowMs;
         // Time stamps count milliseconds since the first frame and are clamped at zero should the
         // clock go back.
-        var status = link.Send(unit, (uint)System.Math.Max(0L, nowMs - firstMs), keyframe);
+        var status = link.Send(unit, (uint)Math.Max(0L, nowMs - firstMs), keyframe);
         if (status == SendOk)
         {
             Sent++;

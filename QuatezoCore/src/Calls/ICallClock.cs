@@ -7,5 +7,5 @@ public interface ICallClock
     long NowMs { get; }
 
     // One-shot timer: Dispose cancels before the delay elapses.
-    System.IDisposable Post(int delayMs, System.Action action);
+    IDisposable Post(int delayMs, Action action);
 }

@@ -5,7 +5,7 @@ public static class VideoFit
 {
     /// <summary>Returns width and height, each a multiple of <paramref name="align"/>, whose product fits within <paramref name="budget"/> and whose aspect
     /// ratio is as close to the original as the candidates allow. A size already within the budget comes back unchanged.</summary>
-    public static System.ValueTuple<int, int> Fit(int width, int height, long budget, int align = 2)
+    public static (int, int) Fit(int width, int height, long budget, int align = 2)
     {
         long area = (long)width * height;
         if (width <= 0 || height <= 0 || budget >= area)
@@ -17,7 +17,7 @@ public static class VideoFit
         // The width is scaled by the square root of the area ratio, then rounded down to the
         // alignment. E.g. 1920x1080 into 921600 pixels: the factor is sqrt(921600/2073600) =
         // 0.667, so the width is 1280.
-        int widthFit = (int)(width * System.Math.Sqrt((double)budget / area)) / align * align;
+        int widthFit = (int)(width * Math.Sqrt((double)budget / area)) / align * align;
         (int w, int h) candidate = (align, align);
         double best = double.MaxValue;
         // Tries the scaled width and up to three aligned steps below it, pairing each with its
@@ -36,7 +36,7 @@ public static class VideoFit
                 {
                     continue;
                 }
-                double error = System.Math.Abs((double)w / h - ratio);
+                double error = Math.Abs((double)w / h - ratio);
                 // The small tolerance keeps the first, widest candidate when two errors tie.
                 if (error + 1e-9 < best)
                 {
