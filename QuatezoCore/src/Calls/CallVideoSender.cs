@@ -52,7 +52,7 @@ public sealed class CallVideoSender
     public int TooLarge { get; private set; }
 
     /// <summary>Raised when the encoder's size changes mid-call, with the new width and height.</summary>
-    public event System.Action<int, int> Resized;
+    public event Action<int, int> Resized;
 
     private long firstMs = -1L;
     private int frameDivisor = 1;
@@ -107,7 +107,7 @@ public sealed class CallVideoSender
         if (firstMs < 0) firstMs = nowMs;
         // Time stamps count milliseconds since the first frame and are clamped at zero should the
         // clock go back.
-        var status = link.Send(unit, (uint)System.Math.Max(0L, nowMs - firstMs), keyframe);
+        var status = link.Send(unit, (uint)Math.Max(0L, nowMs - firstMs), keyframe);
         if (status == SendOk)
         {
             Sent++;
@@ -122,11 +122,9 @@ public sealed class CallVideoSender
         else if (status is SendIdrPending or SendFrameRejected)
         {
             // The far end needs a keyframe; ask for one, at most once per KeyframeAskEveryMs.
-            long now = nowMs;
-            long? last = lastKeyframeAskMs;
-            if (last is null || now - last.Value >= KeyframeAskEveryMs)
+            if (lastKeyframeAskMs is null || nowMs - lastKeyframeAskMs.Value >= KeyframeAskEveryMs)
             {
-                lastKeyframeAskMs = now;
+                lastKeyframeAskMs = nowMs;
                 encoder.RequestKeyframe();
             }
         }
