@@ -64,8 +64,8 @@ public static class AvatarCrop
                         double weight = (dx == 1 ? fx : 1 - fx) * (dy == 1 ? fy : 1 - fy);
                         if (weight == 0 || x < 0 || y < 0 || x >= w || y >= h) continue;
                         int p = (y * w + x) * 4;
-                        r += bgra[p] * weight; g += bgra[p + 1] * weight;
-                        b += bgra[p + 2] * weight; a += bgra[p + 3] * weight;
+                        b += bgra[p] * weight; g += bgra[p + 1] * weight;
+                        r += bgra[p + 2] * weight; a += bgra[p + 3] * weight;
                     }
                 }
 
@@ -73,9 +73,9 @@ public static class AvatarCrop
                 // Samples outside the image add no alpha, so in opaque mode white fills whatever
                 // coverage is missing; a = 0 gives pure white.
                 double bg = transparent ? 0 : 255 - a;
-                dest[q] = (byte)Math.Round(Math.Min(255, r + bg));
+                dest[q] = (byte)Math.Round(Math.Min(255, b + bg));
                 dest[q + 1] = (byte)Math.Round(Math.Min(255, g + bg));
-                dest[q + 2] = (byte)Math.Round(Math.Min(255, b + bg));
+                dest[q + 2] = (byte)Math.Round(Math.Min(255, r + bg));
                 dest[q + 3] = transparent ? (byte)Math.Round(Math.Min(255, a)) : (byte)255;
             }
         }
