@@ -75,10 +75,10 @@ public sealed class TranscriberTests : SessionTests
 	public async Task RecognitionWithoutAWholeModelAnswersNull()
 	{
 		var speech = new Transcriber(folder, () => setting, () => ["en", "de"]);
-		Assert.Null(await speech.Check(new float[SpeechAudio.SampleRate]));
+		Assert.Null(await speech.Transcribe(new float[SpeechAudio.SampleRate]));
 		// A file that is no model, as a server answering with an error page would leave.
 		File.WriteAllText(Path.Combine(folder, Transcriber.ModelFile), "<html>not found</html>");
-		Assert.Null(await speech.Check(new float[SpeechAudio.SampleRate]));
+		Assert.Null(await speech.Transcribe(new float[SpeechAudio.SampleRate]));
 	}
 
 	// Issue 28: a voice message's transcript, kept beside its file.

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
             for (int i = 0; i < samples.Length; i++)
                 pcm[i] = (short)Math.Clamp(samples[i] * 32767f, -32768f, 32767f);
             Stopwatch watch = Stopwatch.StartNew();
-            Transcript? heard = await owner.Speech.Check(SpeechAudio.From48k(pcm));
+            Transcript? heard = await owner.Speech.Transcribe(SpeechAudio.From48k(pcm));
             say.Content = owner.strings.T("Say a Phrase");
             say.IsEnabled = true;
             // A null transcript and an empty one get different messages: null means recognition

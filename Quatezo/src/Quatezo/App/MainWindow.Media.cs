@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
                 transcribe.Content = strings.T("Recognizing…");
                 transcribe.IsEnabled = false;
                 var path = m.FilePath!;
-                var heard = await Task.Run(() => DecodeVoiceFile(path)) is { } audio ? await Speech.Check(SpeechAudio.From48k(audio.Item1)) : null;
+                var heard = await Task.Run(() => DecodeVoiceFile(path)) is { } audio ? await Speech.Transcribe(SpeechAudio.From48k(audio.Item1)) : null;
                 try { heard?.Save(path); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { AppLog.Write("transcript: " + e.Message); }
                 view.Children.Remove(transcribe);
