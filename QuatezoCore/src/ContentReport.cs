@@ -93,9 +93,9 @@ public static class ContentReport
         }
         // Trimming comes before the cut, so surrounding whitespace never uses up the limit, and a
         // comment that is only whitespace is left out.
-        var comments = comment.Trim();
-        if (comments.Length > 0)
-            obj["comment"] = comments.Length > CommentMax ? comments[..CommentMax] : comments;
+        var trimmed = comment.Trim();
+        if (trimmed.Length > 0)
+            obj["comment"] = trimmed.Length > CommentMax ? trimmed[..CommentMax] : trimmed;
         if (forwards.Count > 0)
             obj["forwards"] = new JsonArray([.. forwards.Select(f => (JsonNode)f.Id)]);
         obj["app"] = app;

@@ -40,8 +40,8 @@ public static class LinkAddress
         // Text with a space, or with no dot, is taken as words rather than an address.
         if (text.Contains(' ') || !text.Contains('.')) return null;
         // Bare text such as "youtube.com" gets a scheme so Uri can find its host.
-        var have = text.Contains("://") ? text : "https://" + text;
-        if (!Uri.TryCreate(Clean(have), UriKind.Absolute, out var seen) || seen.Host.Length == 0) return null;
+        var withScheme = text.Contains("://") ? text : "https://" + text;
+        if (!Uri.TryCreate(Clean(withScheme), UriKind.Absolute, out var seen) || seen.Host.Length == 0) return null;
         if (!Uri.TryCreate(Clean(address), UriKind.Absolute, out var uri)) return null;
         var host = seen.Host.ToLowerInvariant();
         // Hosts compare case-insensitively, so "Example.com" shown for "example.com" agrees.

@@ -54,19 +54,19 @@ public static class VoiceMessage
     public static byte[] Waveform(IReadOnlyList<float> levels)
     {
         if (levels.Count == 0) return new byte[Bars];
-        var counts = new float[Bars];
+        var averages = new float[Bars];
         for (var i = 0; i < Bars; i++)
         {
             var from = i * levels.Count / Bars;
             // Each bar gets at least one level; with 10 levels bar 0 covers index 0 and bar 7
             // index 1.
             var until = Math.Min(Math.Max(from + 1, (i + 1) * levels.Count / Bars), levels.Count);
-            counts[i] = until > from ? levels.Skip(from).Take(until - from).Average() : 0;
+            averages[i] = until > from ? levels.Skip(from).Take(until - from).Average() : 0;
         }
         // The floor keeps silence from dividing by zero; every bar is then 0.
-        var peak = Math.Max(counts.Max(), 0.0001f);
+        var peak = Math.Max(averages.Max(), 0.0001f);
         // The loudest bar maps to 255; one at half its level maps to 127.
-        return counts.Select(v => (byte)Math.Min(255, v / peak * 255)).ToArray();
+        return averages.Select(v => (byte)Math.Min(255, v / peak * 255)).ToArray();
     }
 
     /// A little-endian 16-bit mono PCM RIFF at 48 kHz — what playback knows how to play.
