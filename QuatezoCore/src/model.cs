@@ -30,8 +30,8 @@ public sealed record VerifyPiece(int Piece, int Colour)
     /// pawn".
     /// </summary>
     public string Caption =>
-        Colours[System.Math.Clamp(Colour, 0, Colours.Length - 1)] + " "
-        + Pieces[System.Math.Clamp(Piece, 0, Pieces.Length - 1)];
+        Colours[Math.Clamp(Colour, 0, Colours.Length - 1)] + " "
+        + Pieces[Math.Clamp(Piece, 0, Pieces.Length - 1)];
 }
 
 /// <summary>One verification event from the peer's endpoint.</summary>
@@ -67,8 +67,8 @@ public sealed record VerifyEvent(
             }
             return new VerifyEvent(peer, JsonText.Str(root, "id") ?? "", kind, pieces);
         }
-        catch (System.Exception e) when (
-            e is JsonException or KeyNotFoundException or System.InvalidOperationException or System.FormatException)
+        catch (Exception e) when (
+            e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             return null;
         }
@@ -95,10 +95,10 @@ public sealed record SafetyCode(string Digits, IReadOnlyList<(int Piece, bool Wh
             if (c == '.') { squares.Add(null); continue; }
             // Case carries the colour: 'k' and 'K' both map to index 0, and IsUpper marks the
             // piece as white.
-            var letter = Letters.IndexOf(char.ToUpperInvariant(c));
+            var piece = Letters.IndexOf(char.ToUpperInvariant(c));
             // One unknown letter rejects the whole board instead of leaving a gap.
-            if (letter < 0) return null;
-            squares.Add((letter, char.IsUpper(c)));
+            if (piece < 0) return null;
+            squares.Add((piece, char.IsUpper(c)));
         }
         return new SafetyCode(digits, squares);
     }
