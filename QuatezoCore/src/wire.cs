@@ -1,5 +1,5 @@
 using System.Text.Json;
-using SysText = System.Text.Encodings.Web.JavaScriptEncoder;
+using System.Text.Encodings.Web;
 
 namespace Quatezo.Core;
 
@@ -9,7 +9,7 @@ internal static class Wire
     /// Relaxed escaping leaves characters such as '&lt;' and non-ASCII text unescaped in the
     /// output.
     /// </summary>
-    public static readonly JsonSerializerOptions Json = new() { Encoder = SysText.UnsafeRelaxedJsonEscaping };
+    public static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 }
 
 public static class JsonText
