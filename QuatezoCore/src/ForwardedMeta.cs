@@ -51,7 +51,7 @@ public static class ForwardedMessagePayload
             // nothing to display.
             return (QuoteItem.Str(root, "text") ?? throw new KeyNotFoundException(), meta);
         }
-        catch (Exception e) when (e is System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return (body, null);
         }

@@ -92,7 +92,7 @@ public static class QuotedMessagePayload
             return items.Count != 0 && QuoteItem.Str(root, "text") is { } text
                 ? (text, items) : (body, null);
         }
-        catch (Exception e) when (e is System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return (body, null);
         }
@@ -129,7 +129,7 @@ public static class QuotedMessagePayload
                 .OfType<QuoteItem>().ToList();
             return items.Count == 0 ? null : items;
         }
-        catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return null;
         }

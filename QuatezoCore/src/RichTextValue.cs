@@ -33,5 +33,5 @@ public sealed record RichTextValue(string Text, IReadOnlyList<TextEntity> Entiti
         return new RichTextValue(trimmed, translated);
     }
 
-    public string EntitiesJson() => Core.TextEntity.Json(Entities);
+    public string EntitiesJson() => TextEntity.Json(Entities);
 }
