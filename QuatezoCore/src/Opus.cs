@@ -48,7 +48,7 @@ public static class Opus
         {
             // 48 kHz mono; buffers passed to Decode must be sized in samples per channel at that
             // rate.
-            handle = opus_decoder_create(48000, 1, out int error);
+            handle = opus_decoder_create(OggOpus.SampleRate, 1, out int error);
             if (handle == nint.Zero || error != 0)
                 throw new InvalidOperationException("opus decoder: " + error);
         }
@@ -89,7 +89,7 @@ public static class Opus
 
         public Encoder(int bitRate)
         {
-            handle = opus_encoder_create(48000, 1, ApplicationVoip, out int error);
+            handle = opus_encoder_create(OggOpus.SampleRate, 1, ApplicationVoip, out int error);
             if (handle == nint.Zero || error != 0)
                 throw new InvalidOperationException("opus encoder: " + error);
             // Ctl return codes are ignored here; only creation failure throws.
