@@ -5,7 +5,7 @@ namespace Quatezo.Core;
 /// (<c>OwnLight</c>).</summary>
 public sealed record ChatWallpaper(string Id, string Name,
                                    uint LightTop, uint LightBottom, uint DarkTop, uint DarkBottom,
-                                   bool Dots, string? Tile = null, uint OwnLight = 14281727u)
+                                   bool Dots, string? Tile = null, uint OwnLight = 0xD9EBFFu)
 {
     /// <summary>'none' — the plain page background, no wallpaper.</summary>
     public const string NoneId = "none";
@@ -39,7 +39,7 @@ public sealed record ChatWallpaper(string Id, string Name,
     /// name.</summary>
     private static ChatWallpaper Pattern(string id, string name,
                                          uint lightTop, uint lightBottom, uint darkTop, uint darkBottom,
-                                         uint ownLight = 14281727u) =>
+                                         uint ownLight = 0xD9EBFFu) =>
         new(id, name, lightTop, lightBottom, darkTop, darkBottom, Dots: false, Tile: id, OwnLight: ownLight);
 
     /// <summary>
