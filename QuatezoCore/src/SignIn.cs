@@ -2,7 +2,7 @@ using System;
 
 namespace Quatezo.Core;
 
-/// <summary>What a completed <see cref="Identity.SignInAsync"/> returns.</summary>
+/// <summary>What a completed <see cref="Identity.Login"/> returns.</summary>
 public sealed record SignIn(string SessionId, string AccessToken, string RefreshToken, int ExpiresIn);
 
 /// <summary>
