@@ -22,55 +22,55 @@ namespace Quatezo.App;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class et
+    private sealed partial class GroupInfoPage
     {
-        public MainWindow avr = null!;
+        public MainWindow owner = null!;
         public Room room = null!;
         /// <summary>Shows a failure on the page.</summary>
-        public Action<string> avw = null!;
+        public Action<string> fail = null!;
         public ChatSession s = null!;
         public string roomId = null!;
         /// <summary>The user is the room's owner or an admin.</summary>
         public bool staff;
         /// <summary>The page's root as put into SettingsHost.</summary>
         public object page = null!;
-        public void Leave() => avr.LeaveGroup(room, avw);
-        public void ReportGroup() => avr.Report(new ReportSubject(ReportTarget.Room, null, room.Id, null), room.Id, room);
-        public void Delete() => avr.DeleteGroup(room, avw);
+        public void Leave() => owner.LeaveGroup(room, fail);
+        public void ReportGroup() => owner.Report(new ReportSubject(ReportTarget.Room, null, room.Id, null), room.Id, room);
+        public void Delete() => owner.DeleteGroup(room, fail);
         public async void ShareInvite()
         {
             var (link, error) = await s.Groups.InviteLink(roomId, false);
-            if (link == null) { avw(error); return; }
-            await avr.InviteDialog(room, link, staff);
+            if (link == null) { fail(error); return; }
+            await owner.InviteDialog(room, link, staff);
         }
         public async Task Refresh()
         {
             await s.Groups.RefreshInfo([roomId]);
-            avr.ui.TryEnqueue(() =>
+            owner.ui.TryEnqueue(() =>
             {
                 // The refresh is awaited off the UI thread, so by the time this runs the settings
                 // page may have been replaced; only redraw if this page is still shown.
-                if (!ReferenceEquals(avr.SettingsHost.Content, page)) return;
+                if (!ReferenceEquals(owner.SettingsHost.Content, page)) return;
                 var again = s.Chats.FindRoom(roomId);
                 // Redraws only when the room object was replaced after the refresh; an unchanged
                 // or vanished room leaves the page as it is.
-                if (again is not null && again != room) avr.ShowGroupInfo(roomId);
+                if (again is not null && again != room) owner.ShowGroupInfo(roomId);
             });
         }
     }
 
-    private sealed class ev
+    private sealed class AddByPicker
     {
         public UI.ComboBox addBy = null!;
-        public et info = null!;
+        public GroupInfoPage info = null!;
         public async void AddByChanged(object sender, SelectionChangedEventArgs e)
         {
             var failed = await info.s.Groups.SetAddBy(info.roomId, addBy.SelectedIndex == 1 ? "members" : "admins");
-            if (failed != null) info.avw(failed);
+            if (failed != null) info.fail(failed);
         }
     }
 
-    private sealed class ew
+    private sealed class GroupMemberList
     {
         public ChatSession s = null!;
         public Room room = null!;
@@ -112,7 +112,7 @@ public sealed partial class MainWindow
         public async Task Reset() { all.Clear(); next = null; await LoadPage(); }
     }
 
-    private sealed class ez
+    private sealed class MemberActionMenu
     {
         public MainWindow MainWindow = null!;
         public ContentDialog dialog = null!;
@@ -123,7 +123,7 @@ public sealed partial class MainWindow
         public StackPanel menu = null!;
         public void AddAction(string text, string id, bool red, Func<Task<string?>> work, bool confirmTransfer = false)
         {
-            var action = new fa { ez = this, confirmTransfer = confirmTransfer, work = work };
+            var action = new MemberAction { actions = this, confirmTransfer = confirmTransfer, work = work };
             var b = new UI.Button { Content = MainWindow.strings.T(text), HorizontalAlignment = HorizontalAlignment.Stretch,
                 Foreground = red ? MainWindow.NotSentBrush : null };
             AutomationProperties.SetAutomationId(b, id);
@@ -131,20 +131,20 @@ public sealed partial class MainWindow
             menu.Children.Add(b);
         }
         public void Message(object _, RoutedEventArgs e) { dialog.Hide(); MainWindow.CloseChatInfo(); MainWindow.OpenChat(member.UserId); }
-        public Task<string?> TransferToAdmin() => s.Groups.SetRole(room.Id, member.UserId, "admin");
+        public Task<string?> MakeAdmin() => s.Groups.SetRole(room.Id, member.UserId, "admin");
         public Task<string?> DemoteToMember() => s.Groups.SetRole(room.Id, member.UserId, "member");
-        public Task<string?> Promote() => s.Groups.SetRole(room.Id, member.UserId, "owner");
+        public Task<string?> TransferOwnership() => s.Groups.SetRole(room.Id, member.UserId, "owner");
         public Task<string?> Remove() => s.Groups.RemoveMember(room.Id, member.UserId);
     }
 
-    private sealed class fa
+    private sealed class MemberAction
     {
         public bool confirmTransfer;
         public Func<Task<string?>> work = null!;
-        public ez ez = null!;
+        public MemberActionMenu actions = null!;
         public async void Run(object sender, RoutedEventArgs e)
         {
-            var owner = ez;
+            var owner = actions;
             // The action menu closes first; only one ContentDialog can be open at a time, so the
             // confirmation or error dialog below could not show otherwise.
             owner.dialog.Hide();
@@ -183,7 +183,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private sealed class fb
+    private sealed class AddMembersDialog
     {
         public List<string> picked = null!;
         public ChatSession s = null!;
@@ -210,7 +210,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private sealed class fc
+    private sealed class InviteLinkDialog
     {
         public GroupLink link = null!;
         public MainWindow MainWindow = null!;
@@ -233,7 +233,7 @@ public sealed partial class MainWindow
         public void Replace(ContentDialog _, ContentDialogButtonClickEventArgs e) => replace = true;
     }
 
-    private sealed partial class fd
+    private sealed partial class GroupEditForm
     {
         public UI.TextBox name = null!;
         public string drawnInitial = null!;
@@ -306,8 +306,8 @@ public sealed partial class MainWindow
     {
         var failure = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap };
         var staff = room.Role is RoomKind.Owner or RoomKind.Admin;
-        var info = new et { avr = this, room = room, s = s, roomId = room.Id, staff = staff, page = root,
-            avw = e => failure.Text = GroupError(e) };
+        var info = new GroupInfoPage { owner = this, room = room, s = s, roomId = room.Id, staff = staff, page = root,
+            fail = e => failure.Text = GroupError(e) };
         var rows = new List<UIElement>();
         if (staff) rows.Add(Row(strings!.T("Edit"), null, () => ShowGroupEdit(room), "\uE70F", null, false, "groupInfo.edit"));
         if (staff || room.AddBy == "members")
@@ -317,7 +317,7 @@ public sealed partial class MainWindow
         {
             rows.Add(Row(strings!.T("Invitation Link"), null, info.ShareInvite, "\uE71B", null, false, "groupInfo.invite"));
             // Index 1 lets every member add people, index 0 only the owner and admins.
-            var addBy = new ev { info = info, addBy = new UI.ComboBox { ItemsSource = new[] { strings.T("Admins"), strings.T("All Members") },
+            var addBy = new AddByPicker { info = info, addBy = new UI.ComboBox { ItemsSource = new[] { strings.T("Admins"), strings.T("All Members") },
                 SelectedIndex = room.AddBy == "members" ? 1 : 0 } };
             addBy.addBy.SelectionChanged += addBy.AddByChanged;
             rows.Add(Row(strings.T(room.IsChannel ? "Who Can Add Subscribers" : "Who Can Add Members"), addBy.addBy, null, null, null, false,
@@ -326,7 +326,7 @@ public sealed partial class MainWindow
         if (rows.Count > 0) root.Children.Add(Group(rows));
         root.Children.Add(Heading(strings!.T(room.IsChannel ? "Subscribers" : "Members")));
         // A member action can change the user's own role too, so the whole page is drawn again from the refreshed room.
-        var members = new ew { s = s, room = room, staff = staff, fail = info.avw, all = [], MainWindow = this, host = new Border(),
+        var members = new GroupMemberList { s = s, room = room, staff = staff, fail = info.fail, all = [], MainWindow = this, host = new Border(),
             refresh = () => ShowGroupInfo(room.Id) };
         root.Children.Add(members.host);
         _ = members.LoadPage();
@@ -347,7 +347,7 @@ public sealed partial class MainWindow
     {
         if (session is not { } s || member.UserId == user) return;
         var menu = new StackPanel { Spacing = 8, MinWidth = 280 };
-        var actions = new ez { MainWindow = this, member = member, s = s, room = room, reload = reload, menu = menu,
+        var actions = new MemberActionMenu { MainWindow = this, member = member, s = s, room = room, reload = reload, menu = menu,
             dialog = new ContentDialog { XamlRoot = Root.XamlRoot, RequestedTheme = Root.ActualTheme, Title = Name(member.UserId),
                 Content = menu, CloseButtonText = strings!.T("Cancel") } };
         var message = new UI.Button { Content = strings.T("Message"), HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -359,8 +359,8 @@ public sealed partial class MainWindow
             if (room.Role == RoomKind.Owner)
             {
                 if (member.Role == RoomKind.Admin) actions.AddAction("Remove Admin", "groupMember.demote", false, actions.DemoteToMember);
-                else actions.AddAction("Make Admin", "groupMember.admin", false, actions.TransferToAdmin);
-                actions.AddAction("Transfer Ownership", "groupMember.owner", false, actions.Promote, confirmTransfer: true);
+                else actions.AddAction("Make Admin", "groupMember.admin", false, actions.MakeAdmin);
+                actions.AddAction("Transfer Ownership", "groupMember.owner", false, actions.TransferOwnership, confirmTransfer: true);
             }
             if (room.Role is RoomKind.Owner or RoomKind.Admin)
                 actions.AddAction(room.IsChannel ? "Remove Subscriber" : "Remove from Group", "groupMember.remove", true, actions.Remove);
@@ -374,7 +374,7 @@ public sealed partial class MainWindow
         if (session is not { } s) return;
         var root = SettingsPage(strings!.T(room.IsChannel ? "Edit Channel" : "Edit Group"));
         var before = RoomPicture(s, room.Id);
-        var edit = new fd
+        var edit = new GroupEditForm
         {
             MainWindow = this, room = room, s = s, before = before,
             // A copy, so a change made to the draft in place still differs from what was there.

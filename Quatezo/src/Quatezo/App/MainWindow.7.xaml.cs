@@ -242,8 +242,8 @@ public sealed partial class MainWindow
             CloseButtonText = strings.T("Cancel"),
             DefaultButton = ContentDialogButton.Primary,
         };
-        // AddMembers answers a refusal rather than throwing, so fb keeps the dialog open with it.
-        dialog.PrimaryButtonClick += new fb { picked = picked, s = s, room = room, error = error, MainWindow = this, dialog = dialog }.Add;
+        // AddMembers answers a refusal rather than throwing, so AddMembersDialog keeps the dialog open with it.
+        dialog.PrimaryButtonClick += new AddMembersDialog { picked = picked, s = s, room = room, error = error, MainWindow = this, dialog = dialog }.Add;
         await dialog.ShowAsync();
         // Group info is reopened whether the dialog was confirmed or cancelled.
         ShowGroupInfo(room.Id);
