@@ -144,22 +144,21 @@ public sealed partial class MainWindow
         public MemberActionMenu actions = null!;
         public async void Run(object sender, RoutedEventArgs e)
         {
-            var owner = actions;
             // The action menu closes first; only one ContentDialog can be open at a time, so the
             // confirmation or error dialog below could not show otherwise.
-            owner.dialog.Hide();
+            actions.dialog.Hide();
             if (confirmTransfer)
             {
                 var confirm = new ContentDialog
                 {
-                    XamlRoot = owner.MainWindow.Root.XamlRoot,
-                    RequestedTheme = owner.MainWindow.Root.ActualTheme,
-                    Title = owner.MainWindow.strings.T("Transfer Ownership"),
-                    PrimaryButtonText = owner.MainWindow.strings.T("Transfer"),
-                    CloseButtonText = owner.MainWindow.strings.T("Cancel"),
-                    Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = owner.MainWindow.strings.T(
+                    XamlRoot = actions.MainWindow.Root.XamlRoot,
+                    RequestedTheme = actions.MainWindow.Root.ActualTheme,
+                    Title = actions.MainWindow.strings.T("Transfer Ownership"),
+                    PrimaryButtonText = actions.MainWindow.strings.T("Transfer"),
+                    CloseButtonText = actions.MainWindow.strings.T("Cancel"),
+                    Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = actions.MainWindow.strings.T(
                         "%@ becomes the owner and you become an admin. Only the new owner can undo this.",
-                        owner.MainWindow.Name(owner.member.UserId)) },
+                        actions.MainWindow.Name(actions.member.UserId)) },
                 };
                 // Anything but the Transfer button, including closing the dialog, cancels without
                 // calling the server.
@@ -168,17 +167,17 @@ public sealed partial class MainWindow
             var error = await work();
             if (error != null)
             {
-                var alert = new ContentDialog { XamlRoot = owner.MainWindow.Root.XamlRoot,
-                    RequestedTheme = owner.MainWindow.Root.ActualTheme, Content = owner.MainWindow.GroupError(error),
-                    CloseButtonText = owner.MainWindow.strings.T("OK") };
+                var alert = new ContentDialog { XamlRoot = actions.MainWindow.Root.XamlRoot,
+                    RequestedTheme = actions.MainWindow.Root.ActualTheme, Content = actions.MainWindow.GroupError(error),
+                    CloseButtonText = actions.MainWindow.strings.T("OK") };
                 await alert.ShowAsync();
             }
             else
             {
                 // Group info is refreshed before reloading members so roles shown after a change
                 // come from the server, not local guesses.
-                await owner.s.Groups.RefreshInfo([owner.room.Id]);
-                owner.reload();
+                await actions.s.Groups.RefreshInfo([actions.room.Id]);
+                actions.reload();
             }
         }
     }
