@@ -143,7 +143,6 @@ public sealed partial class MainWindow
 				{
 					Width = global::Microsoft.UI.Xaml.GridLength.Auto
 				});
-				PhotoStripHandlers obj = handlers;
 				global::Microsoft.UI.Xaml.Controls.Button button = new global::Microsoft.UI.Xaml.Controls.Button();
 				button.Content = owner.strings.T("Add Photo");
 				// The add button borrows the send button's background brush as its text colour, so
@@ -152,21 +151,21 @@ public sealed partial class MainWindow
 				button.Background = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent);
 				button.BorderThickness = new global::Microsoft.UI.Xaml.Thickness(0.0);
 				button.Padding = new global::Microsoft.UI.Xaml.Thickness(0.0);
-				obj.add = button;
+				handlers.add = button;
 				// The hover and pressed foreground resources are overridden on the button itself
 				// so the default button style does not swap the accent colour on pointer-over or
 				// press.
 				string[] keys = new string[2] { "ButtonForegroundPointerOver", "ButtonForegroundPressed" };
 				foreach (string key in keys)
 				{
-					((global::Microsoft.UI.Xaml.FrameworkElement)handlers.add).Resources[key] = owner.SendButton.Background;
+					handlers.add.Resources[key] = owner.SendButton.Background;
 				}
 				// Likewise the background and border brushes for hover and press are made
 				// transparent, keeping the button looking like a text link in every state.
 				keys = new string[4] { "ButtonBackgroundPointerOver", "ButtonBackgroundPressed", "ButtonBorderBrushPointerOver", "ButtonBorderBrushPressed" };
 				foreach (string key in keys)
 				{
-					((global::Microsoft.UI.Xaml.FrameworkElement)handlers.add).Resources[key] = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent);
+					handlers.add.Resources[key] = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent);
 				}
 				global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(handlers.add, "profileMedia.add");
 				handlers.add.Click += handlers.OnAddClick;
@@ -330,7 +329,6 @@ public sealed partial class MainWindow
 		void IAsyncStateMachine.MoveNext()
 		{
 			int currentState = state;
-			MainWindow mainWindow = owner;
 			string result;
 			try
 			{
@@ -340,17 +338,15 @@ public sealed partial class MainWindow
 					TaskAwaiter<Microsoft.Windows.Storage.Pickers.PickFileResult> awaiter;
 					if (currentState != 0)
 					{
-						fileOpenPicker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(mainWindow.AppWindow.Id);
-						string[] array = types;
-						foreach (string item in array)
+						fileOpenPicker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(owner.AppWindow.Id);
+						foreach (string item in types)
 						{
 							fileOpenPicker.FileTypeFilter.Add(item);
 						}
 						awaiter = fileOpenPicker.PickSingleFileAsync().GetAwaiter();
 						if (!awaiter.IsCompleted)
 						{
-							int num2 = (state = 0);
-							currentState = num2;
+							currentState = state = 0;
 							pendingAwaiter = awaiter;
 							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
@@ -360,8 +356,7 @@ public sealed partial class MainWindow
 					{
 						awaiter = pendingAwaiter;
 						pendingAwaiter = default(TaskAwaiter<Microsoft.Windows.Storage.Pickers.PickFileResult>);
-						int num3 = (state = -1);
-						currentState = num3;
+						currentState = state = -1;
 					}
 					// A cancelled pick gives a null result, and the conditional access turns that
 					// into a null path.
@@ -420,7 +415,6 @@ public sealed partial class MainWindow
 		void IAsyncStateMachine.MoveNext()
 		{
 			int currentState = state;
-			MainWindow mainWindow = owner;
 			try
 			{
 				StackPanel stackPanel;
@@ -431,7 +425,7 @@ public sealed partial class MainWindow
 					picker = new ForwardPicker();
 					picker.owner = owner;
 					picker.messages = messages;
-					picker.s = mainWindow.session;
+					picker.s = owner.session;
 					if (picker.s == null || picker.messages.Count == 0)
 					{
 						state = -2;
@@ -439,7 +433,7 @@ public sealed partial class MainWindow
 						builder.SetResult();
 						return;
 					}
-					picker.from = mainWindow.openPeer;
+					picker.from = owner.openPeer;
 					if (picker.from == null)
 					{
 						state = -2;
@@ -448,31 +442,28 @@ public sealed partial class MainWindow
 						return;
 					}
 					picker.target = null;
-					ForwardPicker obj = picker;
 					global::Microsoft.UI.Xaml.Controls.ContentDialog contentDialog = new global::Microsoft.UI.Xaml.Controls.ContentDialog();
-					contentDialog.XamlRoot = mainWindow.Root.XamlRoot;
-					contentDialog.RequestedTheme = mainWindow.Root.ActualTheme;
-					contentDialog.Title = mainWindow.strings.T("Forward Message");
-					contentDialog.CloseButtonText = mainWindow.strings.T("Cancel");
-					obj.dialog = contentDialog;
-					idField = mainWindow.IdField(picker.from);
+					contentDialog.XamlRoot = owner.Root.XamlRoot;
+					contentDialog.RequestedTheme = owner.Root.ActualTheme;
+					contentDialog.Title = owner.strings.T("Forward Message");
+					contentDialog.CloseButtonText = owner.strings.T("Cancel");
+					picker.dialog = contentDialog;
+					idField = owner.IdField(picker.from);
 					picker.field = idField.Item1;
 					stackPanel = idField.Item2;
 					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.field, "forward.id");
-					ForwardPicker obj2 = picker;
 					global::Microsoft.UI.Xaml.Controls.Button button = new global::Microsoft.UI.Xaml.Controls.Button();
-					button.Content = mainWindow.strings.T("Send to This ID");
+					button.Content = owner.strings.T("Send to This ID");
 					button.IsEnabled = false;
-					obj2.send = button;
+					picker.send = button;
 					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.send, "forwardMessage.sendToId");
 					picker.field.TextChanged += picker.OnFieldChanged;
 					picker.send.Click += picker.OnSendClick;
 					picker.search = new global::Microsoft.UI.Xaml.Controls.TextBox
 					{
-						PlaceholderText = mainWindow.strings.T("Search chats")
+						PlaceholderText = owner.strings.T("Search chats")
 					};
-					ForwardPicker obj3 = picker;
-					obj3.chats = new global::Microsoft.UI.Xaml.Controls.ListView
+					picker.chats = new global::Microsoft.UI.Xaml.Controls.ListView
 					{
 						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
 						IsItemClickEnabled = true,
@@ -493,22 +484,20 @@ public sealed partial class MainWindow
 						Spacing = 8.0,
 						Width = 380.0
 					};
-					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(mainWindow.strings.T("Forward to a Quatezo ID")));
+					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(owner.strings.T("Forward to a Quatezo ID")));
 					stackPanel.Children.Add(idField.Item2);
 					stackPanel.Children.Add(picker.send);
-					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(mainWindow.strings.T("Existing Chats")));
+					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(owner.strings.T("Existing Chats")));
 					stackPanel.Children.Add(picker.search);
 					stackPanel.Children.Add(picker.chats);
-					global::Microsoft.UI.Xaml.Controls.ContentDialog contentDialog2 = picker.dialog;
 					global::Microsoft.UI.Xaml.Controls.ScrollViewer scrollViewer = new global::Microsoft.UI.Xaml.Controls.ScrollViewer();
 					scrollViewer.Content = stackPanel;
 					scrollViewer.MaxHeight = 560.0;
-					contentDialog2.Content = scrollViewer;
+					picker.dialog.Content = scrollViewer;
 					awaiter = picker.dialog.ShowAsync().GetAwaiter();
 					if (!awaiter.IsCompleted)
 					{
-						int num2 = (state = 0);
-						currentState = num2;
+						currentState = state = 0;
 						pendingAwaiter = awaiter;
 						builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 						return;
@@ -518,19 +507,18 @@ public sealed partial class MainWindow
 				{
 					awaiter = pendingAwaiter;
 					pendingAwaiter = default(TaskAwaiter<ContentDialogResult>);
-					int num3 = (state = -1);
-					currentState = num3;
+					currentState = state = -1;
 				}
 				awaiter.GetResult();
 				// idSearch is cleared however the dialog closed, including Cancel, so a lookup
 				// left over from the ID field does not outlive the dialog.
-				mainWindow.idSearch = null;
+				owner.idSearch = null;
 				// A forward happens only if a handler set a non-empty target. Closing with Cancel
 				// leaves target null and sends nothing.
 				if (picker.target != null && picker.target.Length > 0)
 				{
 					picker.picked = picker.target;
-					mainWindow.EndSelecting();
+					owner.EndSelecting();
 					// Selection mode ends on the UI thread before the send moves off it. The task
 					// is not awaited, so errors in it do not reach this method's caller.
 					Task.Run(picker.Forward);
@@ -587,7 +575,6 @@ public sealed partial class MainWindow
 		void IAsyncStateMachine.MoveNext()
 		{
 			int currentState = state;
-			MainWindow mainWindow = owner;
 			string? result;
 			try
 			{
@@ -596,7 +583,7 @@ public sealed partial class MainWindow
 				if (currentState != 0)
 				{
 					picker = new LanguagePicker();
-					picker.mine = mainWindow.TranscriptLanguages();
+					picker.mine = owner.TranscriptLanguages();
 					// The languages are sorted by display name using the current culture, so the
 					// order follows the UI language rather than the language codes.
 					picker.choices = Transcriber.Languages().Where(picker.NotMine)
@@ -606,10 +593,9 @@ public sealed partial class MainWindow
 					picker.picked = null;
 					picker.search = new global::Microsoft.UI.Xaml.Controls.TextBox
 					{
-						PlaceholderText = mainWindow.strings.T("Search")
+						PlaceholderText = owner.strings.T("Search")
 					};
-					LanguagePicker obj = picker;
-					obj.list = new global::Microsoft.UI.Xaml.Controls.ListView
+					picker.list = new global::Microsoft.UI.Xaml.Controls.ListView
 					{
 						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
 						IsItemClickEnabled = true,
@@ -617,10 +603,10 @@ public sealed partial class MainWindow
 					};
 					picker.dialog = new global::Microsoft.UI.Xaml.Controls.ContentDialog
 					{
-						XamlRoot = mainWindow.Root.XamlRoot,
-						RequestedTheme = mainWindow.Root.ActualTheme,
-						Title = mainWindow.strings.T("Add Language"),
-						CloseButtonText = mainWindow.strings.T("Cancel")
+						XamlRoot = owner.Root.XamlRoot,
+						RequestedTheme = owner.Root.ActualTheme,
+						Title = owner.strings.T("Add Language"),
+						CloseButtonText = owner.strings.T("Cancel")
 					};
 					picker.search.TextChanged += picker.SearchChanged;
 					picker.list.ItemClick += picker.ItemClicked;
@@ -636,8 +622,7 @@ public sealed partial class MainWindow
 					awaiter = picker.dialog.ShowAsync().GetAwaiter();
 					if (!awaiter.IsCompleted)
 					{
-						int num2 = (state = 0);
-						currentState = num2;
+						currentState = state = 0;
 						pendingAwaiter = awaiter;
 						builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 						return;
@@ -647,8 +632,7 @@ public sealed partial class MainWindow
 				{
 					awaiter = pendingAwaiter;
 					pendingAwaiter = default(TaskAwaiter<ContentDialogResult>);
-					int num3 = (state = -1);
-					currentState = num3;
+					currentState = state = -1;
 				}
 				awaiter.GetResult();
 				result = picker.picked;
@@ -700,7 +684,6 @@ public sealed partial class MainWindow
 		void IAsyncStateMachine.MoveNext()
 		{
 			int currentState = state;
-			MainWindow mainWindow = owner;
 			IReadOnlyList<string> result;
 			try
 			{
@@ -710,17 +693,15 @@ public sealed partial class MainWindow
 					TaskAwaiter<IReadOnlyList<Microsoft.Windows.Storage.Pickers.PickFileResult>> awaiter;
 					if (currentState != 0)
 					{
-						fileOpenPicker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(mainWindow.AppWindow.Id);
-						string[] array = types;
-						foreach (string item in array)
+						fileOpenPicker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(owner.AppWindow.Id);
+						foreach (string item in types)
 						{
 							fileOpenPicker.FileTypeFilter.Add(item);
 						}
 						awaiter = fileOpenPicker.PickMultipleFilesAsync().GetAwaiter();
 						if (!awaiter.IsCompleted)
 						{
-							int num2 = (state = 0);
-							currentState = num2;
+							currentState = state = 0;
 							pendingAwaiter = awaiter;
 							builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
 							return;
@@ -730,8 +711,7 @@ public sealed partial class MainWindow
 					{
 						awaiter = pendingAwaiter;
 						pendingAwaiter = default(TaskAwaiter<IReadOnlyList<Microsoft.Windows.Storage.Pickers.PickFileResult>>);
-						int num3 = (state = -1);
-						currentState = num3;
+						currentState = state = -1;
 					}
 					result = awaiter.GetResult().Select((Microsoft.Windows.Storage.Pickers.PickFileResult f) => f.Path).ToList();
 				}
