@@ -31,7 +31,7 @@ public sealed partial class MainWindow
 	/// <summary>The profile's photos section: heading, the strip with "Add Photo", footnote (nothing without profile media).</summary>
 	private IEnumerable<UIElement> PhotosSection(ProfileDraft d) => new PhotosSectionIterator(-2) { owner = this, draftArgument = d };
 
-	private sealed partial class PhotosSectionIterator : global::System.Collections.Generic.IEnumerable<global::Microsoft.UI.Xaml.UIElement>, global::System.Collections.IEnumerable, global::System.Collections.Generic.IEnumerator<global::Microsoft.UI.Xaml.UIElement>, global::System.Collections.IEnumerator, global::System.IDisposable
+	private sealed partial class PhotosSectionIterator : IEnumerable<UIElement>, System.Collections.IEnumerable, IEnumerator<UIElement>, System.Collections.IEnumerator, IDisposable
 	{
 		private int state;
 
@@ -63,7 +63,7 @@ public sealed partial class MainWindow
 		/// callback and ends. The state is set to -1 before any work, so an exception partway
 		/// through leaves the enumerator finished rather than re-entering a half-built step.
 		/// </summary>
-		bool global::System.Collections.IEnumerator.MoveNext()
+		bool System.Collections.IEnumerator.MoveNext()
 		{
 			switch (state)
 			{
@@ -85,72 +85,72 @@ public sealed partial class MainWindow
 				{
 					return false;
 				}
-				current = global::Quatezo.App.MainWindow.Heading(owner.strings.T("Photos"));
+				current = Heading(owner.strings.T("Photos"));
 				state = 1;
 				return true;
 			case 1:
 			{
 				state = -1;
-				global::Microsoft.UI.Xaml.Controls.StackPanel stackPanel = new global::Microsoft.UI.Xaml.Controls.StackPanel
+				StackPanel stackPanel = new StackPanel
 				{
 					Spacing = 10.0,
-					Padding = new global::Microsoft.UI.Xaml.Thickness(global::Quatezo.App.MainWindow.TileGap)
+					Padding = new Thickness(TileGap)
 				};
 				// Tiles are built with only an Id. Picture is left for later code to fill, and the
 				// strip's template binds to it, so an empty tile shows only the separator-coloured
 				// 72x72 border.
-				owner.mediaTiles = new global::System.Collections.ObjectModel.ObservableCollection<global::Quatezo.App.MediaTile>(global::System.Linq.Enumerable.Select(d.Media, (global::Quatezo.Core.ProfileMediaItem i) => new global::Quatezo.App.MediaTile
+				owner.mediaTiles = new ObservableCollection<MediaTile>(d.Media.Select((ProfileMediaItem i) => new MediaTile
 				{
 					Id = i.Id
 				}));
-				global::Microsoft.UI.Xaml.Controls.ListView listView = new global::Microsoft.UI.Xaml.Controls.ListView
+				ListView listView = new ListView
 				{
 					ItemsSource = owner.mediaTiles,
-					SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
+					SelectionMode = ListViewSelectionMode.None,
 					IsItemClickEnabled = true,
 					CanReorderItems = true,
 					CanDragItems = true,
 					AllowDrop = true,
 					Height = 84.0
 				};
-				global::Microsoft.UI.Xaml.Controls.ScrollViewer.SetHorizontalScrollMode(listView, global::Microsoft.UI.Xaml.Controls.ScrollMode.Enabled);
-				global::Microsoft.UI.Xaml.Controls.ScrollViewer.SetHorizontalScrollBarVisibility(listView, global::Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Hidden);
-				global::Microsoft.UI.Xaml.Controls.ScrollViewer.SetVerticalScrollMode(listView, global::Microsoft.UI.Xaml.Controls.ScrollMode.Disabled);
+				ScrollViewer.SetHorizontalScrollMode(listView, ScrollMode.Enabled);
+				ScrollViewer.SetHorizontalScrollBarVisibility(listView, ScrollBarVisibility.Hidden);
+				ScrollViewer.SetVerticalScrollMode(listView, ScrollMode.Disabled);
 				// The templates are parsed from XAML strings at runtime, so a typo in them
 				// surfaces only as a parse exception when this step runs, not at build time.
-				listView.ItemsPanel = (global::Microsoft.UI.Xaml.Controls.ItemsPanelTemplate)global::Microsoft.UI.Xaml.Markup.XamlReader.Load("<ItemsPanelTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><ItemsStackPanel Orientation='Horizontal' /></ItemsPanelTemplate>");
+				listView.ItemsPanel = (ItemsPanelTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<ItemsPanelTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><ItemsStackPanel Orientation='Horizontal' /></ItemsPanelTemplate>");
 				// ThemeResource QuatezoSeparator must resolve from the resources in scope when
 				// the template is applied, otherwise the tile background fails to load.
-				listView.ItemTemplate = (global::Microsoft.UI.Xaml.DataTemplate)global::Microsoft.UI.Xaml.Markup.XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><Border Width='72' Height='72' CornerRadius='10' Background='{ThemeResource QuatezoSeparator}'><Image Source='{Binding Picture}' Stretch='UniformToFill' /></Border></DataTemplate>");
+				listView.ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><Border Width='72' Height='72' CornerRadius='10' Background='{ThemeResource QuatezoSeparator}'><Image Source='{Binding Picture}' Stretch='UniformToFill' /></Border></DataTemplate>");
 				// Zero padding and MinWidth let the item container shrink to the 72-pixel tile.
 				// The right margin of 8 is the gap between tiles, and 72 plus the 84-pixel strip
 				// height leaves room for the container chrome.
-				listView.ItemContainerStyle = (global::Microsoft.UI.Xaml.Style)global::Microsoft.UI.Xaml.Markup.XamlReader.Load("<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ListViewItem'><Setter Property='Padding' Value='0' /><Setter Property='Margin' Value='0,0,8,0' /><Setter Property='MinWidth' Value='0' /></Style>");
-				global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(listView, "profileMedia.strip");
+				listView.ItemContainerStyle = (Style)Microsoft.UI.Xaml.Markup.XamlReader.Load("<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ListViewItem'><Setter Property='Padding' Value='0' /><Setter Property='Margin' Value='0,0,8,0' /><Setter Property='MinWidth' Value='0' /></Style>");
+				Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(listView, "profileMedia.strip");
 				listView.ItemClick += handlers.OnTileClick;
 				listView.DragItemsCompleted += handlers.OnDragCompleted;
 				listView.RightTapped += handlers.OnTileRightTapped;
 				// The strip is collapsed, not removed, when there are no photos, so the same
 				// ListView and handlers stay in place when the first photo is added.
-				listView.Visibility = ((d.Media.Count > 0) ? global::Microsoft.UI.Xaml.Visibility.Visible : global::Microsoft.UI.Xaml.Visibility.Collapsed);
+				listView.Visibility = ((d.Media.Count > 0) ? Visibility.Visible : Visibility.Collapsed);
 				stackPanel.Children.Add(listView);
-				global::Microsoft.UI.Xaml.Controls.Grid grid = new global::Microsoft.UI.Xaml.Controls.Grid();
-				grid.ColumnDefinitions.Add(new global::Microsoft.UI.Xaml.Controls.ColumnDefinition
+				Grid grid = new Grid();
+				grid.ColumnDefinitions.Add(new ColumnDefinition
 				{
-					Width = new global::Microsoft.UI.Xaml.GridLength(1.0, global::Microsoft.UI.Xaml.GridUnitType.Star)
+					Width = new GridLength(1.0, GridUnitType.Star)
 				});
-				grid.ColumnDefinitions.Add(new global::Microsoft.UI.Xaml.Controls.ColumnDefinition
+				grid.ColumnDefinitions.Add(new ColumnDefinition
 				{
-					Width = global::Microsoft.UI.Xaml.GridLength.Auto
+					Width = GridLength.Auto
 				});
-				global::Microsoft.UI.Xaml.Controls.Button button = new global::Microsoft.UI.Xaml.Controls.Button();
+				Button button = new Button();
 				button.Content = owner.strings.T("Add Photo");
 				// The add button borrows the send button's background brush as its text colour, so
 				// it follows that accent if the brush object itself changes.
 				button.Foreground = owner.SendButton.Background;
-				button.Background = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent);
-				button.BorderThickness = new global::Microsoft.UI.Xaml.Thickness(0.0);
-				button.Padding = new global::Microsoft.UI.Xaml.Thickness(0.0);
+				button.Background = new SolidColorBrush(Colors.Transparent);
+				button.BorderThickness = new Thickness(0.0);
+				button.Padding = new Thickness(0.0);
 				handlers.add = button;
 				// The hover and pressed foreground resources are overridden on the button itself
 				// so the default button style does not swap the accent colour on pointer-over or
@@ -165,28 +165,28 @@ public sealed partial class MainWindow
 				keys = new string[4] { "ButtonBackgroundPointerOver", "ButtonBackgroundPressed", "ButtonBorderBrushPointerOver", "ButtonBorderBrushPressed" };
 				foreach (string key in keys)
 				{
-					handlers.add.Resources[key] = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent);
+					handlers.add.Resources[key] = new SolidColorBrush(Colors.Transparent);
 				}
-				global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(handlers.add, "profileMedia.add");
+				Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(handlers.add, "profileMedia.add");
 				handlers.add.Click += handlers.OnAddClick;
 				grid.Children.Add(handlers.add);
 				// The footer border sits in the Auto column to the right of the star column
 				// holding the add button. It is kept on the window so other code can fill it
 				// later.
-				owner.mediaFooter = new global::Microsoft.UI.Xaml.Controls.Border
+				owner.mediaFooter = new Border
 				{
-					VerticalAlignment = global::Microsoft.UI.Xaml.VerticalAlignment.Center
+					VerticalAlignment = VerticalAlignment.Center
 				};
-				global::Microsoft.UI.Xaml.Controls.Grid.SetColumn(owner.mediaFooter, 1);
+				Grid.SetColumn(owner.mediaFooter, 1);
 				grid.Children.Add(owner.mediaFooter);
 				stackPanel.Children.Add(grid);
-				current = global::Quatezo.App.MainWindow.Group(stackPanel);
+				current = Group(stackPanel);
 				state = 2;
 				return true;
 			}
 			case 2:
 				state = -1;
-				current = global::Quatezo.App.MainWindow.Footnote(owner.strings.T("Up to 10 photos and GIFs. They are shown to those who can see your profile photo."));
+				current = Footnote(owner.strings.T("Up to 10 photos and GIFs. They are shown to those who can see your profile photo."));
 				state = 3;
 				return true;
 			case 3:
@@ -201,38 +201,38 @@ public sealed partial class MainWindow
 			}
 		}
 
-		global::Microsoft.UI.Xaml.UIElement global::System.Collections.Generic.IEnumerator<global::Microsoft.UI.Xaml.UIElement>.Current
+		UIElement IEnumerator<UIElement>.Current
 		{
-			[global::System.Diagnostics.DebuggerHidden]
+			[DebuggerHidden]
 			get
 			{
 				return current;
 			}
 		}
 
-		[global::System.Diagnostics.DebuggerHidden]
-		void global::System.Collections.IEnumerator.Reset()
+		[DebuggerHidden]
+		void System.Collections.IEnumerator.Reset()
 		{
-			throw new global::System.NotSupportedException();
+			throw new NotSupportedException();
 		}
 
-		object global::System.Collections.IEnumerator.Current
+		object System.Collections.IEnumerator.Current
 		{
-			[global::System.Diagnostics.DebuggerHidden]
+			[DebuggerHidden]
 			get
 			{
 				return current;
 			}
 		}
 
-		[global::System.Diagnostics.DebuggerHidden]
-		global::System.Collections.Generic.IEnumerator<global::Microsoft.UI.Xaml.UIElement> global::System.Collections.Generic.IEnumerable<global::Microsoft.UI.Xaml.UIElement>.GetEnumerator()
+		[DebuggerHidden]
+		IEnumerator<UIElement> IEnumerable<UIElement>.GetEnumerator()
 		{
 			PhotosSectionIterator iterator;
 			// The instance is reused only on the first enumeration by the creating thread, when
 			// the state is still -2. Any other call gets a fresh copy, so enumerating twice builds
 			// two independent sections.
-			if (state == -2 && initialThreadId == global::System.Environment.CurrentManagedThreadId)
+			if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
 			{
 				state = 0;
 				iterator = this;
@@ -248,10 +248,10 @@ public sealed partial class MainWindow
 			return iterator;
 		}
 
-		[global::System.Diagnostics.DebuggerHidden]
-		global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()
+		[DebuggerHidden]
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return ((global::System.Collections.Generic.IEnumerable<global::Microsoft.UI.Xaml.UIElement>)this).GetEnumerator();
+			return ((IEnumerable<UIElement>)this).GetEnumerator();
 		}
 	}
 
@@ -442,7 +442,7 @@ public sealed partial class MainWindow
 						return;
 					}
 					picker.target = null;
-					global::Microsoft.UI.Xaml.Controls.ContentDialog contentDialog = new global::Microsoft.UI.Xaml.Controls.ContentDialog();
+					ContentDialog contentDialog = new ContentDialog();
 					contentDialog.XamlRoot = owner.Root.XamlRoot;
 					contentDialog.RequestedTheme = owner.Root.ActualTheme;
 					contentDialog.Title = owner.strings.T("Forward Message");
@@ -451,21 +451,21 @@ public sealed partial class MainWindow
 					idField = owner.IdField(picker.from);
 					picker.field = idField.Item1;
 					stackPanel = idField.Item2;
-					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.field, "forward.id");
-					global::Microsoft.UI.Xaml.Controls.Button button = new global::Microsoft.UI.Xaml.Controls.Button();
+					Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.field, "forward.id");
+					Button button = new Button();
 					button.Content = owner.strings.T("Send to This ID");
 					button.IsEnabled = false;
 					picker.send = button;
-					global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.send, "forwardMessage.sendToId");
+					Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(picker.send, "forwardMessage.sendToId");
 					picker.field.TextChanged += picker.OnFieldChanged;
 					picker.send.Click += picker.OnSendClick;
-					picker.search = new global::Microsoft.UI.Xaml.Controls.TextBox
+					picker.search = new TextBox
 					{
 						PlaceholderText = owner.strings.T("Search chats")
 					};
-					picker.chats = new global::Microsoft.UI.Xaml.Controls.ListView
+					picker.chats = new ListView
 					{
-						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
+						SelectionMode = ListViewSelectionMode.None,
 						IsItemClickEnabled = true,
 						MaxHeight = NoteOverlaySide
 					};
@@ -479,18 +479,18 @@ public sealed partial class MainWindow
 					// The list is filled once before the dialog is shown, so it is not empty until
 					// the first search keystroke.
 					picker.ShowChats();
-					stackPanel = new global::Microsoft.UI.Xaml.Controls.StackPanel
+					stackPanel = new StackPanel
 					{
 						Spacing = 8.0,
 						Width = 380.0
 					};
-					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(owner.strings.T("Forward to a Quatezo ID")));
+					stackPanel.Children.Add(Heading(owner.strings.T("Forward to a Quatezo ID")));
 					stackPanel.Children.Add(idField.Item2);
 					stackPanel.Children.Add(picker.send);
-					stackPanel.Children.Add(global::Quatezo.App.MainWindow.Heading(owner.strings.T("Existing Chats")));
+					stackPanel.Children.Add(Heading(owner.strings.T("Existing Chats")));
 					stackPanel.Children.Add(picker.search);
 					stackPanel.Children.Add(picker.chats);
-					global::Microsoft.UI.Xaml.Controls.ScrollViewer scrollViewer = new global::Microsoft.UI.Xaml.Controls.ScrollViewer();
+					ScrollViewer scrollViewer = new ScrollViewer();
 					scrollViewer.Content = stackPanel;
 					scrollViewer.MaxHeight = 560.0;
 					picker.dialog.Content = scrollViewer;
@@ -587,21 +587,21 @@ public sealed partial class MainWindow
 					// The languages are sorted by display name using the current culture, so the
 					// order follows the UI language rather than the language codes.
 					picker.choices = Transcriber.Languages().Where(picker.NotMine)
-						.Select((string c) => (c, global::Quatezo.App.MainWindow.LanguageName(c)))
+						.Select((string c) => (c, LanguageName(c)))
 						.OrderBy(((string, string) c) => c.Item2, StringComparer.CurrentCulture)
 						.ToList();
 					picker.picked = null;
-					picker.search = new global::Microsoft.UI.Xaml.Controls.TextBox
+					picker.search = new TextBox
 					{
 						PlaceholderText = owner.strings.T("Search")
 					};
-					picker.list = new global::Microsoft.UI.Xaml.Controls.ListView
+					picker.list = new ListView
 					{
-						SelectionMode = global::Microsoft.UI.Xaml.Controls.ListViewSelectionMode.None,
+						SelectionMode = ListViewSelectionMode.None,
 						IsItemClickEnabled = true,
 						Height = 360.0
 					};
-					picker.dialog = new global::Microsoft.UI.Xaml.Controls.ContentDialog
+					picker.dialog = new ContentDialog
 					{
 						XamlRoot = owner.Root.XamlRoot,
 						RequestedTheme = owner.Root.ActualTheme,
@@ -611,7 +611,7 @@ public sealed partial class MainWindow
 					picker.search.TextChanged += picker.SearchChanged;
 					picker.list.ItemClick += picker.ItemClicked;
 					picker.Refill();
-					stackPanel = new global::Microsoft.UI.Xaml.Controls.StackPanel
+					stackPanel = new StackPanel
 					{
 						Spacing = 8.0,
 						Width = MediaMaxWidth
