@@ -67,12 +67,11 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetAutomationId(save, "profile.save");
         var spinning = new ProgressRing { IsActive = true, Width = 20, Height = 20 };
-        FrameworkElement saveButton = spinning;
         Grid.SetColumn(save, 1);
-        Grid.SetColumn(saveButton, 1);
+        Grid.SetColumn(spinning, 1);
         // While a save is in flight the header shows a spinner in place of the button, so a second
         // save cannot be started from this form.
-        head.Children.Add(ownProfile?.Saving == true ? saveButton : save);
+        head.Children.Add(ownProfile?.Saving == true ? spinning : save);
         save.Click += (_, _) => SaveProfile();
 
         var avatar = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
@@ -458,8 +457,8 @@ public sealed partial class MainWindow : Window
         }
 
         menu.Items.Add(new MenuFlyoutSeparator());
-        ((Control)item("Remove", "\uE74D", () =>
-            { set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null }); return Task.CompletedTask; }))
+        item("Remove", "\uE74D", () =>
+            { set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null }); return Task.CompletedTask; })
             .Foreground = NotSentBrush;
         return menu;
     }

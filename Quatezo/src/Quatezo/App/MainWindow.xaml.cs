@@ -43,10 +43,10 @@ public sealed partial class MainWindow : Window
         var all = callLog?.All() ?? [];
         var query = SearchBox.Text.Trim();
         var rows = all.Where(e => CallMatches(e, query)).Select(e => new CallRow(this, e)).ToList();
-        var picked = selectingCalls ? ((IList<object>)CallList.SelectedItems).OfType<CallRow>().Select(r => r.Id).ToHashSet() : [];
+        var picked = selectingCalls ? CallList.SelectedItems.OfType<CallRow>().Select(r => r.Id).ToHashSet() : [];
         callRows = rows;
         CallList.ItemsSource = rows;
-        if (selectingCalls) foreach (var row in rows.Where(r => picked.Contains(r.Id))) ((IList<object>)CallList.SelectedItems).Add(row);
+        if (selectingCalls) foreach (var row in rows.Where(r => picked.Contains(r.Id))) CallList.SelectedItems.Add(row);
         CallsEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         CallsEmptyTitle.Text = all.Count == 0 ? strings.T("No calls yet") : strings.T("No Results");
         CallsEmptyHint.Text = all.Count == 0 ? "" : strings.T("No calls matching \"%@\"", query);
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
         selectingCalls = true;
         CallList.SelectionMode = ListViewSelectionMode.Multiple;
         CallList.IsItemClickEnabled = false;
-        ((IList<object>)CallList.SelectedItems).Add(row);
+        CallList.SelectedItems.Add(row);
         ShowCallsSelection();
         e.Handled = true;
     }
@@ -83,9 +83,9 @@ public sealed partial class MainWindow : Window
         CallsSelectBar.Visibility = selectingCalls ? Visibility.Visible : Visibility.Collapsed;
         ClearCallsButton.Visibility = !selectingCalls && callRows.Count > 0 && tab == "calls" ? Visibility.Visible : Visibility.Collapsed;
         CallsSelectCancel.Content = strings.T("Cancel");
-        CallsSelectCount.Text = strings.T("%lld selected", ((IList<object>)CallList.SelectedItems).Count);
+        CallsSelectCount.Text = strings.T("%lld selected", CallList.SelectedItems.Count);
         CallsSelectDeleteText.Text = strings.T("Delete");
-        CallsSelectDelete.IsEnabled = ((IList<object>)CallList.SelectedItems).Count > 0;
+        CallsSelectDelete.IsEnabled = CallList.SelectedItems.Count > 0;
     }
     void EndCallsSelection()
     {
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
     void CallsSelectCancel_Click(object sender, RoutedEventArgs e) => EndCallsSelection();
     void CallsSelectDelete_Click(object sender, RoutedEventArgs e)
     {
-        var ids = ((IList<object>)CallList.SelectedItems).OfType<CallRow>().Select(r => r.Id).ToList();
+        var ids = CallList.SelectedItems.OfType<CallRow>().Select(r => r.Id).ToList();
         EndCallsSelection();
         if (ids.Count > 0) callLog?.Delete(ids);
     }
