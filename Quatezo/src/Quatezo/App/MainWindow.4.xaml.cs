@@ -12,9 +12,9 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>The signed-in library, freshly walked — a walk is a Bible or two, off the
     /// thread it was called on.</summary>
-    private async System.Threading.Tasks.Task Library(MediaLibrary library, double cell, Action<string> pick)
+    private async Task Library(MediaLibrary library, double cell, Action<string> pick)
     {
-        IReadOnlyList<string> all = await System.Threading.Tasks.Task.Run(library.All);
+        IReadOnlyList<string> all = await Task.Run(library.All);
         LibraryList.Children.Clear();
         LibraryList.Children.Add(LibraryHeader(library, all));
         var grid = new GridView { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
@@ -25,11 +25,11 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         var none = new TextBlock { Text = strings.T("Nothing there", []), Opacity = 0.7, Visibility = Visibility.Collapsed };
-        async System.Threading.Tasks.Task Reload()
+        async Task Reload()
         {
             // Save and Remove change the library, so it is walked again off the UI thread before
             // the grid is rebuilt.
-            all = await System.Threading.Tasks.Task.Run(library.All);
+            all = await Task.Run(library.All);
             Refresh();
         }
         void Refresh()
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
     /// format; cameraChanged runs when either camera choice changes.</summary>
     private void MediaDevicePages(StackPanel mic, StackPanel camera, Action? cameraChanged = null)
     {
-        async System.Threading.Tasks.Task Fill()
+        async Task Fill()
         {
             DeviceInformationCollection microphones = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
             DeviceInformationCollection cameras = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         // Probing formats can take long, so it runs on a background thread; IsBackground keeps it
         // from holding the process open on exit. Only the UI thread may touch the picker, hence
         // the TryEnqueue below.
-        new System.Threading.Thread(() =>
+        new Thread(() =>
         {
             (string, List<(int, int)>)? found = null;
             try
