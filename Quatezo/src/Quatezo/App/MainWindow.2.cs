@@ -198,7 +198,7 @@ public sealed partial class MainWindow
 			lock (test.Gate)
 			{
 				// 30 * 48000 samples is 30 seconds at 48000 samples a second
-				if (test.Recording && test.Recorded.Count >= 30 * 48000)
+				if (test.Recording && test.Recorded.Count >= DiagnosticAudio.MaxSeconds * 48000)
 					test.Recording = false;
 			}
 

@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
                 var height = decoder.OrientedPixelHeight;
                 // Scale so the longer side is at most 2048 pixels and never upscale. A 4000x3000
                 // photo gets scale 0.512, giving 2048x1536, while a 1000x800 photo keeps scale 1.
-                var scale = Math.Min(1d, 2048d / Math.Max(width, height));
+                var scale = Math.Min(1d, (double)AvatarCrop.WorkingPixel / Math.Max(width, height));
                 // Clamp each side to at least 1 so that a very thin image cannot round to a
                 // zero-sized bitmap.
                 var scaledWidth = Math.Max(1u, (uint) Math.Round(width * scale));
