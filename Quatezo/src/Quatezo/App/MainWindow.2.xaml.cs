@@ -140,9 +140,9 @@ public sealed partial class MainWindow : Window
                 })));
         }
 
-        // The add row disappears once the list reaches PollMaxOptions entries; below that it
+        // The add row disappears once the list reaches 10 entries; below that it
         // appends an empty mobile number.
-        if (d.Phones.Count < PollMaxOptions)
+        if (d.Phones.Count < 10)
         {
             phones.Add(Row(strings!.T("Add Phone"),
                 onActivate: () => SetProfileDraft(d with { Phones = d.Phones.Append(new PhoneNumber("", "mobile", new())).ToList() }),
@@ -347,7 +347,7 @@ public sealed partial class MainWindow : Window
         Action<string> typed, Action<ProfileVisibility> shown, bool tall, Action? onRemove)
     {
         var box = new TextBox { PlaceholderText = label, Text = text, IsSpellCheckEnabled = false, AcceptsReturn = tall, TextWrapping = tall ? TextWrapping.Wrap : TextWrapping.NoWrap };
-        if (tall) box.MinHeight = SlideThreshold;
+        if (tall) box.MinHeight = 80;
         AutomationProperties.SetAutomationId(box, automationId);
         AutomationProperties.SetName(box, label);
         void HandOver()

@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
     private async Task<string?> AskLinkAddress(string? current)
     {
         var address = new TextBox { Text = current ?? "https://", PlaceholderText = "https://" };
-        address.MinWidth = MediaMaxWidth;
+        address.MinWidth = 320;
         AutomationProperties.SetAutomationId(address, "richEditor.linkAddress");
         var dialog = new ContentDialog();
         dialog.XamlRoot = Root.XamlRoot;

@@ -467,7 +467,7 @@ public sealed partial class MainWindow
 					{
 						SelectionMode = ListViewSelectionMode.None,
 						IsItemClickEnabled = true,
-						MaxHeight = NoteOverlaySide
+						MaxHeight = 260.0
 					};
 					// The chat list is captured once when the dialog opens. Search filtering works
 					// over this snapshot, so chats that arrive while the dialog is open do not
@@ -614,7 +614,7 @@ public sealed partial class MainWindow
 					stackPanel = new StackPanel
 					{
 						Spacing = 8.0,
-						Width = MediaMaxWidth
+						Width = 320.0
 					};
 					stackPanel.Children.Add(picker.search);
 					stackPanel.Children.Add(picker.list);

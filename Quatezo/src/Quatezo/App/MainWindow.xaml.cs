@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
     }
     string CallStatus(CallHistoryEntry e) => e.Status switch
     {
-        CallHistoryStatus.Completed => $"{(e.DurationMs + MinRecordingMs) / 1000 / 60}:{(e.DurationMs + MinRecordingMs) / 1000 % 60:00}",
+        CallHistoryStatus.Completed => $"{(e.DurationMs + 500) / 1000 / 60}:{(e.DurationMs + 500) / 1000 % 60:00}",
         CallHistoryStatus.Missed => strings.T("Missed"),
         CallHistoryStatus.Declined => strings.T("Declined"),
         CallHistoryStatus.Cancelled => strings.T("Cancelled"),
