@@ -7,7 +7,7 @@ using Quatezo.Core;
 namespace Quatezo.App;
 
 /// <summary>
-/// The GIF and sticker library's cells (Library and LibraryCell in MainWindow.4.xaml.cs lay them
+/// The GIF and sticker library's cells (Library and LibraryCell in MainWindow.LibraryAndCameraFormats.cs lay them
 /// out), and the send of a picked or recorded file to the open chat.
 /// </summary>
 public sealed partial class MainWindow : Window
