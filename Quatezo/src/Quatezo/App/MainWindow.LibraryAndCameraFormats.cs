@@ -20,11 +20,11 @@ public sealed partial class MainWindow : Window
         var grid = new GridView { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
         TextBox search = new()
         {
-            PlaceholderText = strings.T("Filter by title, artist, album or folder", []),
+            PlaceholderText = strings.T("Filter by title, artist, album or folder"),
             Width = 260,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        var none = new TextBlock { Text = strings.T("Nothing there", []), Opacity = 0.7, Visibility = Visibility.Collapsed };
+        var none = new TextBlock { Text = strings.T("Nothing there"), Opacity = 0.7, Visibility = Visibility.Collapsed };
         async Task Reload()
         {
             // Save and Remove change the library, so it is walked again off the UI thread before
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         }
         stack.Children.Add(caption);
         MenuFlyout flyout = new();
-        MenuFlyoutItem edit = new() { Text = strings.T("Edit", []) };
+        MenuFlyoutItem edit = new() { Text = strings.T("Edit") };
         edit.Click += async (_, _) =>
         {
             var box = new TextBox { Text = library.Caption(path) };
@@ -106,10 +106,10 @@ public sealed partial class MainWindow : Window
             {
                 XamlRoot = Root.XamlRoot,
                 RequestedTheme = Root.ActualTheme,
-                Title = strings.T("Edit Caption", []),
+                Title = strings.T("Edit Caption"),
                 Content = box,
-                PrimaryButtonText = strings.T("Save", []),
-                CloseButtonText = strings.T("Cancel", []),
+                PrimaryButtonText = strings.T("Save"),
+                CloseButtonText = strings.T("Cancel"),
                 DefaultButton = ContentDialogButton.Primary,
             };
             // The caption changes only on Save, and this cell shows it at once.
@@ -124,13 +124,13 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception e) { AppLog.Write("caption: " + e.Message); }
         };
-        MenuFlyoutItem save = new() { Text = strings.T("Save", []) };
+        MenuFlyoutItem save = new() { Text = strings.T("Save") };
         save.Click += (_, _) =>
         {
             library.Save(path);
             changed();
         };
-        MenuFlyoutItem remove = new() { Text = strings.T("Remove", []) };
+        MenuFlyoutItem remove = new() { Text = strings.T("Remove") };
         remove.Click += (_, _) =>
         {
             library.Remove(path);
@@ -153,17 +153,17 @@ public sealed partial class MainWindow : Window
         {
             DeviceInformationCollection microphones = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
             DeviceInformationCollection cameras = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
-            mic.Children.Add(Row(strings.T("Access", []), AccessView(
+            mic.Children.Add(Row(strings.T("Access"), AccessView(
                 DeviceClass.AudioCapture, "ms-settings:privacy-microphone", "")));
-            mic.Children.Add(Row(strings.T("Input device", []), DevicePicker(microphones, AppSettings.MicrophoneId,
+            mic.Children.Add(Row(strings.T("Input device"), DevicePicker(microphones, AppSettings.MicrophoneId,
                 id => AppSettings.MicrophoneId = id, "media.microphone")));
-            mic.Children.Add(Row(strings.T("Sample rate", []), new TextBlock
+            mic.Children.Add(Row(strings.T("Sample rate"), new TextBlock
             {
                 Text = "48 kHz",
                 Opacity = 0.7,
                 VerticalAlignment = VerticalAlignment.Center,
             }));
-            camera.Children.Add(Row(strings.T("Access", []), AccessView(
+            camera.Children.Add(Row(strings.T("Access"), AccessView(
                 DeviceClass.VideoCapture, "ms-settings:privacy-webcam", "")));
             // The format picker is created before the camera picker so SelectCamera can refill it
             // when the camera changes.
@@ -174,9 +174,9 @@ public sealed partial class MainWindow : Window
                 FillCameraFormats(format);
                 cameraChanged?.Invoke();
             }
-            camera.Children.Add(Row(strings.T("Camera", []),
+            camera.Children.Add(Row(strings.T("Camera"),
                 DevicePicker(cameras, AppSettings.CameraId, SelectCamera, "media.camera")));
-            camera.Children.Add(Row(strings.T("Format", []), format));
+            camera.Children.Add(Row(strings.T("Format"), format));
         }
         // Fill runs without being awaited; device lookups finish after this method returns, and
         // the rows appear then.
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
         picker.Items.Clear();
         picker.Items.Add(new ComboBoxItem
         {
-            Content = strings.T("Working it out, one format at a time…", []),
+            Content = strings.T("Working it out, one format at a time…"),
             IsEnabled = false,
         });
         picker.SelectedIndex = 0;
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
                         bool opens = !stalled.Contains(size);
                         picker.Items.Add(new ComboBoxItem
                         {
-                            Content = opens ? shown : strings.T("%@ — the camera gives no frames", [shown]),
+                            Content = opens ? shown : strings.T("%@ — the camera gives no frames", shown),
                             Tag = size,
                             IsEnabled = opens,
                         });
