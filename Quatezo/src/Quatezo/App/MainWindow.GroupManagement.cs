@@ -250,7 +250,7 @@ public sealed partial class MainWindow
             var text = name.Text.Trim();
             // Uses the first text element, not the first char, so a surrogate pair or combining
             // sequence stays whole; an empty or blank name shows "?".
-            return text.Length == 0 ? "?" : System.Globalization.StringInfo.GetNextTextElement(text).ToUpperInvariant();
+            return text.Length == 0 ? "?" : StringInfo.GetNextTextElement(text).ToUpperInvariant();
         }
         public void DrawTop()
         {
@@ -265,7 +265,7 @@ public sealed partial class MainWindow
             var text = picture.Avatar == null && picture.AvatarColor == null ? "Add" : "Edit";
             UI.Button edit = new() { Content = MainWindow.strings.T(text), HorizontalAlignment = HorizontalAlignment.Center,
                 Foreground = MainWindow.SendButton.Background, Background = new SolidColorBrush(Colors.Transparent),
-                BorderThickness = new Microsoft.UI.Xaml.Thickness(0) };
+                BorderThickness = new Thickness(0) };
             // Choosing a new picture replaces the draft and redraws, which also updates the Add or
             // Edit label.
             edit.Flyout = MainWindow.AvatarMenu(picture, () => picture, d => { picture = d; DrawTop(); }, false);
