@@ -258,7 +258,7 @@ public sealed partial class MainWindow
             // The drawn initial is remembered so NameChanged can skip redraws while the first
             // letter stays the same.
             var initial = drawnInitial = Initial();
-            var avatar = (FrameworkElement)MainWindow.OwnAvatar(picture, 100, initial);
+            var avatar = MainWindow.OwnAvatar(picture, 100, initial);
             avatar.HorizontalAlignment = HorizontalAlignment.Center;
             top.Children.Add(avatar);
             // The button reads Add when neither a picture nor a colour is set, otherwise Edit.
