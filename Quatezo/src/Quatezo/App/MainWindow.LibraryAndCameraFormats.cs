@@ -12,24 +12,24 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>The signed-in library, freshly walked — a walk is a Bible or two, off the
     /// thread it was called on.</summary>
-    private async System.Threading.Tasks.Task Library(MediaLibrary library, double cell, Action<string> pick)
+    private async Task Library(MediaLibrary library, double cell, Action<string> pick)
     {
-        IReadOnlyList<string> all = await System.Threading.Tasks.Task.Run(library.All);
+        IReadOnlyList<string> all = await Task.Run(library.All);
         LibraryList.Children.Clear();
         LibraryList.Children.Add(LibraryHeader(library, all));
         var grid = new GridView { SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
         TextBox search = new()
         {
-            PlaceholderText = strings.T("Filter by title, artist, album or folder", []),
+            PlaceholderText = strings.T("Filter by title, artist, album or folder"),
             Width = 260,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        var none = new TextBlock { Text = strings.T("Nothing there", []), Opacity = 0.7, Visibility = Visibility.Collapsed };
-        async System.Threading.Tasks.Task Reload()
+        var none = new TextBlock { Text = strings.T("Nothing there"), Opacity = 0.7, Visibility = Visibility.Collapsed };
+        async Task Reload()
         {
             // Save and Remove change the library, so it is walked again off the UI thread before
             // the grid is rebuilt.
-            all = await System.Threading.Tasks.Task.Run(library.All);
+            all = await Task.Run(library.All);
             Refresh();
         }
         void Refresh()
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         }
         stack.Children.Add(caption);
         MenuFlyout flyout = new();
-        MenuFlyoutItem edit = new() { Text = strings.T("Edit", []) };
+        MenuFlyoutItem edit = new() { Text = strings.T("Edit") };
         edit.Click += async (_, _) =>
         {
             var box = new TextBox { Text = library.Caption(path) };
@@ -106,10 +106,10 @@ public sealed partial class MainWindow : Window
             {
                 XamlRoot = Root.XamlRoot,
                 RequestedTheme = Root.ActualTheme,
-                Title = strings.T("Edit Caption", []),
+                Title = strings.T("Edit Caption"),
                 Content = box,
-                PrimaryButtonText = strings.T("Save", []),
-                CloseButtonText = strings.T("Cancel", []),
+                PrimaryButtonText = strings.T("Save"),
+                CloseButtonText = strings.T("Cancel"),
                 DefaultButton = ContentDialogButton.Primary,
             };
             // The caption changes only on Save, and this cell shows it at once.
@@ -124,13 +124,13 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception e) { AppLog.Write("caption: " + e.Message); }
         };
-        MenuFlyoutItem save = new() { Text = strings.T("Save", []) };
+        MenuFlyoutItem save = new() { Text = strings.T("Save") };
         save.Click += (_, _) =>
         {
             library.Save(path);
             changed();
         };
-        MenuFlyoutItem remove = new() { Text = strings.T("Remove", []) };
+        MenuFlyoutItem remove = new() { Text = strings.T("Remove") };
         remove.Click += (_, _) =>
         {
             library.Remove(path);
@@ -149,21 +149,21 @@ public sealed partial class MainWindow : Window
     /// format; cameraChanged runs when either camera choice changes.</summary>
     private void MediaDevicePages(StackPanel mic, StackPanel camera, Action? cameraChanged = null)
     {
-        async System.Threading.Tasks.Task Fill()
+        async Task Fill()
         {
             DeviceInformationCollection microphones = await DeviceInformation.FindAllAsync(DeviceClass.AudioCapture);
             DeviceInformationCollection cameras = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
-            mic.Children.Add(Row(strings.T("Access", []), AccessView(
+            mic.Children.Add(Row(strings.T("Access"), AccessView(
                 DeviceClass.AudioCapture, "ms-settings:privacy-microphone", "")));
-            mic.Children.Add(Row(strings.T("Input device", []), DevicePicker(microphones, AppSettings.MicrophoneId,
+            mic.Children.Add(Row(strings.T("Input device"), DevicePicker(microphones, AppSettings.MicrophoneId,
                 id => AppSettings.MicrophoneId = id, "media.microphone")));
-            mic.Children.Add(Row(strings.T("Sample rate", []), new TextBlock
+            mic.Children.Add(Row(strings.T("Sample rate"), new TextBlock
             {
                 Text = "48 kHz",
                 Opacity = 0.7,
                 VerticalAlignment = VerticalAlignment.Center,
             }));
-            camera.Children.Add(Row(strings.T("Access", []), AccessView(
+            camera.Children.Add(Row(strings.T("Access"), AccessView(
                 DeviceClass.VideoCapture, "ms-settings:privacy-webcam", "")));
             // The format picker is created before the camera picker so SelectCamera can refill it
             // when the camera changes.
@@ -174,9 +174,9 @@ public sealed partial class MainWindow : Window
                 FillCameraFormats(format);
                 cameraChanged?.Invoke();
             }
-            camera.Children.Add(Row(strings.T("Camera", []),
+            camera.Children.Add(Row(strings.T("Camera"),
                 DevicePicker(cameras, AppSettings.CameraId, SelectCamera, "media.camera")));
-            camera.Children.Add(Row(strings.T("Format", []), format));
+            camera.Children.Add(Row(strings.T("Format"), format));
         }
         // Fill runs without being awaited; device lookups finish after this method returns, and
         // the rows appear then.
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
         picker.Items.Clear();
         picker.Items.Add(new ComboBoxItem
         {
-            Content = strings.T("Working it out, one format at a time…", []),
+            Content = strings.T("Working it out, one format at a time…"),
             IsEnabled = false,
         });
         picker.SelectedIndex = 0;
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         // Probing formats can take long, so it runs on a background thread; IsBackground keeps it
         // from holding the process open on exit. Only the UI thread may touch the picker, hence
         // the TryEnqueue below.
-        new System.Threading.Thread(() =>
+        new Thread(() =>
         {
             (string, List<(int, int)>)? found = null;
             try
@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
                         bool opens = !stalled.Contains(size);
                         picker.Items.Add(new ComboBoxItem
                         {
-                            Content = opens ? shown : strings.T("%@ — the camera gives no frames", [shown]),
+                            Content = opens ? shown : strings.T("%@ — the camera gives no frames", shown),
                             Tag = size,
                             IsEnabled = opens,
                         });

@@ -67,12 +67,11 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetAutomationId(save, "profile.save");
         var spinning = new ProgressRing { IsActive = true, Width = 20, Height = 20 };
-        FrameworkElement saveButton = spinning;
         Grid.SetColumn(save, 1);
-        Grid.SetColumn(saveButton, 1);
+        Grid.SetColumn(spinning, 1);
         // While a save is in flight the header shows a spinner in place of the button, so a second
         // save cannot be started from this form.
-        head.Children.Add(ownProfile?.Saving == true ? saveButton : save);
+        head.Children.Add(ownProfile?.Saving == true ? spinning : save);
         save.Click += (_, _) => SaveProfile();
 
         var avatar = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
@@ -141,9 +140,9 @@ public sealed partial class MainWindow : Window
                 })));
         }
 
-        // The add row disappears once the list reaches PollMaxOptions entries; below that it
+        // The add row disappears once the list reaches 10 entries; below that it
         // appends an empty mobile number.
-        if (d.Phones.Count < PollMaxOptions)
+        if (d.Phones.Count < 10)
         {
             phones.Add(Row(strings!.T("Add Phone"),
                 onActivate: () => SetProfileDraft(d with { Phones = d.Phones.Append(new PhoneNumber("", "mobile", new())).ToList() }),
@@ -348,7 +347,7 @@ public sealed partial class MainWindow : Window
         Action<string> typed, Action<ProfileVisibility> shown, bool tall, Action? onRemove)
     {
         var box = new TextBox { PlaceholderText = label, Text = text, IsSpellCheckEnabled = false, AcceptsReturn = tall, TextWrapping = tall ? TextWrapping.Wrap : TextWrapping.NoWrap };
-        if (tall) box.MinHeight = SlideThreshold;
+        if (tall) box.MinHeight = 80;
         AutomationProperties.SetAutomationId(box, automationId);
         AutomationProperties.SetName(box, label);
         void HandOver()
@@ -458,8 +457,8 @@ public sealed partial class MainWindow : Window
         }
 
         menu.Items.Add(new MenuFlyoutSeparator());
-        ((Control)item("Remove", "\uE74D", () =>
-            { set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null }); return Task.CompletedTask; }))
+        item("Remove", "\uE74D", () =>
+            { set(current() with { Avatar = null, AvatarEmoji = null, AvatarColor = null }); return Task.CompletedTask; })
             .Foreground = NotSentBrush;
         return menu;
     }
