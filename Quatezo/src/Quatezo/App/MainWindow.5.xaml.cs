@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         if (ids.Count == 0) return;
         var viewer = new ProfileViewer
         {
-            bfo = this, media = media, ids = ids, at = at, username = username, own = own,
+            owner = this, media = media, ids = ids, at = at, username = username, own = own,
             page = new Grid { Width = 560, Height = 480, Background = new SolidColorBrush(Colors.Black) },
             thumbs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center },
         };
@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
 
     private sealed partial class ProfileViewer
     {
-        public MainWindow bfo = null!;
+        public MainWindow owner = null!;
         public ProfileMedia media = null!;
         public List<string> ids = null!;
         public int at;
@@ -117,16 +117,16 @@ public sealed partial class MainWindow : Window
                     {
                         var ask = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
                             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 16) };
-                        ask.Children.Add(new TextBlock { Text = bfo.strings.T("Delete this photo?"),
+                        ask.Children.Add(new TextBlock { Text = owner.strings.T("Delete this photo?"),
                             Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), HorizontalAlignment = HorizontalAlignment.Center });
                         var row = new StackPanel { Orientation = Orientation.Horizontal,
                             Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-                        var del = new Button { Content = bfo.strings.T("Delete"), Foreground = bfo.NotSentBrush };
+                        var del = new Button { Content = owner.strings.T("Delete"), Foreground = owner.NotSentBrush };
                         // The id is removed from the list only after `media.Delete` is called.
                         // `Show` then clamps `at` and closes the viewer if nothing is left.
                         del.Click += (_, _) => { media.Delete(id); ids.RemoveAt(at); Show(); };
                         row.Children.Add(del);
-                        var keep = new Button { Content = bfo.strings.T("Cancel") };
+                        var keep = new Button { Content = owner.strings.T("Cancel") };
                         // Cancel only removes the confirmation panel; the photo and position stay
                         // as they are.
                         keep.Click += (_, _) => page.Children.Remove(ask);
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
         internal void Refresh()
         {
             // May be called off the UI thread, so the rebuild is queued onto the dispatcher.
-            bfo.ui.TryEnqueue(Show);
+            owner.ui.TryEnqueue(Show);
         }
 
         internal void OnKeyUp(object sender, KeyRoutedEventArgs key)
