@@ -47,24 +47,24 @@ public sealed partial class MainWindow
                 x, y, zoom, w, h, CropViewport);
             // Displayed scale is the cover scale times zoom, so zoom 1 exactly covers the
             // viewport; the picture is centred at area/2 plus the pan offset.
-            var pic = Quatezo.Core.AvatarCrop.CoverScale(w, h, CropViewport)
+            var scale = Quatezo.Core.AvatarCrop.CoverScale(w, h, CropViewport)
                       * zoom;
-            picture.Width = w * pic;
-            picture.Height = h * pic;
-            Canvas.SetLeft(picture, area / 2 + x - w * pic / 2);
-            Canvas.SetTop(picture, area / 2 + y - h * pic / 2);
+            picture.Width = w * scale;
+            picture.Height = h * scale;
+            Canvas.SetLeft(picture, area / 2 + x - w * scale / 2);
+            Canvas.SetTop(picture, area / 2 + y - h * scale / 2);
             // Below zoom 1 the photo no longer covers the hole, so the backing must show, as it
             // must for transparent images.
             backing.Visibility = transparent || zoom < 1
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             const double small = 0.16;
-            smallPicture.Width = w * pic * small;
-            smallPicture.Height = h * pic * small;
+            smallPicture.Width = w * scale * small;
+            smallPicture.Height = h * scale * small;
             // The preview uses the same offsets scaled by 0.16 around a fixed origin of 32, so it
             // tracks the main view without its own state.
-            Canvas.SetLeft(smallPicture, 32 + (x - w * pic / 2) * small);
-            Canvas.SetTop(smallPicture, 32 + (y - h * pic / 2) * small);
+            Canvas.SetLeft(smallPicture, 32 + (x - w * scale / 2) * small);
+            Canvas.SetTop(smallPicture, 32 + (y - h * scale / 2) * small);
         }
 
         internal void OnPressed(object a, PointerRoutedEventArgs e)

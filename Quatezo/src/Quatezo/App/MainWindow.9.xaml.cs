@@ -140,13 +140,13 @@ public sealed partial class MainWindow
 			}
 			else
 			{
-				var @ref = await Windows.Storage.StorageFile.GetFileFromPathAsync(file);
-				package.SetStorageItems(new[] { @ref });
+				var storageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(file);
+				package.SetStorageItems(new[] { storageFile });
 				// A picture goes in as a bitmap as well as a file, so the paste target can take
 				// either form.
 				if (IsPicture(file))
 				{
-					package.SetBitmap(Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(@ref));
+					package.SetBitmap(Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(storageFile));
 				}
 			}
 			Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
