@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
         if (openPeer == room.Id)
         {
             openPeer = null;
-            session.Open((string)null);
+            session.Open(null);
         }
         CloseChatInfo();
         Refresh();

@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
         }
         if (reason != null)
         {
-            fail(reason!);
+            fail(reason);
             return;
         }
         // The chat info is closed only after a successful leave.

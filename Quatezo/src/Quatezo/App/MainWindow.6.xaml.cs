@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Window
                 Foreground = i.Destructive ? NotSentBrush : accent,
             }).ToList()
             : [];
-        MessageRow row = new()
+        return new()
         {
             SenderLabel = room is not null && !room.IsChannel && !m.Outgoing ? Name(m.Sender) : "",
             Message = m,
@@ -453,7 +453,6 @@ public sealed partial class MainWindow : Window
                 Outline = r.Mine ? SendButton.Background : null,
             }).ToList(),
         };
-        return row;
     }
 
     /// <summary>A group's system line, or a message moderation hid: a centred line with no bubble and no footer.</summary>
