@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         state.w = w;
         state.h = h;
         state.working = working;
-        state.transparent = Quatezo.Core.AvatarCrop.HasTransparency(state.working);
+        state.transparent = AvatarCrop.HasTransparency(state.working);
         var bitmap = new WriteableBitmap(state.w, state.h);
         // The working bytes are written straight into the pixel buffer, so they must already be in
         // the bitmap's pixel layout and exactly w × h pixels long.
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
         // The crop is taken from zoom and offset as they stand when Choose is pressed; the stage's
         // drag and wheel handlers keep changing them until then.
-        state.crop = Quatezo.Core.AvatarCrop.Square(state.w, state.h, CropViewport, state.zoom, state.x, state.y);
+        state.crop = AvatarCrop.Square(state.w, state.h, CropViewport, state.zoom, state.x, state.y);
         // Encoding runs off the UI thread so a large picture does not freeze the window while the
         // dialog closes.
         return await Task.Run(state.Export);
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Delete a group or channel for everyone once the user confirms.</summary>
-    async Task DeleteGroup(Quatezo.Core.Room room, Action<string> fail)
+    async Task DeleteGroup(Room room, Action<string> fail)
     {
         // Taken into a local so the whole deletion uses the same session even if the field changes
         // during the awaits.

@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
         // With no quality the codec's defaults apply.
         var encoder = quality is { } q
             ? await BitmapEncoder.CreateAsync(codec, stream,
-                new Windows.Graphics.Imaging.BitmapPropertySet { ["ImageQuality"] = new(q, Windows.Foundation.PropertyType.Single) })
+                new BitmapPropertySet { ["ImageQuality"] = new(q, Windows.Foundation.PropertyType.Single) })
             : await BitmapEncoder.CreateAsync(codec, stream);
         // Without a quality the pixels are given as premultiplied alpha, so transparency survives.
         // With a quality the alpha channel is ignored and the image comes out opaque.

@@ -95,16 +95,16 @@ public sealed partial class MainWindow : Window
             var full = media.File(id);
             if (full != null)
                 page.Children.Add(new Image { Source = Picture(full),
-                    Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform });
+                    Stretch = Stretch.Uniform });
             else
             {
                 // While the full file is missing, the thumbnail (if any) and a spinner stand in
                 // for it, and the full file is requested.
                 var small = media.Thumb(id);
                 if (small != null) page.Children.Add(new Image { Source = Picture(small),
-                    Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform });
+                    Stretch = Stretch.Uniform });
                 page.Children.Add(new ProgressRing { IsActive = true, Width = 32, Height = 32,
-                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.White) });
+                    Foreground = new SolidColorBrush(Colors.White) });
                 media.NeedFile(username, id);
             }
             page.Children.Add(BarButton("\uE711", HorizontalAlignment.Right,
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
                         var ask = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
                             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 16) };
                         ask.Children.Add(new TextBlock { Text = owner.strings.T("Delete this photo?"),
-                            Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), HorizontalAlignment = HorizontalAlignment.Center });
+                            Foreground = new SolidColorBrush(Colors.White), HorizontalAlignment = HorizontalAlignment.Center });
                         var row = new StackPanel { Orientation = Orientation.Horizontal,
                             Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
                         var del = new Button { Content = owner.strings.T("Delete"), Foreground = owner.NotSentBrush };
@@ -157,11 +157,11 @@ public sealed partial class MainWindow : Window
                     int index = i;
                     var cell = new Border { Width = 52, Height = 52, CornerRadius = new CornerRadius(8),
                         Opacity = i == at ? 1 : 0.55,
-                        BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.White),
+                        BorderBrush = new SolidColorBrush(Colors.White),
                         BorderThickness = new Thickness(i == at ? 2 : 0),
                         Background = new SolidColorBrush(Windows.UI.Color.FromArgb(40, 255, 255, 255)),
                         Child = media.Thumb(ids[i]) is { } tb
-                            ? new Image { Source = Picture(tb), Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill }
+                            ? new Image { Source = Picture(tb), Stretch = Stretch.UniformToFill }
                             : null };
                     cell.Tapped += (_, _) => { at = index; Show(); }; // switch the pictures
                     thumbs.Children.Add(cell);

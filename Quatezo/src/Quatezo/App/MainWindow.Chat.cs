@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Window
                 var cell = new Button { Padding = new(0), Margin = new(2), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
                 // A video's file is no picture: it shows its preview.
                 var picture = m.MediaType == MediaPayload.Video ? PictureOf(m.Thumb)
-                    : Downloaded(m) ? new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(m.FilePath!)) : null;
+                    : Downloaded(m) ? new BitmapImage(new Uri(m.FilePath!)) : null;
                 cell.Content = picture is not null
                     ? new Image { Source = picture, Stretch = Stretch.UniformToFill }
                     : Text(MediaPreview(m), 12, 0.7);
