@@ -80,14 +80,14 @@ public sealed partial class MainWindow : Window
         Canvas.SetTop(ring, inset);
         state.stage.Children.Add(ring);
 
-        var previewCanvas = new Canvas { Width = 64, Height = 64, Background = new SolidColorBrush(Microsoft.UI.Colors.White) };
-        previewCanvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, 64, 64) };
+        var previewCanvas = new Canvas { Width = CropPreview, Height = CropPreview, Background = new SolidColorBrush(Microsoft.UI.Colors.White) };
+        previewCanvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, CropPreview, CropPreview) };
         state.smallPicture = new Image { Source = bitmap, Stretch = Stretch.Fill };
         previewCanvas.Children.Add(state.smallPicture);
         var preview = new Border
         {
-            Width = 64,
-            Height = 64,
+            Width = CropPreview,
+            Height = CropPreview,
             CornerRadius = new CornerRadius(32),
             Child = previewCanvas,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The transcript row for one message: its bubble, quote, delivery mark, card buttons and reactions.</summary>
     private MessageRow ToMessageRow(ChatMessage m, Room? room, Brush label, Brush accent, Brush own, Brush theirs)
     {
-        if (m.Kind == "SYSTEM" || m.ModerationHidden)
+        if (m.Kind == ChatMessage.KindSystem || m.ModerationHidden)
             return SystemRow(m, room, label);
 
         ForwardedMeta? forward = m.Forward;

@@ -544,22 +544,22 @@ public sealed partial class MainWindow : Window
     /// <summary>A direct chat is shown by the contact's name, any other by its title or, lacking one, its id.</summary>
     private string ChatTitle(ChatSummary c)
     {
-        if (c.Kind != "direct")
+        if (c.Kind != RoomKind.Direct)
             return c.Title is { Length: > 0 } title ? title : c.Peer;
         return Name(c.Peer);
     }
 
     private ChatRow ToChatRow(ChatSummary c)
     {
-        if (c.Kind == "direct")
+        if (c.Kind == RoomKind.Direct)
             profiles?.Load(c.Peer, false);
         return Avatar(new ChatRow
         {
             Peer = c.Peer,
             Title = ChatTitle(c),
             // A chat whose history was cleared has no last message, so its line is empty.
-            Preview = c.Last is null ? "" : (c.Last.Kind == "TEXT" ? TextEntity.Masked(c.Last.Body, c.Last.EntitiesJson)
-                : c.Last.Kind == "SYSTEM" ? GroupLine(c.Last, c.Kind == RoomKind.Channel)
+            Preview = c.Last is null ? "" : (c.Last.Kind == ChatMessage.KindText ? TextEntity.Masked(c.Last.Body, c.Last.EntitiesJson)
+                : c.Last.Kind == ChatMessage.KindSystem ? GroupLine(c.Last, c.Kind == RoomKind.Channel)
                 : MediaPreview(c.Last)).ReplaceLineEndings(" "),
             Time = c.Last is null ? "" : Clock(c.Last.TimestampMs),
             Unread = c.Unread > 0 && c.Peer != openPeer ? c.Unread.ToString(Culture) : "",
