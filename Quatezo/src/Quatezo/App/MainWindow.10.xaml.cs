@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         // outside the circle is darkened.
         var mask = new GeometryGroup { FillRule = FillRule.EvenOdd };
         mask.Children.Add(new RectangleGeometry { Rect = new Rect(0, 0, state.area, state.area) });
-        mask.Children.Add(new EllipseGeometry { Center = new Point(state.area / 2, state.area / 2), RadiusX = NoteSide, RadiusY = NoteSide });
+        mask.Children.Add(new EllipseGeometry { Center = new Point(state.area / 2, state.area / 2), RadiusX = CropViewport / 2, RadiusY = CropViewport / 2 });
         state.stage.Children.Add(new Microsoft.UI.Xaml.Shapes.Path
         {
             Data = mask,
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         state.client = client;
         // With no client there is nothing to send the delete to, so the dialog is never shown.
         if (state.client == null) return;
-        var panel = new StackPanel { Spacing = TileGap, Width = CropViewport };
+        var panel = new StackPanel { Spacing = TileGap, Width = 400 };
         panel.Children.Add(new TextBlock
         {
             Text = strings.T("Deleting your account removes your profile, your contacts, your message history on our servers and the sessions of your devices. You leave your groups and channels; a channel with no other admin is deleted. Messages you sent stay with the people you wrote to. Your Quatezo ID is never given to anyone else. This cannot be undone."),
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(state.typed);
         state.note = new TextBlock
         {
-            FontSize = TileGap,
+            FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
             Text = connected ? "" : strings.T("Connect to the server to delete your account.")
         };

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
 		body.Children.Add(url);
 		body.Children.Add(new TextBlock
 		{
-			FontSize = TileGap,
+			FontSize = 12,
 			Opacity = 0.6,
 			TextWrapping = TextWrapping.Wrap,
 			Text = strings.T(link.Key != null

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         var s = session;
         if (s == null) return;
         var page = new StackPanel { Spacing = 10, Width = 420 };
-        page.Children.Add(new TextBlock { Text = strings.T("Invitation link"), FontSize = TileGap, Opacity = 0.6 });
+        page.Children.Add(new TextBlock { Text = strings.T("Invitation link"), FontSize = 12, Opacity = 0.6 });
         var linkBox = new TextBox { PlaceholderText = "https://invite.example/g/…", TextWrapping = TextWrapping.Wrap };
         AutomationProperties.SetAutomationId(linkBox, "joinGroup.link");
         page.Children.Add(linkBox);
@@ -45,11 +45,11 @@ public sealed partial class MainWindow : Window
         } };
         AutomationProperties.SetAutomationId(paste, "joinGroup.paste");
         page.Children.Add(paste);
-        var note = new TextBlock { FontSize = TileGap, Opacity = 0.6, TextWrapping = TextWrapping.Wrap };
+        var note = new TextBlock { FontSize = 12, Opacity = 0.6, TextWrapping = TextWrapping.Wrap };
         page.Children.Add(note);
         var cardPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         page.Children.Add(cardPanel);
-        var error = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap, FontSize = TileGap };
+        var error = new TextBlock { Foreground = NotSentBrush, TextWrapping = TextWrapping.Wrap, FontSize = 12 };
         page.Children.Add(error);
         var dialog = new ContentDialog
         {

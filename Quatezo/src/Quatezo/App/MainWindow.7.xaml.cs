@@ -95,11 +95,11 @@ public sealed partial class MainWindow
 
         internal void OnWheel(object a, PointerRoutedEventArgs e)
         {
-            // Each wheel step of TileHeight units multiplies zoom by 1.1; the result is clamped by
+            // Each wheel step of 120 units multiplies zoom by 1.1; the result is clamped by
             // Layout, and Handled stops the wheel from scrolling the parent.
             zoom *= Math.Pow(1.1,
                 e.GetCurrentPoint(stage).Properties.MouseWheelDelta
-                / TileHeight);
+                / 120d);
             Layout();
             e.Handled = true;
         }
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         {
             if (pip.Parent is not FrameworkElement surface) return;
             var minX = -(surface.ActualWidth - pip.Width - 32);
-            var maxY = surface.ActualHeight - pip.Height - 40 - TileHeight;
+            var maxY = surface.ActualHeight - pip.Height - 40 - 120d;
             move.X = Math.Clamp(move.X + e.Delta.Translation.X,
                 Math.Min(0, minX), 0);
             move.Y = Math.Clamp(move.Y + e.Delta.Translation.Y,
@@ -150,9 +150,9 @@ public sealed partial class MainWindow
             // the bottom bar, but never below 88.
             var width = Math.Min(
                 Math.Clamp(surface.ActualWidth * owner.pipShare,
-                    compact ? 66 : 120, Math.Max(TileHeight,
+                    compact ? 66 : 120, Math.Max(120d,
                         surface.ActualWidth - 32)),
-                Math.Max(88, (surface.ActualHeight - 40 - TileHeight) * aspect));
+                Math.Max(88, (surface.ActualHeight - 40 - 120d) * aspect));
             pip.Width = width;
             // Height is derived from width, so resizing only ever changes width and share.
             pip.Height = Math.Round(width / aspect);
@@ -183,7 +183,7 @@ public sealed partial class MainWindow
         {
             e.Handled = true; Resize(
                 e.GetCurrentPoint(pip).Properties.MouseWheelDelta
-                    / TileHeight * 24);
+                    / 120d * 24);
         }
 
         internal void OnLoaded(object a, RoutedEventArgs b)
@@ -227,9 +227,9 @@ public sealed partial class MainWindow
         {
             Foreground = NotSentBrush,
             TextWrapping = TextWrapping.Wrap,
-            FontSize = TileGap,
+            FontSize = 12,
         };
-        var content = new StackPanel { Spacing = 8, Width = CropViewport };
+        var content = new StackPanel { Spacing = 8, Width = 400 };
         content.Children.Add(MemberPicker(picked, existing));
         content.Children.Add(error);
         var dialog = new ContentDialog

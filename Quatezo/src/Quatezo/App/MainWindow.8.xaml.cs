@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
         var phrase = new PasswordBox { PlaceholderText = this.strings.T("Recovery phrase"), PasswordRevealMode = PasswordRevealMode.Peek };
         AutomationProperties.SetAutomationId(phrase, "changeEmail.phrase");
         body.Children.Add(phrase);
-        var error = new TextBlock { FontSize = TileGap, Foreground = this.NotSentBrush, TextWrapping = TextWrapping.Wrap };
+        var error = new TextBlock { FontSize = 12, Foreground = this.NotSentBrush, TextWrapping = TextWrapping.Wrap };
         body.Children.Add(error);
 
         var dialog = new ContentDialog
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         var phrase = new PasswordBox { PlaceholderText = this.strings.T("Recovery phrase"), PasswordRevealMode = PasswordRevealMode.Peek };
         AutomationProperties.SetAutomationId(phrase, "changePassword.phrase");
         body.Children.Add(phrase);
-        var error = new TextBlock { FontSize = TileGap, Foreground = this.NotSentBrush, TextWrapping = TextWrapping.Wrap };
+        var error = new TextBlock { FontSize = 12, Foreground = this.NotSentBrush, TextWrapping = TextWrapping.Wrap };
         body.Children.Add(error);
 
         var noPhrase = new HyperlinkButton { Content = this.strings.T("I don't have my recovery phrase"), Padding = new Thickness(0) };
