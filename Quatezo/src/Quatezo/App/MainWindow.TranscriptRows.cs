@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The transcript row for one message: its bubble, quote, delivery mark, card buttons and reactions.</summary>
     private MessageRow ToMessageRow(ChatMessage m, Room? room, Brush label, Brush accent, Brush own, Brush theirs)
     {
-        if (m.Kind == "SYSTEM" || m.ModerationHidden)
+        if (m.Kind == ChatMessage.KindSystem || m.ModerationHidden)
             return SystemRow(m, room, label);
 
         ForwardedMeta? forward = m.Forward;
@@ -412,7 +412,7 @@ public sealed partial class MainWindow : Window
                 Foreground = i.Destructive ? NotSentBrush : accent,
             }).ToList()
             : [];
-        MessageRow row = new()
+        return new()
         {
             SenderLabel = room is not null && !room.IsChannel && !m.Outgoing ? Name(m.Sender) : "",
             Message = m,
@@ -453,7 +453,6 @@ public sealed partial class MainWindow : Window
                 Outline = r.Mine ? SendButton.Background : null,
             }).ToList(),
         };
-        return row;
     }
 
     /// <summary>A group's system line, or a message moderation hid: a centred line with no bubble and no footer.</summary>

@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         if (ids.Count == 0) return;
         var viewer = new ProfileViewer
         {
-            bfo = this, media = media, ids = ids, at = at, username = username, own = own,
+            owner = this, media = media, ids = ids, at = at, username = username, own = own,
             page = new Grid { Width = 560, Height = 480, Background = new SolidColorBrush(Colors.Black) },
             thumbs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center },
         };
@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
 
     private sealed partial class ProfileViewer
     {
-        public MainWindow bfo = null!;
+        public MainWindow owner = null!;
         public ProfileMedia media = null!;
         public List<string> ids = null!;
         public int at;
@@ -95,16 +95,16 @@ public sealed partial class MainWindow : Window
             var full = media.File(id);
             if (full != null)
                 page.Children.Add(new Image { Source = Picture(full),
-                    Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform });
+                    Stretch = Stretch.Uniform });
             else
             {
                 // While the full file is missing, the thumbnail (if any) and a spinner stand in
                 // for it, and the full file is requested.
                 var small = media.Thumb(id);
                 if (small != null) page.Children.Add(new Image { Source = Picture(small),
-                    Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform });
+                    Stretch = Stretch.Uniform });
                 page.Children.Add(new ProgressRing { IsActive = true, Width = 32, Height = 32,
-                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.White) });
+                    Foreground = new SolidColorBrush(Colors.White) });
                 media.NeedFile(username, id);
             }
             page.Children.Add(BarButton("\uE711", HorizontalAlignment.Right,
@@ -117,16 +117,16 @@ public sealed partial class MainWindow : Window
                     {
                         var ask = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
                             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 16) };
-                        ask.Children.Add(new TextBlock { Text = bfo.strings.T("Delete this photo?"),
-                            Foreground = new SolidColorBrush(Microsoft.UI.Colors.White), HorizontalAlignment = HorizontalAlignment.Center });
+                        ask.Children.Add(new TextBlock { Text = owner.strings.T("Delete this photo?"),
+                            Foreground = new SolidColorBrush(Colors.White), HorizontalAlignment = HorizontalAlignment.Center });
                         var row = new StackPanel { Orientation = Orientation.Horizontal,
                             Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-                        var del = new Button { Content = bfo.strings.T("Delete"), Foreground = bfo.NotSentBrush };
+                        var del = new Button { Content = owner.strings.T("Delete"), Foreground = owner.NotSentBrush };
                         // The id is removed from the list only after `media.Delete` is called.
                         // `Show` then clamps `at` and closes the viewer if nothing is left.
                         del.Click += (_, _) => { media.Delete(id); ids.RemoveAt(at); Show(); };
                         row.Children.Add(del);
-                        var keep = new Button { Content = bfo.strings.T("Cancel") };
+                        var keep = new Button { Content = owner.strings.T("Cancel") };
                         // Cancel only removes the confirmation panel; the photo and position stay
                         // as they are.
                         keep.Click += (_, _) => page.Children.Remove(ask);
@@ -157,11 +157,11 @@ public sealed partial class MainWindow : Window
                     int index = i;
                     var cell = new Border { Width = 52, Height = 52, CornerRadius = new CornerRadius(8),
                         Opacity = i == at ? 1 : 0.55,
-                        BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.White),
+                        BorderBrush = new SolidColorBrush(Colors.White),
                         BorderThickness = new Thickness(i == at ? 2 : 0),
                         Background = new SolidColorBrush(Windows.UI.Color.FromArgb(40, 255, 255, 255)),
                         Child = media.Thumb(ids[i]) is { } tb
-                            ? new Image { Source = Picture(tb), Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill }
+                            ? new Image { Source = Picture(tb), Stretch = Stretch.UniformToFill }
                             : null };
                     cell.Tapped += (_, _) => { at = index; Show(); }; // switch the pictures
                     thumbs.Children.Add(cell);
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
         internal void Refresh()
         {
             // May be called off the UI thread, so the rebuild is queued onto the dispatcher.
-            bfo.ui.TryEnqueue(Show);
+            owner.ui.TryEnqueue(Show);
         }
 
         internal void OnKeyUp(object sender, KeyRoutedEventArgs key)

@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         state.w = w;
         state.h = h;
         state.working = working;
-        state.transparent = Quatezo.Core.AvatarCrop.HasTransparency(state.working);
+        state.transparent = AvatarCrop.HasTransparency(state.working);
         var bitmap = new WriteableBitmap(state.w, state.h);
         // The working bytes are written straight into the pixel buffer, so they must already be in
         // the bitmap's pixel layout and exactly w × h pixels long.
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         // outside the circle is darkened.
         var mask = new GeometryGroup { FillRule = FillRule.EvenOdd };
         mask.Children.Add(new RectangleGeometry { Rect = new Rect(0, 0, state.area, state.area) });
-        mask.Children.Add(new EllipseGeometry { Center = new Point(state.area / 2, state.area / 2), RadiusX = NoteSide, RadiusY = NoteSide });
+        mask.Children.Add(new EllipseGeometry { Center = new Point(state.area / 2, state.area / 2), RadiusX = CropViewport / 2, RadiusY = CropViewport / 2 });
         state.stage.Children.Add(new Microsoft.UI.Xaml.Shapes.Path
         {
             Data = mask,
@@ -80,14 +80,14 @@ public sealed partial class MainWindow : Window
         Canvas.SetTop(ring, inset);
         state.stage.Children.Add(ring);
 
-        var previewCanvas = new Canvas { Width = 64, Height = 64, Background = new SolidColorBrush(Microsoft.UI.Colors.White) };
-        previewCanvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, 64, 64) };
+        var previewCanvas = new Canvas { Width = CropPreview, Height = CropPreview, Background = new SolidColorBrush(Microsoft.UI.Colors.White) };
+        previewCanvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, CropPreview, CropPreview) };
         state.smallPicture = new Image { Source = bitmap, Stretch = Stretch.Fill };
         previewCanvas.Children.Add(state.smallPicture);
         var preview = new Border
         {
-            Width = 64,
-            Height = 64,
+            Width = CropPreview,
+            Height = CropPreview,
             CornerRadius = new CornerRadius(32),
             Child = previewCanvas,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
         // The crop is taken from zoom and offset as they stand when Choose is pressed; the stage's
         // drag and wheel handlers keep changing them until then.
-        state.crop = Quatezo.Core.AvatarCrop.Square(state.w, state.h, CropViewport, state.zoom, state.x, state.y);
+        state.crop = AvatarCrop.Square(state.w, state.h, CropViewport, state.zoom, state.x, state.y);
         // Encoding runs off the UI thread so a large picture does not freeze the window while the
         // dialog closes.
         return await Task.Run(state.Export);
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         state.client = client;
         // With no client there is nothing to send the delete to, so the dialog is never shown.
         if (state.client == null) return;
-        var panel = new StackPanel { Spacing = TileGap, Width = CropViewport };
+        var panel = new StackPanel { Spacing = TileGap, Width = 400 };
         panel.Children.Add(new TextBlock
         {
             Text = strings.T("Deleting your account removes your profile, your contacts, your message history on our servers and the sessions of your devices. You leave your groups and channels; a channel with no other admin is deleted. Messages you sent stay with the people you wrote to. Your Quatezo ID is never given to anyone else. This cannot be undone."),
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(state.typed);
         state.note = new TextBlock
         {
-            FontSize = TileGap,
+            FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
             Text = connected ? "" : strings.T("Connect to the server to delete your account.")
         };
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Delete a group or channel for everyone once the user confirms.</summary>
-    async Task DeleteGroup(Quatezo.Core.Room room, Action<string> fail)
+    async Task DeleteGroup(Room room, Action<string> fail)
     {
         // Taken into a local so the whole deletion uses the same session even if the field changes
         // during the awaits.
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
         if (openPeer == room.Id)
         {
             openPeer = null;
-            session.Open((string)null);
+            session.Open(null);
         }
         CloseChatInfo();
         Refresh();
