@@ -293,14 +293,14 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>A video message inline: its first picture in the round, a tap plays it there with the
-    /// ring showing progress (VoiceNoteRing), a double tap opens it large.</summary>
+    /// ring showing progress (VideoNoteRing), a double tap opens it large.</summary>
     private UIElement VideoNoteView(ChatMessage m)
     {
         FetchShown(m);
         var perimeter = 4 * (NoteSide - 2 * NoteRadius) + 2 * Math.PI * NoteRadius;
         var white = new SolidColorBrush(Microsoft.UI.Colors.White);
         var dark = new SolidColorBrush(Windows.UI.Color.FromArgb(140, 0, 0, 0));
-        var ring = new VoiceNoteRing
+        var ring = new VideoNoteRing
         {
             owner = this,
             m = m,

@@ -85,9 +85,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>A voice note's inline player: tap plays or pauses, the ring shows progress,
+    /// <summary>A video note's inline player: tap plays or pauses, the ring shows progress,
     /// a double tap opens the note large.</summary>
-    private sealed class VoiceNoteRing
+    private sealed class VideoNoteRing
     {
         internal DispatcherQueueTimerHolder? ticker;
         internal MediaPlayerElement surface = null!;

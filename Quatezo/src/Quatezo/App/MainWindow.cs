@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private (MediaPlayer, object)? notePlaying;
     /// <summary>The inline view showing the playing note; a chat drawn again hands it to the new view.</summary>
-    private VoiceNoteRing? noteView;
+    private VideoNoteRing? noteView;
     private Popup? noteLarge;
     private MediaPlayer? voicePlayer;
     private string? voiceId;
